@@ -1,0 +1,5 @@
+internal enum BlockState
+{
+  WaitingForClosingBrace,
+  WaitingForOpeningBrace
+}

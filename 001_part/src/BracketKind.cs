@@ -1,0 +1,6 @@
+internal enum BracketKind
+{
+  Curly,
+  Round,
+  Square
+}

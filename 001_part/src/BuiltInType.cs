@@ -1,0 +1,6 @@
+internal enum BuiltInType
+{
+  None,
+  Object,
+  String
+}

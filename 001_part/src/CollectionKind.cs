@@ -1,0 +1,5 @@
+internal enum CollectionKind
+{
+  DictionaryType,
+  ListType
+}

@@ -1,0 +1,20 @@
+internal enum LineKind
+{
+  APIDeclaration,
+  AbstractMethodHeader,
+  AutomaticProperty,
+  ClassHeader,
+  CustomEventHeader,
+  DelegateDeclaration,
+  EnumHeader,
+  EventDeclaration,
+  FieldDeclaration,
+  InterfaceHeader,
+  MethodHeader,
+  NamespaceStatement,
+  Other,
+  PartialMethodDefinition,
+  RecordHeader,
+  StructureHeader,
+  UsingDirective
+}

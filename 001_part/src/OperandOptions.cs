@@ -1,0 +1,7 @@
+using System;
+
+[Flags]
+internal enum OperandOptions
+{
+  None
+}

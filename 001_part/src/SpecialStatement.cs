@@ -1,0 +1,5 @@
+internal enum SpecialStatement
+{
+  AddHandlerStatement,
+  RemoveHandlerStatement
+}

@@ -1,0 +1,7 @@
+internal enum StatementContext
+{
+  DoWhileBlock,
+  OtherBlock,
+  Plain,
+  SwitchBlock
+}

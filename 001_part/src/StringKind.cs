@@ -1,0 +1,6 @@
+internal enum StringKind
+{
+  StdU16String,
+  StdU32String,
+  StdWString
+}

@@ -1,0 +1,6 @@
+internal enum TypeKind
+{
+  ClassType,
+  DotNetStructType,
+  InterfaceType
+}
