@@ -13,17 +13,17 @@ internal static class FinalPass
 		string classConstraint = "";
 		bool enumSwitch = false;
 
-		var lines = new List<string>(StringHelper.SplitLines(input));
+		var lines = new List<string>(StringUtil.SplitLines(input));
 		int count = 0;
 		bool inAccessSection = false;
-		bool debug = DebugHelper.IsDebugMode;
+		bool debug = Profiler.Enabled;
 		bool hasStringLiteralOperator = false;
 		// Starts at -1 because the loop increments first. FixLambdaParameterTypes can advance i by
 		// ref, so later lines are skipped without being visited.
 		int i = -1;
 		while (i < lines.Count - 1)
 		{
-			if (App.HaltProcessing)
+			if (App.Canceled)
 			{
 				return "";
 			}
@@ -41,10 +41,10 @@ internal static class FinalPass
 			}
 			if (debug)
 			{
-				DebugHelper.DebugPrint(fullLine, "FinalPass.Execute", originalPath, false);
+				Profiler.Trace(fullLine, "FinalPass.Execute", originalPath, false);
 			}
 
-			Maintainer.ResetLineState();
+			Notes.BeginLine();
 			bool finalizeNewLine = false, braceOnOwnLine = false;
 			string comment = "";
 
@@ -69,15 +69,15 @@ internal static class FinalPass
 
 						FinalPassDirectives.FixRegionAndPragmaStatements(ref fullLine, out classConstraint, out skip, out enumSwitch);
 
-						if (!skip && StringHelper.ContainsCode(fullLine, 0, CommentHelper.CommentTag, true, true))
+						if (!skip && StringUtil.StartsWithToken(fullLine, 0, Comments.LineCommentPrefix, true, true))
 						{
 							if (FinalPassDirectives.FixCommentAndUsingStatements(lines, fullLine, i))
 							{
 								continue;
 							}
-							else if (StringHelper.ContainsCode(fullLine, 0, CommentHelper.CommentTag + "static_assert", true, true))
+							else if (StringUtil.StartsWithToken(fullLine, 0, Comments.LineCommentPrefix + "static_assert", true, true))
 							{
-								fullLine = StringHelper.GetIndentation(fullLine) + fullLine.TrimStart(new char[]{}).TrimStart('/');
+								fullLine = StringUtil.GetIndent(fullLine) + fullLine.TrimStart(new char[]{}).TrimStart('/');
 							}
 							else
 							{
@@ -93,17 +93,17 @@ internal static class FinalPass
 							// Tracks whether the line is inside an access-specifier section until
 							// the next line with a brace. Inside that section, function-call
 							// operators are left in place.
-							if (!(inAccessSection) && fullLine.IndexOf(':') > -1 && (StringHelper.ContainsCode(fullLine, 0, "public:", true, true) || StringHelper.ContainsCode(fullLine, 0, "protected:", true, true) || StringHelper.ContainsCode(fullLine, 0, "private:", true, true)))
+							if (!(inAccessSection) && fullLine.IndexOf(':') > -1 && (StringUtil.StartsWithToken(fullLine, 0, "public:", true, true) || StringUtil.StartsWithToken(fullLine, 0, "protected:", true, true) || StringUtil.StartsWithToken(fullLine, 0, "private:", true, true)))
 							{
 								inAccessSection = true;
 							}
-							else if (inAccessSection && StringHelper.ContainsCode(fullLine, 0, '{', true))
+							else if (inAccessSection && StringUtil.StartsWithToken(fullLine, 0, '{', true))
 							{
 								inAccessSection = false;
 							}
 						}
 
-						if (fullLine.Trim().Length > 1 && !(trimIgnoredEndLineComment) && !StringHelper.ContainsCode(fullLine, 0, '#', true))
+						if (fullLine.Trim().Length > 1 && !(trimIgnoredEndLineComment) && !StringUtil.StartsWithToken(fullLine, 0, '#', true))
 						{
 							if (!(inlineExecute) && SpecialInstructions.ShowProgress)
 							{
@@ -119,7 +119,7 @@ internal static class FinalPass
 
 							// The end comment is detached so the rewrites below work on code only.
 							// It is appended back after the line is written.
-							CommentHelper.ExtractEndComment(ref fullLine, out comment);
+							Comments.ExtractTrailingComment(ref fullLine, out comment);
 							if (comment.Length > 0)
 							{
 								PreFinalPass.FixCommentedLine(ref fullLine, lines, i, ref comment);
@@ -134,22 +134,22 @@ internal static class FinalPass
 								fullLine = StringHelper.ReplaceCode(fullLine, "IDisposable", "Disposable", true, true);
 							}
 
-							if (TextHelper.StartsWith(fullLine, Constants.Class + " ") && fullLine.IndexOf('{') > -1)
+							if (TextUtil.StartsWithCode(fullLine, Constants.Class + " ") && fullLine.IndexOf('{') > -1)
 							{
 								braceOnOwnLine = true;
 							}
 							else
 							{
-								if (StringHelper.IndexOfCode(fullLine, "=>", 0, true) > -1)
+								if (StringUtil.IndexOfCode(fullLine, "=>", 0, true) > -1)
 								{
-									Maintainer.AddWarning(ConversionWarnings.LambdaExpressionCouldNotBeConverted);
+									Notes.Add(NoteKind.LambdaExpressionCouldNotBeConverted);
 								}
 
 								if (FinalPassStatements.FixConstAndReadOnlyVariables(fullLine, lines, ref tempLoopVar_i, comment))
 								{
 									continue;
 								}
-								else if (StringHelper.ContainsCode(fullLine, 0, "template", true, true) && i + 1 < lines.Count && PreFinalPass.IsTemplateTag(lines[i + 1]))
+								else if (StringUtil.StartsWithToken(fullLine, 0, "template", true, true) && i + 1 < lines.Count && PreFinalPass.IsTemplateTag(lines[i + 1]))
 								{
 									string templateTag = lines[i + 1].TrimEnd('\r');
 									templateTag = StringHelper.TrimEndComment(templateTag);
@@ -162,13 +162,13 @@ internal static class FinalPass
 
 								if (!(FinalPassDeclarations.KeepsModifiers(fullLine)))
 								{
-									fullLine = StringHelper.ReplaceWholeWord(fullLine, Constants.Partial + " ", "", true, true);
-									fullLine = StringHelper.ReplaceWholeWord(fullLine, Constants.Static + " ", "", true, true);
+									fullLine = StringUtil.ReplaceWord(fullLine, Constants.Partial + " ", "", true, true);
+									fullLine = StringUtil.ReplaceWord(fullLine, Keywords.Static + " ", "", true, true);
 								}
 
-								if (StringHelper.ContainsCode(fullLine, 0, "yield ", true, true) && !StringHelper.ContainsCode(fullLine, 0, "yield =", true, true))
+								if (StringUtil.StartsWithToken(fullLine, 0, "yield ", true, true) && !StringUtil.StartsWithToken(fullLine, 0, "yield =", true, true))
 								{
-									Maintainer.AddWarning(ConversionWarnings.YieldKeyword);
+									Notes.Add(NoteKind.YieldKeyword);
 								}
 
 								FinalPassProperties.FixPropertyAccess(ref fullLine, lines, i);
@@ -200,7 +200,7 @@ internal static class FinalPass
 
 								UsingStatements.ConvertUsingStatements(ref fullLine);
 								FinalPassStatements.FixDigitSeparators(ref fullLine, '_', '\'');
-								Maintainer.CheckWarnings(output);
+								Notes.Flush(output);
 							}
 						}
 
@@ -244,7 +244,7 @@ internal static class FinalPass
 				// survive into the output.
 				ConvertVerbatimStringLiterals(ref fullLine);
 
-				if (!(trimIgnoredEndLineComment) && !(braceOnOwnLine) && !StringHelper.ContainsCode(fullLine, 0, '#', true))
+				if (!(trimIgnoredEndLineComment) && !(braceOnOwnLine) && !StringUtil.StartsWithToken(fullLine, 0, '#', true))
 				{
 					if (Options.Formatting.NoteParameterTypeChanges)
 					{
@@ -274,7 +274,7 @@ internal static class FinalPass
 
 				if (comment.Length > 0)
 				{
-					output.Append(" " + Options.Formatting.FormatComment(CommentHelper.CommentTag + comment));
+					output.Append(" " + Options.Formatting.FormatComment(Comments.LineCommentPrefix + comment));
 				}
 
 				else if (classConstraint.Length > 0)
@@ -293,9 +293,9 @@ internal static class FinalPass
 		// Temporary markers are removed from the whole output at once, after every line has been
 		// written.
 		output.Replace("TangibleTempFlag_", "");
-		output.Replace("tempTangiblePrivatePrefix", "");
+		output.Replace(MainPass.TempPrivatePrefix, "");
 
-		if (!(SpecialInstructions.SnippetMode) && !(TextHelper.EndsWith(output.ToString(), "\r\n")))
+		if (!(ConversionState.IsSnippet) && !(TextHelper.EndsWith(output.ToString(), "\r\n")))
 		{
 			output.Append("\r\n");
 		}
@@ -315,7 +315,7 @@ internal static class FinalPass
 
 		if (debug)
 		{
-			DebugHelper.DebugPrintTiming(originalPath, Environment.TickCount - startTicks, "FP");
+			Profiler.Record(originalPath, Environment.TickCount - startTicks, "FP");
 		}
 
 		if (!(isSourceFile) && Options.Conversion.OuterCLIOpenCode.Length > 0)
@@ -329,11 +329,11 @@ internal static class FinalPass
 
 		if (ModuleOptions.ConvertToModule)
 		{
-			if (SpecialInstructions.SnippetMode)
+			if (ConversionState.IsSnippet)
 			{
 				// Snippets without an exported class get a commented dedicated-file tag at the
 				// top.
-				if (TextHelper.IndexOf(done, "export class ") == -1)
+				if (TextUtil.IndexOfText(done, "export class ") == -1)
 				{
 					done = "//" + Options.Conversion.CLIMainSupplement + PreFinalPass.DedicatedFileTag + "\r\n\r\n" + done;
 				}
@@ -345,7 +345,7 @@ internal static class FinalPass
 				done = "export module " + PathHelper.FormatFullFilePath(originalPath) + ";\r\n\r\n" + done;
 			}
 		}
-		else if (!(SpecialInstructions.SnippetMode) && !(isSourceFile))
+		else if (!(ConversionState.IsSnippet) && !(isSourceFile))
 		{
 			if (Options.General.UsePragmaOnce)
 			{
@@ -365,14 +365,14 @@ internal static class FinalPass
 	{
 		int searchStartFlagIndex = -1;
 
-		while ((searchStartFlagIndex = TextHelper.IndexOf(line, "\"TangibleTempVerbatimOpenTag", searchStartFlagIndex + 1)) > -1)
+		while ((searchStartFlagIndex = TextUtil.IndexOfText(line, "\"TangibleTempVerbatimOpenTag", searchStartFlagIndex + 1)) > -1)
 		{
-			if (App.HaltProcessing)
+			if (App.Canceled)
 			{
 				return;
 			}
 
-			int closeTagIndex = TextHelper.IndexOf(line, "TangibleTempVerbatimCloseTag", searchStartFlagIndex + "TangibleTempVerbatimOpenTag".Length);
+			int closeTagIndex = TextUtil.IndexOfText(line, "TangibleTempVerbatimCloseTag", searchStartFlagIndex + "TangibleTempVerbatimOpenTag".Length);
 			// An open tag with no close tag after it leaves the rest of the line untouched.
 			if (closeTagIndex == -1)
 			{
@@ -395,7 +395,7 @@ internal static class FinalPass
 			substring = substring.Replace("TangibleTempVerbatimStringLiteralLineJoin", "\r\n");
 			substring = substring.Replace("TangibleTempVerbatimBackslash", "\\");
 
-			int tangibleTagEndQuoteIndex = TextHelper.IndexOf(line, "\"", closeTagIndex);
+			int tangibleTagEndQuoteIndex = TextUtil.IndexOfText(line, "\"", closeTagIndex);
 			if (tangibleTagEndQuoteIndex == -1)
 			{
 				break;
@@ -404,7 +404,7 @@ internal static class FinalPass
 			// The span runs from the opening quote through the quote after the close tag, so the
 			// whole temporary literal, quotes included, becomes one raw literal. The search then
 			// resumes one character past the start of the replacement text.
-			line = TextHelper.ReplaceSection(line, searchStartFlagIndex, 1 + tangibleTagEndQuoteIndex - searchStartFlagIndex, "R\"" + verbatimStringLiteralReplacementSpecifier + "(" + substring + ")" + verbatimStringLiteralReplacementSpecifier + "\"");
+			line = TextUtil.ReplaceAt(line, searchStartFlagIndex, 1 + tangibleTagEndQuoteIndex - searchStartFlagIndex, "R\"" + verbatimStringLiteralReplacementSpecifier + "(" + substring + ")" + verbatimStringLiteralReplacementSpecifier + "\"");
 
 		}
 

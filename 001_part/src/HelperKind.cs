@@ -1,4 +1,5 @@
 internal enum HelperKind
 {
-  EventSimulation
+  EventSimulation,
+  StringHelper
 }

@@ -146,7 +146,7 @@ internal sealed class MainPass
     {
       // When a cancel is requested, the method returns with both out texts still empty. Nothing is
       // emitted for a cancelled run.
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -1478,7 +1478,7 @@ internal sealed class MainPass
           // Forms with commas or empty parentheses are left as they are and skipped.
           while ((defaultIndex = StringUtil.IndexOfWord(line, Keywords.Default + "(", defaultIndex + 1, true)) > -1)
           {
-            if (App.CancelRequested)
+            if (App.Canceled)
             {
               return LineResult.Abort;
             }
@@ -2906,7 +2906,7 @@ internal sealed class MainPass
     int shiftIndex = -1;
     while ((shiftIndex = StringUtil.IndexOfCode(line, ">>>", shiftIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -2974,7 +2974,7 @@ internal sealed class MainPass
     int newIndex = -1;
     while ((newIndex = StringUtil.IndexOfWord(line, CppKeywords.NewOperator + "[", newIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -3036,7 +3036,7 @@ internal sealed class MainPass
     int openParen = -1;
     while ((openParen = StringUtil.IndexOfCode(line, '(', openParen + 1)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -3290,7 +3290,7 @@ internal sealed class MainPass
     int operatorIndex = -2;
     while ((operatorIndex = StringUtil.IndexOfOperator(line, "??", operatorIndex + 2, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -3489,7 +3489,7 @@ internal sealed class MainPass
     int isIndex = line.Length;
     while (isIndex > 0 && (isIndex = StringUtil.LastIndexOfWord(line, "is", isIndex - 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -3682,7 +3682,7 @@ internal sealed class MainPass
     int newIndex = -1;
     while ((newIndex = StringUtil.IndexOfWord(line, Keywords.New, newIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -3941,7 +3941,7 @@ internal sealed class MainPass
     int newIndex = -1;
     while ((newIndex = StringUtil.IndexOfWord(line, CppKeywords.NewOperator, newIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -4089,7 +4089,7 @@ internal sealed class MainPass
     int newIndex = -1;
     while ((newIndex = StringUtil.IndexOfWord(line, Keywords.New + " ", newIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -4383,7 +4383,7 @@ internal sealed class MainPass
       int typeOfIndex = -1;
       while ((typeOfIndex = StringUtil.IndexOfWord(line, "typeof(", typeOfIndex + 1, true)) > -1)
       {
-        if (App.CancelRequested)
+        if (App.Canceled)
         {
           return;
         }
@@ -4622,7 +4622,7 @@ internal sealed class MainPass
     // static_cast is found.
     while ((staticIndex = StringUtil.IndexOfCode(line, "static_cast<", castIndex + 1, true)) > -1 || (dynamicIndex = StringUtil.IndexOfCode(line, "dynamic_cast<", castIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -4669,7 +4669,7 @@ internal sealed class MainPass
     castIndex = -1;
     while ((staticIndex = StringUtil.IndexOfCode(line, "(static_cast<", castIndex + 1, true)) > -1 || (dynamicIndex = StringUtil.IndexOfCode(line, "(dynamic_cast<", castIndex + 1, true)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }
@@ -4728,7 +4728,7 @@ internal sealed class MainPass
     int parenIndex = -1;
     while ((parenIndex = StringUtil.IndexOfCode(line, '(', parenIndex + 1)) > -1)
     {
-      if (App.CancelRequested)
+      if (App.Canceled)
       {
         return;
       }

@@ -1,4 +1,8 @@
 internal enum NameMappingMode
 {
-  None
+  None,
+  CamelCase,
+  PascalCase,
+  SnakeCase,
+  UpperSnakeCase
 }

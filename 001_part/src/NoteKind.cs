@@ -18,6 +18,7 @@ internal enum NoteKind
   EventWireups,
   GenericCovarianceContravariance,
   IsOperatorPatternVariable,
+  LambdaExpressionCouldNotBeConverted,
   LocalFunction,
   MultithreadLocking,
   NoBaseClassDetermined,
@@ -27,6 +28,7 @@ internal enum NoteKind
   NoEquivalentToTypeOf,
   NoExternAlias,
   NoFixedBlockEquivalent,
+  NoLinqEquivalent,
   PartialMethods,
   RecordsNotConverted,
   StackAllocKeyword,
@@ -36,5 +38,13 @@ internal enum NoteKind
   TupleVariable,
   UnsupportedSignature,
   UsingBlockReplaced,
-  WithExpressions
+  WithExpressions,
+  YieldKeyword,
+  DynamicType,
+  GotoCaseStatement,
+  CheckedExpression,
+  NestedTypeDerivesFromEnclosingType,
+  GarbageCollectorCall,
+  SharedFromThisInConstructor,
+  TemporaryObjectNotDeleted
 }

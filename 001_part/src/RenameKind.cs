@@ -1,4 +1,6 @@
 internal enum RenameKind
 {
-  None
+  None,
+  KeywordConflict,
+  NameConflict
 }

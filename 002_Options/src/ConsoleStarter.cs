@@ -409,7 +409,7 @@ internal static class ConsoleStarter
         // as long as compileItemRelativePaths.
         for (int i = 0; i < compileItemRelativePaths.Count; i++)
         {
-            int prefixCount = StringUtilities.CountPrefix(linkedCompileItemRelativePaths[i], "..");
+            int prefixCount = TextUtil.CountOf(linkedCompileItemRelativePaths[i], "..");
             if (prefixCount > 0)
             {
                 if (prefixCount > targetFolderDepth)
@@ -452,7 +452,7 @@ internal static class ConsoleStarter
         {
             // Project files are recognised by extension before the folder and file checks, so a
             // folder named with the project extension is treated as a project.
-            if (StringUtilities.HasSuffixAt(args[0], args[0].Length - 1, App.ProjectFileExtension, true, false))
+            if (TextUtil.MatchesEndingAt(args[0], args[0].Length - 1, App.ProjectFileExtension, true, false))
             {
                 string projectFile = Path.GetFullPath(args[0].Trim());
                 string targetFolder = Path.GetFullPath(args[1].Trim());
@@ -470,11 +470,11 @@ internal static class ConsoleStarter
             {
                 string fullPath = Path.GetFullPath(args[0].Trim());
                 // A file without the code extension matches no branch and returns with no message.
-                if (StringUtilities.HasSuffixAt(fullPath, fullPath.Length - 1, App.ProductFileExtension, false, false))
+                if (TextUtil.MatchesEndingAt(fullPath, fullPath.Length - 1, App.ProductFileExtension, false, false))
                 {
                     string sourceFile = Path.GetFullPath(args[0].Trim());
                     string targetFile = Path.GetFullPath(args[1].Trim());
-                    ConversionContext.SourceFolder = Path.GetDirectoryName(sourceFile);
+                    RecentPaths.FileFolder = Path.GetDirectoryName(sourceFile);
                     string sourceCode;
                     FileSystem.ReadFileText(sourceFile, out sourceCode);
                     string convertedCode;
@@ -504,7 +504,7 @@ internal static class ConsoleStarter
                         var fileConversionTask = new FileConversionTask(sourceCode, false, relativeTargetPath, "", true);
                         fileConversionTask.FinishConversionSynchronously();
                         codeToSave = fileConversionTask.ConvertedCode;
-                        conversionLoggingError = fileConversionTask.ConversionLoggingError;
+                        conversionLoggingError = fileConversionTask.HeaderResult;
                     }
                     ConversionState.SingleFileMode = false;
                     SnippetConverter.SaveResult(targetFile, codeToSave, conversionLoggingError, !ConversionFlags.SkipCodeFormatting);

@@ -1,0 +1,543 @@
+using System.Collections.Generic;
+using System.Linq;
+
+/// <summary>
+/// The single tracker of where the conversion is: the namespaces, the nested types and the member
+/// being converted. Current is the one instance; the preprocessor saves and restores copies of it
+/// around conditional branches.
+/// </summary>
+internal sealed class ClassContext
+{
+  private sealed class TypeFrame
+  {
+    public string Name = "";
+    public TypeKind Kind;
+    public bool IsStatic;
+    public bool IsAbstract;
+    public bool IsValueType;
+    public bool IsReadOnly;
+    public bool AccessWritten;
+    public string TemplateHeader = "";
+    public string BaseName = "";
+    public string BaseTypeArguments = "";
+    public int BaseTypeArgumentCount;
+    public List<string> TypeParameters = new List<string>();
+    public Dictionary<string, List<string>> Constraints = new Dictionary<string, List<string>>();
+    public List<string> NestedTypes = new List<string>();
+
+    public TypeFrame Copy()
+    {
+      var copy = (TypeFrame)MemberwiseClone();
+      copy.TypeParameters = new List<string>(TypeParameters);
+      copy.Constraints = Constraints.ToDictionary(p => p.Key, p => new List<string>(p.Value));
+      copy.NestedTypes = new List<string>(NestedTypes);
+      return copy;
+    }
+  }
+
+  private static readonly HashSet<string> BuiltInTypeNames = new HashSet<string> { "bool", "byte", "sbyte", "char", "short", "ushort", "int", "uint", "long", "ulong", "float", "double", "decimal", "string", "object", "void" };
+  private List<TypeFrame> types = new List<TypeFrame>();
+  private List<string> namespaces = new List<string>();
+  private Dictionary<string, TypeKind> declaredTypes = new Dictionary<string, TypeKind>();
+  private List<string> memberTypeParameters = new List<string>();
+  private int tempCount;
+
+  public static ClassContext Current { get; internal set; } = new ClassContext();
+
+  public string FileName { get; private set; } = "";
+  public bool IsSnippet { get; private set; }
+  public string MemberLine { get; private set; } = "";
+  public string MemberName { get; private set; } = "";
+
+  private TypeFrame Top
+  {
+    get
+    {
+      return types.Count > 0 ? types[types.Count - 1] : null;
+    }
+  }
+
+  /// <summary>
+  /// Starts a new file (or snippet): no namespace, no type, no member.
+  /// </summary>
+  public void Reset(bool isSnippet, string fileName)
+  {
+    IsSnippet = isSnippet;
+    FileName = fileName ?? "";
+    types = new List<TypeFrame>();
+    namespaces = new List<string>();
+    declaredTypes = new Dictionary<string, TypeKind>();
+    EndMember();
+  }
+
+  public ClassContext Clone()
+  {
+    var copy = (ClassContext)MemberwiseClone();
+    copy.types = types.Select(t => t.Copy()).ToList();
+    copy.namespaces = new List<string>(namespaces);
+    copy.declaredTypes = new Dictionary<string, TypeKind>(declaredTypes);
+    copy.memberTypeParameters = new List<string>(memberTypeParameters);
+    return copy;
+  }
+
+  public void EnterNamespace(string name)
+  {
+    namespaces.Add((name ?? "").Trim().TrimEnd(';', '{').Trim());
+  }
+
+  public void ExitNamespace()
+  {
+    if (namespaces.Count > 0)
+    {
+      namespaces.RemoveAt(namespaces.Count - 1);
+    }
+  }
+
+  public int NamespaceDepth
+  {
+    get
+    {
+      return namespaces.Count;
+    }
+  }
+
+  /// <summary>
+  /// The full dotted name of the namespace, for example "A.B" inside "namespace A { namespace B".
+  /// </summary>
+  public string NamespaceName
+  {
+    get
+    {
+      return string.Join(".", namespaces);
+    }
+  }
+
+  /// <summary>
+  /// The innermost namespace as its statement names it.
+  /// </summary>
+  public string GetNamespace()
+  {
+    return namespaces.Count > 0 ? namespaces[namespaces.Count - 1] : "";
+  }
+
+  public void BeginType(string name, List<string> typeParameters, Dictionary<string, List<string>> constraints, TypeKind kind, bool isStatic, bool isAbstract, List<string> typeParameterNames, bool isValueType, string templateHeader)
+  {
+    var frame = new TypeFrame
+    {
+      Name = (name ?? "").Trim(),
+      Kind = kind,
+      IsStatic = isStatic,
+      IsAbstract = isAbstract,
+      IsValueType = isValueType,
+      TemplateHeader = templateHeader ?? ""
+    };
+    AddTypeParameters(frame, typeParameters);
+    AddTypeParameters(frame, typeParameterNames);
+    if (constraints != null)
+    {
+      foreach (var pair in constraints)
+      {
+        frame.Constraints[pair.Key] = new List<string>(pair.Value);
+      }
+    }
+    if (Top != null)
+    {
+      Top.NestedTypes.Add(frame.Name);
+    }
+    types.Add(frame);
+    declaredTypes[frame.Name] = kind;
+    declaredTypes[QualifiedName] = kind;
+    EndMember();
+  }
+
+  public void EndType()
+  {
+    if (types.Count > 0)
+    {
+      types.RemoveAt(types.Count - 1);
+    }
+    EndMember();
+  }
+
+  public void SetTypeParameters(List<string> typeParameterNames)
+  {
+    if (Top != null)
+    {
+      AddTypeParameters(Top, typeParameterNames);
+    }
+  }
+
+  private static void AddTypeParameters(TypeFrame frame, List<string> names)
+  {
+    if (names == null)
+    {
+      return;
+    }
+    foreach (var name in names)
+    {
+      string clean = CleanTypeParameter(name);
+      if (clean.Length > 0 && !frame.TypeParameters.Contains(clean))
+      {
+        frame.TypeParameters.Add(clean);
+      }
+    }
+  }
+
+  // "out T" and "typename T" are reduced to "T".
+  private static string CleanTypeParameter(string name)
+  {
+    string clean = (name ?? "").Trim();
+    foreach (var prefix in new[] { "in ", "out ", "typename ", "class " })
+    {
+      if (clean.StartsWith(prefix))
+      {
+        clean = clean.Substring(prefix.Length).Trim();
+      }
+    }
+    return clean;
+  }
+
+  public void SetBaseClass(string baseName, string baseTypeArguments)
+  {
+    if (Top != null)
+    {
+      Top.BaseName = (baseName ?? "").Trim();
+      Top.BaseTypeArguments = (baseTypeArguments ?? "").Trim();
+    }
+  }
+
+  public void SetBaseTypeArgumentCount(string baseName, int count)
+  {
+    if (Top != null && Top.BaseName == (baseName ?? "").Trim())
+    {
+      Top.BaseTypeArgumentCount = count;
+    }
+  }
+
+  public int BaseTypeArgumentCount
+  {
+    get
+    {
+      return Top == null ? 0 : Top.BaseTypeArgumentCount;
+    }
+  }
+
+  /// <summary>
+  /// The first base type named in the declaration, class or interface, without type arguments.
+  /// </summary>
+  public string DeclaredBaseClass
+  {
+    get
+    {
+      return Top == null ? "" : Top.BaseName;
+    }
+  }
+
+  /// <summary>
+  /// The base type with its type arguments, in C# form, for example "List&lt;int&gt;".
+  /// </summary>
+  public string BaseClass
+  {
+    get
+    {
+      return Top == null || Top.BaseName.Length == 0 ? "" : Top.BaseName + Top.BaseTypeArguments;
+    }
+  }
+
+  public int Depth
+  {
+    get
+    {
+      return types.Count;
+    }
+  }
+
+  public TypeKind CurrentKind
+  {
+    get
+    {
+      return Top == null ? TypeKind.ClassType : Top.Kind;
+    }
+  }
+
+  public string GetClassName()
+  {
+    return Top == null ? "" : Top.Name;
+  }
+
+  public string TypeName
+  {
+    get
+    {
+      return GetClassName();
+    }
+  }
+
+  public string OuterClassName
+  {
+    get
+    {
+      return types.Count > 1 ? types[types.Count - 2].Name : "";
+    }
+  }
+
+  /// <summary>
+  /// The names of the enclosing types and the current type, for example "Outer.Inner".
+  /// </summary>
+  public string QualifiedName
+  {
+    get
+    {
+      return string.Join(".", types.Select(t => t.Name));
+    }
+  }
+
+  /// <summary>
+  /// The C++ scope of a member defined outside its class, for example "Outer::Inner&lt;T&gt;::".
+  /// </summary>
+  public string ScopePrefix
+  {
+    get
+    {
+      string prefix = "";
+      foreach (var frame in types)
+      {
+        prefix += frame.Name;
+        if (frame.TypeParameters.Count > 0)
+        {
+          prefix += "<" + string.Join(", ", frame.TypeParameters) + ">";
+        }
+        prefix += "::";
+      }
+      return prefix;
+    }
+  }
+
+  /// <summary>
+  /// The template headers of the current type and its enclosing types, outermost first.
+  /// </summary>
+  public string TemplateHeader
+  {
+    get
+    {
+      return string.Join("\r\n", types.Where(t => t.TemplateHeader.Length > 0).Select(t => t.TemplateHeader));
+    }
+  }
+
+  public bool IsTemplate
+  {
+    get
+    {
+      return types.Any(t => t.TemplateHeader.Length > 0 || t.TypeParameters.Count > 0);
+    }
+  }
+
+  public bool IsStaticClass
+  {
+    get
+    {
+      return Top != null && Top.IsStatic;
+    }
+  }
+
+  public bool IsReadOnly
+  {
+    get
+    {
+      return Top != null && Top.IsReadOnly;
+    }
+  }
+
+  public void MarkReadOnly()
+  {
+    if (Top != null)
+    {
+      Top.IsReadOnly = true;
+    }
+  }
+
+  /// <summary>
+  /// A class that roots its own hierarchy: it has no base class, only interfaces if anything. Such
+  /// a class derives from enable_shared_from_this itself; a class with a base class inherits it.
+  /// </summary>
+  public bool IsReferenceType
+  {
+    get
+    {
+      if (Top == null || Top.Kind != TypeKind.ClassType || Top.IsValueType)
+      {
+        return false;
+      }
+      return Top.BaseName.Length == 0 || IsInterfaceName(Top.BaseName);
+    }
+  }
+
+  private bool IsInterfaceName(string name)
+  {
+    string simple = name.Replace("::", ".");
+    if (simple.LastIndexOf('.') > -1)
+    {
+      simple = simple.Substring(simple.LastIndexOf('.') + 1);
+    }
+    if (declaredTypes.TryGetValue(simple, out TypeKind kind))
+    {
+      return kind == TypeKind.InterfaceType;
+    }
+    TypeRecord known = SymbolTable.Current.FindType(name.Replace("::", "."));
+    if (known != null)
+    {
+      return known.Kind == TypeKind.InterfaceType;
+    }
+    // The .NET naming rule: an interface name is 'I' followed by a capital letter.
+    return simple.Length > 1 && simple[0] == 'I' && char.IsUpper(simple[1]);
+  }
+
+  public bool AccessWritten
+  {
+    get
+    {
+      return Top != null && Top.AccessWritten;
+    }
+  }
+
+  public void MarkAccessWritten()
+  {
+    if (Top != null)
+    {
+      Top.AccessWritten = true;
+    }
+  }
+
+  /// <summary>
+  /// Starts a member from its header line. The type parameters of a generic method are taken from
+  /// it, and temporary names are numbered again from the first.
+  /// </summary>
+  public void BeginMember(string line)
+  {
+    MemberLine = line ?? "";
+    MemberName = "";
+    memberTypeParameters = new List<string>();
+    tempCount = 0;
+    string header = MemberLine;
+    int paren = header.IndexOf('(');
+    if (paren > -1)
+    {
+      header = header.Substring(0, paren);
+    }
+    else
+    {
+      int brace = header.IndexOf('{');
+      int arrow = header.IndexOf("=>");
+      int cut = brace > -1 && (arrow == -1 || brace < arrow) ? brace : arrow;
+      if (cut > -1)
+      {
+        header = header.Substring(0, cut);
+      }
+    }
+    header = header.TrimEnd();
+    if (header.EndsWith(">"))
+    {
+      int depth = 0;
+      for (int i = header.Length - 1; i >= 0; i--)
+      {
+        if (header[i] == '>')
+        {
+          depth++;
+        }
+        else if (header[i] == '<' && --depth == 0)
+        {
+          foreach (var part in header.Substring(i + 1, header.Length - i - 2).Split(','))
+          {
+            string clean = CleanTypeParameter(part);
+            if (clean.Length > 0)
+            {
+              memberTypeParameters.Add(clean);
+            }
+          }
+          header = header.Substring(0, i).TrimEnd();
+          break;
+        }
+      }
+    }
+    int start = header.Length;
+    while (start > 0 && (char.IsLetterOrDigit(header[start - 1]) || header[start - 1] == '_' || header[start - 1] == '@'))
+    {
+      start--;
+    }
+    MemberName = header.Substring(start);
+  }
+
+  public void EndMember()
+  {
+    MemberLine = "";
+    MemberName = "";
+    memberTypeParameters = new List<string>();
+  }
+
+  /// <summary>
+  /// The next number for a temporary name in the current member: 1, 2, ...
+  /// </summary>
+  public int NextTempNumber()
+  {
+    return ++tempCount;
+  }
+
+  public bool IsTypeParameter(string name)
+  {
+    string clean = (name ?? "").Trim().TrimEnd('*', '&').Trim();
+    if (clean.Length == 0)
+    {
+      return false;
+    }
+    return memberTypeParameters.Contains(clean) || types.Any(t => t.TypeParameters.Contains(clean));
+  }
+
+  /// <summary>
+  /// A built-in type, a type declared in this file so far, or a type the symbol table knows.
+  /// </summary>
+  public bool IsKnownType(string name)
+  {
+    string clean = (name ?? "").Trim().TrimEnd('*', '&').Trim();
+    if (clean.Length == 0)
+    {
+      return false;
+    }
+    if (BuiltInTypeNames.Contains(clean))
+    {
+      return true;
+    }
+    string dotted = clean.Replace("::", ".");
+    if (declaredTypes.ContainsKey(dotted) || declaredTypes.ContainsKey(QualifiedName + "." + dotted))
+    {
+      return true;
+    }
+    return SymbolTable.Current.FindType(dotted) != null;
+  }
+
+  /// <summary>
+  /// The scope that names of the types nested in the current type take in its member bodies, or ""
+  /// when no member is being converted or the type declares no nested type.
+  /// </summary>
+  public string LocalTypePrefix
+  {
+    get
+    {
+      if (Top == null || MemberLine.Length == 0 || Top.NestedTypes.Count == 0)
+      {
+        return "";
+      }
+      return ScopePrefix;
+    }
+  }
+
+  /// <summary>
+  /// The types declared inside the current type so far.
+  /// </summary>
+  public IReadOnlyList<string> NestedTypes
+  {
+    get
+    {
+      return Top == null ? new List<string>() : Top.NestedTypes;
+    }
+  }
+}

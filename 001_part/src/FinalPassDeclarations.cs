@@ -1,0 +1,32 @@
+using System;
+
+internal static class FinalPassDeclarations
+{
+	/// <summary>
+	/// False when "static" and "partial" must go: on a type declaration ("static class X",
+	/// "partial struct Y", which C++ has no such modifiers for) and on an out-of-class member
+	/// definition ("static void X::F()", where C++ forbids static). Everywhere else (static
+	/// members in a class, static locals) the modifiers stay.
+	/// </summary>
+	public static bool KeepsModifiers(string line)
+	{
+		if (StringUtil.IndexOfWord(line, Keywords.Static, 0, true) == -1 && StringUtil.IndexOfWord(line, Constants.Partial, 0, true) == -1)
+		{
+			return true;
+		}
+		foreach (string typeKeyword in new[] { Constants.Class, "struct", "interface", "enum" })
+		{
+			int at = StringUtil.IndexOfWord(line, typeKeyword, 0, true);
+			if (at > -1 && line.Substring(0, at).IndexOf('(') == -1 && line.Substring(0, at).IndexOf('=') == -1)
+			{
+				return false;
+			}
+		}
+		int open = StringUtil.IndexOfCode(line, '(', 0);
+		if (open > -1 && StringUtil.IndexOfCode(line.Substring(0, open), "::", 0, true) > -1 && StringUtil.StartsWithToken(line, 0, Keywords.Static, true, true))
+		{
+			return false;
+		}
+		return true;
+	}
+}

@@ -1,0 +1,832 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Classifies C# lines at class and namespace level, and answers the small questions about lines
+/// that MainPass asks: names, access modifiers, accessors, patterns and statement forms.
+/// </summary>
+internal static class LineClassifier
+{
+  private static readonly string[] MemberModifiers = { "public", "private", "protected", "internal", "static", "abstract", "sealed", "partial", "readonly", "unsafe", "new", "virtual", "override", "extern", "async", "file", "required", "const", "volatile", "fixed" };
+  private static readonly string[] AccessModifiers = { "public", "private", "protected", "internal" };
+  private static readonly string[] StatementKeywords = { "return", "throw", "goto", "yield", "await", "new", "case", "else", "using", "lock", "delete", "typeof", "sizeof", "if", "while", "for", "foreach", "switch", "do", "try", "catch", "finally", "break", "continue", "var", "default", "checked", "unchecked", "fixed", "base", "this" };
+  private static readonly string[] UnsupportedWords = { "__arglist", "__makeref", "__reftype", "__refvalue" };
+
+  /// <summary>
+  /// Returns the kind of a line at class or namespace level. hasBody tells whether a brace block
+  /// follows the line. isTupleMember is set for a field or property whose type is a tuple.
+  /// </summary>
+  public static LineKind Classify(string line, bool hasBody, string className, out bool isTupleMember)
+  {
+    isTupleMember = false;
+    string text = line.Trim();
+    if (text.Length == 0 || text.StartsWith("//") || text.StartsWith("#"))
+    {
+      return LineKind.Other;
+    }
+    if (StringUtil.StartsWithToken(text, 0, "namespace", true, true))
+    {
+      return LineKind.NamespaceStatement;
+    }
+    if ((StringUtil.StartsWithToken(text, 0, "using", true, true) || StringUtil.StartsWithToken(text, 0, "global using", true, true)) && text.IndexOf('(') == -1)
+    {
+      return LineKind.UsingDirective;
+    }
+    List<string> modifiers = GetModifiers(text, out int rest);
+    string body = text.Substring(rest);
+    string keyword = Identifiers.FirstWord(body, 0);
+    switch (keyword)
+    {
+      case "class":
+        return LineKind.ClassHeader;
+      case "struct":
+        return LineKind.StructureHeader;
+      case "interface":
+        return LineKind.InterfaceHeader;
+      case "enum":
+        return LineKind.EnumHeader;
+      case "record":
+        return LineKind.RecordHeader;
+      case "delegate":
+        return LineKind.DelegateDeclaration;
+      case "event":
+        return hasBody || body.IndexOf('{') > -1 ? LineKind.CustomEventHeader : LineKind.EventDeclaration;
+    }
+    if (body.StartsWith("("))
+    {
+      // A tuple type: a following name and '(' make a method, anything else a field or property.
+      int tupleEnd = Brackets.FindClose(body, 0);
+      string afterTuple = tupleEnd == -1 ? "" : body.Substring(tupleEnd + 1).TrimStart();
+      string memberName = Identifiers.FirstIdentifier(afterTuple, 0);
+      if (memberName.Length > 0 && afterTuple.Substring(memberName.Length).TrimStart().StartsWith("("))
+      {
+        return hasBody ? LineKind.MethodHeader : LineKind.AbstractMethodHeader;
+      }
+      isTupleMember = true;
+      return afterTuple.IndexOf('{') > -1 || hasBody ? LineKind.AutomaticProperty : LineKind.FieldDeclaration;
+    }
+    int parenIndex = ParameterOpen(body);
+    int equalsIndex = StringUtil.IndexOfCode(body, '=', 0);
+    int braceIndex = StringUtil.IndexOfCode(body, '{', 0);
+    bool isExpressionBody = equalsIndex > -1 && equalsIndex + 1 < body.Length && body[equalsIndex + 1] == '>';
+    if (parenIndex > -1 && (equalsIndex == -1 || parenIndex < equalsIndex || isExpressionBody) && (braceIndex == -1 || parenIndex < braceIndex))
+    {
+      if (modifiers.Contains("extern") && !hasBody)
+      {
+        return LineKind.APIDeclaration;
+      }
+      if (hasBody || isExpressionBody)
+      {
+        return LineKind.MethodHeader;
+      }
+      if (modifiers.Contains("partial"))
+      {
+        return LineKind.PartialMethodDefinition;
+      }
+      if (text.EndsWith(";"))
+      {
+        return LineKind.AbstractMethodHeader;
+      }
+      return LineKind.Other;
+    }
+    if (braceIndex > -1 && (equalsIndex == -1 || braceIndex < equalsIndex))
+    {
+      int braceEnd = Brackets.FindClose(body, braceIndex);
+      string accessors = braceEnd == -1 ? body.Substring(braceIndex) : body.Substring(braceIndex, braceEnd - braceIndex + 1);
+      GetAccessors(accessors, out bool hasGetter, out bool hasSetter);
+      if ((hasGetter || hasSetter) && accessors.IndexOf('{', 1) == -1 && StringUtil.IndexOfCode(accessors, "=>", 0, true) == -1)
+      {
+        return LineKind.AutomaticProperty;
+      }
+      return LineKind.MethodHeader;
+    }
+    if (hasBody && (Identifiers.LastIdentifier(body, -1).Length > 0 || body.EndsWith("]") && StringUtil.IndexOfWord(body, Keywords.This, 0, true) > -1))
+    {
+      // A property or indexer header whose accessors follow on the next lines.
+      return LineKind.MethodHeader;
+    }
+    if (text.EndsWith(";") || equalsIndex > -1)
+    {
+      int typeEnd = DeclarationConverter.ScanType(body, 0);
+      if (typeEnd > 0 && typeEnd < body.Length)
+      {
+        return LineKind.FieldDeclaration;
+      }
+    }
+    return LineKind.Other;
+  }
+
+  /// <summary>
+  /// Returns "public", "private", "protected" or "internal" from the leading modifiers, or "".
+  /// </summary>
+  public static string GetAccessModifier(string line)
+  {
+    foreach (string modifier in GetModifiers(line.Trim(), out _))
+    {
+      if (System.Array.IndexOf(AccessModifiers, modifier) > -1)
+      {
+        return modifier;
+      }
+    }
+    return "";
+  }
+
+  public static bool HasAccessModifier(string line)
+  {
+    return GetAccessModifier(line).Length > 0;
+  }
+
+  /// <summary>
+  /// Lines whose constructs have no C++ form at all (the undocumented __arglist family and the
+  /// dynamic type) are skipped: the caller comments them out.
+  /// </summary>
+  public static bool ShouldSkip(string line)
+  {
+    foreach (string word in UnsupportedWords)
+    {
+      if (StringUtil.IndexOfWord(line, word, 0, true) > -1)
+      {
+        return true;
+      }
+    }
+    return StringUtil.IndexOfWord(line, "dynamic", 0, true) > -1 && StringUtil.IndexOfWord(line, "dynamic", 0, true) == StringUtil.IndexOfCode(line, "dynamic", 0, true);
+  }
+
+  /// <summary>
+  /// An add or remove accessor, or an event declared with an accessor block.
+  /// </summary>
+  public static bool IsEventAccessor(string line)
+  {
+    string text = line.Trim().TrimEnd(';').Trim();
+    if (StringUtil.StartsWithToken(text, 0, "add", true, true) || StringUtil.StartsWithToken(text, 0, "remove", true, true))
+    {
+      string rest = text.Substring(text.StartsWith("add") ? 3 : 6).TrimStart();
+      return rest.Length == 0 || rest.StartsWith("{") || rest.StartsWith("=>");
+    }
+    GetModifiers(text, out int start);
+    return StringUtil.StartsWithToken(text.Substring(start), 0, "event", true, true) && text.IndexOf('{') > -1;
+  }
+
+  public static bool IsTypeDeclaration(LineKind kind)
+  {
+    return kind == LineKind.ClassHeader || kind == LineKind.StructureHeader || kind == LineKind.InterfaceHeader || kind == LineKind.EnumHeader || kind == LineKind.RecordHeader || kind == LineKind.DelegateDeclaration;
+  }
+
+  /// <summary>
+  /// A member header whose return type is a C# tuple, such as "(int, string) Find(...)".
+  /// </summary>
+  public static bool ReturnsTuple(string line)
+  {
+    string text = line.Trim();
+    GetModifiers(text, out int start);
+    string body = text.Substring(start);
+    if (!body.StartsWith("("))
+    {
+      return false;
+    }
+    int close = Brackets.FindClose(body, 0);
+    return close > -1 && Identifiers.FirstIdentifier(body.Substring(close + 1).TrimStart(), 0).Length > 0;
+  }
+
+  /// <summary>
+  /// A parameter list with __arglist, a function pointer type or a tuple-typed parameter.
+  /// </summary>
+  public static bool HasUnsupportedSignature(string line)
+  {
+    int open = GetParameterStart(line);
+    if (open == -1)
+    {
+      return false;
+    }
+    int close = Brackets.FindClose(line, open);
+    string parameters = close == -1 ? line.Substring(open + 1) : line.Substring(open + 1, close - open - 1);
+    if (StringUtil.IndexOfWord(parameters, "__arglist", 0, true) > -1 || parameters.Contains("delegate*"))
+    {
+      return true;
+    }
+    foreach (string parameter in StringUtil.SplitTopLevel(parameters, ',', false))
+    {
+      string trimmed = parameter.Trim();
+      foreach (string modifier in new[] { "this ", "ref ", "out ", "in ", "params " })
+      {
+        if (trimmed.StartsWith(modifier))
+        {
+          trimmed = trimmed.Substring(modifier.Length).TrimStart();
+        }
+      }
+      if (trimmed.StartsWith("("))
+      {
+        return true;
+      }
+    }
+    return false;
+  }
+
+  /// <summary>
+  /// The name of a method, constructor, operator ("operator+"), property or indexer ("this").
+  /// Works on C# headers and on converted C++ headers.
+  /// </summary>
+  public static string GetMethodName(string line)
+  {
+    string text = line.Trim();
+    int open = GetParameterStart(text);
+    if (open == -1)
+    {
+      int end = text.Length;
+      foreach (char stop in new[] { '{', '=', ';' })
+      {
+        int stopIndex = StringUtil.IndexOfCode(text, stop, 0);
+        if (stopIndex > -1 && stopIndex < end)
+        {
+          end = stopIndex;
+        }
+      }
+      string header = text.Substring(0, end).TrimEnd();
+      if (header.EndsWith("]") && StringUtil.IndexOfWord(header, Keywords.This, 0, true) > -1)
+      {
+        return Keywords.This;
+      }
+      return Identifiers.LastIdentifier(header, -1);
+    }
+    string beforeParen = text.Substring(0, open).TrimEnd();
+    int operatorIndex = StringUtil.IndexOfWord(beforeParen, Keywords.Operator, 0, true);
+    if (operatorIndex > -1)
+    {
+      return Keywords.Operator + beforeParen.Substring(operatorIndex + Keywords.Operator.Length).Trim();
+    }
+    if (beforeParen.EndsWith(">"))
+    {
+      int angle = Brackets.FindOpen(beforeParen, beforeParen.Length - 1);
+      if (angle > 0)
+      {
+        beforeParen = beforeParen.Substring(0, angle).TrimEnd();
+      }
+    }
+    string name = Identifiers.LastIdentifier(beforeParen, -1);
+    if (beforeParen.EndsWith("~" + name))
+    {
+      return "~" + name;
+    }
+    return name;
+  }
+
+  public static string GetDelegateName(string line)
+  {
+    return GetMethodName(line);
+  }
+
+  public static string GetClassName(string line)
+  {
+    return GetTypeName(line, "class");
+  }
+
+  public static string GetStructName(string line)
+  {
+    return GetTypeName(line, "struct");
+  }
+
+  public static string GetInterfaceName(string line)
+  {
+    return GetTypeName(line, "interface");
+  }
+
+  public static string GetEnumName(string line)
+  {
+    return GetTypeName(line, "enum");
+  }
+
+  /// <summary>
+  /// Records the declared type with the prescan, so that later lines know whether the name is a
+  /// reference type (class, interface, record, delegate) or a value type (struct, enum).
+  /// </summary>
+  public static void RegisterTypeName(string line, string name)
+  {
+    if (name.Length == 0)
+    {
+      return;
+    }
+    GetModifiers(line.Trim(), out int start);
+    string keyword = Identifiers.FirstWord(line.Trim().Substring(start), 0);
+    LinePreScan.Register(name, keyword, ClassContext.Current.QualifiedName);
+  }
+
+  /// <summary>
+  /// Reads the type parameters of a type header ("class A&lt;T, U&gt;") and its where clauses;
+  /// constraints maps each constrained parameter to its constraint list.
+  /// </summary>
+  public static void GetTypeParameterConstraints(string line, out List<string> typeParameters, out Dictionary<string, List<string>> constraints)
+  {
+    typeParameters = new List<string>();
+    constraints = new Dictionary<string, List<string>>();
+    string text = line.Trim();
+    GetModifiers(text, out int start);
+    string body = text.Substring(start);
+    string keyword = Identifiers.FirstWord(body, 0);
+    string afterKeyword = body.Substring(keyword.Length).TrimStart();
+    string name = Identifiers.FirstIdentifier(afterKeyword, 0);
+    string afterName = afterKeyword.Substring(name.Length).TrimStart();
+    if (afterName.StartsWith("<"))
+    {
+      int close = Brackets.FindCloseAngle(afterName, 0);
+      if (close > -1)
+      {
+        foreach (string parameter in StringUtil.SplitTopLevel(afterName.Substring(1, close - 1), ',', false))
+        {
+          string parameterName = Identifiers.LastIdentifier(parameter.Trim(), -1);
+          if (parameterName.Length > 0)
+          {
+            typeParameters.Add(parameterName);
+          }
+        }
+      }
+    }
+    ParseWhereClauses(text, constraints);
+  }
+
+  /// <summary>
+  /// Fills constraints from every "where T : a, b" clause of the text.
+  /// </summary>
+  internal static void ParseWhereClauses(string text, Dictionary<string, List<string>> constraints)
+  {
+    int whereIndex = StringUtil.IndexOfWord(text, "where", 0, true);
+    while (whereIndex > -1)
+    {
+      int nextWhere = StringUtil.IndexOfWord(text, "where", whereIndex + 5, true);
+      string clause = (nextWhere == -1 ? text.Substring(whereIndex + 5) : text.Substring(whereIndex + 5, nextWhere - whereIndex - 5)).Trim().TrimEnd('{', ';', ' ');
+      int colon = clause.IndexOf(':');
+      if (colon > -1)
+      {
+        string parameter = clause.Substring(0, colon).Trim();
+        var list = new List<string>();
+        foreach (string constraint in StringUtil.SplitTopLevel(clause.Substring(colon + 1), ',', false))
+        {
+          if (constraint.Trim().Length > 0)
+          {
+            list.Add(constraint.Trim());
+          }
+        }
+        constraints[parameter] = list;
+      }
+      whereIndex = nextWhere;
+    }
+  }
+
+  public static bool IsForEach(string line, out bool isAwaitForEach)
+  {
+    string text = line.Trim();
+    isAwaitForEach = false;
+    if (StringUtil.StartsWithToken(text, 0, "await", true, true))
+    {
+      text = text.Substring("await".Length).TrimStart();
+      isAwaitForEach = true;
+    }
+    bool isForEach = StringUtil.StartsWithToken(text, 0, "foreach", true, true) && text.Substring("foreach".Length).TrimStart().StartsWith("(");
+    if (!isForEach)
+    {
+      isAwaitForEach = false;
+    }
+    return isForEach;
+  }
+
+  /// <summary>
+  /// "case Type name:" declares a pattern variable; "case (1, 2):" and "case Point(1, 2):" are
+  /// positional patterns.
+  /// </summary>
+  public static void CheckCasePattern(string line, out bool isPatternVariable, out bool isPositionalPattern)
+  {
+    isPatternVariable = false;
+    isPositionalPattern = false;
+    string text = line.Trim();
+    if (!StringUtil.StartsWithToken(text, 0, "case", true, true))
+    {
+      return;
+    }
+    string pattern = text.Substring("case".Length).Trim();
+    int whenIndex = StringUtil.IndexOfWord(pattern, "when", 0, true);
+    if (whenIndex > -1)
+    {
+      pattern = pattern.Substring(0, whenIndex);
+    }
+    int colon = FindLabelColon(pattern);
+    if (colon > -1)
+    {
+      pattern = pattern.Substring(0, colon);
+    }
+    pattern = pattern.Trim();
+    if (pattern.Length == 0 || pattern.StartsWith("\"") || pattern.StartsWith("'"))
+    {
+      return;
+    }
+    int typeEnd = DeclarationConverter.ScanType(pattern, 0);
+    if (pattern.StartsWith("("))
+    {
+      isPositionalPattern = StringUtil.SplitTopLevel(Brackets.Inner(pattern, 0), ',', false).Length > 1;
+      return;
+    }
+    if (typeEnd > 0 && typeEnd < pattern.Length)
+    {
+      string after = pattern.Substring(typeEnd).Trim();
+      if (after.StartsWith("("))
+      {
+        isPositionalPattern = true;
+      }
+      else if (Identifiers.IsSimpleName(after))
+      {
+        isPatternVariable = true;
+      }
+    }
+  }
+
+  /// <summary>
+  /// A local function header: "[modifiers] Type Name[&lt;T&gt;](parameters)" with nothing after
+  /// it but a where clause, or a constructor of className.
+  /// </summary>
+  public static bool IsMethodHeader(string line, string className)
+  {
+    string text = line.Trim();
+    if (text.EndsWith(";") || text.Length == 0)
+    {
+      return false;
+    }
+    GetModifiers(text, out int start);
+    string body = text.Substring(start);
+    string firstWord = Identifiers.FirstWord(body, 0);
+    if (System.Array.IndexOf(StatementKeywords, firstWord) > -1)
+    {
+      return false;
+    }
+    int open = ParameterOpen(body);
+    if (open == -1)
+    {
+      return false;
+    }
+    int close = Brackets.FindClose(body, open);
+    if (close == -1)
+    {
+      return false;
+    }
+    string after = body.Substring(close + 1).Trim();
+    if (after.Length > 0 && !StringUtil.StartsWithToken(after, 0, "where", true, true) && after != "{")
+    {
+      return false;
+    }
+    string beforeParen = body.Substring(0, open).TrimEnd();
+    if (className.Length > 0 && beforeParen == className)
+    {
+      return true;
+    }
+    int typeEnd = DeclarationConverter.ScanType(beforeParen, 0);
+    if (typeEnd <= 0 || typeEnd >= beforeParen.Length)
+    {
+      return false;
+    }
+    string name = beforeParen.Substring(typeEnd).Trim();
+    int angle = name.IndexOf('<');
+    if (angle > 0)
+    {
+      name = name.Substring(0, angle);
+    }
+    return Identifiers.IsSimpleName(name);
+  }
+
+  /// <summary>
+  /// Event handler wireups: "x.E += new SomeHandler(M)" anywhere, and inside a designer method also
+  /// "x.E += M" with a plain method name.
+  /// </summary>
+  public static bool IsStatementOfKind(string line, SpecialStatement kind, bool inDesignerMethod)
+  {
+    string operatorText = kind == SpecialStatement.AddHandlerStatement ? "+=" : "-=";
+    int operatorIndex = StringUtil.IndexOfCode(line, operatorText, 0, true);
+    if (operatorIndex == -1)
+    {
+      return false;
+    }
+    string target = line.Substring(0, operatorIndex).Trim();
+    string handler = line.Substring(operatorIndex + 2).Trim().TrimEnd(';').Trim();
+    if (target.IndexOf('.') == -1 && !inDesignerMethod)
+    {
+      return false;
+    }
+    if (TextUtil.StartsWithCode(handler, Keywords.New + " "))
+    {
+      string created = Identifiers.FirstIdentifier(handler.Substring(Keywords.New.Length).TrimStart(), 0);
+      return created.EndsWith("Handler") || created.EndsWith("EventHandler");
+    }
+    if (!inDesignerMethod)
+    {
+      return false;
+    }
+    string handlerName = handler.StartsWith(Keywords.This + ".") ? handler.Substring(Keywords.This.Length + 1) : handler;
+    return Identifiers.IsSimpleName(handlerName) && SymbolTable.Current.FindVariable(handlerName) == null;
+  }
+
+  /// <summary>
+  /// Adds notes for statement constructs that C++ cannot express: the dynamic type, goto case and
+  /// checked/unchecked expressions.
+  /// </summary>
+  public static void CheckUnsupported(string line)
+  {
+    if (StringUtil.IndexOfWord(line, "dynamic", 0, true) > -1)
+    {
+      Notes.Add(NoteKind.DynamicType);
+    }
+    if (StringUtil.IndexOfWord(line, "goto case", 0, true) > -1 || StringUtil.IndexOfWord(line, "goto default", 0, true) > -1)
+    {
+      Notes.Add(NoteKind.GotoCaseStatement);
+    }
+    if (StringUtil.IndexOfWord(line, "checked(", 0, true) > -1 || StringUtil.IndexOfWord(line, "unchecked(", 0, true) > -1)
+    {
+      Notes.Add(NoteKind.CheckedExpression);
+    }
+  }
+
+  /// <summary>
+  /// The index of the '(' that opens the parameter list of a header, skipping attributes and type
+  /// argument lists, or -1.
+  /// </summary>
+  public static int GetParameterStart(string line)
+  {
+    int start = 0;
+    string text = line;
+    while (start < text.Length && char.IsWhiteSpace(text[start]))
+    {
+      start++;
+    }
+    while (start < text.Length && text[start] == '[')
+    {
+      int close = Brackets.FindClose(text, start);
+      if (close == -1)
+      {
+        return -1;
+      }
+      start = close + 1;
+    }
+    int open = ParameterOpen(text.Substring(start));
+    return open == -1 ? -1 : open + start;
+  }
+
+  /// <summary>
+  /// For the '(' at openIndex, parameterStart is the first index inside the parentheses and
+  /// parameterEnd the index of the matching ')'. Both are -1 when there is no list.
+  /// </summary>
+  public static void GetParameterRange(string line, int openIndex, out int parameterStart, out int parameterEnd)
+  {
+    parameterStart = -1;
+    parameterEnd = -1;
+    if (openIndex < 0 || openIndex >= line.Length)
+    {
+      return;
+    }
+    int close = Brackets.FindClose(line, openIndex);
+    if (close == -1)
+    {
+      return;
+    }
+    parameterStart = openIndex + 1;
+    parameterEnd = close;
+  }
+
+  /// <summary>
+  /// Reads an accessor list such as "{ get; private set; }"; init counts as a setter.
+  /// </summary>
+  public static void GetAccessors(string braceText, out bool hasGetter, out bool hasSetter)
+  {
+    hasGetter = StringUtil.IndexOfWord(braceText, Keywords.Get, 0, true) > -1;
+    hasSetter = StringUtil.IndexOfWord(braceText, Keywords.Set, 0, true) > -1 || StringUtil.IndexOfWord(braceText, "init", 0, true) > -1;
+  }
+
+  /// <summary>
+  /// Recognises lines made of one block keyword or brace. break is a break-out line and continue
+  /// an other keyword line; both are kept as they are. In an enum only braces count.
+  /// </summary>
+  public static void ClassifyBlockKeyword(string line, bool inEnum, out bool isBlockKeyword, out bool isTry, out bool isCatch, out bool isFinally, out bool isElse, out bool isDo, out bool isChecked, out bool isUnchecked, out bool isUnsafe, out bool isOpenBrace, out bool isCloseBrace, out bool isBreakOut, out bool isOther)
+  {
+    string text = line.Trim();
+    isOpenBrace = text == "{";
+    isCloseBrace = text == "}" || text == "};";
+    isTry = !inEnum && text == "try";
+    isCatch = !inEnum && text == "catch";
+    isFinally = !inEnum && text == "finally";
+    isElse = !inEnum && text == "else";
+    isDo = !inEnum && text == "do";
+    isChecked = !inEnum && text == "checked";
+    isUnchecked = !inEnum && text == "unchecked";
+    isUnsafe = !inEnum && text == "unsafe";
+    isBreakOut = !inEnum && text == Keywords.Break + ";";
+    isOther = !inEnum && text == Keywords.Continue + ";";
+    isBlockKeyword = isOpenBrace || isCloseBrace || isTry || isCatch || isFinally || isElse || isDo || isChecked || isUnchecked || isUnsafe || isBreakOut || isOther;
+  }
+
+  /// <summary>
+  /// The word "await" at index is the await operator when an operand follows it.
+  /// </summary>
+  public static bool IsAwaitAt(string line, int index)
+  {
+    if (index > 0 && (line[index - 1] == '.' || char.IsLetterOrDigit(line[index - 1]) || line[index - 1] == '_'))
+    {
+      return false;
+    }
+    int after = index + "await".Length;
+    if (after >= line.Length || !char.IsWhiteSpace(line[after]))
+    {
+      return false;
+    }
+    string rest = line.Substring(after).TrimStart();
+    return rest.Length > 0 && (char.IsLetter(rest[0]) || rest[0] == '_' || rest[0] == '(' || rest[0] == '@');
+  }
+
+  /// <summary>
+  /// A local or field declaration statement: a type followed by a name, in C# or converted form.
+  /// </summary>
+  public static bool IsDeclaration(string line)
+  {
+    string text = line.Trim();
+    string firstWord = Identifiers.FirstWord(text, 0);
+    if (System.Array.IndexOf(StatementKeywords, firstWord) > -1 && firstWord != "var")
+    {
+      return false;
+    }
+    return DeclarationConverter.ParseDeclaration(text, false, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _);
+  }
+
+  /// <summary>
+  /// The C# type of an expression, with its type arguments and array suffix, or "" when unknown.
+  /// </summary>
+  public static string GetTypeOfExpression(string expression)
+  {
+    if (TypeResolver.TryGetType(expression.Trim(), out string typeName, out string typeArguments, out string arraySuffix, false, true))
+    {
+      return typeName + typeArguments + arraySuffix;
+    }
+    return "";
+  }
+
+  /// <summary>
+  /// "public event EventHandler&lt;T&gt; Changed;" gives "Changed" and "EventHandler&lt;T&gt;".
+  /// </summary>
+  public static void ParseEvent(string line, out string eventName, out string delegateType)
+  {
+    eventName = "";
+    delegateType = "";
+    string text = line.Trim().TrimEnd(';').Trim();
+    int eventIndex = StringUtil.IndexOfWord(text, "event", 0, true);
+    if (eventIndex == -1)
+    {
+      return;
+    }
+    string rest = text.Substring(eventIndex + "event".Length).TrimStart();
+    int typeEnd = DeclarationConverter.ScanType(rest, 0);
+    delegateType = rest.Substring(0, typeEnd).Trim();
+    string declarator = rest.Substring(typeEnd).Trim();
+    int equalsIndex = declarator.IndexOf('=');
+    eventName = (equalsIndex > -1 ? declarator.Substring(0, equalsIndex) : declarator).Trim();
+  }
+
+  /// <summary>
+  /// An "is" pattern made of a type name alone, such as "is Circle" or "is List&lt;int&gt;".
+  /// </summary>
+  public static bool IsTypePattern(string pattern)
+  {
+    string text = pattern.Trim();
+    if (text.Length == 0 || !(char.IsLetter(text[0]) || text[0] == '_') || text == "null" || text == Keywords.Nullptr || text == "true" || text == "false" || text == "not")
+    {
+      return false;
+    }
+    return DeclarationConverter.ScanType(text, 0) == text.Length;
+  }
+
+  /// <summary>
+  /// Returns the loop variable declaration of a foreach ("int size") and the index of its "in".
+  /// </summary>
+  public static string GetForEachVariable(string line, int openParen, out int inIndex)
+  {
+    inIndex = -1;
+    if (openParen == -1)
+    {
+      return "";
+    }
+    int search = openParen;
+    while ((search = StringUtil.IndexOfWord(line, "in", search + 1, true)) > -1)
+    {
+      string between = line.Substring(openParen + 1, search - openParen - 1);
+      if (Depth(between) == 0)
+      {
+        inIndex = search;
+        return between.Trim();
+      }
+    }
+    return "";
+  }
+
+  /// <summary>
+  /// The modifier words at the start of a trimmed member line (attributes skipped) and the index
+  /// where the rest begins.
+  /// </summary>
+  internal static List<string> GetModifiers(string text, out int rest)
+  {
+    var modifiers = new List<string>();
+    int index = 0;
+    while (index < text.Length && text[index] == '[')
+    {
+      int close = Brackets.FindClose(text, index);
+      if (close == -1)
+      {
+        break;
+      }
+      index = close + 1;
+      while (index < text.Length && text[index] == ' ')
+      {
+        index++;
+      }
+    }
+    while (true)
+    {
+      string word = Identifiers.FirstWord(text, index);
+      int end = index + word.Length;
+      if (word.Length == 0 || System.Array.IndexOf(MemberModifiers, word) == -1 || end >= text.Length || text[end] != ' ')
+      {
+        rest = index;
+        return modifiers;
+      }
+      modifiers.Add(word);
+      index = end;
+      while (index < text.Length && text[index] == ' ')
+      {
+        index++;
+      }
+    }
+  }
+
+  /// <summary>
+  /// The '(' of a header's parameter list in text starting at a member's type or name: the first
+  /// '(' outside type argument lists that follows a name.
+  /// </summary>
+  private static int ParameterOpen(string text)
+  {
+    int angle = 0;
+    for (int i = 0; i < text.Length; i++)
+    {
+      char c = text[i];
+      if (c == '"' || c == '\'' || c == '=' && !(i > 0 && (text[i - 1] == '=' || text[i - 1] == '!' || text[i - 1] == '<' || text[i - 1] == '>')) && !(i + 1 < text.Length && (text[i + 1] == '=' || text[i + 1] == '>')))
+      {
+        return -1;
+      }
+      if (c == '<')
+      {
+        angle++;
+      }
+      else if (c == '>' && angle > 0)
+      {
+        angle--;
+      }
+      else if (c == '(' && angle == 0)
+      {
+        return i;
+      }
+      else if (c == '{' || c == ';')
+      {
+        return -1;
+      }
+    }
+    return -1;
+  }
+
+  private static string GetTypeName(string line, string keyword)
+  {
+    string text = line.Trim();
+    int keywordIndex = StringUtil.IndexOfWord(text, keyword, 0, true);
+    if (keywordIndex == -1)
+    {
+      return "";
+    }
+    return Identifiers.FirstIdentifier(text.Substring(keywordIndex + keyword.Length).TrimStart(), 0);
+  }
+
+  private static int FindLabelColon(string text)
+  {
+    for (int i = 0; i < text.Length; i++)
+    {
+      if (text[i] == ':' && !(i + 1 < text.Length && text[i + 1] == ':') && !(i > 0 && text[i - 1] == ':'))
+      {
+        return i;
+      }
+    }
+    return -1;
+  }
+
+  private static int Depth(string text)
+  {
+    int depth = 0;
+    foreach (char c in text)
+    {
+      if (c == '(' || c == '[' || c == '{')
+      {
+        depth++;
+      }
+      else if (c == ')' || c == ']' || c == '}')
+      {
+        depth--;
+      }
+    }
+    return depth;
+  }
+}

@@ -1,0 +1,29 @@
+/// <summary>
+/// What a member is: its kind (field, property, method, event, indexer), its modifiers and the
+/// accessors a property has. A fresh instance describes a plain instance member with no flags set.
+/// </summary>
+internal sealed class MemberFlags
+{
+  public bool IsField { get; set; }
+  public bool IsProperty { get; set; }
+  public bool IsMethod { get; set; }
+  public bool IsEvent { get; set; }
+  public bool IsIndexer { get; set; }
+  public bool IsConstructor { get; set; }
+  public bool IsStatic { get; set; }
+  public bool IsConst { get; set; }
+  public bool IsReadOnly { get; set; }
+  public bool HasGetter { get; set; }
+  public bool HasSetter { get; set; }
+  // An auto property keeps its value in a generated backing field.
+  public bool IsAutoProperty { get; set; }
+  public int ParameterCount { get; set; }
+
+  public MemberFlags Clone
+  {
+    get
+    {
+      return (MemberFlags)MemberwiseClone();
+    }
+  }
+}

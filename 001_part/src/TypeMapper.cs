@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+
+internal static class TypeMapper
+{
+  private static readonly Dictionary<string, string> fixedTypes = new Dictionary<string, string>
+  {
+    { "int", "int" }, { "Int32", "int" },
+    { "long", "long long" }, { "Int64", "long long" },
+    { "short", "short" }, { "Int16", "short" },
+    { "byte", "unsigned char" }, { "Byte", "unsigned char" },
+    { "sbyte", "signed char" }, { "SByte", "signed char" },
+    { "uint", "unsigned int" }, { "UInt32", "unsigned int" },
+    { "ulong", "unsigned long long" }, { "UInt64", "unsigned long long" },
+    { "ushort", "unsigned short" }, { "UInt16", "unsigned short" },
+    { "bool", "bool" }, { "Boolean", "bool" },
+    { "double", "double" }, { "Double", "double" },
+    { "float", "float" }, { "Single", "float" },
+    { "decimal", "long double" }, { "Decimal", "long double" },
+    { "nint", "std::intptr_t" }, { "IntPtr", "std::intptr_t" },
+    { "nuint", "std::uintptr_t" }, { "UIntPtr", "std::uintptr_t" },
+    { "void", "void" }, { "Void", "void" }
+  };
+
+  private static readonly Dictionary<string, string> collectionTypes = new Dictionary<string, string>
+  {
+    { "List", "std::vector" }, { "IList", "std::vector" }, { "ICollection", "std::vector" },
+    { "IEnumerable", "std::vector" }, { "IReadOnlyList", "std::vector" }, { "IReadOnlyCollection", "std::vector" },
+    { "Collection", "std::vector" }, { "ObservableCollection", "std::vector" }, { "ArrayList", "std::vector" },
+    { "Dictionary", "std::unordered_map" }, { "IDictionary", "std::unordered_map" },
+    { "IReadOnlyDictionary", "std::unordered_map" }, { "ConcurrentDictionary", "std::unordered_map" }, { "Hashtable", "std::unordered_map" },
+    { "SortedDictionary", "std::map" }, { "SortedList", "std::map" },
+    { "HashSet", "std::unordered_set" }, { "ISet", "std::unordered_set" },
+    { "SortedSet", "std::set" },
+    { "Queue", "std::queue" }, { "ConcurrentQueue", "std::queue" },
+    { "Stack", "std::stack" }, { "ConcurrentStack", "std::stack" },
+    { "LinkedList", "std::list" }
+  };
+
+  private static readonly Dictionary<string, string> wrapperTypes = new Dictionary<string, string>
+  {
+    { "KeyValuePair", "std::pair" }, { "Tuple", "std::tuple" }, { "ValueTuple", "std::tuple" },
+    { "Nullable", "std::optional" }, { "Lazy", "std::optional" }
+  };
+
+  private static readonly HashSet<string> cppCollections = new HashSet<string>
+  {
+    "std::vector", "std::unordered_map", "std::map", "std::unordered_set", "std::set", "std::queue", "std::stack",
+    "std::list", "std::deque", "std::array", "std::multimap", "std::multiset",
+    "std::wstring", "std::string", "std::u16string", "std::u32string"
+  };
+
+  /// <summary>
+  /// Maps a bare C# type name (no type arguments, no array suffix) to its C++ name. Callers add the
+  /// type arguments and pointer marks themselves. Unknown names keep their spelling with "::" for
+  /// dots, since they name the project's own types. Delegate types (Func, Action, ...) keep their
+  /// name: their C++ form std::function&lt;R(A)&gt; needs the type arguments rearranged, which
+  /// TypeNameConverter.ConvertTypes does on the whole type.
+  /// </summary>
+  public static string ToCpp(string typeName)
+  {
+    string name = StripSystem(typeName);
+    if (name.Length == 0)
+    {
+      return name;
+    }
+    switch (name)
+    {
+      case "string":
+      case "String":
+        return StringTypeName;
+      case "char":
+      case "Char":
+        return CharTypeName;
+      case "object":
+      case "Object":
+      case "dynamic":
+        return Options.Cpp.UseStdAny ? "std::any" : "void*";
+    }
+    if (fixedTypes.TryGetValue(name, out string mapped) || collectionTypes.TryGetValue(name, out mapped) || wrapperTypes.TryGetValue(name, out mapped))
+    {
+      return mapped;
+    }
+    if (ExceptionMapper.TryGetCatchType(name, out mapped))
+    {
+      return mapped;
+    }
+    return name.Replace(".", "::");
+  }
+
+  /// <summary>
+  /// True for collection types, C# or C++ spelling, strings included (std::wstring is a container
+  /// in C++; callers that must tell strings apart test GetBuiltInKind as well).
+  /// </summary>
+  public static bool IsCollection(string typeName)
+  {
+    string name = StripSystem(typeName);
+    int angle = name.IndexOf('<');
+    if (angle > 0)
+    {
+      name = name.Substring(0, angle).Trim();
+    }
+    if (name.EndsWith("]"))
+    {
+      return true;
+    }
+    return collectionTypes.ContainsKey(name) || cppCollections.Contains(name) || name == "string" || name == "String" || name == "Array";
+  }
+
+  /// <summary>
+  /// True when the name with argumentCount type arguments is a delegate type: one of the framework
+  /// delegates or a delegate the project declares.
+  /// </summary>
+  public static bool IsDelegateType(string typeName, int argumentCount)
+  {
+    string name = StripSystem(typeName);
+    switch (name)
+    {
+      case "Action":
+      case "std::function":
+        return true;
+      // A count of 0 for the generic delegates means the caller has the bare name only.
+      case "Func":
+        return true;
+      case "Predicate":
+      case "Comparison":
+        return argumentCount <= 1;
+      case "Converter":
+        return argumentCount == 0 || argumentCount == 2;
+      case "EventHandler":
+        return argumentCount <= 1;
+      case "PropertyChangedEventHandler":
+      case "ThreadStart":
+      case "AsyncCallback":
+        return argumentCount == 0;
+    }
+    TypeRecord record = SymbolTable.Current.FindType(name, argumentCount);
+    return record != null && record.IsDelegate;
+  }
+
+  private static string StringTypeName
+  {
+    get
+    {
+      switch (Options.Cpp.StringType)
+      {
+        case StringKind.StdU16String:
+          return "std::u16string";
+        case StringKind.StdU32String:
+          return "std::u32string";
+        default:
+          return "std::wstring";
+      }
+    }
+  }
+
+  private static string CharTypeName
+  {
+    get
+    {
+      switch (Options.Cpp.StringType)
+      {
+        case StringKind.StdU16String:
+          return "char16_t";
+        case StringKind.StdU32String:
+          return "char32_t";
+        default:
+          return "wchar_t";
+      }
+    }
+  }
+
+  private static string StripSystem(string typeName)
+  {
+    string name = (typeName ?? "").Trim();
+    if (name.StartsWith("global::"))
+    {
+      name = name.Substring("global::".Length);
+    }
+    name = name.Replace("::", ".");
+    foreach (string prefix in new[] { "System.Collections.Generic.", "System.Collections.Concurrent.", "System.Collections.ObjectModel.", "System.Collections.", "System.Text.", "System.Threading.", "System." })
+    {
+      if (name.StartsWith(prefix))
+      {
+        return name.Substring(prefix.Length);
+      }
+    }
+    if (name.StartsWith("std."))
+    {
+      return name.Replace(".", "::");
+    }
+    return name;
+  }
+}

@@ -1,0 +1,32 @@
+using System;
+
+internal static class UsingStatements
+{
+	/// <summary>
+	/// A C# using directive left in the C++ text gets its C++ form: "using A.B;" and
+	/// "using namespace A.B;" become "using namespace A::B;", and an alias "using X = A.B;"
+	/// becomes "using X = A::B;". "global::" becomes "::". Using statements (with '(') and
+	/// "using static" lines are left alone.
+	/// </summary>
+	public static void ConvertUsingStatements(ref string line)
+	{
+		string indent = StringUtil.GetIndent(line);
+		string code = line.Trim();
+		if (!StringUtil.StartsWithToken(code, 0, "using", false, true) || !code.EndsWith(";", StringComparison.Ordinal) || code.IndexOf('(') > -1 || StringUtil.StartsWithToken(code, 5, "static", true, true))
+		{
+			return;
+		}
+		string body = code.Substring(5, code.Length - 6).Trim().Replace("global::", "::");
+		int equals = body.IndexOf('=');
+		if (equals > -1)
+		{
+			line = indent + "using " + body.Substring(0, equals).Trim() + " = " + body.Substring(equals + 1).Trim().Replace(".", "::") + ";";
+			return;
+		}
+		if (StringUtil.StartsWithToken(body, 0, "namespace", false, true))
+		{
+			body = body.Substring("namespace".Length).Trim();
+		}
+		line = indent + "using namespace " + body.Replace(".", "::") + ";";
+	}
+}

@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+
+namespace Shop
+{
+    public class Cart
+    {
+        private List<int> quantities = new List<int>();
+
+        public int Count()
+        {
+            int total = 0;
+            foreach (int quantity in quantities)
+            {
+                total += quantity;
+            }
+            return total;
+        }
+
+        public void Add(int quantity)
+        {
+            if (quantity > 0)
+            {
+                quantities.Add(quantity);
+            }
+        }
+    }
+}
