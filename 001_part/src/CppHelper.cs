@@ -29,6 +29,7 @@ internal static class CppHelper
   private static readonly Dictionary<string, string> lockFields = new Dictionary<string, string>();
   private static readonly HashSet<string> valueTypeNames = new HashSet<string>();
   private static readonly HashSet<string> disposableLocals = new HashSet<string>();
+  private static readonly List<int> gotoSwitches = new List<int>();
   private static string currentTypeName = "";
   private static bool pendingInlineStatic;
 
@@ -92,6 +93,7 @@ internal static class CppHelper
     lockFields.Clear();
     valueTypeNames.Clear();
     disposableLocals.Clear();
+    gotoSwitches.Clear();
     currentTypeName = "";
     pendingInlineStatic = false;
     if (lines == null)
@@ -213,50 +215,67 @@ internal static class CppHelper
   }
 
   /// <summary>
-  /// A case section that declares a local at its own level gets braces, inserted as source lines:
-  /// C++ does not allow a jump to the next case label past an initialised declaration.
+  /// C++ has no "goto case X;". In the switch around the case line, each such statement becomes
+  /// "goto case_X;", and a label "case_X:" is inserted as a source line after the case label it
+  /// names (after insertIndex for the current one). Sections that need braces are left to
+  /// Block.HandleCase.
   /// </summary>
   public static void ConvertCase(string line, List<string> lines, int index, ref int insertIndex)
   {
-    if (lines == null || index < 0)
+    if (lines == null || index < 0 || index >= lines.Count)
     {
       return;
     }
-    int first = BlockScanner.NextCodeLine(lines, Math.Max(index, insertIndex) + 1);
-    if (first == -1 || lines[first].Trim().StartsWith("{") || IsCaseLabel(lines[first]) || lines[first].Trim().StartsWith("}"))
+    int switchOpen = EnclosingSwitchBrace(lines, index);
+    int switchEnd = switchOpen == -1 ? -1 : BlockScanner.FindBlockEnd(lines, switchOpen);
+    if (switchEnd == -1)
     {
       return;
     }
-    // The source line gives the indent: line may have been reindented for a definition already.
-    string caseIndent = StringUtil.GetIndent(lines[index]);
-    string sectionIndent = StringUtil.GetIndent(lines[first]);
-    bool declares = false;
-    int last = first;
-    for (int i = first; i < lines.Count; i++)
+    var labels = new Dictionary<string, string>();
+    for (int i = switchOpen + 1; i < switchEnd; i++)
     {
       string text = lines[i].Trim();
-      if (text.Length == 0 || text == "ignore" || text.StartsWith("//") || text.StartsWith("#"))
+      if (StringUtil.StartsWithToken(text, 0, Keywords.Switch, false, true))
+      {
+        // A nested switch owns its own goto statements.
+        int nestedEnd = BlockScanner.FindBlockEnd(lines, i);
+        i = nestedEnd > i ? nestedEnd : i;
+        continue;
+      }
+      if (!StringUtil.StartsWithToken(text, 0, "goto case ", false, true) || !TextUtil.EndsWithChar(text, ';'))
       {
         continue;
       }
-      string indent = StringUtil.GetIndent(lines[i]);
-      if (indent.Length <= caseIndent.Length && (IsCaseLabel(lines[i]) || text.StartsWith("}")))
+      string value = text.Substring("goto case ".Length).TrimEnd(';', ' ');
+      if (!labels.TryGetValue(value, out string label))
       {
-        break;
+        label = CaseLabelName(value, switchOpen);
+        labels[value] = label;
       }
-      if (indent == sectionIndent && ExprUtil.IsLocalDeclaration(text, out _))
-      {
-        declares = true;
-      }
-      last = i;
+      lines[i] = StringUtil.GetIndent(lines[i]) + "goto " + label + ";";
     }
-    if (!declares)
+    if (labels.Count == 0)
     {
       return;
     }
-    lines.Insert(last + 1, caseIndent + "}");
-    insertIndex = Math.Max(index, insertIndex) + 1;
-    lines.Insert(insertIndex, caseIndent + "{");
+    for (int i = switchEnd - 1; i >= index; i--)
+    {
+      if (!IsCaseLabel(lines[i]) || !labels.TryGetValue(CaseValue(lines[i]), out string label))
+      {
+        continue;
+      }
+      string labelLine = StringUtil.GetIndent(lines[i]) + Preprocessor.IndentUnit + label + ":";
+      if (i == index)
+      {
+        insertIndex = Math.Max(index, insertIndex) + 1;
+        lines.Insert(insertIndex, labelLine);
+      }
+      else
+      {
+        lines.Insert(i + 1, labelLine);
+      }
+    }
   }
 
   /// <summary>
@@ -1447,6 +1466,66 @@ internal static class CppHelper
       start--;
     }
     return start == left.Length ? -1 : start;
+  }
+
+  // The line of the '{' that opens the switch block enclosing line index, or -1.
+  private static int EnclosingSwitchBrace(List<string> lines, int index)
+  {
+    int depth = 0;
+    for (int i = index - 1; i >= 0; i--)
+    {
+      if (lines[i] == "ignore")
+      {
+        continue;
+      }
+      depth += BlockScanner.BraceBalance(lines[i]);
+      if (depth > 0)
+      {
+        if (StringUtil.StartsWithToken(lines[i], 0, Keywords.Switch, true, true))
+        {
+          return i;
+        }
+        int header = i - 1;
+        while (header >= 0 && (lines[header].Trim().Length == 0 || lines[header] == "ignore" || lines[header].Trim().StartsWith("//")))
+        {
+          header--;
+        }
+        return header >= 0 && StringUtil.StartsWithToken(lines[header], 0, Keywords.Switch, true, true) ? i : -1;
+      }
+    }
+    return -1;
+  }
+
+  // The value of "case value:" (up to the first ':' that is not part of "::").
+  private static string CaseValue(string line)
+  {
+    string text = line.Trim().Substring(Keywords.Case.Length);
+    bool[] mask = StringUtil.CodeMask(text);
+    for (int i = 0; i < text.Length; i++)
+    {
+      if (mask[i] && text[i] == ':' && (i + 1 >= text.Length || text[i + 1] != ':') && (i == 0 || text[i - 1] != ':'))
+      {
+        return text.Substring(0, i).Trim();
+      }
+    }
+    return text.Trim();
+  }
+
+  // "case_" and the value spelled as an identifier; a switch other than the first one of the
+  // file to use goto case adds its line number, so that labels in one method stay distinct.
+  private static string CaseLabelName(string value, int switchLine)
+  {
+    var name = new StringBuilder("case_");
+    foreach (char c in value)
+    {
+      name.Append(StringUtil.IsIdentifierChar(c) ? c : '_');
+    }
+    if (!gotoSwitches.Contains(switchLine))
+    {
+      gotoSwitches.Add(switchLine);
+    }
+    int position = gotoSwitches.IndexOf(switchLine);
+    return position == 0 ? name.ToString() : name + "_" + (position + 1);
   }
 
   private static bool IsCaseLabel(string line)

@@ -13,6 +13,7 @@ internal static class LinePreScan
 
   public static void Scan(List<string> lines)
   {
+    SymbolTable.Current.BeginFile(lines);
     declaredTypes.Clear();
     foreach (string rawLine in lines)
     {
