@@ -7,6 +7,7 @@ internal static class App
   public const string ProductNameForProject = "C#";
   public const string ProductFileExtension = ".cs";
   public const string ProjectFileExtension = ".csproj";
+  public const bool IsCSharpToJava = false;
 
   /// <summary>
   /// The folder of the program's own files (the conversion log, the project groups).

@@ -306,7 +306,14 @@ internal static class FinalPass
 			// string-literal operator.
 			if (hasStringLiteralOperator)
 			{
-				output.Insert(0, "using namespace std::literals::string_literals;\r\n\r\n");
+				// After the leading include lines: the directive needs <string>, which they bring in.
+				string text = output.ToString();
+				int at = 0;
+				while (text.IndexOf("#include", at, StringComparison.Ordinal) == at && text.IndexOf('\n', at) > -1)
+				{
+					at = text.IndexOf('\n', at) + 1;
+				}
+				output.Insert(at, (at > 0 ? "\r\n" : "") + "using namespace std::literals::string_literals;\r\n\r\n");
 			}
 		}
 

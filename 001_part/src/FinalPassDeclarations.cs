@@ -23,7 +23,9 @@ internal static class FinalPassDeclarations
 			}
 		}
 		int open = StringUtil.IndexOfCode(line, '(', 0);
-		if (open > -1 && StringUtil.IndexOfCode(line.Substring(0, open), "::", 0, true) > -1 && StringUtil.StartsWithToken(line, 0, Keywords.Static, true, true))
+		// Only a qualified member name ("static T C::F(") marks a definition; "std::" in the type does not.
+		string head = open > -1 ? line.Substring(0, open).TrimEnd() : "";
+		if (open > -1 && head.Substring(head.LastIndexOfAny(new[] { ' ', '*', '&', '>' }) + 1).Contains("::") && StringUtil.StartsWithToken(line, 0, Keywords.Static, true, true))
 		{
 			return false;
 		}

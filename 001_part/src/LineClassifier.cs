@@ -95,7 +95,8 @@ internal static class LineClassifier
       GetAccessors(accessors, out bool hasGetter, out bool hasSetter);
       if ((hasGetter || hasSetter) && accessors.IndexOf('{', 1) == -1 && StringUtil.IndexOfCode(accessors, "=>", 0, true) == -1)
       {
-        return LineKind.AutomaticProperty;
+        // An abstract property declares its accessors only.
+        return modifiers.Contains("abstract") ? LineKind.AbstractMethodHeader : LineKind.AutomaticProperty;
       }
       return LineKind.MethodHeader;
     }

@@ -743,7 +743,7 @@ internal sealed class MainPass
                     // need shared_from_this, so that smart pointers can be created from this.
                     if (Options.Cpp.UseSmartPointers && ClassContext.Current.IsReferenceType && (!ConversionState.IsSnippet || state.needsSharedFromThis))
                     {
-                      line = line + ", std::enable_shared_from_this<" + className + classTemplateParameters + ">";
+                      line = line + ", public std::enable_shared_from_this<" + className + classTemplateParameters + ">";
                       state.Includes.AddMemory();
                     }
                   }
@@ -751,7 +751,7 @@ internal sealed class MainPass
                   {
                     if (!ConversionState.IsSnippet || state.needsSharedFromThis)
                     {
-                      line = line + " : std::enable_shared_from_this<" + className + classTemplateParameters + ">";
+                      line = line + " : public std::enable_shared_from_this<" + className + classTemplateParameters + ">";
                       state.Includes.AddMemory();
                     }
                   }
@@ -4105,6 +4105,11 @@ internal sealed class MainPass
       {
         string pointerSuffix = CppHelper.GetPointerSuffix(typeName, false);
         int squareEnd = Brackets.FindCloseSquare(line, squareIndex);
+        // The rank takes every bracket group of a jagged array ("[3][]").
+        while (squareEnd > -1 && StringUtil.CharAfter(line, squareEnd + 1) == '[')
+        {
+          squareEnd = Brackets.FindCloseSquare(line, squareEnd + 1);
+        }
         int braceIndex;
         if (StringUtil.CharAfter(line, squareEnd + 1) == '{')
         {
@@ -4203,18 +4208,19 @@ internal sealed class MainPass
           {
             hasElements = false;
           }
+          // A std::vector is created by value, as the declarations hold it: no "new".
           string creation;
           if (braceIndex > -1 && dimensions.Length == 0 && !hasElements)
           {
-            creation = Keywords.New + " " + arrayType;
+            creation = arrayType;
           }
           else if (hasElements && (dimensions.Length == 0 || !StringUtil.ContainsOnly(dimensions, ",")))
           {
-            creation = Keywords.New + " " + arrayType;
+            creation = arrayType;
           }
           else
           {
-            creation = Keywords.New + " " + arrayType + "(" + dimensions + ")";
+            creation = arrayType + "(" + dimensions + ")";
           }
           line = TextUtil.ReplaceAt(line, newIndex, 1 + squareEnd - newIndex, creation);
           line = StringUtil.ReplaceText(line, "  {", " {", false, true);
@@ -4546,6 +4552,14 @@ internal sealed class MainPass
             cppType = TypeMapper.ToCpp(typeName);
             typeArguments = elementArguments;
             arraySuffix = elementArraySuffix;
+          }
+          else if (GenericArgs.Count(resolvedArguments) == 2 && (TypeMapper.ToCpp(collectionType) == "std::unordered_map" || TypeMapper.ToCpp(collectionType) == "std::map"))
+          {
+            // A dictionary is enumerated by its key-value pairs; indexing it ("[0]" below) would
+            // give the value type.
+            typeName = "KeyValuePair";
+            cppType = TypeMapper.ToCpp(typeName);
+            typeArguments = resolvedArguments;
           }
           else
           {

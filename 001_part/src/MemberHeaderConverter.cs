@@ -69,12 +69,12 @@ internal static class MemberHeaderConverter
     }
     if (open == -1)
     {
-      ConvertProperty(body, accessorText, modifiers, access, isVirtual, isOverride, isStatic, isInterfaceMember, lines, index, out string propertyLine, out property, out returnType);
-      if (isInterfaceMember && accessorText.Length > 0)
+      ConvertProperty(body, accessorText, modifiers, access, isVirtual, isOverride, isStatic, isInterfaceMember || isDeclarationOnly, lines, index, out string propertyLine, out property, out returnType);
+      if ((isInterfaceMember || isDeclarationOnly) && accessorText.Length > 0)
       {
-        // An interface property becomes its pure virtual accessors. The caller adds the last
-        // "= 0;", which is why the block is reported as a method.
-        line = indent + propertyLine;
+        // An interface or abstract property becomes its pure virtual accessors. For an interface
+        // the caller adds the last "= 0;", which is why the block is reported as a method.
+        line = indent + propertyLine + (isInterfaceMember ? "" : " = 0;");
         return;
       }
       blockType = BlockType.PropertyBlock;
@@ -275,7 +275,12 @@ internal static class MemberHeaderConverter
     {
       LineClassifier.GetAccessors(accessorText, out bool hasGetter, out bool hasSetter);
       string getter = typePart + NameMapper.GetterPrefix + name + "(" + property.IndexerParameters + ")";
-      string setter = Keywords.Void + " " + NameMapper.GetterPrefix.Replace("Get", "Set").Replace(Keywords.Get, Keywords.Set) + name + "(" + (property.IndexerParameters.Length > 0 ? property.IndexerParameters + ", " : "") + typePart + Keywords.Value + ")";
+      // The value is passed as MainPass passes it to a class's setter, so implementations match.
+      ExprUtil.SplitType(cppType, out string typeName, out string typeArguments, out string arraySuffix);
+      bool isString = cppType == "std::wstring";
+      CppHelper.GetParameterPassing(typeName, isString, !isString && CppHelper.IsValueType(typeName, typeArguments.Length > 0), false, false, true, false, out bool passConst, out bool passByReference);
+      string valueType = arraySuffix.Length > 0 ? typePart : (passConst ? "const " : "") + cppType.Replace(".", "::") + CppHelper.FormatPointer(passByReference ? "&" : pointer);
+      string setter = Keywords.Void + " " + NameMapper.GetterPrefix.Replace("Get", "Set").Replace(Keywords.Get, Keywords.Set) + name + "(" + (property.IndexerParameters.Length > 0 ? property.IndexerParameters + ", " : "") + valueType + Keywords.Value + ")";
       if (hasGetter && hasSetter)
       {
         propertyLine = prefix + getter + " = 0; " + Keywords.Virtual + " " + setter;

@@ -38,7 +38,7 @@ public sealed class PartialTypeMerger
 		_baseTypes = new List<string>();
 		if (baseList.Length > 0)
 		{
-			foreach (var baseType in TextUtil.SplitTopLevel(baseList, ',', false))
+			foreach (var baseType in StringUtil.SplitTopLevel(baseList, ',', false))
 				_baseTypes.Add(baseType.Trim());
 		}
 	}
@@ -60,19 +60,19 @@ public sealed class PartialTypeMerger
 		{
 			// Blank lines and using directives are always appended, even repeats; other lines are
 			// appended only if new.
-			if (usingLine.Length == 0 || TextUtil.MatchesAt(usingLine, 0, Syntax.UsingKeyword, true, true) || !_usings.Contains(usingLine))
+			if (usingLine.Length == 0 || StringUtil.StartsWithToken(usingLine, 0, Keywords.Using, true, true) || !_usings.Contains(usingLine))
 				_usings.Add(usingLine);
 		}
 
 		foreach (var line in leadingLines)
 		{
-			if (line.Length == 0 || TextUtil.MatchesAt(line, 0, Syntax.UsingKeyword, true, true) || !_leadingLines.Contains(line))
+			if (line.Length == 0 || StringUtil.StartsWithToken(line, 0, Keywords.Using, true, true) || !_leadingLines.Contains(line))
 				_leadingLines.Add(line);
 		}
 
 		if (baseList.Length > 0)
 		{
-			foreach (var baseType in TextUtil.SplitTopLevel(baseList, ',', false))
+			foreach (var baseType in StringUtil.SplitTopLevel(baseList, ',', false))
 			{
 				if (!_baseTypes.Contains(baseType.Trim()))
 				{
@@ -82,12 +82,12 @@ public sealed class PartialTypeMerger
 					if (!_classBaseFirst && _baseTypes.Count > 0)
 					{
 						int arity;
-						if (TextUtil.MatchesEndingAt(baseType, baseType.Length - 1, '>', true))
+						if (StringUtil.EndsWithToken(baseType, baseType.Length - 1, '>', true))
 						{
 							var closeIndex = baseType.LastIndexOf('>');
-							var openIndex = Brackets.FindOpeningAngle(baseType, closeIndex);
+							var openIndex = Brackets.FindOpenAngle(baseType, closeIndex);
 							if (openIndex > -1)
-								arity = GenericArguments.Count(baseType.Substring(openIndex).TrimEnd());
+								arity = GenericArgs.Count(baseType.Substring(openIndex).TrimEnd());
 							else
 								arity = 0;
 						}
@@ -152,7 +152,7 @@ public sealed class PartialTypeMerger
 		builder.Append("\r\n" + _declaration);
 		builder.Append(_typeParameters);
 
-		var typeIndent = TextUtil.LeadingWhitespace(_declaration);
+		var typeIndent = StringUtil.GetIndent(_declaration);
 		if (_baseTypes.Count > 0)
 		{
 			builder.Append(": ");

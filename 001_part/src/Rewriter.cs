@@ -848,10 +848,12 @@ internal static class Rewriter
 
   /// <summary>
   /// Operators ahead of the is/?? conversions: "is not" is marked " @not" for ConvertIsOperator,
-  /// "a ??= b" becomes "a = a ?? b", and "x as T" becomes a dynamic_cast to T's C++ cast type.
+  /// "a ??= b" becomes "a = a ?? b", "x as T" becomes a dynamic_cast to T's C++ cast type, and a
+  /// number concatenated to a string becomes its text (RewriteConcatenation).
   /// </summary>
   public static void RewriteOperators(ref string line)
   {
+    RewriteConcatenation(ref line);
     int index = 0;
     while ((index = FindCode(line, "is not ", index)) > -1)
     {
@@ -882,6 +884,67 @@ internal static class Rewriter
       line = line.Substring(0, operandStart) + cast + line.Substring(typeEnd);
       index = operandStart;
     }
+  }
+
+  private static readonly HashSet<string> numberTypes = new HashSet<string> { "sbyte", "byte", "short", "ushort", "int", "uint", "long", "ulong", "float", "double", "decimal", "SByte", "Byte", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Single", "Double", "Decimal" };
+
+  /// <summary>
+  /// C# '+' (and "+=") with a string operand concatenates, turning a number on the other side
+  /// into its text; C++ has no such operator, so the number becomes std::to_wstring(n) (or
+  /// std::to_string). A '+' chain runs left to right: once it holds a string, the operands after
+  /// it are concatenated too. A number bound to a stronger operator ("a * b") is left alone.
+  /// </summary>
+  private static void RewriteConcatenation(ref string line)
+  {
+    string stringType = TypeMapper.ToCpp("string");
+    string toText = stringType == "std::wstring" ? "std::to_wstring" : stringType == "std::string" ? "std::to_string" : "";
+    int stringEnd = -1;
+    for (int i = FindCode(line, "+", 0); i > -1 && toText.Length > 0; i = FindCode(line, "+", i + 1))
+    {
+      bool compound = At(line, i + 1) == '=';
+      if (At(line, i + 1) == '+' || At(line, i - 1) == '+')
+      {
+        continue;
+      }
+      string left = ExprUtil.OperandBefore(line, i, OperandOptions.None).Trim();
+      string right = ExprUtil.OperandAfter(line, compound ? i + 1 : i, OperandOptions.None);
+      if (left.Length == 0 || right.Length == 0)
+      {
+        continue;
+      }
+      int leftEnd = line.Substring(0, i).TrimEnd().Length;
+      int leftStart = leftEnd - left.Length;
+      int rightStart = line.IndexOf(right, i + 1, StringComparison.Ordinal);
+      int rightEnd = rightStart + right.Length;
+      char beforeLeft = StringUtil.CharBefore(line, leftStart - 1);
+      char afterRight = StringUtil.CharAfter(line, rightEnd);
+      bool leftIsText = leftEnd == stringEnd || IsTextOperand(left);
+      if (leftIsText && "*/%.".IndexOf(afterRight) == -1 && (!compound || afterRight == ';' || afterRight == '\0') && IsNumberOperand(right))
+      {
+        string text = toText + "(" + right + ")";
+        line = line.Substring(0, rightStart) + text + line.Substring(rightEnd);
+        rightEnd = rightStart + text.Length;
+      }
+      else if (!compound && !leftIsText && "+-*/%".IndexOf(beforeLeft) == -1 && IsTextOperand(right) && IsNumberOperand(left))
+      {
+        string text = toText + "(" + left + ")";
+        line = line.Substring(0, leftStart) + text + line.Substring(leftEnd);
+        rightEnd += text.Length - left.Length;
+        i += text.Length - left.Length;
+        leftIsText = true;
+      }
+      stringEnd = leftIsText || IsTextOperand(right) ? rightEnd : -1;
+    }
+  }
+
+  private static bool IsTextOperand(string operand)
+  {
+    return operand.StartsWith("\"") || operand.StartsWith("L\"") || operand.StartsWith("$\"") || operand.StartsWith("@\"") || TypeResolver.IsStringExpression(operand);
+  }
+
+  private static bool IsNumberOperand(string operand)
+  {
+    return TypeResolver.TryGetType(operand, out string typeName, out _, out string arraySuffix, false, true) && arraySuffix.Length == 0 && numberTypes.Contains(typeName);
   }
 
   private static int LastCode(string line, string text, int start)
@@ -1061,6 +1124,44 @@ internal static class Rewriter
       int operandEnd = line.IndexOf(operand, close, StringComparison.Ordinal) + operand.Length;
       line = line.Substring(0, i) + "static_cast<" + typeName + ">(" + ExprUtil.StripParentheses(operand) + ")" + line.Substring(operandEnd);
       spans = FindLiterals(line);
+    }
+    RewriteNumberParsing(ref line);
+  }
+
+  // The std function that reads each C# number type from text.
+  private static readonly Dictionary<string, string> parseFunctions = new Dictionary<string, string>
+  {
+    { "int", "std::stoi" }, { "Int32", "std::stoi" }, { "short", "std::stoi" }, { "Int16", "std::stoi" }, { "byte", "std::stoi" }, { "Byte", "std::stoi" }, { "sbyte", "std::stoi" },
+    { "ushort", "std::stoi" }, { "UInt16", "std::stoi" }, { "long", "std::stoll" }, { "Int64", "std::stoll" }, { "uint", "std::stoul" }, { "UInt32", "std::stoul" },
+    { "ulong", "std::stoull" }, { "UInt64", "std::stoull" }, { "float", "std::stof" }, { "Single", "std::stof" }, { "double", "std::stod" }, { "Double", "std::stod" },
+    { "decimal", "std::stold" }, { "Decimal", "std::stold" }
+  };
+
+  /// <summary>
+  /// "int.Parse(s)" (and Parse of the other number types, System-qualified or not) becomes the
+  /// std conversion of its text, "std::stoi(s)"; a format or culture argument has no counterpart
+  /// and is dropped.
+  /// </summary>
+  private static void RewriteNumberParsing(ref string line)
+  {
+    var owners = new List<string>(parseFunctions.Keys);
+    owners.AddRange(new[] { "System.Int32", "System.Int64", "System.Double", "System::Int32", "System::Int64", "System::Double" });
+    int from = 0;
+    while (FindQualifiedCall(line, owners.ToArray(), from, out int callStart, out string member, out int openParen))
+    {
+      int closeParen = openParen > -1 ? Brackets.FindClose(line, openParen) : -1;
+      string owner = line.Substring(callStart, line.IndexOf(member, callStart, StringComparison.Ordinal) - callStart).TrimEnd('.', ':');
+      int dot = Math.Max(owner.LastIndexOf('.'), owner.LastIndexOf(':'));
+      owner = owner.Substring(dot + 1);
+      if (member != "Parse" || closeParen == -1 || !parseFunctions.ContainsKey(owner))
+      {
+        from = callStart + 1;
+        continue;
+      }
+      string argument = StringUtil.SplitTopLevel(line.Substring(openParen + 1, closeParen - openParen - 1), ',', false)[0].Trim();
+      string replacement = parseFunctions[owner] + "(" + argument + ")";
+      line = line.Substring(0, callStart) + replacement + line.Substring(closeParen + 1);
+      from = callStart + replacement.Length;
     }
   }
 

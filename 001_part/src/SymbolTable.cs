@@ -55,7 +55,10 @@ internal sealed class SymbolTable
   private readonly List<VariableRecord> locals = new List<VariableRecord>();
   private readonly List<TypeRecord> fileTypes = new List<TypeRecord>();
   private readonly List<TypeRecord> addedTypes = new List<TypeRecord>();
-  private readonly List<string> pendingMembers = new List<string>();
+  // Members queued per type (by qualified name) for its opening brace. The prescan queues the
+  // backing fields of the auto properties that MainPass expands into accessors.
+  private readonly Dictionary<string, List<string>> pendingMembers = new Dictionary<string, List<string>>();
+  private string sourceText = "";
   private readonly Dictionary<string, string> methodRenames = new Dictionary<string, string>();
   private readonly Dictionary<string, RenameKind> renameKinds = new Dictionary<string, RenameKind>();
   private readonly HashSet<string> fileWords = new HashSet<string>();
@@ -75,6 +78,7 @@ internal sealed class SymbolTable
     fileWords.Clear();
     lastState = null;
     string text = string.Join("\n", lines);
+    sourceText = text;
     bool[] mask = StringUtil.CodeMask(text);
     var clean = new StringBuilder(text.Length);
     for (int i = 0; i < text.Length; i++)
@@ -141,20 +145,32 @@ internal sealed class SymbolTable
 
   public void AddPendingMember(string member)
   {
-    pendingMembers.Add(member);
+    AddPendingMember(ClassContext.Current.QualifiedName, member);
   }
 
+  private void AddPendingMember(string typeName, string member)
+  {
+    if (!pendingMembers.TryGetValue(typeName, out List<string> members))
+    {
+      pendingMembers[typeName] = members = new List<string>();
+    }
+    members.Add(member);
+  }
+
+  /// <summary>
+  /// The members queued for the current type.
+  /// </summary>
   public IReadOnlyList<string> PendingMembers
   {
     get
     {
-      return pendingMembers;
+      return pendingMembers.TryGetValue(ClassContext.Current.QualifiedName, out List<string> members) ? members : null;
     }
   }
 
   public void ClearPendingMembers()
   {
-    pendingMembers.Clear();
+    pendingMembers.Remove(ClassContext.Current.QualifiedName);
   }
 
   /// <summary>
@@ -207,6 +223,12 @@ internal sealed class SymbolTable
           simpleMatch = type;
         }
       }
+    }
+    string kind = simpleMatch == null ? SymbolTables.Instance.GetTypeKind(typeArgumentCount > 0 ? name + "`" + typeArgumentCount : name) : "";
+    if (kind.Length > 0 && TypeMapper.ToCpp(name) == name)
+    {
+      // A type the framework or project loaders found that has no standard C++ form.
+      simpleMatch = new TypeRecord(name, "", "", name) { Kind = kind == "interface" ? TypeKind.InterfaceType : kind == "struct" || kind == "enum" ? TypeKind.DotNetStructType : TypeKind.ClassType, IsEnum = kind == "enum", IsDelegate = kind == "delegate", TypeArgumentCount = Math.Max(typeArgumentCount, 0) };
     }
     return simpleMatch;
   }
@@ -2313,13 +2335,27 @@ internal sealed class SymbolTable
       bool hasGetter = terminator == '>' || StringUtil.IndexOfWord(body, "get", 0, true) > -1;
       bool hasSetter = StringUtil.IndexOfWord(body, "set", 0, true) > -1 || StringUtil.IndexOfWord(body, "init", 0, true) > -1;
       string compact = body.Replace(" ", "").Replace("\n", "");
-      bool isAuto = terminator == '{' && !body.Contains("{") && !body.Contains("=>") && hasGetter && owner.Kind != TypeKind.InterfaceType;
+      bool isAuto = terminator == '{' && !body.Contains("{") && !body.Contains("=>") && hasGetter && owner.Kind != TypeKind.InterfaceType && StringUtil.IndexOfWord(header, "abstract", 0, true) == -1;
       // Auto properties without private accessors become plain fields when the option is on.
       bool asField = isAuto && Options.General.ConvertAutoProperties && !compact.Contains("privateset") && !compact.Contains("privateget");
       var flags = new MemberFlags { IsProperty = !isEvent && !asField, IsField = asField, IsEvent = isEvent, IsStatic = isStaticProperty, HasGetter = hasGetter, HasSetter = hasSetter, IsAutoProperty = isAuto && !asField };
       if (propertyName.Length > 0)
       {
         AddMember(owner, new VariableRecord(propertyName, MakeType(propertyType), 0, flags));
+      }
+      // MainPass's ExpandAutoProperty reads and writes the backing field; inside a type the field
+      // comes through PendingMembers, declared from the original text (with any initializer).
+      if (flags.IsAutoProperty)
+      {
+        int next = bodyEnd + 1;
+        while (next < code.Length && char.IsWhiteSpace(code[next]))
+        {
+          next++;
+        }
+        int statementEnd = next < code.Length && code[next] == '=' ? HeaderEnd(code, next + 1, code.Length, out _) : bodyEnd;
+        int lineStart = sourceText.LastIndexOf('\n', stop) + 1;
+        string indent = StringUtil.GetIndent(sourceText.Substring(lineStart, stop - lineStart));
+        AddPendingMember(owner.QualifiedName, GetBackingField(indent + header + " " + sourceText.Substring(stop, Math.Min(sourceText.Length, statementEnd + 1) - stop), hasGetter && !hasSetter));
       }
       return;
     }

@@ -90,12 +90,15 @@ internal static class SyntaxFixer
       return;
     }
     string indent = StringUtil.GetIndent(line);
+    // Inserted lines are converted in turn, reindented like the source line they come from, so
+    // they take its indent; line itself may be reindented already.
+    string sourceIndent = index >= 0 && index < lines.Count ? StringUtil.GetIndent(lines[index]) : indent;
     if (trimmed[0] == '}')
     {
       string rest = trimmed.Substring(1).TrimStart();
       if (StartsWithWord(rest, "else") || StartsWithWord(rest, "catch") || StartsWithWord(rest, "finally"))
       {
-        lines.Insert(index + 1, indent + rest);
+        lines.Insert(index + 1, sourceIndent + rest);
         line = indent + "}";
       }
       return;
@@ -105,7 +108,7 @@ internal static class SyntaxFixer
       string head = trimmed.Substring(0, trimmed.Length - 1).TrimEnd();
       if (head.Length > 0 && IsBlockHeader(head))
       {
-        lines.Insert(index + 1, indent + "{");
+        lines.Insert(index + 1, sourceIndent + "{");
         line = indent + head;
       }
       return;
@@ -118,11 +121,62 @@ internal static class SyntaxFixer
       string body = trimmed.Substring(open + 1, trimmed.Length - open - 2).Trim();
       if (IsBlockHeader(head) && IsControlHeader(head) && body.Length > 0 && body.EndsWith(";"))
       {
-        lines.Insert(index + 1, indent + "{");
-        lines.Insert(index + 2, indent + Preprocessor.IndentUnit + body);
-        lines.Insert(index + 3, indent + "}");
+        lines.Insert(index + 1, sourceIndent + "{");
+        lines.Insert(index + 2, sourceIndent + Preprocessor.IndentUnit + body);
+        lines.Insert(index + 3, sourceIndent + "}");
         line = indent + head;
       }
+      return;
+    }
+    SplitEmbeddedStatement(ref line, lines, index, indent, sourceIndent, trimmed);
+  }
+
+  /// <summary>
+  /// "if (x) y;", "else y;" and loops with their statement on the header line: the statement gets
+  /// a braced block on lines of its own, and what follows it ("else z;") the line after the block.
+  /// An embedded control statement ("if (a) if (b) x; else y;") goes whole into the block, so an
+  /// else stays with its own if; the inserted lines are converted in turn.
+  /// </summary>
+  private static void SplitEmbeddedStatement(ref string line, List<string> lines, int index, string indent, string sourceIndent, string trimmed)
+  {
+    int headEnd = StartsWithWord(trimmed, "else") ? 4 : 0;
+    string rest = trimmed.Substring(headEnd).TrimStart();
+    foreach (string word in new[] { "if", "for", "foreach", "while", "lock", "using", "fixed" })
+    {
+      if (StartsWithWord(rest, word) && rest.Substring(word.Length).TrimStart().StartsWith("("))
+      {
+        int close = Brackets.FindClose(trimmed, trimmed.IndexOf('(', headEnd));
+        headEnd = close == -1 ? 0 : close + 1;
+        break;
+      }
+    }
+    string body = headEnd == 0 ? "" : trimmed.Substring(headEnd).Trim();
+    if (body.Length < 2 || body.StartsWith("{") || !body.EndsWith(";"))
+    {
+      return;
+    }
+    string after = "";
+    if (!IsControlHeader(body))
+    {
+      string statement = StringUtil.SplitTopLevel(body, ';', false)[0];
+      after = body.Substring(statement.Length + 1).Trim();
+      body = statement.Trim() + ";";
+    }
+    if (after.Length > 0)
+    {
+      lines.Insert(index + 1, sourceIndent + after);
+    }
+    lines.Insert(index + 1, sourceIndent + "}");
+    lines.Insert(index + 1, sourceIndent + Preprocessor.IndentUnit + body);
+    lines.Insert(index + 1, sourceIndent + "{");
+    // The source line becomes the header too: the brace normalisation reads it there.
+    lines[index] = sourceIndent + trimmed.Substring(0, headEnd).TrimEnd();
+    line = indent + trimmed.Substring(0, headEnd).TrimEnd();
+    if (after.Length > 0)
+    {
+      // Split now: an else is read with its if, before the main pass reaches the else line.
+      string next = lines[index + 4];
+      SplitEmbeddedStatement(ref next, lines, index + 4, sourceIndent, sourceIndent, after);
     }
   }
 

@@ -125,4 +125,12 @@ internal static class TextUtil
     }
     return !wholeWord || start == 0 || !(char.IsLetterOrDigit(text[start - 1]) || text[start - 1] == '_');
   }
+
+  /// <summary>
+  /// The indent of the given number of levels.
+  /// </summary>
+  public static string Indentation(int levels)
+  {
+    return new System.Text.StringBuilder().Insert(0, Preprocessor.IndentUnit, levels).ToString();
+  }
 }

@@ -2,14 +2,17 @@ using System;
 
 /// <summary>
 /// The program's start. With "-console" as the last argument the conversion runs without a
-/// window; otherwise the usage is printed.
+/// window.
 /// </summary>
 internal static class CSharpToCPlusConsole
 {
     [STAThread]
     public static void Main(string[] args)
     {
-        Console.WriteLine("Expected 1, 2, or 3 arguments.");
+        if (args.Length > 0 && args[args.Length - 1] == "-console")
+            ConsoleStarter.ConsoleConvert(args, true);
+        else
+            ConsoleStarter.ConsoleConvert(args, false);
     }
 
     /// <summary>

@@ -16,6 +16,7 @@ internal sealed class ConversionsTasker
     private readonly List<string> _targetRelativePaths;
     private readonly bool _format;
     private Task _task;
+    private Dictionary<string, SourceFile> _mergedFiles;
 
     public ConversionsTasker(List<string> files, string sourceFolder, string targetFolder, List<string> targetRelativePaths, bool format, bool isFolder)
     {
@@ -37,6 +38,7 @@ internal sealed class ConversionsTasker
         TargetFilesSavedCount = 0;
         _task = Task.Run(() =>
         {
+            _mergedFiles = PartialTypes.Merge(_files.ConvertAll(f => Path.Combine(_sourceFolder, f)));
             for (int i = 0; i < _files.Count && !App.Canceled; i++)
             {
                 ConvertFile(i, progress, encoding);
@@ -64,6 +66,12 @@ internal sealed class ConversionsTasker
         {
             string sourceCode;
             Encoding fileEncoding = FileSystem.ReadFileText(sourcePath, out sourceCode);
+            SourceFile merged;
+            if (_mergedFiles.TryGetValue(sourcePath, out merged))
+            {
+                sourceCode = merged.Text;
+                fileEncoding = merged.Encoding;
+            }
             var task = new FileConversionTask(sourceCode, true, baseName + ".cpp", baseName + ".h", _format);
             task.FinishConversionSynchronously();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetBase)));

@@ -37,12 +37,15 @@ internal sealed class FileConversionTask
         string baseName = Path.GetFileNameWithoutExtension(_fileName);
         string headerFileName = _headerFileName.Length > 0 ? _headerFileName : (baseName.Length > 0 ? baseName + ".h" : "");
         string header, source;
+        Notes.Recorded.Clear();
         MainPass.Execute(_sourceCode, false, _trackLines, false, true, out header, out source, _fileName, headerFileName);
         if (_format)
         {
             header = FinalPass.Execute(header, false, _fileName);
             source = FinalPass.Execute(source, true, _fileName);
         }
+        foreach (string note in Notes.Recorded)
+            StatusBarWin.AddWarning(_fileName + ": " + note.Trim());
         HeaderResult = header;
         ConvertedCode = source;
     }

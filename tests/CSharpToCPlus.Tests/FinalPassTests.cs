@@ -1,0 +1,62 @@
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+public class FinalPassTests
+{
+    private static void Convert(string source, out string header, out string code)
+    {
+        MainPassTests.Convert(source, out header, out code);
+        header = FinalPass.Execute(header, false, "Shapes.cs");
+        code = FinalPass.Execute(code, true, "Shapes.cs");
+    }
+
+    [Fact]
+    public void PassesGiveHeaderAndSourceThatCompile()
+    {
+        Convert(MainPassTests.Shapes.Replace("string text = ", "string path = @\"C:\\dir\\\"\"x\"\"\";\n            string text = "), out string header, out string code);
+        Assert.StartsWith("#pragma once", header);
+        Assert.Contains("LR\"(C:\\dir\\\"x\")\"", code);
+        Assert.DoesNotContain("Tangible", code);
+        Assert.DoesNotContain(MainPass.TempPrivatePrefix, header + code);
+        string folder = TestData.NewFolder();
+        File.WriteAllText(Path.Combine(folder, "Shapes.h"), header);
+        File.WriteAllText(Path.Combine(folder, "Shapes.cpp"), code);
+        var gpp = Process.Start(new ProcessStartInfo("g++", "-std=c++20 -fsyntax-only Shapes.cpp") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true });
+        string errors = gpp.StandardError.ReadToEnd();
+        gpp.WaitForExit();
+        Assert.True(gpp.ExitCode == 0, errors);
+    }
+
+    [Fact]
+    public void RawLiteralDelimiterGrowsWhenTheTextHoldsItsEnd()
+    {
+        Convert("class A\n{\n    string F()\n    {\n        return @\"a)\"\"b\";\n    }\n}\n", out _, out string code);
+        Assert.Contains("R\"*(a)\"b)*\"", code);
+    }
+
+    [Fact]
+    public void IgnoreLinesAreDropped()
+    {
+        Assert.DoesNotContain("ignore", FinalPass.Execute("int a;\r\nignore\r\nint b;\r\n", true, "A.cs"));
+    }
+
+    [Fact]
+    public void HeaderTakesGuardOrModuleFromTheSettings()
+    {
+        try
+        {
+            Options.General.UsePragmaOnce = false;
+            string guarded = FinalPass.Execute("class A\r\n{\r\n};\r\n", false, "/src/Shapes.cs");
+            Assert.Contains("#ifndef", guarded);
+            Assert.DoesNotContain("#pragma once", guarded);
+            ModuleOptions.ConvertToModule = true;
+            Assert.StartsWith("export module", FinalPass.Execute("class A\r\n{\r\n};\r\n", false, "/src/Shapes.cs"));
+        }
+        finally
+        {
+            Options.General.UsePragmaOnce = true;
+            ModuleOptions.ConvertToModule = false;
+        }
+    }
+}
