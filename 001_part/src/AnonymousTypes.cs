@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 internal static class AnonymousTypes
@@ -7,9 +6,6 @@ internal static class AnonymousTypes
   private static string lastName = "";
   private static readonly Dictionary<string, string> variables = new Dictionary<string, string>();
 
-  /// <summary>
-  /// A new class name for the next anonymous type: "AnonymousType1", "AnonymousType2", ...
-  /// </summary>
   public static string NextName
   {
     get
@@ -20,9 +16,6 @@ internal static class AnonymousTypes
     }
   }
 
-  /// <summary>
-  /// Records that the variable holds an instance of the anonymous type named last.
-  /// </summary>
   public static void Register(string variableName)
   {
     if (lastName.Length > 0 && !string.IsNullOrEmpty(variableName))

@@ -7,7 +7,14 @@ internal static class App
   public const string ProductNameForProject = "C#";
   public const string ProductFileExtension = ".cs";
   public const string ProjectFileExtension = ".csproj";
-  public const bool IsCSharpToJava = false;
+
+  // The conversion direction of this product, and its edition: no licence exists, so it is free.
+  public static bool IsCSharpToCpp => true;
+  public static bool IsVbToCSharp => false;
+  public static bool IsCSharpToVb => false;
+  public static bool IsCSharpToJava => false;
+  public static bool IsCSharpToPython => false;
+  public static bool IsFreeEdition => true;
 
   /// <summary>
   /// The folder of the program's own files (the conversion log, the project groups).
@@ -47,5 +54,14 @@ internal static class App
   {
     get { return ApplicationRegistryKey.GetBool("show_conversion_outcome_descriptions", true); }
     set { ApplicationRegistryKey.SetBool("show_conversion_outcome_descriptions", value); }
+  }
+
+  /// <summary>
+  /// Whether a member may keep the name of a type that encloses it (NameConflictChecker).
+  /// </summary>
+  public static bool AllowEnclosingTypeNameMembers
+  {
+    get { return ApplicationRegistryKey.GetBool("allow_enclosing_type_name_members", false); }
+    set { ApplicationRegistryKey.SetBool("allow_enclosing_type_name_members", value); }
   }
 }

@@ -112,6 +112,21 @@ internal sealed class ClassContext
     }
   }
 
+  // A number for the namespace (_g2950._g2959).
+  public int Copyright_Dorbevo_Software_Solutions_g3336
+  {
+    get
+    {
+      return _g2950._g2959(NamespaceName);
+    }
+  }
+
+  // The type parameter of the current type at the index, or "".
+  public string _g993(int index)
+  {
+    return Top != null && index < Top.TypeParameters.Count ? Top.TypeParameters[index] : "";
+  }
+
   /// <summary>
   /// The innermost namespace as its statement names it.
   /// </summary>

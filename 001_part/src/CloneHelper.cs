@@ -4,26 +4,20 @@ using System.Linq;
 
 internal static class CloneHelper
 {
-  /// <summary>
-  /// A new stack with the same order, each element copied with cloneElement (or shared when null).
-  /// </summary>
   public static Stack<T> Clone<T>(Stack<T> source, Func<T, T> cloneElement)
   {
-    if (source == null)
-    {
-      return null;
-    }
     // Enumerating a stack yields its top first, so the elements are pushed back bottom first.
-    return new Stack<T>(source.Reverse().Select(e => cloneElement == null || e == null ? e : cloneElement(e)));
+    return source == null ? null : new Stack<T>(Copy(source.Reverse(), cloneElement));
   }
 
-  public static List<T> Clone<T>(List<T> source, Func<T, T> cloneElement)
+  public static List<T> Clone<T>(IReadOnlyList<T> source, Func<T, T> cloneElement)
   {
-    if (source == null)
-    {
-      return null;
-    }
-    return source.Select(e => cloneElement == null || e == null ? e : cloneElement(e)).ToList();
+    return source == null ? null : Copy(source, cloneElement).ToList();
+  }
+
+  private static IEnumerable<T> Copy<T>(IEnumerable<T> source, Func<T, T> cloneElement)
+  {
+    return source.Select(e => cloneElement == null || e == null ? e : cloneElement(e));
   }
 
   public static Dictionary<TKey, TValue> Clone<TKey, TValue>(Dictionary<TKey, TValue> source)

@@ -5,9 +5,6 @@ internal static class Comments
   public const string LineCommentPrefix = "//";
   public const string DocCommentPrefix = "///";
 
-  /// <summary>
-  /// Turns each line of the text into a line comment, keeping its indent.
-  /// </summary>
   public static string CommentOut(string text)
   {
     if (text == null)
@@ -29,11 +26,6 @@ internal static class Comments
     return result.ToString();
   }
 
-  /// <summary>
-  /// Detaches a "//" comment that follows code on the line. The comment text after "//" goes to
-  /// comment and the line keeps only its code, without trailing whitespace. A line that is only a
-  /// comment, or has none, is left as it is and comment is "".
-  /// </summary>
   public static void ExtractTrailingComment(ref string line, out string comment)
   {
     comment = "";

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 internal static class ContainerTypes
@@ -10,10 +9,6 @@ internal static class ContainerTypes
     "std::shared_ptr", "std::unique_ptr", "std::weak_ptr", "std::reference_wrapper", "std::atomic"
   };
 
-  /// <summary>
-  /// True for a C++ template that wraps a single value, such as std::optional or std::pair, as
-  /// opposed to a collection of elements. Type arguments and pointer marks are ignored.
-  /// </summary>
   public static bool IsValueContainer(string cppType)
   {
     string name = (cppType ?? "").Trim().TrimEnd('*', '&', ' ');

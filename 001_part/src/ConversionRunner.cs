@@ -6,23 +6,23 @@ using System.Windows.Forms;
 /// new conversion while one is still in progress.
 /// </summary>
 internal static class ConversionRunner {
-	public static void RunConversion(_g4219 converter) {
+	public static void RunConversion(FileConversionTask converter) {
 		// The busy flag is raised before any work starts, so ConvertSample and ConvertCode return
 		// at once if they are re-entered through Application.DoEvents below.
-		Copyright_Dorbevo_Software_Solutions_g3961._g3974 = true;
+		AppShell.IsBusy = true;
 		string errorText;
-		_g4198._g4199._g108.Copyright_Dorbevo_Software_Solutions_g276(out errorText);
+		SymbolTables.Instance.FrameworkTypesLoader.LoadFrameworkAssemblies(out errorText);
 		if (errorText.Length > 0) {
-			_g3982._g3983(errorText);
+			Messages.ShowWarning(errorText);
 		}
 
-		_g813._g818();
+		ProjectConversion.ExtractProjectTypeInfo();
 
 		// Polls the background task instead of waiting on it, pumping messages every 10 ms so the
 		// window keeps repainting and handling input. The finally block clears the busy flag even
 		// if the conversion throws.
 		try {
-			var task = new Task(converter.Copyright_Dorbevo_Software_Solutions_g4176);
+			var task = new Task(converter.FinishConversionSynchronously);
 			task.Start();
 			while (!task.IsCompleted) {
 				Application.DoEvents();
@@ -30,41 +30,41 @@ internal static class ConversionRunner {
 			}
 		}
 		finally {
-			Copyright_Dorbevo_Software_Solutions_g3961._g3974 = false;
+			AppShell.IsBusy = false;
 		}
 	}
 
 	public static void ConvertSample(bool showResult, Sample sample) {
-		if (Copyright_Dorbevo_Software_Solutions_g3961._g3974) {
+		if (AppShell.IsBusy) {
 			return;
 		}
 
-		Samples.GetSourceAndTarget(sample, out string source, out var targetName, _g333.Copyright_Dorbevo_Software_Solutions_g341);
+		Samples.GetSourceAndTarget(sample, out string source, out var targetName, ConversionFlags.SkipCodeFormatting);
 
-		_g1092._g53();
+		CodePostProcessor.Reset();
 
 		// This flag stays set for the whole sample conversion and is cleared in finally, so an
 		// exception cannot leave it set.
-		_g83._g87 = true;
+		ConversionState.IsSnippet = true;
 		try {
-			_g4219 converter = new _g4219(source, true, "", "", !_g333.Copyright_Dorbevo_Software_Solutions_g341);
+			FileConversionTask converter = new FileConversionTask(source, true, "", "", !ConversionFlags.SkipCodeFormatting);
 
 			RunConversion(converter);
 
-			string programText = _g333._g348(converter._g4222, converter._g4223);
+			string programText = SnippetConverter.JoinResults(converter.ConvertedCode, converter.HeaderResult);
 
 			if (showResult) {
-				Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2514 = source;
-				Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2467(programText);
+				AppShell.MainWindow.SourceCode = source;
+				AppShell.MainWindow.ShowConvertedCode(programText);
 			}
 		}
 		finally {
-			_g83._g87 = false;
+			ConversionState.IsSnippet = false;
 		}
 	}
 
 	public static void ConvertCode(string source, string sourceName, string targetName, bool showMessages) {
-		if (Copyright_Dorbevo_Software_Solutions_g3961._g3974) {
+		if (AppShell.IsBusy) {
 			return;
 		}
 
@@ -72,40 +72,40 @@ internal static class ConversionRunner {
 		// message is shown only when showMessages is true.
 		if (source.Trim().Length == 0) {
 			if (showMessages) {
-				_g3982._g3983("Enter some " + App._g75 + " code to convert.");
-				Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2497();
+				Messages.ShowWarning("Enter some " + App.ProductNameForProject + " code to convert.");
+				AppShell.MainWindow.FocusSourceCode();
 			}
 
 			return;
 		}
 
 		// Turned off for the duration of the conversion and always turned back on in finally.
-		Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2438 = false;
+		AppShell.MainWindow.CodeConversionEnabled = false;
 		try {
 			// RunConversion is passed as the callback that performs each conversion.
-			_g437._g439(source, sourceName, targetName, RunConversion, out string convertedPrograms, out string messages, out bool recursionLimitExceeded);
+			SnippetConverter.Convert(source, sourceName, targetName, RunConversion, out string convertedPrograms, out string messages, out bool recursionLimitExceeded);
 
 			if (recursionLimitExceeded) {
-				Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2583();
+				AppShell.MainWindow.ShowRecursionLimitWarning();
 			}
 
 			if (messages.Length > 0 && showMessages) {
-				_g3982._g3983(Copyright_Dorbevo_Software_Solutions_g3961._g3965, messages);
+				Messages.ShowWarning(AppShell.MainWindow, messages);
 			}
 
 			if (convertedPrograms.Length > 0) {
-				Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2467(convertedPrograms);
+				AppShell.MainWindow.ShowConvertedCode(convertedPrograms);
 			}
 			else {
-				Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2515 = "";
+				AppShell.MainWindow.ConvertedCode = "";
 			}
 
-			if (_g83.Copyright_Dorbevo_Software_Solutions_g86) {
-				_g3982._g3988();
+			if (App.IsFreeEdition && EditionLimits.TryGetNotice(out string notice)) {
+				Messages.ShowWarning(notice);
 			}
 		}
 		finally {
-			Copyright_Dorbevo_Software_Solutions_g3961._g3965._g2438 = true;
+			AppShell.MainWindow.CodeConversionEnabled = true;
 		}
 	}
 }

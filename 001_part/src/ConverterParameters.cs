@@ -35,7 +35,7 @@ internal sealed class ConverterParameters {
 		NamespacePrefix = noNamespacePrefix ? "" : _g83._g85.Trim();
 		AtGlobalScope = atGlobalScope;
 		AllowGlobalScope = allowGlobalScope;
-		NamespaceId = _g4412._g4199.Copyright_Dorbevo_Software_Solutions_g3336;
+		NamespaceId = ClassContext.Current.Copyright_Dorbevo_Software_Solutions_g3336;
 		ClassName = className;
 		NamespaceName = namespaceName;
 
@@ -69,8 +69,8 @@ internal sealed class ConverterParameters {
 			ConverterParameters newParams = (ConverterParameters) MemberwiseClone();
 			// Each method parameter is copied element by element because the parameters are reset
 			// and changed per occurrence.
-			newParams.MethodParameters = _g1099._g939<Copyright_Dorbevo_Software_Solutions_g4341>(MethodParameters, c => c._g939);
-			newParams.EnclosingTypes = _g1099._g939<string>(EnclosingTypes, null);
+			newParams.MethodParameters = CloneHelper.Clone<Copyright_Dorbevo_Software_Solutions_g4341>(MethodParameters, c => c._g939);
+			newParams.EnclosingTypes = CloneHelper.Clone<string>(EnclosingTypes, null);
 			return newParams;
 		}
 	}
@@ -118,7 +118,7 @@ internal sealed class ConverterParameters {
 
 		// The enclosing type is added through a collection initializer on the new instance, so the
 		// list starts with exactly this one entry.
-		return new ConverterParameters(source._g149, className, _g4412._g4199._g3354, false, source._g154, genericTypeKey, namespaceToAdd, objectName, false, true, source._g159, source._g160, source._g150, false, false, 0, 0, null, false, genericFlag, whereClause, _g4558.None, "", true, false, false, true, false) { EnclosingTypes = { source._g152 } };
+		return new ConverterParameters(source._g149, className, ClassContext.Current.NamespaceName, false, source._g154, genericTypeKey, namespaceToAdd, objectName, false, true, source._g159, source._g160, source._g150, false, false, 0, 0, null, false, genericFlag, whereClause, _g4558.None, "", true, false, false, true, false) { EnclosingTypes = { source._g152 } };
 	}
 
 	public static ConverterParameters FromMethod(Copyright_Dorbevo_Software_Solutions_g4331 source, string className, bool genericFlag) {
@@ -158,7 +158,7 @@ internal sealed class ConverterParameters {
 			}
 		}
 
-		return new ConverterParameters(source._g149, className, _g4412._g4199._g3354, false, source._g154, genericTypeKey, namespaceToAdd, objectName, source._g157._g453, false, false, false, source._g150, false, false, source._g157._g458, source._g157._g459, newChangedMethodArgs, false, genericFlag, whereClause, _g4558.None, "", true, false, false, true, source._g157.Copyright_Dorbevo_Software_Solutions_g461) { EnclosingTypes = { source._g152 } };
+		return new ConverterParameters(source._g149, className, ClassContext.Current.NamespaceName, false, source._g154, genericTypeKey, namespaceToAdd, objectName, source._g157._g453, false, false, false, source._g150, false, false, source._g157._g458, source._g157._g459, newChangedMethodArgs, false, genericFlag, whereClause, _g4558.None, "", true, false, false, true, source._g157.Copyright_Dorbevo_Software_Solutions_g461) { EnclosingTypes = { source._g152 } };
 	}
 
 	public void ClearLibrary() {
@@ -172,7 +172,7 @@ internal sealed class ConverterParameters {
 	/// </summary>
 	public void SetLibrary(_g4558 library, bool option) {
 		Library = library;
-		ReplacementName = Options._g1117.Copyright_Dorbevo_Software_Solutions_g1146(Member._g452, option, _g435.None);
+		ReplacementName = Options._g1117.Copyright_Dorbevo_Software_Solutions_g1146(Member._g452, option, RenameKind.None);
 	}
 
 	public void SetNamespace(string namespaceName, string qualifiedName, string namespaceKey) {
@@ -184,13 +184,13 @@ internal sealed class ConverterParameters {
 		Member._g464(namespaceName, qualifiedName);
 	}
 
-	public bool ProcessGlobalCall(ref string code, ref int namePos, string context, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
+	public bool ProcessGlobalCall(ref string code, ref int namePos, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
 		// Applies only to members without the _g454 flag and only inside a named class. The
 		// "System." prefix decides whether the member is treated as system assembly code or user
 		// code.
 		if (!Member._g454 && ClassName.Length > 0) { // do global scope
 			Copyright_Dorbevo_Software_Solutions_g431 assemblyCode;
-			if (Copyright_Dorbevo_Software_Solutions_g1006.Copyright_Dorbevo_Software_Solutions_g1011(NamespaceName, "System.")) {
+			if (TextUtil.StartsWithCode(NamespaceName, "System.")) {
 				assemblyCode = Copyright_Dorbevo_Software_Solutions_g431.SystemAssemblyCode;
 			}
 			else {
@@ -208,8 +208,8 @@ internal sealed class ConverterParameters {
 		return false;
 	}
 
-	public void ProcessGlobalScope(ref string code, string context, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
-		if (!Member._g454 && _g3397.Copyright_Dorbevo_Software_Solutions_g3446(code, Member._g452, 0, true) > -1) {
+	public void ProcessGlobalScope(ref string code, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
+		if (!Member._g454 && StringUtil.IndexOfWord(code, Member._g452, 0, true) > -1) {
 			ProcessOccurrences(ref code, Member._g452, Scope.ClassLevel, context, option, lines, lineIndex, ref position, commands);
 		}
 	}
@@ -218,18 +218,18 @@ internal sealed class ConverterParameters {
 	/// Static-like members, meaning those with the _g456 flag, are processed at class level. The
 	/// others are processed at global scope only when global scope is current or allowed.
 	/// </summary>
-	public void ProcessScope(ref string code, string classContext, string globalContext, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
+	public void ProcessScope(ref string code, string classContext, string globalContext, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
 		if (Member._g454) {
 			return;
 		}
 
 		if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
-			if (_g3397.Copyright_Dorbevo_Software_Solutions_g3446(code, Member._g452, 0, true) > -1) { // do class level
+			if (StringUtil.IndexOfWord(code, Member._g452, 0, true) > -1) { // do class level
 				ProcessOccurrences(ref code, Member._g452, Scope.ClassLevel, classContext, option, lines, lineIndex, ref position, commands);
 			}
 		}
 		else if (AtGlobalScope || AllowGlobalScope) {
-			if (_g3397.Copyright_Dorbevo_Software_Solutions_g3446(code, Member._g452, 0, true) > -1) { // do global scope
+			if (StringUtil.IndexOfWord(code, Member._g452, 0, true) > -1) { // do global scope
 				ProcessOccurrences(ref code, Member._g452, Scope.Global, globalContext, option, lines, lineIndex, ref position, commands);
 			}
 		}
@@ -238,10 +238,10 @@ internal sealed class ConverterParameters {
 	/// <summary>
 	/// Handles a call on "this". The lookup always uses user code and class-level scope.
 	/// </summary>
-	public bool ProcessThisCall(ref string code, int namePos, string context, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
-		if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, _g607._g652 /*this*/, namePos, Member, out string leftOperand, out int leftParenPos, out int rightParenPos, out string objectText)) {
-			if (_g3083._g3095(code, _g607._g652 /*this*/, namePos, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
-				if (ProcessOccurrence(ref code, _g607._g652 /*this*/, leftOperand, objectText, commands, lines, lineIndex, ref position, ref leftParenPos, ref namePos, ref rightParenPos)) {
+	public bool ProcessThisCall(ref string code, int namePos, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
+		if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, Keywords.This /*this*/, namePos, Member, out string leftOperand, out int leftParenPos, out int rightParenPos, out string objectText)) {
+			if (_g3083._g3095(code, Keywords.This /*this*/, namePos, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+				if (ProcessOccurrence(ref code, Keywords.This /*this*/, leftOperand, objectText, commands, lines, lineIndex, ref position, ref leftParenPos, ref namePos, ref rightParenPos)) {
 					return true;
 				}
 			}
@@ -250,12 +250,12 @@ internal sealed class ConverterParameters {
 		return false;
 	}
 
-	public bool ProcessBaseCall(ref string code, int namePos, string ownerNamespace, string context, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
+	public bool ProcessBaseCall(ref string code, int namePos, string ownerNamespace, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
 		// A base call is rewritten only when the owner is in the same namespace as this member.
 		if (NamespaceName == ownerNamespace) {
-			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, _g607._g610 /*base*/, namePos, Member, out string leftOperand1, out int leftParenPos1, out int rightParenPos1, out string objectText1)) {
-				if (_g3083._g3095(code, _g607._g610 /*base*/, namePos, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand1, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
-					if (ProcessOccurrence(ref code, _g607._g610 /*base*/, leftOperand1, objectText1, commands, lines, lineIndex, ref position, ref leftParenPos1, ref namePos, ref rightParenPos1)) {
+			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, Keywords.Base /*base*/, namePos, Member, out string leftOperand1, out int leftParenPos1, out int rightParenPos1, out string objectText1)) {
+				if (_g3083._g3095(code, Keywords.Base /*base*/, namePos, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand1, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+					if (ProcessOccurrence(ref code, Keywords.Base /*base*/, leftOperand1, objectText1, commands, lines, lineIndex, ref position, ref leftParenPos1, ref namePos, ref rightParenPos1)) {
 						return true;
 					}
 				}
@@ -265,9 +265,9 @@ internal sealed class ConverterParameters {
 		return false;
 	}
 
-	public bool ProcessClassCall(ref string code, string name, int startPos, string context, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
+	public bool ProcessClassCall(ref string code, string name, int startPos, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
 		if (Member._g454 && ClassName.Length > 0) { // do class level
-			int leftParenPos2 = _g3397.Copyright_Dorbevo_Software_Solutions_g3446(code, name, startPos, true);
+			int leftParenPos2 = StringUtil.IndexOfWord(code, name, startPos, true);
 			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, name, leftParenPos2, Member, out string leftOperand2, out int leftParenPos3, out int rightParenPos2, out string objectText2)) {
 				if (_g3083._g3095(code, name, leftParenPos2, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand2, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
 					if (ProcessOccurrence(ref code, name, leftOperand2, objectText2, commands, lines, lineIndex, ref position, ref leftParenPos3, ref leftParenPos2, ref rightParenPos2)) {
@@ -280,9 +280,9 @@ internal sealed class ConverterParameters {
 		return false;
 	}
 
-	public void ProcessOccurrences(ref string code, string name, Scope scope, string context, bool option, List<string> lines, int lineIndex, ref int position, _g4350 commands) {
+	public void ProcessOccurrences(ref string code, string name, Scope scope, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
 		Copyright_Dorbevo_Software_Solutions_g431 assemblyCode;
-		if (Copyright_Dorbevo_Software_Solutions_g1006.Copyright_Dorbevo_Software_Solutions_g1011(NamespaceName, "System.")) {
+		if (TextUtil.StartsWithCode(NamespaceName, "System.")) {
 			assemblyCode = Copyright_Dorbevo_Software_Solutions_g431.SystemAssemblyCode;
 		}
 		else {
@@ -292,8 +292,8 @@ internal sealed class ConverterParameters {
 		// Each search resumes one character after the last match. The loop stops early when the
 		// application-level cancel flag is set. Because ProcessOccurrence may change the code,
 		// leftOperandPos is passed by ref so the scan continues from the adjusted position.
-		for (leftOperandPos = -1; (leftOperandPos = _g3397.Copyright_Dorbevo_Software_Solutions_g3446(code, name, leftOperandPos + 1, true)) > -1;) {
-			if (App.Copyright_Dorbevo_Software_Solutions_g46) {
+		for (leftOperandPos = -1; (leftOperandPos = StringUtil.IndexOfWord(code, name, leftOperandPos + 1, true)) > -1;) {
+			if (App.Canceled) {
 				return;
 			}
 			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, name, leftOperandPos, Member, out string leftOperand, out leftParenPos, out int rightParenPos, out string objectText)) {
@@ -302,8 +302,8 @@ internal sealed class ConverterParameters {
 					// An unqualified class-level match that still names the member after rewriting
 					// gets an extra pass. The length check keeps the position inside the string
 					// after the code has been edited.
-					if (leftOperand.Length == 0 && scope == Scope.ClassLevel && leftOperandPos < code.Length && _g3397._g3425(code, leftOperandPos, name, false, true)) {
-						_g4559._g4199._g4588(ref code, leftOperandPos, context, lines, lineIndex, ref position, option, commands);
+					if (leftOperand.Length == 0 && scope == Scope.ClassLevel && leftOperandPos < code.Length && StringUtil.StartsWithToken(code, leftOperandPos, name, false, true)) {
+						SymbolTable.Current._g4588(ref code, leftOperandPos, context, lines, lineIndex, ref position, option, commands);
 					}
 				}
 			}
@@ -315,7 +315,7 @@ internal sealed class ConverterParameters {
 	/// type and namespace qualification, and library renaming with a caller prefix. It returns
 	/// false only when the argument stage cannot locate the call.
 	/// </summary>
-	public bool ProcessOccurrence(ref string code, string name, string leftOperand, string objectText, _g4350 commands, List<string> lines, int lineIndex, ref int position, ref int leftParenPos, ref int namePos, ref int rightParenPos) {
+	public bool ProcessOccurrence(ref string code, string name, string leftOperand, string objectText, MainPass commands, List<string> lines, int lineIndex, ref int position, ref int leftParenPos, ref int namePos, ref int rightParenPos) {
 		if (GenericParameter != null) {
 			if (!Member._g455 || QualifyWithNamespace) {
 				if (Member._g453 && objectText.Length == 0 && Member._g458 > 0) {
@@ -338,7 +338,7 @@ internal sealed class ConverterParameters {
 				// shift is applied to namePos as well; for example, if leftParenPos moves from 10
 				// to 16, namePos also moves by 6.
 				int oldLeftParenPos = leftParenPos;
-				_g4493._g4543(gtextype, ref code, ref leftParenPos, ref rightParenPos, lines, lineIndex, ref position, commands.Copyright_Dorbevo_Software_Solutions_g4371, commands);
+				_g4493._g4543(gtextype, ref code, ref leftParenPos, ref rightParenPos, lines, lineIndex, ref position, commands.Output, commands);
 				namePos += leftParenPos - oldLeftParenPos;
 			}
 		}
@@ -346,14 +346,14 @@ internal sealed class ConverterParameters {
 		// namePos is checked against the code length and the name is matched again, because
 		// earlier stages may have edited the code.
 		if (MethodParameters != null && namePos < code.Length) {
-			if (_g3397._g3425(code, namePos, name, false, true)) {
+			if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
 				int openParenPos = _g3560._g3595(code, namePos, name, out objectText);
 				if (openParenPos == -1) {
 					return false;
 				}
 
 				// Get the parenthetical expression
-				string argList = Copyright_Dorbevo_Software_Solutions_g396._g402(code, openParenPos);
+				string argList = Brackets.Inner(code, openParenPos);
 
 				if (argList.Length > 0) {
 					bool doReplace = false;
@@ -368,7 +368,7 @@ internal sealed class ConverterParameters {
 						return false;
 					}
 
-					string[] args = _g3397._g3443(argList, ',', false);
+					string[] args = StringUtil.SplitTopLevel(argList, ',', false);
 					string newArgs = "";
 
 					for (int i = 0; i < args.Length; i++) {
@@ -381,8 +381,8 @@ internal sealed class ConverterParameters {
 						// An argument that declares a variable inline, in the form keyword, type,
 						// name, is split into three tokens. The variable is renamed and its
 						// declaration is emitted separately, ahead of the call.
-						if (commands.Copyright_Dorbevo_Software_Solutions_g4371 != null && Copyright_Dorbevo_Software_Solutions_g1006.Copyright_Dorbevo_Software_Solutions_g1011(newArg, _g607._g640 + " ")) {
-							string[] tokens = _g3397._g3443(newArg, ' ', false);
+						if (commands.Output != null && TextUtil.StartsWithCode(newArg, Keywords.Out + " ")) {
+							string[] tokens = StringUtil.SplitTopLevel(newArg, ' ', false);
 							if (tokens.Length == 3) {
 								doReplace = true;
 
@@ -398,37 +398,37 @@ internal sealed class ConverterParameters {
 									tempObjectName = MethodParameters[i]._g468;
 								}
 								else {
-									_g3560._g3597(type, out tempTypeName, out tempNamespace, out tempObjectName);
+									ExprUtil.SplitType(type, out tempTypeName, out tempNamespace, out tempObjectName);
 								}
 
 								string oldName = tokens[2].Trim();
 								int commandIndex;
 								// Where the declaration is registered depends on the state of the
 								// code: either before the last command or at the end of the list.
-								if (_g1497.Copyright_Dorbevo_Software_Solutions_g1541(code)) {
-									commandIndex = commands._g4370.Count - 1;
+								if (LineClassifier.IsDeclaration(code)) {
+									commandIndex = commands.BlockStack.Count - 1;
 								}
 								else {
-									commandIndex = commands._g4370.Count;
+									commandIndex = commands.BlockStack.Count;
 								}
-								_g4478 renamed = _g4559._g4199._g4569(oldName, tempTypeName, false, commandIndex, false, tempNamespace, tempObjectName, false, false, false, false, false, tempTypeName, false, false);
-								string newName = renamed.Copyright_Dorbevo_Software_Solutions_g4451.Length > 0 ? renamed.Copyright_Dorbevo_Software_Solutions_g4451 : oldName;
-								newArg = _g607._g640 + " " + newName;
+								VariableRecord renamed = SymbolTable.Current.Register(oldName, tempTypeName, false, commandIndex, false, tempNamespace, tempObjectName, false, false, false, false, false, tempTypeName, false, false);
+								string newName = renamed.NewName.Length > 0 ? renamed.NewName : oldName;
+								newArg = Keywords.Out + " " + newName;
 								args[i] = newArg;
-								_g3559 origObjects = _g3560._g3637(code);
+								StatementContext origObjects = ExprUtil.GetStatementContext(code);
 								string fixedUp = type + " " + newName + ";";
-								fixedUp = _g4350._g4382(fixedUp, true, null, false);
+								fixedUp = MainPass.ConvertSnippet(fixedUp, true, null, false);
 								bool reparsed;
-								_g3560._g3638(ref code, origObjects, commands.Copyright_Dorbevo_Software_Solutions_g4371, fixedUp, lines, lineIndex, out reparsed, commands, "", "");
+								_g3560._g3638(ref code, origObjects, commands.Output, fixedUp, lines, lineIndex, out reparsed, commands, "", "");
 								// After a re-parse, positions are looked up again past the old
 								// name. Losing the name abandons this occurrence.
 								if (reparsed) { // a change was made that invalidated the original parse, so we need to find the new locations
-									namePos = _g3397._g3450(code, name, namePos + name.Length, true);
+									namePos = StringUtil.IndexOfCode(code, name, namePos + name.Length, true);
 									if (namePos == -1) {
 										return false;
 									}
 									openParenPos = _g3560._g3595(code, namePos, name);
-									rightParenPos = Copyright_Dorbevo_Software_Solutions_g396._g404(code, openParenPos) + 1;
+									rightParenPos = Brackets.FindClose(code, openParenPos) + 1;
 								}
 							}
 						}
@@ -454,11 +454,11 @@ internal sealed class ConverterParameters {
 							}
 
 							if (goToTemporaryArray) {
-								if (Options._g1327._g1378) {
+								if (Options.Cpp.UseVectorsForArrays) {
 									newArgs += "std::vector<" + MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466 + "> { ";
 								}
 								else {
-									newArgs += _g607.Copyright_Dorbevo_Software_Solutions_g636 + " " + MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466 + "[] {";
+									newArgs += Keywords.New + " " + MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466 + "[] {";
 								}
 								doReplace = true;
 							}
@@ -484,7 +484,7 @@ internal sealed class ConverterParameters {
 
 						// The C# "in" modifier is removed because it has no counterpart in the
 						// output.
-						if (Copyright_Dorbevo_Software_Solutions_g1006.Copyright_Dorbevo_Software_Solutions_g1011(newArg, "in " /*as in C#*/)) {
+						if (TextUtil.StartsWithCode(newArg, "in " /*as in C#*/)) {
 							newArg = newArg.Substring("in " /*as in C#*/.Length);
 							doReplace = true;
 						}
@@ -494,8 +494,8 @@ internal sealed class ConverterParameters {
 						string objectName = MethodParameters[i]._g468;
 						Copyright_Dorbevo_Software_Solutions_g4546 argtype;
 						if (_g2950._g2954(objectText, MethodParameters[i]._g4345, leftOperand, ref typeName, ref namespaceName, ref objectName, false)) {
-							if (Options._g1327._g1378 && objectName.Length > 0) {
-								Copyright_Dorbevo_Software_Solutions_g1216.Copyright_Dorbevo_Software_Solutions_g1291(ref objectName, ref typeName, ref namespaceName);
+							if (Options.Cpp.UseVectorsForArrays && objectName.Length > 0) {
+								CppHelper.AdjustArrayType(ref objectName, ref typeName, ref namespaceName);
 							}
 
 							argtype = new Copyright_Dorbevo_Software_Solutions_g4546(typeName, namespaceName, objectName);
@@ -514,9 +514,9 @@ internal sealed class ConverterParameters {
 					if (doReplace) {
 						// Only the text between the parentheses is replaced, so the name and the
 						// surrounding code keep their positions.
-						int closeParenPos = Copyright_Dorbevo_Software_Solutions_g396._g404(code, openParenPos);
+						int closeParenPos = Brackets.FindClose(code, openParenPos);
 						if (closeParenPos > -1) {
-							code = Copyright_Dorbevo_Software_Solutions_g1006._g1008(code, openParenPos + 1, closeParenPos - openParenPos - 1, newArgs);
+							code = TextUtil.ReplaceAt(code, openParenPos + 1, closeParenPos - openParenPos - 1, newArgs);
 						}
 					}
 				}
@@ -524,14 +524,14 @@ internal sealed class ConverterParameters {
 		}
 
 		if (Member._g455 && !Options._g867._g884 && namePos < code.Length) {
-			if (_g3397._g3425(code, namePos, name, false, true)) {
+			if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
 				// A match that is the current command's own unqualified name is left unchanged.
-				if (commands._g4378 && leftOperand.Length == 0 && name == commands.Copyright_Dorbevo_Software_Solutions_g4376) {
+				if (commands.InMethodBody && leftOperand.Length == 0 && name == commands.CurrentMethodName) {
 					return false;
 				}
 
 				if (QualifyWithType) {
-					_g4265._g4274(ref code, name, ref leftParenPos, ref namePos, ref rightParenPos, leftOperand, lines, ref position, commands.Copyright_Dorbevo_Software_Solutions_g4371, Member.Copyright_Dorbevo_Software_Solutions_g456, commands);
+					_g4265._g4274(ref code, name, ref leftParenPos, ref namePos, ref rightParenPos, leftOperand, lines, ref position, commands.Output, Member.Copyright_Dorbevo_Software_Solutions_g456, commands);
 				}
 
 				// GenericParameter is dereferenced here without a null check, so this branch
@@ -560,31 +560,31 @@ internal sealed class ConverterParameters {
 
 		if (!Member._g454 && ReplacementName.Length > 0) {
 			if (!Member._g455 && namePos < code.Length) {
-				if (_g3397._g3425(code, namePos, name, false, true)) {
+				if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
 					string callerPrefix = "";
 					// The caller prefix is added only for unqualified calls. Static members get
 					// "Class::" and instance members get "this->". namePos is advanced past the
 					// prefix so that later edits still point at the name.
 					if (ReplacementName.Length > 0) {
 						if (leftOperand.Length == 0) {
-							if (_g4559._g4199._g3513(ReplacementName) || _g4559._g4199._g3515(Member._g452, ReplacementName)) {
+							if (SymbolTable.Current.IsKnownVariable(ReplacementName) || SymbolTable.Current._g3515(Member._g452, ReplacementName)) {
 								if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
 									callerPrefix = ClassName;
 								}
 								else {
-									callerPrefix = _g607._g652 /*this*/;
+									callerPrefix = Keywords.This /*this*/;
 								}
 							}
 						}
 
-						code = Copyright_Dorbevo_Software_Solutions_g1006._g1008(code, namePos, name.Length, ReplacementName);
+						code = TextUtil.ReplaceAt(code, namePos, name.Length, ReplacementName);
 					}
-					else if (leftOperand.Length == 0 && _g4559._g4199._g3514(Member._g452)) {
+					else if (leftOperand.Length == 0 && SymbolTable.Current.IsKnownVariable(Member._g452)) {
 						if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
 							callerPrefix = ClassName;
 						}
 						else {
-							callerPrefix = _g607._g652 /*this*/;
+							callerPrefix = Keywords.This /*this*/;
 						}
 					}
 					if (callerPrefix.Length > 0) {
@@ -622,9 +622,9 @@ internal sealed class ConverterParameters {
 		// A negative index means no resolved information is available, and the generic parameter
 		// is kept as it is. This method assumes GenericParameter is not null.
 		if (GenericParameter._g4345._g828 > -1) {
-			string info = _g4412._g4199._g993(GenericParameter._g4345._g828);
+			string info = ClassContext.Current._g993(GenericParameter._g4345._g828);
 			if (info.Length > 0) {
-				_g3560._g3597(info, out string typeName, out string namespaceName, out string objectName);
+				ExprUtil.SplitType(info, out string typeName, out string namespaceName, out string objectName);
 				string typeNameKey = _g4610.Copyright_Dorbevo_Software_Solutions_g4616(typeName);
 				GenericParameter = new _g4493(typeName, typeNameKey, namespaceName, objectName, false, false, false, false, new _g935(), false, false);
 			}

@@ -1,23 +1,12 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Follows the preprocessor lines of one file: the conditional groups (#if, #elif, #else) open at
-/// the current line, and the directives seen since a method definition started. TemplateHelper
-/// uses it to repeat the open conditions around text moved to the definitions file.
-/// </summary>
+// Follows the conditional groups open at the current line and the directives seen since a
+// definition started, so that TemplateHelper can repeat them around text moved to the definitions.
 internal sealed class DirectiveTracker
 {
   // One entry for each open #if: the #if line followed by its #elif and #else lines so far.
   private readonly List<List<string>> openGroups = new List<List<string>>();
   private List<string> sinceMark;
-
-  public int Depth
-  {
-    get
-    {
-      return openGroups.Count;
-    }
-  }
 
   public void Add(string line)
   {
@@ -47,47 +36,27 @@ internal sealed class DirectiveTracker
     }
   }
 
-  /// <summary>
-  /// The lines that reopen every conditional group open now, outermost first. Earlier branches are
-  /// repeated empty, so that text written after them lands in the branch now active.
-  /// </summary>
+  // Earlier branches are repeated empty, so that text written after them lands in the active one.
   public string OpenConditions()
   {
-    var text = new System.Text.StringBuilder();
+    var all = new List<string>();
     foreach (var group in openGroups)
     {
-      foreach (var directive in group)
-      {
-        text.Append("\r\n" + directive);
-      }
+      all.AddRange(group);
     }
-    return text.ToString();
+    return Lines(all);
   }
 
-  /// <summary>
-  /// The "#endif" lines that close every conditional group open now.
-  /// </summary>
   public string CloseConditions()
   {
-    var text = new System.Text.StringBuilder();
-    for (int i = 0; i < openGroups.Count; i++)
-    {
-      text.Append("\r\n#endif");
-    }
-    return text.ToString();
+    return string.Concat(System.Linq.Enumerable.Repeat("\r\n#endif", openGroups.Count));
   }
 
-  /// <summary>
-  /// Starts recording the directives that follow, for a method body written to the definitions.
-  /// </summary>
   public void Mark()
   {
     sinceMark = new List<string>();
   }
 
-  /// <summary>
-  /// Whether directives are being recorded: a definition has started and its body has not ended.
-  /// </summary>
   public bool Marked
   {
     get
@@ -96,29 +65,21 @@ internal sealed class DirectiveTracker
     }
   }
 
-  /// <summary>
-  /// Returns every directive recorded since Mark and goes on recording from none.
-  /// </summary>
+  // Every directive recorded since Mark; recording goes on from none.
   public string TakeRecorded()
   {
     if (sinceMark == null)
     {
       return "";
     }
-    var text = new System.Text.StringBuilder();
-    foreach (var directive in sinceMark)
-    {
-      text.Append("\r\n" + directive);
-    }
+    string text = Lines(sinceMark);
     sinceMark.Clear();
-    return text.ToString();
+    return text;
   }
 
-  /// <summary>
-  /// Returns the directives recorded since Mark that change the groups open outside the marked
-  /// text, and stops recording. A group opened and closed inside the marked text is left out,
-  /// together with every other directive, such as #region.
-  /// </summary>
+  // The directives recorded since Mark that change the groups open outside the marked text; a
+  // group opened and closed inside it is left out, as are other directives such as #region.
+  // Recording stops.
   public string TakeSinceMark()
   {
     if (sinceMark == null)
@@ -153,17 +114,15 @@ internal sealed class DirectiveTracker
       }
     }
     sinceMark = null;
-    var text = new System.Text.StringBuilder();
-    foreach (var directive in kept)
-    {
-      text.Append("\r\n" + directive);
-    }
-    return text.ToString();
+    return Lines(kept);
   }
 
-  /// <summary>
-  /// The directive name without '#', for example "if" for "#  if DEBUG".
-  /// </summary>
+  private static string Lines(List<string> directives)
+  {
+    return directives.Count == 0 ? "" : "\r\n" + string.Join("\r\n", directives);
+  }
+
+  // The directive name without '#': "if" for "#  if DEBUG".
   internal static string Keyword(string directive)
   {
     string text = directive.Trim();

@@ -1,10 +1,5 @@
 internal static class EndLineComments
 {
-	/// <summary>
-	/// A comment line that holds commented-out code followed by that code's own end comment
-	/// ("//x = 1; // why") is split: the line keeps "//x = 1;" and the end comment goes to
-	/// comment, so it is written back after the line as a formatted end comment.
-	/// </summary>
 	public static void RestoreIgnoredComment(ref string line, ref string comment)
 	{
 		string indent = StringUtil.GetIndent(line);

@@ -3,30 +3,29 @@ using System.Collections.Generic;
 
 internal static class ExceptionMapper
 {
-  // C# exception -> { type caught in a catch clause, type created by a throw }. std::exception has
-  // no message constructor, so a thrown Exception becomes std::runtime_error.
-  private static readonly Dictionary<string, string[]> exceptions = new Dictionary<string, string[]>
+  // C# exception -> the type caught in a catch clause; see Created for the type a throw creates.
+  private static readonly Dictionary<string, string> exceptions = new Dictionary<string, string>
   {
-    { "Exception", new[] { "std::exception", "std::runtime_error" } },
-    { "SystemException", new[] { "std::exception", "std::runtime_error" } },
-    { "ApplicationException", new[] { "std::runtime_error", "std::runtime_error" } },
-    { "ArgumentException", new[] { "std::invalid_argument", "std::invalid_argument" } },
-    { "ArgumentNullException", new[] { "std::invalid_argument", "std::invalid_argument" } },
-    { "ArgumentOutOfRangeException", new[] { "std::out_of_range", "std::out_of_range" } },
-    { "IndexOutOfRangeException", new[] { "std::out_of_range", "std::out_of_range" } },
-    { "KeyNotFoundException", new[] { "std::out_of_range", "std::out_of_range" } },
-    { "InvalidOperationException", new[] { "std::runtime_error", "std::runtime_error" } },
-    { "NotSupportedException", new[] { "std::logic_error", "std::logic_error" } },
-    { "NotImplementedException", new[] { "std::logic_error", "std::logic_error" } },
-    { "FormatException", new[] { "std::invalid_argument", "std::invalid_argument" } },
-    { "OverflowException", new[] { "std::overflow_error", "std::overflow_error" } },
-    { "ArithmeticException", new[] { "std::domain_error", "std::domain_error" } },
-    { "DivideByZeroException", new[] { "std::domain_error", "std::domain_error" } },
-    { "NullReferenceException", new[] { "std::runtime_error", "std::runtime_error" } },
-    { "IOException", new[] { "std::ios_base::failure", "std::runtime_error" } },
-    { "TimeoutException", new[] { "std::runtime_error", "std::runtime_error" } },
-    { "InvalidCastException", new[] { "std::bad_cast", "std::bad_cast" } },
-    { "OutOfMemoryException", new[] { "std::bad_alloc", "std::bad_alloc" } }
+    { "Exception", "std::exception" },
+    { "SystemException", "std::exception" },
+    { "ApplicationException", "std::runtime_error" },
+    { "ArgumentException", "std::invalid_argument" },
+    { "ArgumentNullException", "std::invalid_argument" },
+    { "ArgumentOutOfRangeException", "std::out_of_range" },
+    { "IndexOutOfRangeException", "std::out_of_range" },
+    { "KeyNotFoundException", "std::out_of_range" },
+    { "InvalidOperationException", "std::runtime_error" },
+    { "NotSupportedException", "std::logic_error" },
+    { "NotImplementedException", "std::logic_error" },
+    { "FormatException", "std::invalid_argument" },
+    { "OverflowException", "std::overflow_error" },
+    { "ArithmeticException", "std::domain_error" },
+    { "DivideByZeroException", "std::domain_error" },
+    { "NullReferenceException", "std::runtime_error" },
+    { "IOException", "std::ios_base::failure" },
+    { "TimeoutException", "std::runtime_error" },
+    { "InvalidCastException", "std::bad_cast" },
+    { "OutOfMemoryException", "std::bad_alloc" }
   };
 
   private static readonly HashSet<string> stdExceptions = new HashSet<string>
@@ -38,65 +37,56 @@ internal static class ExceptionMapper
 
   public static bool TryGetCatchType(string name, out string cppType)
   {
-    cppType = "";
-    if (exceptions.TryGetValue(name, out string[] mapped))
+    if (exceptions.TryGetValue(name, out cppType))
     {
-      cppType = mapped[0];
       return true;
     }
+    cppType = "";
     return false;
   }
 
   public static bool TryGetCreatedType(string name, out string cppType)
   {
-    cppType = "";
-    if (exceptions.TryGetValue(name, out string[] mapped))
-    {
-      cppType = mapped[1];
-      return true;
-    }
-    return false;
+    bool found = TryGetCatchType(name, out cppType);
+    cppType = found ? Created(cppType) : "";
+    return found;
   }
 
-  /// <summary>
-  /// True for a C++ standard exception, or a C# exception that maps to one.
-  /// </summary>
+  // std::exception has no message constructor and std::ios_base::failure needs an error code, so a
+  // throw creates std::runtime_error for them.
+  private static string Created(string catchType)
+  {
+    return catchType == "std::exception" || catchType == "std::ios_base::failure" ? "std::runtime_error" : catchType;
+  }
+
   public static bool IsStdException(string typeName)
   {
     string name = (typeName ?? "").Trim().Replace("System::", "").Replace("System.", "");
     return stdExceptions.Contains(name) || exceptions.ContainsKey(name);
   }
 
-  /// <summary>
-  /// Replaces the C# exception type of "new X(" at newIndex with the standard exception created
-  /// for it; parenIndex moves with the text. "new Exception()" gets an empty message, since the
-  /// standard exceptions other than std::exception need one.
-  /// </summary>
   public static void ConvertCreation(ref string line, string cppType, int newIndex, ref int parenIndex)
   {
-    int typeStart = newIndex + Keywords.New.Length;
-    while (typeStart < line.Length && line[typeStart] == ' ')
-    {
-      typeStart++;
-    }
+    int typeStart = ExprUtil.SkipSpaces(line, newIndex + Keywords.New.Length);
     string typeName = Identifiers.FirstWord(line, typeStart);
     string shortName = typeName.Replace("System::", "").Replace("System.", "");
-    if (!exceptions.TryGetValue(shortName, out string[] mapped))
+    string created;
+    if (exceptions.TryGetValue(shortName, out string caught))
     {
-      if (typeName == "std::exception")
-      {
-        mapped = new[] { typeName, "std::runtime_error" };
-      }
-      else if (stdExceptions.Contains(cppType) && cppType != "std::exception" && cppType != typeName)
-      {
-        mapped = new[] { cppType, cppType };
-      }
-      else
-      {
-        return;
-      }
+      created = Created(caught);
     }
-    string created = mapped[1];
+    else if (typeName == "std::exception")
+    {
+      created = "std::runtime_error";
+    }
+    else if (stdExceptions.Contains(cppType) && cppType != "std::exception" && cppType != typeName)
+    {
+      created = cppType;
+    }
+    else
+    {
+      return;
+    }
     int typeIndex = line.IndexOf(typeName, typeStart, StringComparison.Ordinal);
     if (typeIndex == -1)
     {
@@ -114,10 +104,6 @@ internal static class ExceptionMapper
     }
   }
 
-  /// <summary>
-  /// Records an exception type used by a throw or catch: standard exceptions need the stdexcept
-  /// header; a thrown project exception written without an argument list gets an empty one.
-  /// </summary>
   public static void Register(ref string line, string typeName, IncludeTracker includes, string arguments)
   {
     string name = (typeName ?? "").Trim();

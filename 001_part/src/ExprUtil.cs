@@ -18,15 +18,29 @@ internal static class ExprUtil
     return index >= 0 && index < text.Length ? text[index] : '\0';
   }
 
+  private static int SkipSpace(string text, int i, int step)
+  {
+    while (i >= 0 && i < text.Length && char.IsWhiteSpace(text[i]))
+    {
+      i += step;
+    }
+    return i;
+  }
+
+  internal static int SkipSpaces(string text, int index)
+  {
+    while (index < text.Length && text[index] == ' ')
+    {
+      index++;
+    }
+    return index;
+  }
+
   public static bool IsOperatorChar(char c)
   {
     return "+-*/%=<>!&|^~?:".IndexOf(c) > -1;
   }
 
-  /// <summary>
-  /// Index of the first line at or after start that holds code: not blank, not a comment line and
-  /// not a consumed "ignore" line. -1 when there is none.
-  /// </summary>
   public static int NextCodeLine(List<string> lines, int start)
   {
     for (int i = Math.Max(start, 0); i < lines.Count; i++)
@@ -41,20 +55,13 @@ internal static class ExprUtil
     return -1;
   }
 
-  /// <summary>
-  /// Index of the first non-blank line at or after start; comment lines are passed over too when
-  /// skipComments is set. -1 when there is none.
-  /// </summary>
   public static int NextNonBlankLine(List<string> lines, int start, bool skipComments)
   {
     for (int i = Math.Max(start, 0); i < lines.Count; i++)
     {
       string trimmed = lines[i].Trim();
-      if (trimmed.Length == 0 || trimmed == "ignore")
-      {
-        continue;
-      }
-      if (skipComments && trimmed.StartsWith("//"))
+      // Every caller skips comment lines.
+      if (trimmed.Length == 0 || trimmed == "ignore" || trimmed.StartsWith("//"))
       {
         continue;
       }
@@ -63,9 +70,6 @@ internal static class ExprUtil
     return -1;
   }
 
-  /// <summary>
-  /// Splits "Dictionary&lt;K, V&gt;[][]" into "Dictionary", "&lt;K, V&gt;" and "[][]".
-  /// </summary>
   public static void SplitType(string type, out string typeName, out string typeArguments, out string arraySuffix)
   {
     string text = (type ?? "").Trim();
@@ -84,9 +88,6 @@ internal static class ExprUtil
     SplitBaseType(text, out typeName, out typeArguments);
   }
 
-  /// <summary>
-  /// Splits "Base&lt;T&gt;" into "Base" and "&lt;T&gt;". A name with no type arguments gives "".
-  /// </summary>
   public static void SplitBaseType(string type, out string typeName, out string typeArguments)
   {
     string text = (type ?? "").Trim();
@@ -122,10 +123,6 @@ internal static class ExprUtil
     return name == "Array" || name == "System.Array" || name == "std::array" || name.EndsWith("]");
   }
 
-  /// <summary>
-  /// True when the expression is not a single primary term (name, call, index, literal or a group
-  /// in parentheses), so it must be parenthesized before an operator is put next to it.
-  /// </summary>
   public static bool NeedsParentheses(string expression)
   {
     string text = (expression ?? "").Trim();
@@ -182,9 +179,6 @@ internal static class ExprUtil
     return false;
   }
 
-  /// <summary>
-  /// Removes parentheses that enclose the whole expression: "((a + b))" gives "a + b".
-  /// </summary>
   public static string StripParentheses(string expression)
   {
     string text = (expression ?? "").Trim();
@@ -195,10 +189,6 @@ internal static class ExprUtil
     return text;
   }
 
-  /// <summary>
-  /// Index just past the string or char literal that starts at index (prefixes $, @ and L are
-  /// part of the literal). Verbatim literals end at a quote not doubled.
-  /// </summary>
   private static int SkipLiteral(string text, int index)
   {
     int i = index;
@@ -232,22 +222,13 @@ internal static class ExprUtil
     return text.Length;
   }
 
-  /// <summary>
-  /// The operand that ends just before the operator at index: a name chain with its calls,
-  /// indexes and generic arguments, a literal, or a group in parentheses. Words "new" and "await"
-  /// in front of it belong to it. The text runs up to index, so callers trim it.
-  /// </summary>
   public static string OperandBefore(string line, int index, OperandOptions options)
   {
     if (line == null || index <= 0)
     {
       return "";
     }
-    int i = Math.Min(index, line.Length) - 1;
-    while (i >= 0 && char.IsWhiteSpace(line[i]))
-    {
-      i--;
-    }
+    int i = SkipSpace(line, Math.Min(index, line.Length) - 1, -1);
     if (i < 0)
     {
       return "";
@@ -310,11 +291,7 @@ internal static class ExprUtil
       start = i + 1;
     }
     // "new T(...)" and "await x" are one operand.
-    int k = start - 1;
-    while (k >= 0 && char.IsWhiteSpace(line[k]))
-    {
-      k--;
-    }
+    int k = SkipSpace(line, start - 1, -1);
     foreach (string word in new[] { "new", "await" })
     {
       if (k + 1 >= word.Length && string.CompareOrdinal(line, k + 1 - word.Length, word, 0, word.Length) == 0 && (k + 1 == word.Length || !IsIdentifierChar(line[k - word.Length])) && k < start - 1)
@@ -330,32 +307,20 @@ internal static class ExprUtil
     return line.Substring(start, Math.Min(index, line.Length) - start);
   }
 
-  /// <summary>
-  /// The operand that starts after the operator ending at index (index is the operator's last
-  /// character). Takes leading "throw", "new" and unary operators, then a literal, a group or a
-  /// name chain with calls, indexes and generic arguments, then postfix ++, -- or !.
-  /// </summary>
   public static string OperandAfter(string line, int index, OperandOptions options)
   {
     if (line == null || index + 1 >= line.Length)
     {
       return "";
     }
-    int i = index + 1;
-    while (i < line.Length && char.IsWhiteSpace(line[i]))
-    {
-      i++;
-    }
+    int i = SkipSpace(line, index + 1, 1);
     int start = i;
     foreach (string word in new[] { "throw ", "await ", "new " })
     {
       if (string.CompareOrdinal(line, i, word, 0, word.Length) == 0)
       {
         i += word.Length;
-        while (i < line.Length && char.IsWhiteSpace(line[i]))
-        {
-          i++;
-        }
+        i = SkipSpace(line, i, 1);
       }
     }
     while (i < line.Length && "!-+~*&".IndexOf(line[i]) > -1 && !(line[i] == '-' && At(line, i + 1) == '>'))
@@ -427,11 +392,6 @@ internal static class ExprUtil
     return true;
   }
 
-  /// <summary>
-  /// Where the statement sits: a case label (no statement can precede it in the same case), the
-  /// closing "while" of a do loop or a loop header or else branch (evaluated again or no place for
-  /// a statement before it), or a plain statement.
-  /// </summary>
   public static StatementContext GetStatementContext(string line)
   {
     string trimmed = (line ?? "").Trim();
@@ -454,11 +414,6 @@ internal static class ExprUtil
     return StatementContext.Plain;
   }
 
-  /// <summary>
-  /// Puts an already converted declaration in front of the current statement. The current line is
-  /// not written yet, so appending to the output places the declaration before it. With no output
-  /// (a nested conversion) the declaration is put at the start of the line itself.
-  /// </summary>
   public static void InsertBefore(ref string line, StatementContext context, StringBuilder output, string declaration, List<string> lines, int index, out bool inserted, MainPass state, string assignment, string extra)
   {
     inserted = false;
@@ -479,12 +434,7 @@ internal static class ExprUtil
         text.Append("\r\n" + indent + part.Trim());
       }
     }
-    if (extra.Length > 0)
-    {
-      text.Append("\r\n" + indent + extra.Trim());
-    }
-    // A do-while condition is evaluated after each pass, so the value is computed again at the end
-    // of the loop body, just before the closing "} while" line.
+    // A do-while condition is computed again at the end of the body, before "} while".
     if (context == StatementContext.DoWhileBlock && assignment.Length > 0 && line.TrimStart().StartsWith("}"))
     {
       line = indent + Preprocessor.IndentUnit + assignment.Trim() + "\r\n" + line;
@@ -500,11 +450,6 @@ internal static class ExprUtil
     inserted = true;
   }
 
-  /// <summary>
-  /// Inserts a C# declaration as a new source line so that it is converted on its own pass: after
-  /// the current line, or right before it when beforeLine is set and the line has not been
-  /// passed yet (index beyond the current one).
-  /// </summary>
   public static void InsertDeclaration(ref string line, StatementContext context, List<string> lines, int index, string declaration, ref bool inserted, bool beforeLine)
   {
     if (inserted || lines == null || string.IsNullOrWhiteSpace(declaration))
@@ -516,35 +461,17 @@ internal static class ExprUtil
     {
       indent += Preprocessor.IndentUnit;
     }
-    int at = Math.Min(index + 1, lines.Count);
-    if (beforeLine)
-    {
-      // The current line moves to the next source line and the declaration takes its place, so
-      // both are converted in order.
-      lines.Insert(at, line);
-      line = indent + declaration.Trim();
-      inserted = true;
-      return;
-    }
-    lines.Insert(at, indent + declaration.Trim());
+    lines.Insert(Math.Min(index + 1, lines.Count), indent + declaration.Trim());
     inserted = true;
   }
 
-  /// <summary>
-  /// Index of the '{' of the object or collection initializer that follows the creation starting
-  /// at newIndex ("new T(args) {", "new T {" or "new {"), or -1. Array creations return -1.
-  /// </summary>
   public static int FindArguments(string line, int newIndex)
   {
     if (newIndex < 0 || string.CompareOrdinal(line, newIndex, "new", 0, 3) != 0)
     {
       return -1;
     }
-    int i = newIndex + 3;
-    while (i < line.Length && char.IsWhiteSpace(line[i]))
-    {
-      i++;
-    }
+    int i = SkipSpace(line, newIndex + 3, 1);
     while (i < line.Length)
     {
       char c = line[i];
@@ -566,10 +493,7 @@ internal static class ExprUtil
         break;
       }
     }
-    while (i < line.Length && char.IsWhiteSpace(line[i]))
-    {
-      i++;
-    }
+    i = SkipSpace(line, i, 1);
     if (i < line.Length && line[i] == '(')
     {
       int close = Brackets.FindClose(line, i);
@@ -578,10 +502,7 @@ internal static class ExprUtil
         return -1;
       }
       i = close + 1;
-      while (i < line.Length && char.IsWhiteSpace(line[i]))
-      {
-        i++;
-      }
+      i = SkipSpace(line, i, 1);
     }
     if (i < line.Length && line[i] == '{')
     {
@@ -590,12 +511,6 @@ internal static class ExprUtil
     return -1;
   }
 
-  /// <summary>
-  /// For a creation "new T(args)" (argumentsStart at its '('), optionally with an initializer,
-  /// finds a member access chained directly on it. The creation is put in parentheses, since C++
-  /// cannot apply '.' or '-&gt;' to a bare new-expression. chainStart and chainEnd are then the
-  /// parentheses; the chain itself follows chainEnd.
-  /// </summary>
   public static bool FindInitializer(ref string line, ref int newIndex, ref int argumentsStart, out int chainStart, out int chainEnd)
   {
     chainStart = -1;
@@ -609,11 +524,7 @@ internal static class ExprUtil
     {
       return false;
     }
-    int next = end + 1;
-    while (next < line.Length && char.IsWhiteSpace(line[next]))
-    {
-      next++;
-    }
+    int next = SkipSpace(line, end + 1, 1);
     if (next < line.Length && line[next] == '{')
     {
       int braceEnd = Brackets.FindClose(line, next);
@@ -623,16 +534,8 @@ internal static class ExprUtil
       }
       end = braceEnd;
     }
-    int before = newIndex - 1;
-    while (before >= 0 && char.IsWhiteSpace(line[before]))
-    {
-      before--;
-    }
-    int after = end + 1;
-    while (after < line.Length && char.IsWhiteSpace(line[after]))
-    {
-      after++;
-    }
+    int before = SkipSpace(line, newIndex - 1, -1);
+    int after = SkipSpace(line, end + 1, 1);
     if (before >= 0 && line[before] == '(' && after < line.Length && line[after] == ')' && Brackets.FindClose(line, before) == after)
     {
       // Already "(new T(...))": the chain follows the closing parenthesis.
@@ -656,11 +559,6 @@ internal static class ExprUtil
     return true;
   }
 
-  /// <summary>
-  /// True for a local variable declaration: "T x;", "T x = ...", "var x = ...", with modifiers
-  /// such as const. Tuple declarations ("(int a, int b) = ...", "var (a, b) = ...",
-  /// "(int, string) x = ...") are declarations too and set isTuple.
-  /// </summary>
   public static bool IsLocalDeclaration(string line, out bool isTuple)
   {
     isTuple = false;
@@ -775,10 +673,7 @@ internal static class ExprUtil
     {
       return false;
     }
-    while (i < text.Length && char.IsWhiteSpace(text[i]))
-    {
-      i++;
-    }
+    i = SkipSpace(text, i, 1);
     return IsDeclaratorStart(text, i);
   }
 
@@ -793,10 +688,7 @@ internal static class ExprUtil
     {
       return false;
     }
-    while (i < text.Length && char.IsWhiteSpace(text[i]))
-    {
-      i++;
-    }
+    i = SkipSpace(text, i, 1);
     if (i >= text.Length)
     {
       return true;

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
-/// <summary>
-/// Converts lambdas, anonymous methods, delegate creations and LINQ calls to C++ lambdas and
-/// standard algorithms.
-/// </summary>
 internal sealed class ExpressionConverter
 {
   private static readonly HashSet<string> linqOnlyMethods = new HashSet<string>
@@ -24,12 +20,6 @@ internal sealed class ExpressionConverter
   {
   }
 
-  /// <summary>
-  /// Turns each lambda into a C++ lambda: "x =&gt; x * 2" becomes "[&amp;](auto x) { return x * 2; }",
-  /// typed parameters keep their (converted) types, and a block body keeps its braces, which may
-  /// follow on later lines. Lambdas capture by reference inside method bodies and nothing
-  /// elsewhere. LINQ calls that take the converted lambdas are then converted too (see ConvertLinq).
-  /// </summary>
   public void ConvertLambdas(ref string line, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
     if (StringUtil.IndexOfCode(line, "=>", 0, true) == -1 || IsSwitchExpression(line))
@@ -49,11 +39,7 @@ internal sealed class ExpressionConverter
       {
         continue;
       }
-      int bodyStart = arrow + 2;
-      while (bodyStart < line.Length && line[bodyStart] == ' ')
-      {
-        bodyStart++;
-      }
+      int bodyStart = ExprUtil.SkipSpaces(line, arrow + 2);
       // "x =>" at the end of a line with its expression on the next line: the line is joined.
       if (bodyStart >= line.Length && lines != null && index + 1 < lines.Count && !lines[index + 1].Trim().StartsWith("{") && lines[index + 1].Trim().Length > 0)
       {
@@ -85,11 +71,6 @@ internal sealed class ExpressionConverter
     }
   }
 
-  /// <summary>
-  /// Converts LINQ calls on collections to standard algorithms where one exists: Any, All, Count,
-  /// First, Last, Sum, Max, Min, ToList and ToArray. Query expressions and the other operators
-  /// (Where, Select, OrderBy, ...) have no such form and get the NoLinqEquivalent note.
-  /// </summary>
   public void ConvertLinq(ref string line, List<string> lines, int index, MainPass state)
   {
     if (Regex.IsMatch(line, @"(^|[=(,]|\breturn)\s*from\s+\w+(\s+\w+)?\s+in\s+"))
@@ -100,22 +81,13 @@ internal sealed class ExpressionConverter
     ConvertLinqCalls(ref line, state);
   }
 
-  /// <summary>
-  /// Anonymous methods become lambdas ("delegate (int x) {" gives "[&amp;](int x) {"); a delegate
-  /// created from a method ("new Func&lt;int&gt;(Compute)") or a method group assigned to a delegate
-  /// variable becomes a lambda that forwards its arguments; "d.Invoke(...)" becomes "d(...)".
-  /// </summary>
   public void ConvertDelegates(ref string line, bool isDeclaration, MainPass state, List<string> lines, int index)
   {
     string capture = state != null && state.InMethodBody ? "[&]" : "[]";
     int delegateIndex = -1;
     while ((delegateIndex = StringUtil.IndexOfWord(line, "delegate", delegateIndex + 1, true)) > -1)
     {
-      int next = delegateIndex + "delegate".Length;
-      while (next < line.Length && line[next] == ' ')
-      {
-        next++;
-      }
+      int next = ExprUtil.SkipSpaces(line, delegateIndex + "delegate".Length);
       if (next < line.Length && line[next] == '(')
       {
         int close = Brackets.FindClose(line, next);
@@ -256,10 +228,6 @@ internal sealed class ExpressionConverter
     return string.Join(", ", converted);
   }
 
-  /// <summary>
-  /// The end of an expression body: the ',' or ';' at its level, or the bracket that closes the
-  /// argument list the lambda is in.
-  /// </summary>
   private static int FindExpressionEnd(string line, int start)
   {
     bool[] mask = StringUtil.CodeMask(line);
@@ -386,10 +354,6 @@ internal sealed class ExpressionConverter
     }
   }
 
-  /// <summary>
-  /// "new D(Method)" for a delegate type D becomes a forwarding lambda; "new D(lambda)" becomes
-  /// the lambda itself.
-  /// </summary>
   private static void ConvertDelegateCreations(ref string line, string capture)
   {
     int newIndex = -1;
@@ -434,9 +398,6 @@ internal sealed class ExpressionConverter
     return typeName.Length > 0 && (typeName == "std::function" || TypeMapper.IsDelegateType(typeName, GenericArgs.Count(typeArguments)));
   }
 
-  /// <summary>
-  /// A method name (possibly qualified) rather than a variable, a literal or null.
-  /// </summary>
   private static bool IsMethodName(string text)
   {
     if (!Regex.IsMatch(text, @"^[A-Za-z_][\w]*((\.|::)[A-Za-z_]\w*)*$") || text == "null" || text == CppKeywords.NullLiteral || text == "true" || text == "false")
@@ -448,6 +409,6 @@ internal sealed class ExpressionConverter
 
   private static string Forward(string capture, string method)
   {
-    return (capture == "[]" ? "[]" : "[&]") + "(auto&&... args) { return " + method + "(args...); }";
+    return capture + "(auto&&... args) { return " + method + "(args...); }";
   }
 }

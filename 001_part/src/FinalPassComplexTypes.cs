@@ -1,9 +1,5 @@
 internal static class FinalPassComplexTypes
 {
-	/// <summary>
-	/// Repairs scope qualifiers that joined conversions leave: "::::" and ".::"/"->::" become
-	/// "::", and a C# "global::" prefix becomes "::". Literals and comments are left alone.
-	/// </summary>
 	public static void FixLineForDoubleColon(ref string line)
 	{
 		if (line.IndexOf("::") == -1)

@@ -1,13 +1,5 @@
-using System;
-
 internal static class FinalPassDeclarations
 {
-	/// <summary>
-	/// False when "static" and "partial" must go: on a type declaration ("static class X",
-	/// "partial struct Y", which C++ has no such modifiers for) and on an out-of-class member
-	/// definition ("static void X::F()", where C++ forbids static). Everywhere else (static
-	/// members in a class, static locals) the modifiers stay.
-	/// </summary>
 	public static bool KeepsModifiers(string line)
 	{
 		if (StringUtil.IndexOfWord(line, Keywords.Static, 0, true) == -1 && StringUtil.IndexOfWord(line, Constants.Partial, 0, true) == -1)

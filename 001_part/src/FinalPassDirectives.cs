@@ -6,15 +6,6 @@ internal static class FinalPassDirectives
 {
 	private static readonly Regex commentedUsing = new Regex("^//\\s*using\\s+(namespace\\s+)?System\\b[A-Za-z0-9_.:]*\\s*;\\s*$");
 
-	/// <summary>
-	/// Preprocessor lines: "#region x" and "#endregion" become "#pragma region x" and
-	/// "#pragma endregion"; a C# "#pragma warning" (its numbers are C# warning numbers) is
-	/// commented out. Every directive line is done here (skip). A template line that kept a C#
-	/// "where" clause gets the C++ form of its constraints: a requires-clause, given back in
-	/// classConstraint to follow the line, with Options.Cpp.UseConcepts, or else an enable_if
-	/// template parameter. An enum header that ends in ':' sets enumSwitch, so the next line
-	/// (the underlying type) joins it.
-	/// </summary>
 	public static void FixRegionAndPragmaStatements(ref string line, out string classConstraint, out bool skip, out bool enumSwitch)
 	{
 		classConstraint = "";
@@ -121,11 +112,6 @@ internal static class FinalPassDirectives
 		}
 	}
 
-	/// <summary>
-	/// For a comment line: true when the line is to be dropped. That is a note line that repeats
-	/// the line before it, and a commented-out C# using directive of a System namespace, which has
-	/// no meaning in C++.
-	/// </summary>
 	public static bool FixCommentAndUsingStatements(List<string> lines, string line, int index)
 	{
 		string code = line.Trim();

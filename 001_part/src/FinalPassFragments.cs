@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
@@ -7,10 +6,6 @@ internal static class FinalPassFragments
 	private static readonly Regex typedefLine = new Regex("^(\\s*)typedef\\s+(.+?)\\s+([A-Za-z_][A-Za-z0-9_]*)\\s*;(.*)$");
 	private static readonly Regex delegateDeclaration = new Regex("^(\\s*)delegate\\s+(.+?)\\s+([A-Za-z_][A-Za-z0-9_]*)\\s*\\((.*)\\)\\s*;\\s*$");
 
-	/// <summary>
-	/// Spellings that follow Options.Output: "typedef A B;" becomes "using B = A;" with
-	/// PreferUsingAliases, and "push_back(" becomes "emplace_back(" with PreferEmplaceBack.
-	/// </summary>
 	public static void FixFragmentsByPreference(ref string line, List<string> lines, int index)
 	{
 		if (Options.Output.PreferUsingAliases && StringUtil.StartsWithToken(line, 0, "typedef", true, true) && line.IndexOf('(') == -1)
@@ -28,14 +23,10 @@ internal static class FinalPassFragments
 		}
 	}
 
-	/// <summary>
-	/// A C# "event" modifier left on a member declaration is dropped, and the member gets the
-	/// note that the event could not be converted.
-	/// </summary>
 	public static void FixEventFragments(ref string line, List<string> lines, int index)
 	{
 		int at = StringUtil.IndexOfWord(line, "event", 0, true);
-		if (at == -1 || StringUtil.IndexOfCode(line.Substring(0, at), '(', 0) > -1 || StringUtil.IndexOfCode(line.Substring(0, at), '=', 0) > -1 || StringUtil.CharAfter(line, at + 5) == '(' || StringUtil.CharAfter(line, at + 5) == ';' || StringUtil.CharAfter(line, at + 5) == '=')
+		if (at == -1 || StringUtil.IndexOfCode(line.Substring(0, at), '(', 0) > -1 || StringUtil.IndexOfCode(line.Substring(0, at), '=', 0) > -1 || "(;=".IndexOf(StringUtil.CharAfter(line, at + 5)) > -1)
 		{
 			return;
 		}
@@ -48,11 +39,6 @@ internal static class FinalPassFragments
 		Notes.Add(NoteKind.EventCannotBeConvertedToCPlus);
 	}
 
-	/// <summary>
-	/// C# delegate fragments: a delegate type declaration "delegate R Name(P);" becomes
-	/// "using Name = std::function&lt;R(P)&gt;;", and an anonymous method "delegate (P) {" (or
-	/// "delegate {") becomes the lambda "[&amp;](P) {".
-	/// </summary>
 	public static void FixDelegateFragments(ref string line, List<string> lines, int index)
 	{
 		int at = StringUtil.IndexOfWord(line, "delegate", 0, true);
@@ -90,12 +76,6 @@ internal static class FinalPassFragments
 		}
 	}
 
-	/// <summary>
-	/// A C# lambda left in the line ("x =&gt; x * 2", "(a, b) =&gt; a + b", "() =&gt; { ...") becomes
-	/// a C++ lambda capturing by reference: "[&amp;](x) { return x * 2; }", or "[&amp;](a, b) {"
-	/// when the body is a block. Untyped parameters get "auto" later
-	/// (Options.Formatting.FixLambdaParameterTypes).
-	/// </summary>
 	public static void FixLambdaExpressions(ref string line, List<string> lines, int index)
 	{
 		int arrow;
@@ -152,10 +132,6 @@ internal static class FinalPassFragments
 		}
 	}
 
-	/// <summary>
-	/// The end of the expression that starts at start: the first ',', ')', ']', '}' or ';' in
-	/// code at its own nesting level, or the end of the line.
-	/// </summary>
 	private static int ExpressionEnd(string line, int start)
 	{
 		bool[] mask = StringUtil.CodeMask(line);

@@ -5,11 +5,6 @@ internal static class FinalPassMethodAndVariableFragments
 	// C# modifiers with no C++ spelling: they are dropped from declarations.
 	private static readonly string[] droppedModifiers = { "sealed ", "unsafe ", "internal ", "async ", "params ", "scoped " };
 
-	/// <summary>
-	/// Drops C# fragments left on method and variable declarations: the modifiers above, and the
-	/// "this" that marks the first parameter of an extension method ("(this Foo x" becomes
-	/// "(Foo x").
-	/// </summary>
 	public static void FixMethodAndVariableFragments(ref string line)
 	{
 		foreach (string modifier in droppedModifiers)

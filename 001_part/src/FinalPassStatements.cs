@@ -4,12 +4,6 @@ using System.Text;
 
 internal static class FinalPassStatements
 {
-	/// <summary>
-	/// A static data member with an initializer inside a class ("static const std::wstring Name =
-	/// L"x";" or "static int count = 0;") is only valid C++ as an inline variable. The line is
-	/// rewritten as "inline static ..." and inserted after index (with its end comment) to be
-	/// finished in turn; true tells the caller to drop the current line.
-	/// </summary>
 	public static bool FixConstAndReadOnlyVariables(string line, List<string> lines, ref int index, string comment)
 	{
 		string code = line.Trim();
@@ -27,9 +21,6 @@ internal static class FinalPassStatements
 		return true;
 	}
 
-	/// <summary>
-	/// True when the nearest enclosing block of the line is the body of a class, struct or union.
-	/// </summary>
 	private static bool IsClassScope(List<string> lines, int index, int indent)
 	{
 		bool sawBrace = false;
@@ -55,10 +46,6 @@ internal static class FinalPassStatements
 		return false;
 	}
 
-	/// <summary>
-	/// A C# "readonly" left on a declaration becomes "const", and so does "ref readonly"; next to
-	/// an existing const it is dropped.
-	/// </summary>
 	public static void FixReadonlyDeclarations(ref string line)
 	{
 		int index = StringUtil.IndexOfWord(line, "readonly", 0, true);
@@ -84,10 +71,6 @@ internal static class FinalPassStatements
 		}
 	}
 
-	/// <summary>
-	/// Digit separators of numeric literals: each separator character inside a number in code
-	/// ("1_000_000") becomes the C++ separator ("1'000'000").
-	/// </summary>
 	public static void FixDigitSeparators(ref string line, char separator, char replacement)
 	{
 		if (line.IndexOf(separator) == -1)

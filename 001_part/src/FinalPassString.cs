@@ -4,11 +4,6 @@ internal static class FinalPassString
 {
 	private static readonly Regex endTest = new Regex("^\\s*(==|!=|>=|<=|>|<)\\s*(-1|0)(?![0-9A-Za-z_.])");
 
-	/// <summary>
-	/// A C# IndexOf test that became a string find ("s.find(x) == -1") compares against npos, the
-	/// end-of-string position of std::basic_string: "== -1" and "&lt; 0" become "== npos", and
-	/// "!= -1", "&gt; -1" and "&gt;= 0" become "!= npos".
-	/// </summary>
 	public static void FixIsEndEquality(ref string line)
 	{
 		if (line.IndexOf("find") == -1)

@@ -4,11 +4,6 @@ internal static class FormattingHelper
 {
 	private static readonly Regex memberPointerHandler = new Regex("(\\+=|-=)\\s*(&\\s*[A-Za-z_][A-Za-z0-9_]*(?:::[A-Za-z_][A-Za-z0-9_]*)+)\\s*;");
 
-	/// <summary>
-	/// An event subscription whose handler is a member function pointer ("e += &amp;C::OnX;")
-	/// cannot be called without an object, so the handler is bound to this:
-	/// "e += std::bind_front(&amp;C::OnX, this);".
-	/// </summary>
 	public static void FixEventRegistration(ref string line)
 	{
 		if (line.IndexOf('&') == -1 || (line.IndexOf("+=") == -1 && line.IndexOf("-=") == -1))

@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Reads type argument lists, given with or without their angle brackets: "<int, List<string>>"
-/// and "int, List<string>" both hold two arguments.
-/// </summary>
 internal static class GenericArgs
 {
   public static List<string> Split(string typeArguments)
@@ -30,27 +26,18 @@ internal static class GenericArgs
     return Split(typeArguments).Count;
   }
 
-  /// <summary>
-  /// The argument at the index, or "" when there is none.
-  /// </summary>
   public static string GetArgument(string typeArguments, int index)
   {
     List<string> arguments = Split(typeArguments);
     return index >= 0 && index < arguments.Count ? arguments[index] : "";
   }
 
-  /// <summary>
-  /// The one argument of a single-argument list such as "<T>", or "" when there is not exactly one.
-  /// </summary>
   public static string GetSingleArgument(string typeArguments)
   {
     List<string> arguments = Split(typeArguments);
     return arguments.Count == 1 ? arguments[0] : "";
   }
 
-  /// <summary>
-  /// The argument list in angle brackets, such as "<K, V>", or "" for no arguments.
-  /// </summary>
   public static string Join(List<string> arguments)
   {
     if (arguments == null || arguments.Count == 0)

@@ -4,11 +4,6 @@ using System.Text;
 
 internal static class GenericFixer
 {
-  /// <summary>
-  /// Joins a generic type whose argument list runs on over the next lines, as in
-  /// "Dictionary&lt;string," followed by "List&lt;int&gt;&gt; map;", into the current line. The joined
-  /// lines are marked "ignore". At most five lines are joined.
-  /// </summary>
   public static void JoinSplitGenerics(ref string line, List<string> lines, int index)
   {
     if (lines == null || !HasOpenTypeArguments(line))
@@ -36,10 +31,6 @@ internal static class GenericFixer
     }
   }
 
-  /// <summary>
-  /// Tidies type argument lists: no space before '&lt;' or inside the brackets, one space after each
-  /// comma, and "&gt; &gt;" closed up. "List &lt; int &gt;" becomes "List&lt;int&gt;".
-  /// </summary>
   public static void NormalizeGenerics(ref string line)
   {
     if (line.IndexOf('<') == -1)
@@ -73,8 +64,7 @@ internal static class GenericFixer
       {
         arguments.Add(argument.Trim());
       }
-      string normalized = "<" + string.Join(", ", arguments) + ">";
-      string inner = normalized.Substring(1, normalized.Length - 2);
+      string inner = string.Join(", ", arguments);
       while (inner.Contains("> >"))
       {
         inner = inner.Replace("> >", ">>");
@@ -89,10 +79,6 @@ internal static class GenericFixer
     line = result.ToString();
   }
 
-  /// <summary>
-  /// True when the line ends inside a type argument list: an identifier followed by '&lt;' whose
-  /// rest holds only type text and ends with ',' or '&lt;'.
-  /// </summary>
   private static bool HasOpenTypeArguments(string line)
   {
     string text = line.TrimEnd();

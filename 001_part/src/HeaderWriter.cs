@@ -2,12 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-/// <summary>
-/// The text around the converted code of one file: the include lines of the header, the include
-/// lines of the definitions file, and the namespace declarations that let the header's using
-/// directives compile. Track and RegisterTypeUsage record what the converted lines use; each Get
-/// method hands out and clears its part, at the end of the file.
-/// </summary>
 internal static class HeaderWriter
 {
   private static readonly IncludeTracker registered = new IncludeTracker();
@@ -16,11 +10,6 @@ internal static class HeaderWriter
   private static readonly SortedSet<string> usedNamespaces = new SortedSet<string>(System.StringComparer.Ordinal);
   private static List<string> declaredTypes = new List<string>();
 
-  /// <summary>
-  /// Records what a converted line declares and uses: the namespace of a using directive, and the
-  /// project types named in a declaration, for the header or, for a line written to the
-  /// definitions, for the definitions file.
-  /// </summary>
   public static void Track(string line, bool splitDefinitions, bool toDefinitions, List<string> declaredTypeNames, bool isMethodHeader)
   {
     if (declaredTypeNames != null)
@@ -37,8 +26,7 @@ internal static class HeaderWriter
       }
       return;
     }
-    // Method bodies written to the definitions file need their types only there. Headers of
-    // methods and everything else in the header need them in the header.
+    // Method bodies written to the definitions file need their types only there.
     var target = splitDefinitions && toDefinitions && !isMethodHeader ? bodyTypes : headerTypes;
     foreach (var name in TypeNamesIn(code))
     {
@@ -49,9 +37,6 @@ internal static class HeaderWriter
     }
   }
 
-  /// <summary>
-  /// Records a type created with new: a standard type by its header, a project type by name.
-  /// </summary>
   public static void RegisterTypeUsage(string cppType, int typeArgumentCount)
   {
     string name = (cppType ?? "").Trim().TrimEnd('*', '&', ' ');
@@ -106,28 +91,32 @@ internal static class HeaderWriter
     }
   }
 
-  private static bool IsDeclaredHere(string name)
+  // The quoted headers of the types not declared in this file.
+  private static IEnumerable<string> ProjectIncludes(IEnumerable<string> types, string ownHeader)
   {
-    string simple = name.Substring(name.LastIndexOf('.') + 1);
-    return declaredTypes.Any(t => t == name || t == simple || t.EndsWith("." + simple));
+    foreach (var type in types)
+    {
+      string simple = type.Substring(type.LastIndexOf('.') + 1);
+      if (!declaredTypes.Any(t => t == type || t == simple || t.EndsWith("." + simple)) && simple + ".h" != ownHeader)
+      {
+        yield return "\"" + simple + ".h\"";
+      }
+    }
   }
 
-  private static string HeaderOf(string typeName)
+  private static string Finish(StringBuilder text)
   {
-    return typeName.Substring(typeName.LastIndexOf('.') + 1) + ".h";
+    return text.Length > 0 ? text.ToString() + "\r\n" : "";
   }
 
-  /// <summary>
-  /// The include lines of the header: the standard headers recorded by the include tracker and by
-  /// RegisterTypeUsage, the headers of the project types the file uses, and the source of the
-  /// required helper classes.
-  /// </summary>
   public static string GetIncludes(string headerFileName, IncludeTracker includes, bool needsHelpers, bool splitDefinitions)
   {
     var standard = new SortedSet<string>(System.StringComparer.Ordinal);
+    var local = new SortedSet<string>(System.StringComparer.Ordinal);
     if (includes != null)
     {
       standard.UnionWith(includes.Headers.Where(h => h.StartsWith("<")));
+      local.UnionWith(includes.Headers.Where(h => h.StartsWith("\"")));
     }
     standard.UnionWith(registered.Headers);
     if (needsHelpers)
@@ -140,30 +129,15 @@ internal static class HeaderWriter
       standard.UnionWith(HelperClasses.GetHeaders(helper));
     }
     string ownHeader = System.IO.Path.GetFileName(headerFileName ?? "");
-    var local = new SortedSet<string>(System.StringComparer.Ordinal);
-    if (includes != null)
-    {
-      local.UnionWith(includes.Headers.Where(h => h.StartsWith("\"")));
-    }
     var types = new List<string>(headerTypes);
     if (!splitDefinitions)
     {
       types.AddRange(bodyTypes);
       bodyTypes.Clear();
     }
-    foreach (var type in types)
-    {
-      if (!IsDeclaredHere(type) && HeaderOf(type) != ownHeader)
-      {
-        local.Add("\"" + HeaderOf(type) + "\"");
-      }
-    }
+    local.UnionWith(ProjectIncludes(types, ownHeader));
     var text = new StringBuilder();
-    foreach (var header in standard)
-    {
-      text.Append("#include " + header + "\r\n");
-    }
-    foreach (var header in local)
+    foreach (var header in standard.Concat(local))
     {
       text.Append("#include " + header + "\r\n");
     }
@@ -174,15 +148,9 @@ internal static class HeaderWriter
     registered.Clear();
     headerTypes.Clear();
     HelperRegistry.Clear();
-    return text.Length > 0 ? text.ToString() + "\r\n" : "";
+    return Finish(text);
   }
 
-  /// <summary>
-  /// Empty declarations of the namespaces named by the file's using directives. A using directive
-  /// compiles only when its namespace is declared before it, and the namespace may be declared by
-  /// a header that is not included, or later in this file. The definitions file includes the
-  /// header, so it gets them too in split mode.
-  /// </summary>
   public static string GetUsingNamespace(bool splitDefinitions)
   {
     var text = new StringBuilder();
@@ -195,13 +163,9 @@ internal static class HeaderWriter
     {
       bodyTypes.Clear();
     }
-    return text.Length > 0 ? text.ToString() + "\r\n" : "";
+    return Finish(text);
   }
 
-  /// <summary>
-  /// The include lines of the definitions file: its own header, then the headers of the project
-  /// types used only in the method bodies.
-  /// </summary>
   public static string GetDefinitionInclude(string headerFileName)
   {
     string ownHeader = System.IO.Path.GetFileName(headerFileName ?? "");
@@ -210,14 +174,11 @@ internal static class HeaderWriter
     {
       text.Append("#include \"" + ownHeader + "\"\r\n");
     }
-    foreach (var type in bodyTypes)
+    foreach (var header in ProjectIncludes(bodyTypes, ownHeader))
     {
-      if (!IsDeclaredHere(type) && HeaderOf(type) != ownHeader)
-      {
-        text.Append("#include \"" + HeaderOf(type) + "\"\r\n");
-      }
+      text.Append("#include " + header + "\r\n");
     }
     bodyTypes.Clear();
-    return text.Length > 0 ? text.ToString() + "\r\n" : "";
+    return Finish(text);
   }
 }

@@ -1,8 +1,3 @@
-/// <summary>
-/// The C++ source of the helper classes that converted code can need. HeaderWriter writes the
-/// source of each helper registered with HelperRegistry into the header, under an include guard so
-/// that several converted headers can carry it together.
-/// </summary>
 internal static class HelperClasses
 {
   public const string EventSimulationClassName = "EventSimulation";
@@ -51,9 +46,6 @@ internal static class HelperClasses
     }
   }
 
-  /// <summary>
-  /// The standard headers the source of a helper needs.
-  /// </summary>
   public static string[] GetHeaders(HelperKind kind)
   {
     switch (kind)

@@ -5,9 +5,6 @@ internal static class Identifiers
     return StringUtil.IsIdentifierChar(c) || c == '@';
   }
 
-  /// <summary>
-  /// The identifier at or after start (leading whitespace skipped), or "".
-  /// </summary>
   public static string FirstIdentifier(string text, int start)
   {
     int i = SkipWhitespace(text, start);
@@ -19,10 +16,6 @@ internal static class Identifiers
     return text.Substring(i, end - i);
   }
 
-  /// <summary>
-  /// The (possibly qualified) name at or after start, such as "System.Text.StringBuilder" or
-  /// "std::vector"; leading whitespace is skipped, and generic arguments are not included.
-  /// </summary>
   public static string FirstWord(string text, int start)
   {
     int i = SkipWhitespace(text, start);
@@ -49,10 +42,6 @@ internal static class Identifiers
     return text.Substring(i, end - i);
   }
 
-  /// <summary>
-  /// The (possibly dotted) name that ends at endIndex, or at the end of the text when endIndex is
-  /// -1; trailing whitespace is skipped. "IFoo.Bar" in "int IFoo.Bar" is one name.
-  /// </summary>
   public static string LastIdentifier(string text, int endIndex)
   {
     int end = endIndex < 0 || endIndex >= text.Length ? text.Length - 1 : endIndex;
@@ -84,10 +73,6 @@ internal static class Identifiers
     return text.Substring(start, end + 1 - start);
   }
 
-  /// <summary>
-  /// The last segment of a qualified name ending at endIndex (-1 for the end): "Bar" for
-  /// "IFoo.Bar" or "ns::Bar".
-  /// </summary>
   public static string LastSegment(string name, int endIndex)
   {
     string qualified = LastIdentifier(name, endIndex);
@@ -100,10 +85,6 @@ internal static class Identifiers
     return dot > -1 ? qualified.Substring(dot + 1) : qualified;
   }
 
-  /// <summary>
-  /// True for a plain or dotted name such as "x", "this.x" or "a.b.c", with no call, index or
-  /// operator in it.
-  /// </summary>
   public static bool IsSimpleName(string text)
   {
     string trimmed = text.Trim();

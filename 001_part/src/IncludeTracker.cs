@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Records the standard headers that the converted code of one file needs. The header text is
-/// produced from it by HeaderWriter.GetIncludes.
-/// </summary>
 internal sealed class IncludeTracker
 {
   // Each entry maps a C++ name found in converted code to the standard header that declares it.
@@ -47,6 +43,9 @@ internal sealed class IncludeTracker
     { "std::wcerr", "<iostream>" },
     { "std::cout", "<iostream>" },
     { "std::endl", "<iostream>" },
+    { "std::wstring_convert", "<locale>" },
+    { "std::codecvt_utf8", "<codecvt>" },
+    { "std::codecvt_utf8_utf16", "<codecvt>" },
     { "std::wstringstream", "<sstream>" },
     { "std::wostringstream", "<sstream>" },
     { "std::stringstream", "<sstream>" },
@@ -127,9 +126,6 @@ internal sealed class IncludeTracker
 
   private SortedSet<string> headers = new SortedSet<string>(System.StringComparer.Ordinal);
 
-  /// <summary>
-  /// The recorded headers in their include form, for example "&lt;vector&gt;" or "\"Foo.h\"".
-  /// </summary>
   public IEnumerable<string> Headers
   {
     get
@@ -138,9 +134,6 @@ internal sealed class IncludeTracker
     }
   }
 
-  /// <summary>
-  /// Records a header by its include form. A bare name gets angle brackets.
-  /// </summary>
   public void Add(string header)
   {
     if (string.IsNullOrEmpty(header))
@@ -180,10 +173,6 @@ internal sealed class IncludeTracker
     Add("<type_traits>");
   }
 
-  /// <summary>
-  /// Records the header of every standard name used in a converted line. Text inside string and
-  /// character literals and after a line comment is not looked at.
-  /// </summary>
   public void Scan(string line)
   {
     if (string.IsNullOrEmpty(line))
@@ -214,9 +203,6 @@ internal sealed class IncludeTracker
     }
   }
 
-  /// <summary>
-  /// Blanks the contents of string and character literals and drops a trailing line comment.
-  /// </summary>
   internal static string CodeOnly(string line)
   {
     var result = new System.Text.StringBuilder(line.Length);

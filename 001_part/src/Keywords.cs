@@ -1,7 +1,3 @@
-/// <summary>
-/// Keyword spellings the main pass matches and emits. Each is spelled the same in C# and C++
-/// except foreach, which is matched in the C# source and rewritten to For.
-/// </summary>
 internal static class Keywords
 {
   public const string Base = "base";

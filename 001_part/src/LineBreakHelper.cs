@@ -6,10 +6,6 @@ internal static class LineBreakHelper
 	private static readonly Regex rawLiteral = new Regex("R\"([^ ()\\\\\\r\\n]{0,16})\\((.*?)\\)\\1\"", RegexOptions.Singleline);
 	private static readonly Regex blankRun = new Regex("\\r\\n(?:[ \\t]*\\r\\n){2,}");
 
-	/// <summary>
-	/// Any run of two or more blank lines becomes one blank line (a double line break). The text
-	/// of raw string literals, which may span lines, is kept as it is.
-	/// </summary>
 	public static void SequenceLineBreaksToDouble(ref string text)
 	{
 		var result = new StringBuilder(text.Length);

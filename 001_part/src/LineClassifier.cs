@@ -683,16 +683,18 @@ internal static class LineClassifier
   }
 
   /// <summary>
-  /// An "is" pattern made of a type name alone, such as "is Circle" or "is List&lt;int&gt;".
+  /// An "is" pattern of the C# 9 forms that ConvertIsOperator leaves as they are (no C++ test):
+  /// a parenthesized or combined pattern ("(A or B)"), a property or list pattern, "var x". A type
+  /// name alone ("is Circle", "is List&lt;int&gt;") is not one: it becomes a cast test.
   /// </summary>
   public static bool IsTypePattern(string pattern)
   {
     string text = pattern.Trim();
-    if (text.Length == 0 || !(char.IsLetter(text[0]) || text[0] == '_') || text == "null" || text == Keywords.Nullptr || text == "true" || text == "false" || text == "not")
+    if (text.Length == 0 || text == "null" || text == Keywords.Nullptr)
     {
       return false;
     }
-    return DeclarationConverter.ScanType(text, 0) == text.Length;
+    return text == "var" || text == "_" || "({[<>".IndexOf(text[0]) > -1 || StringUtil.IndexOfWord(text, "or", 0, true) > -1 || StringUtil.IndexOfWord(text, "and", 0, true) > -1;
   }
 
   /// <summary>

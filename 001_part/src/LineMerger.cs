@@ -1,12 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 
-/// <summary>
-/// Brings C# code into the one-construct-a-line shape the main pass converts. Prepare joins a
-/// statement or header that goes on over several lines into the current line, and spreads a
-/// member that holds its body on one line (an expression body "=&gt; x;" or braces "{ return x; }")
-/// over inserted lines. TryAppend then drops the line that such a spreading left empty.
-/// </summary>
 internal static class LineMerger
 {
   private static readonly string[] AccessorWords = { "get", "set", "init", "add", "remove" };
@@ -85,10 +79,6 @@ internal static class LineMerger
     }
   }
 
-  /// <summary>
-  /// True when the line was left empty by Prepare because its content moved to inserted lines; the
-  /// line is then not appended.
-  /// </summary>
   public static bool TryAppend(ref string line, MainPass state, bool splitDefinitions)
   {
     bool consumed = lineConsumed && line.Trim().Length == 0;
@@ -96,12 +86,6 @@ internal static class LineMerger
     return consumed;
   }
 
-  /// <summary>
-  /// Joins following lines while parentheses are open, while the line ends with a binary operator
-  /// or comma, or while the next line starts with one or with member access. At class level a
-  /// constructor initializer (": base(x)") or where clause on the next line is joined too. Joined
-  /// lines are marked "ignore"; their trailing comments are dropped.
-  /// </summary>
   private static void JoinContinuations(ref string line, List<string> lines, int index, MainPass state)
   {
     if (lines == null || index < 0)
@@ -173,9 +157,6 @@ internal static class LineMerger
     return false;
   }
 
-  /// <summary>
-  /// The first assignment '=', "=&gt;" and '{' outside parentheses and brackets, or -1 each.
-  /// </summary>
   private static void FindTopLevel(string text, out int equalsIndex, out int arrowIndex, out int braceIndex)
   {
     equalsIndex = -1;
@@ -244,10 +225,6 @@ internal static class LineMerger
     return depth;
   }
 
-  /// <summary>
-  /// "get => x;" gives "get" and "=> x;", "private set { x = value; }" gives "private set" and
-  /// "{ x = value; }".
-  /// </summary>
   private static bool IsAccessorWithBody(string text, out string header, out string body)
   {
     header = "";
@@ -272,10 +249,6 @@ internal static class LineMerger
     return true;
   }
 
-  /// <summary>
-  /// Spreads "=&gt; expr;" or "{ ... }" into brace-delimited lines at indent. An expression body
-  /// returns its value unless returnsNothing.
-  /// </summary>
   private static List<string> SpreadBody(string body, string indent, bool returnsNothing)
   {
     string text = body.Trim();
@@ -288,10 +261,6 @@ internal static class LineMerger
     return SplitBraces(text.TrimEnd(';').TrimEnd(), indent);
   }
 
-  /// <summary>
-  /// Puts each brace and each statement of a "{ ... }" text on its own line, indented by depth.
-  /// Braces inside parentheses (lambda bodies in arguments) stay with their statement.
-  /// </summary>
   private static List<string> SplitBraces(string block, string indent)
   {
     var result = new List<string>();
@@ -372,9 +341,6 @@ internal static class LineMerger
     }
   }
 
-  /// <summary>
-  /// A void method, constructor, destructor or setter returns nothing from its expression body.
-  /// </summary>
   private static bool ReturnsNothing(string header)
   {
     int open = LineClassifier.GetParameterStart(header);
@@ -389,10 +355,6 @@ internal static class LineMerger
     return Identifiers.IsSimpleName(remainder);
   }
 
-  /// <summary>
-  /// A type or namespace header; isEventOrDelegate for the lines left entirely to their own
-  /// converters (events, delegates, records).
-  /// </summary>
   private static bool IsTypeOrEventHeader(string text, out bool isEventOrDelegate)
   {
     LineClassifier.GetModifiers(text, out int rest);

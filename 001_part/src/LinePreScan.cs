@@ -1,11 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Looks over a whole file before the main pass and records the types it declares, by name and by
-/// kind, so that a type used before its declaration is already known as a reference type (class,
-/// interface, record, delegate) or a value type (struct, enum). Headers met during the pass are
-/// recorded again through Register.
-/// </summary>
 internal static class LinePreScan
 {
   private static readonly string[] TypeKeywords = { "class", "struct", "interface", "enum", "record", "delegate" };
@@ -41,10 +35,6 @@ internal static class LinePreScan
     }
   }
 
-  /// <summary>
-  /// Records a declared type. The keyword is the one that declared it ("class", "struct", ...);
-  /// the name is recorded alone and, inside a type, also qualified with the outer type's name.
-  /// </summary>
   public static void Register(string name, string keyword, string outerName)
   {
     if (name.Length == 0 || System.Array.IndexOf(TypeKeywords, keyword) == -1)
@@ -58,16 +48,8 @@ internal static class LinePreScan
     }
   }
 
-  /// <summary>
-  /// The declaring keyword of a type of this file, or "" when the file declares no such type.
-  /// </summary>
   public static string GetDeclaredKind(string name)
   {
     return declaredTypes.TryGetValue(name, out string keyword) ? keyword : "";
-  }
-
-  public static bool IsDeclaredInterface(string name)
-  {
-    return GetDeclaredKind(name) == "interface";
   }
 }

@@ -1,15 +1,9 @@
-using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 internal static class LocalTypeQualifier
 {
-  /// <summary>
-  /// Qualifies uses of the types nested in the current type with the local type prefix (for
-  /// example "Inner" becomes "Outer::Inner"), so that they still name the type in member bodies
-  /// written outside the class. Names already qualified, member names and text in literals are
-  /// left alone.
-  /// </summary>
   public static void Apply(ref string line, string localTypePrefix)
   {
     IReadOnlyList<string> nestedTypes = ClassContext.Current.NestedTypes;
@@ -38,24 +32,12 @@ internal static class LocalTypeQualifier
       bool qualified = start > 0 && (line[start - 1] == '.' || line[start - 1] == ':' || line[start - 1] == '@' || line[start - 1] == '>' && start > 1 && line[start - 2] == '-');
       // "Inner(" without "new" calls a method of that name.
       bool isCall = StringUtil.CharAfter(line, i) == '(' && StringUtil.LastIndexOfWord(line.Substring(0, start).TrimEnd(), Keywords.New, start, true) != line.Substring(0, start).TrimEnd().Length - Keywords.New.Length;
-      if (!qualified && !isCall && Contains(nestedTypes, word))
+      if (!qualified && !isCall && nestedTypes.Contains(word))
       {
         result.Append(prefix);
       }
       result.Append(word);
     }
     line = result.ToString();
-  }
-
-  private static bool Contains(IReadOnlyList<string> names, string name)
-  {
-    foreach (string candidate in names)
-    {
-      if (candidate == name)
-      {
-        return true;
-      }
-    }
-    return false;
   }
 }

@@ -137,6 +137,7 @@ internal sealed class MainPass
       IndentTracker.ResetClass();
       IndentTracker.SetOutput(state.Output, 0);
       LinePreScan.Scan(lines);
+      MemberTables.Instance.CheckFile();
     }
     var profiling = Profiler.Enabled;
     int index = -1;
@@ -653,6 +654,7 @@ internal sealed class MainPass
                   {
                     classTemplate = "";
                   }
+                  MemberTables.Instance.NoteConflict(className);
                   ClassContext.Current.BeginType(className, classTypeParameters, classConstraints, TypeKind.ClassType, isStaticClass, isAbstractClass, classTypeParameterNames, false, classTemplate);
                   TypeRecord currentType = SymbolTable.Current.CurrentType;
                   // A class whose code uses lock gets a mutex field inserted after its opening
@@ -941,6 +943,7 @@ internal sealed class MainPass
                   {
                     CppHelper.ConvertStaticField(ref line, ref insertIndex, lines);
                   }
+                  MemberTables.Instance.NoteConflict(Identifiers.LastIdentifier(line.Split('=')[0].TrimEnd().TrimEnd(';'), -1));
                   DeclarationConverter.ConvertField(ref line, false);
                   break;
                 }
@@ -1829,6 +1832,7 @@ internal sealed class MainPass
       ClassContext.Current.MarkAccessWritten();
     }
     ClassContext.Current.BeginMember(line);
+    MemberTables.Instance.NoteConflict(ClassContext.Current.MemberName);
     // "this(" is looked up before the header converter runs. A constructor that chains to another
     // constructor keeps its field initializers in the body instead of moving them to the member
     // initializer list.
@@ -3072,7 +3076,7 @@ internal sealed class MainPass
               changed = true;
               string typeName = words[1].Trim();
               string variableName = words[2].Trim();
-              newArguments += Keywords.Out + " " + variableName;
+              newArguments += variableName;
               int depth;
               // In a declaration line the variable is registered one level up, because the stack
               // count already includes the declaration's own level.
@@ -3564,7 +3568,7 @@ internal sealed class MainPass
       string typeCheck = "";
       if (operandType.Length > 0)
       {
-        if (ClassContext.Current.IsTypeParameter(operandType) || ClassContext.Current.IsKnownType(operandType))
+        if (ClassContext.Current.IsTypeParameter(operandType))
         {
           castKind = "static_cast";
         }

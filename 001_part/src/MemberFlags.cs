@@ -18,6 +18,8 @@ internal sealed class MemberFlags
   // An auto property keeps its value in a generated backing field.
   public bool IsAutoProperty { get; set; }
   public int ParameterCount { get; set; }
+  // A parameter declared "params".
+  public bool IsParams { get; set; }
 
   public MemberFlags Clone
   {

@@ -6,6 +6,7 @@ internal enum NoteKind
   CaseStatementRelationalPattern,
   CaseWhenKeyword,
   CatchFilter,
+  FinallyClause,
   CoalesceOperator,
   DecompositionDeclarationRequiresCPlus17,
   DeconstructionAssignments,
@@ -46,5 +47,9 @@ internal enum NoteKind
   NestedTypeDerivesFromEnclosingType,
   GarbageCollectorCall,
   SharedFromThisInConstructor,
-  TemporaryObjectNotDeleted
+  TemporaryObjectNotDeleted,
+  MemberSameNameAsEnclosingType,
+  MethodSameNameAsChangedMethodName,
+  FieldSameNameAsClassMethod,
+  KeywordRenameBlocked
 }

@@ -2,32 +2,19 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-/// <summary>
-/// Conversion notes: what has no C++ equivalent is written as a comment line before the converted
-/// line. Every message written is also kept in Recorded, which the caller clears for each run.
-/// </summary>
 internal static class Notes
 {
   public const string Prefix = "// C++ TODO: ";
   private static readonly List<NoteKind> pending = new List<NoteKind>();
   private static readonly HashSet<NoteKind> addedThisLine = new HashSet<NoteKind>();
 
-  /// <summary>
-  /// Every note message written since the caller last cleared the list.
-  /// </summary>
   public static List<string> Recorded { get; } = new List<string>();
 
-  /// <summary>
-  /// Starts a new source line. A note added more than once for one line is written once.
-  /// </summary>
   public static void BeginLine()
   {
     addedThisLine.Clear();
   }
 
-  /// <summary>
-  /// Records a note for the current line. It is written by the next Flush.
-  /// </summary>
   public static void Add(NoteKind kind)
   {
     if (addedThisLine.Add(kind))
@@ -36,10 +23,6 @@ internal static class Notes
     }
   }
 
-  /// <summary>
-  /// Writes the notes recorded for the current line to output, each as a comment line at the
-  /// indent of the current line.
-  /// </summary>
   public static void Flush(StringBuilder output)
   {
     if (pending.Count == 0 || output == null)
@@ -48,23 +31,16 @@ internal static class Notes
     }
     foreach (var kind in pending)
     {
-      Write(output, Message(kind));
+      AddTo(output, kind);
     }
     pending.Clear();
   }
 
-  /// <summary>
-  /// Writes one note to output at once, without waiting for the end of the line.
-  /// </summary>
   public static void AddTo(StringBuilder output, NoteKind kind)
   {
     Write(output, Message(kind));
   }
 
-  /// <summary>
-  /// A line whose conversion threw is reported as a note comment, followed by the source line
-  /// commented out. Inside a nested conversion only the note is written.
-  /// </summary>
   public static void ReportException(StringBuilder output, bool isNested, Exception ex)
   {
     string message = "this line could not be converted (" + ex.GetType().Name + ": " + ex.Message.Replace("\r", " ").Replace("\n", " ") + ")";
@@ -95,9 +71,6 @@ internal static class Notes
     return StringUtil.CurrentIndent ?? "";
   }
 
-  /// <summary>
-  /// The readable message of each note kind.
-  /// </summary>
   public static string Message(NoteKind kind)
   {
     switch (kind)
@@ -114,6 +87,8 @@ internal static class Notes
         return "C++ has no equivalent to a C# 'case ... when' guard";
       case NoteKind.CatchFilter:
         return "C++ has no equivalent to a C# exception filter";
+      case NoteKind.FinallyClause:
+        return "C++ has no 'finally': this block runs only when the try or catch block ends normally";
       case NoteKind.CoalesceOperator:
         return "the C# '??' operator could not be converted";
       case NoteKind.DecompositionDeclarationRequiresCPlus17:
@@ -176,6 +151,14 @@ internal static class Notes
         return "the C# 'using' block was replaced by a C++ scope";
       case NoteKind.WithExpressions:
         return "C++ has no equivalent to C# 'with' expressions";
+      case NoteKind.MemberSameNameAsEnclosingType:
+        return "a member named like its enclosing type hides the type name in C++";
+      case NoteKind.MethodSameNameAsChangedMethodName:
+        return "this method hides an inherited virtual or interface method of the same name";
+      case NoteKind.FieldSameNameAsClassMethod:
+        return "this field hides an inherited virtual or interface method of the same name";
+      case NoteKind.KeywordRenameBlocked:
+        return "the C++ name given to this keyword is already taken";
       default:
         return kind.ToString();
     }

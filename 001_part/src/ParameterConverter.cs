@@ -1,17 +1,7 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Converts parameter lists of member headers to C++, and the argument modifiers of calls:
-/// "ref x", "in x" and "out x" pass x itself, since the C++ parameter is a reference.
-/// </summary>
 internal static class ParameterConverter
 {
-  /// <summary>
-  /// Rewrites the ref/out/in argument modifiers in every argument list of the line. The three-word
-  /// "out T x" form is left for MainPass.ConvertOutArguments, which declares x first. Typed
-  /// "ref T x" lambda parameters become "T &amp;x". In a declaration, a ref local
-  /// "ref T x = ref y" becomes a C++ reference "T &amp;x = y".
-  /// </summary>
   public static void Convert(ref string line, bool isDeclaration)
   {
     if (isDeclaration && StringUtil.StartsWithToken(line, 0, "ref ", true, true))
@@ -44,10 +34,6 @@ internal static class ParameterConverter
         return;
       }
       string arguments = line.Substring(openParen + 1, closeParen - openParen - 1);
-      if (arguments.Trim().Length == 0 || (StringUtil.IndexOfWord(arguments, "ref", 0, true) == -1 && StringUtil.IndexOfWord(arguments, "out", 0, true) == -1 && StringUtil.IndexOfWord(arguments, "in", 0, true) == -1))
-      {
-        continue;
-      }
       bool changed = false;
       string[] parts = StringUtil.SplitTopLevel(arguments, ',', false);
       for (int i = 0; i < parts.Length; i++)
@@ -80,19 +66,11 @@ internal static class ParameterConverter
       }
       if (changed)
       {
-        string joined = string.Join(", ", parts);
-        line = line.Substring(0, openParen + 1) + joined.Trim() + line.Substring(closeParen);
+        line = line.Substring(0, openParen + 1) + string.Join(", ", parts).Trim() + line.Substring(closeParen);
       }
     }
   }
 
-  /// <summary>
-  /// Converts a C# parameter list (the text between the parentheses) to C++ and returns the
-  /// parameter names in order. ref and out become references, in a const reference, params its
-  /// array type; the extension "this" is dropped; string and other non-value types are passed as
-  /// GetParameterPassing decides, class types as shared_ptr or pointers. Default values get their
-  /// C++ form.
-  /// </summary>
   internal static string ConvertList(string parameters, List<string> names, List<string> csTypes)
   {
     if (parameters.Trim().Length == 0)
@@ -131,11 +109,6 @@ internal static class ParameterConverter
       int typeEnd = DeclarationConverter.ScanType(parameter, 0);
       string typeText = parameter.Substring(0, typeEnd).Trim();
       string name = parameter.Substring(typeEnd).Trim();
-      if (name.Length == 0)
-      {
-        // A parameter with no name, as in a delegate type list, keeps an empty name.
-        name = "";
-      }
       names.Add(name);
       csTypes.Add(typeText);
       string cppType = DeclarationConverter.ConvertType(typeText, out string pointer);
@@ -170,10 +143,6 @@ internal static class ParameterConverter
     return string.Join(", ", result);
   }
 
-  /// <summary>
-  /// null becomes nullptr, a string literal a wide literal, and default or default(T) the type's
-  /// default value.
-  /// </summary>
   private static string ConvertDefaultValue(string value, string typeText)
   {
     if (value == Keywords.Default)

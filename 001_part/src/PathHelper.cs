@@ -3,11 +3,6 @@ using System.Text;
 
 internal static class PathHelper
 {
-	/// <summary>
-	/// The name a file path gives in C++ (a module name, an include guard): the file name without
-	/// its extension, with every character that cannot be in an identifier turned into '_', and
-	/// a leading '_' when it would start with a digit.
-	/// </summary>
 	public static string FormatFullFilePath(string path)
 	{
 		string name = Path.GetFileNameWithoutExtension(path ?? "");

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-/// <summary>
-/// Line fixes of the final pass that turn C# fragments the main pass left into C++.
-/// </summary>
 internal static class PreFinalPass
 {
-	/// <summary>
-	/// Written (commented) at the top of a module snippet that exports no class.
-	/// </summary>
 	public const string DedicatedFileTag = "C++ TODO: this snippet exports no class: compile it as a module of its own";
 
 	private const string CoreTempPrefix = "DorbevoCoreTemp";
@@ -33,10 +27,7 @@ internal static class PreFinalPass
 		new[] { "IReadOnlySet<", "const std::unordered_set<" }
 	};
 
-	/// <summary>
-	/// A code line whose end comment ends in a backslash would splice the next line into the
-	/// comment in C++; the comment gets a closing '.' after the backslash.
-	/// </summary>
+	// A comment ending in a backslash would splice the next line into it in C++.
 	public static void FixCommentedLine(ref string line, List<string> lines, int index, ref string comment)
 	{
 		string trimmed = comment.TrimEnd();
@@ -46,20 +37,11 @@ internal static class PreFinalPass
 		}
 	}
 
-	/// <summary>
-	/// A template tag is a note line (Notes.Prefix) that the main pass wrote between a template
-	/// header and its declaration; the final pass moves it above the template header.
-	/// </summary>
 	public static bool IsTemplateTag(string line)
 	{
 		return line.TrimStart().StartsWith(Notes.Prefix.Trim(), StringComparison.Ordinal);
 	}
 
-	/// <summary>
-	/// C# default values: "default(T)" becomes the value-initialised "T{}", and the default
-	/// literal ("x = default;", "return default;", "f(default)") becomes "{}". A defaulted C++
-	/// special member ("X() = default;") is left alone.
-	/// </summary>
 	public static void FixDefaultKeyword(ref string line)
 	{
 		int at = StringUtil.IndexOfWord(line, Keywords.Default, 0, true);
@@ -87,9 +69,6 @@ internal static class PreFinalPass
 		}
 	}
 
-	/// <summary>
-	/// The .NET name of void ("System::Void", "Void") becomes "void".
-	/// </summary>
 	public static void FixVoidFragments(ref string line)
 	{
 		if (line.IndexOf("Void") > -1)
@@ -99,10 +78,6 @@ internal static class PreFinalPass
 		}
 	}
 
-	/// <summary>
-	/// The .NET boolean type becomes bool, and its TrueString/FalseString constants become the
-	/// string literals they hold.
-	/// </summary>
 	public static void FixBooleanValueFragments(ref string line)
 	{
 		if (line.IndexOf("Boolean") == -1 && line.IndexOf("String") == -1)
@@ -115,10 +90,6 @@ internal static class PreFinalPass
 		line = StringUtil.ReplaceWord(line, "bool::FalseString", LiteralPrefix() + "\"False\"", true, true);
 	}
 
-	/// <summary>
-	/// Read-only collection interfaces become const standard containers:
-	/// "IReadOnlyList&lt;int&gt;" becomes "const std::vector&lt;int&gt;".
-	/// </summary>
 	public static void FixReadonlyAliases(ref string line, List<string> lines, int index)
 	{
 		if (line.IndexOf("ReadOnly") == -1)
@@ -131,11 +102,6 @@ internal static class PreFinalPass
 		}
 	}
 
-	/// <summary>
-	/// C# array and target-typed creations used as initializers become brace initializers:
-	/// "new[] { 1, 2 }" and "new int[] { 1, 2 }" become "{ 1, 2 }", and "= new();" becomes
-	/// "= {};".
-	/// </summary>
 	public static void FixInitializers(ref string line)
 	{
 		int at = StringUtil.IndexOfWord(line, Keywords.New, 0, true);
@@ -159,14 +125,16 @@ internal static class PreFinalPass
 		}
 	}
 
-	/// <summary>
-	/// C# keywords and names left in code: null becomes nullptr, "this." becomes "this-&gt;",
-	/// "nameof(a.b)" becomes the string literal of "b", "checked(" and "unchecked(" lose the
-	/// keyword (C++ does no overflow checks), and the main pass's temporary core type names
-	/// become the C++ types.
-	/// </summary>
 	public static void FixKeywords(ref string line)
 	{
+		// C++ has no finally clause: its block stays as a plain block after the catch blocks.
+		if (line.Trim() == "finally")
+		{
+			string message = Notes.Message(NoteKind.FinallyClause);
+			Notes.Recorded.Add(message);
+			line = StringUtil.GetIndent(line) + Notes.Prefix + message;
+			return;
+		}
 		line = StringUtil.ReplaceWord(line, "null", Keywords.Nullptr, true, true);
 		line = StringHelper.ReplaceCode(line, Keywords.This + ".", Keywords.This + "->", true, true);
 		foreach (string keyword in new[] { "checked", "unchecked" })
@@ -190,38 +158,21 @@ internal static class PreFinalPass
 			int cut = Math.Max(Math.Max(inner.LastIndexOf('.'), inner.LastIndexOf(':')), inner.LastIndexOf('>'));
 			line = TextUtil.ReplaceAt(line, name, close + 1 - name, LiteralPrefix() + "\"" + inner.Substring(cut + 1) + "\"");
 		}
-		if (line.IndexOf(CoreTempPrefix, StringComparison.Ordinal) > -1)
-		{
-			foreach (var pair in coreTempTypes)
-			{
-				line = line.Replace(pair.Key, pair.Value[0]);
-			}
-			line = RemoveUnknownCoreTempPrefixes(line);
-		}
+		line = ReplaceCoreTemps(line, 0);
 	}
 
-	/// <summary>
-	/// In a comment line the temporary core type names go back to their C# names.
-	/// </summary>
 	public static void RevertTempFlagReplacements(ref string line)
 	{
-		if (line.IndexOf(CoreTempPrefix, StringComparison.Ordinal) == -1)
-		{
-			return;
-		}
-		foreach (var pair in coreTempTypes)
-		{
-			line = line.Replace(pair.Key, pair.Value[1]);
-		}
-		line = RemoveUnknownCoreTempPrefixes(line);
+		line = ReplaceCoreTemps(line, 1);
 	}
 
-	/// <summary>
-	/// A temporary core type name not in the table is the type's name after the prefix, in lower
-	/// case ("DorbevoCoreTempShort" is "short").
-	/// </summary>
-	private static string RemoveUnknownCoreTempPrefixes(string line)
+	// A name not in the table is the type's name after the prefix, in lower case.
+	private static string ReplaceCoreTemps(string line, int column)
 	{
+		foreach (var pair in coreTempTypes)
+		{
+			line = line.Replace(pair.Key, pair.Value[column]);
+		}
 		int at;
 		while ((at = line.IndexOf(CoreTempPrefix, StringComparison.Ordinal)) > -1)
 		{
@@ -235,12 +186,7 @@ internal static class PreFinalPass
 		return line;
 	}
 
-	/// <summary>
-	/// Two C++ string literals cannot be added ("L"a" + L"b"" adds pointers): a wide or UTF-16/32
-	/// literal that is the left operand of '+' gets the standard string suffix (L"a"s), which
-	/// makes it a std::basic_string. hasStringLiteralOperator is set when a suffix is added, so
-	/// the source file gets the using-directive for the suffix.
-	/// </summary>
+	// Two C++ string literals cannot be added: a literal left of '+' gets the suffix "s".
 	public static void FixStringLiterals(ref string line, ref bool hasStringLiteralOperator)
 	{
 		if (line.IndexOf('"') == -1 || line.IndexOf('+') == -1)
@@ -318,10 +264,6 @@ internal static class PreFinalPass
 		return line.Length - 1;
 	}
 
-	/// <summary>
-	/// An explicit call of a function object's call operator becomes a plain call:
-	/// "f.operator()(x)" becomes "f(x)" and "p-&gt;operator()(x)" becomes "(*p)(x)".
-	/// </summary>
 	public static void RemoveFunctionCallOperator(ref string line)
 	{
 		int at;
@@ -348,10 +290,6 @@ internal static class PreFinalPass
 		}
 	}
 
-	/// <summary>
-	/// A header without #pragma once gets an include guard named after its file:
-	/// "#ifndef SHAPES_H", "#define SHAPES_H", the text, "#endif".
-	/// </summary>
 	public static string AddPreAndPostFormatting(string text, string originalPath)
 	{
 		string guard = PathHelper.FormatFullFilePath(originalPath).ToUpperInvariant() + "_H";

@@ -1,16 +1,7 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Preprocessor lines of the C# source. The line itself is kept (C++ shares #if, #elif, #else,
-/// #endif, #define and #undef; #region is fixed by the final pass). What Process does is keep the
-/// conversion state consistent across conditional branches: each branch starts from the state
-/// before its #if, so that, for example, two alternative method headers open one block only.
-/// </summary>
 internal static class Preprocessor
 {
-  /// <summary>
-  /// The indent string of one level, as learned from the source by IndentTracker.
-  /// </summary>
   public static string IndentUnit
   {
     get
@@ -19,9 +10,6 @@ internal static class Preprocessor
     }
   }
 
-  /// <summary>
-  /// A fresh name for a temporary variable of the current member: "tempVar", "tempVar2", ...
-  /// </summary>
   public static string NewTempName
   {
     get
@@ -63,10 +51,6 @@ internal static class Preprocessor
     }
   }
 
-  /// <summary>
-  /// A branch holding no code line before the next directive of its group changes nothing, so the
-  /// state is not restored for it. For example "#else" directly followed by "#endif".
-  /// </summary>
   private static bool BranchIsInactive(List<string> lines, int index)
   {
     if (lines == null)

@@ -71,14 +71,14 @@ internal static class ProjectConversion
 
 		if (projectPath.Length == 0)
 		{
-			ShowWarning("Select a " + App.SourceLanguage + " project to convert.");
+			ShowWarning("Select a " + App.ProductNameForProject + " project to convert.");
 			MainWindow.FocusSourceProject();
 			return false;
 		}
 
 		if (!File.Exists(projectPath))
 		{
-			ShowWarning("The " + App.SourceLanguage + " project specified does not exist.");
+			ShowWarning("The " + App.ProductNameForProject + " project specified does not exist.");
 			MainWindow.FocusSourceProject();
 			return false;
 		}
@@ -86,7 +86,7 @@ internal static class ProjectConversion
 		var projectFile = new FileInfo(projectPath);
 		var projectFolder = projectFile.DirectoryName;
 
-		if (!FileUtil.ValidateTarget(targetPath, projectFolder, out string ErrorMessage))
+		if (!FileSystem.ValidateTargetPath(targetPath, projectFolder, out string ErrorMessage))
 		{
 			ShowWarning(ErrorMessage);
 			MainWindow.FocusTarget();
@@ -101,7 +101,7 @@ internal static class ProjectConversion
 			MainWindow.HasResults = false;
 
 			int HiResTimingStart = Environment.TickCount;
-			ConversionStats.Reset();
+			StatusBarWin.ClearErrorAndWarningTotals();
 
 			// Timing starts before RunProjectConversion, so the reported time also covers reading
 			// the project, resolving references and the dialogs shown along the way.
@@ -112,7 +112,7 @@ internal static class ProjectConversion
 				return false;
 			}
 
-			if (App.CancelRequested)
+			if (App.Canceled)
 			{
 				ShowInfo("The project conversion was cancelled.");
 				return false;
@@ -147,7 +147,7 @@ internal static class ProjectConversion
 	/// Runs one project conversion and reports counts through out parameters. It returns early with
 	/// convertedCount left at 0 when the project is legacy, reference resolution is cancelled or
 	/// the linked-file depth check fails, so the caller must check isLegacyProject and
-	/// App.CancelRequested itself.
+	/// App.Canceled itself.
 	/// </summary>
 	private static void RunProjectConversion(string projectFolder, string projectPath, string targetPath, out int convertedCount, bool isBatch, out bool isLegacyProject)
 	{
@@ -158,11 +158,11 @@ internal static class ProjectConversion
 
 		// The report and type cache are cleared before the project is read, so nothing left from
 		// an earlier project leaks into this one.
-		ConversionReport.Clear();
+		StatusBarWin.ClearErrorAndWarningTotals();
 
-		TypeCache.Clear();
+		CodePostProcessor.Reset();
 
-		ProjectReader.Instance.BeginProject();
+		ProjectFile.Instance.ResetConversionData();
 
 		var codeFiles = new List<string>();
 		var relativePaths = new List<string>();
@@ -173,7 +173,7 @@ internal static class ProjectConversion
 
 		// The six lists are filled in parallel: codeFiles[i] pairs with relativePaths[i]. Only the
 		// first two are used here.
-		ProjectReader.Instance.Read(projectFolder, projectPath, out var sharedAssemblyInfo, out var referenceInfo, out var encoding, codeFiles, relativePaths, thirdList, fourthList, fifthList, sixthList, out isLegacyProject);
+		ProjectFile.Instance.GetDataFromProjectFile(projectFolder, projectPath, out var sharedAssemblyInfo, out var referenceInfo, out var encoding, codeFiles, relativePaths, thirdList, fourthList, fifthList, sixthList, out isLegacyProject);
 		if (isLegacyProject)
 			return;
 
@@ -191,35 +191,35 @@ internal static class ProjectConversion
 		{
 			BeginWait();
 
-			if (ProjectReader.Instance.HasSharedAssemblies)
-				SharedAssemblies.Register(sharedAssemblyInfo);
+			if (ProjectFile.Instance.HasSharedFiles)
+				SharedFiles.SetStartingSharedFilesNumber(sharedAssemblyInfo);
 
 			// Totals are taken before and after so the report records only this project's delta.
 			// During a group conversion the totals are not reset between projects.
-			ConversionStats.GetTotals(out int filesBefore, out int linesBefore, out int issuesBefore);
+			StatusBarWin.RecordErrorTotals(out int filesBefore, out int linesBefore, out int issuesBefore);
 
 			if (codeFiles.Count > 0)
 			{
-				var task = new ProjectConversionTask(codeFiles, projectFolder, targetPath, relativePaths, !ConversionMode.IsPassThrough, false);
+				var task = new ConversionsTasker(codeFiles, projectFolder, targetPath, relativePaths, !ConversionFlags.SkipCodeFormatting, false);
 				TaskRunner.Run(task);
-				convertedCount = task.ConvertedFileCount;
-				if (App.CancelRequested)
+				convertedCount = task.TargetFilesSavedCount;
+				if (App.Canceled)
 					return;
 			}
 			else
-				ShowWarning("No " + App.SourceFileExtension + " code files were found for the project (" + Path.GetFileName(projectPath) + ").");
+				ShowWarning("No " + App.ProductFileExtension + " code files were found for the project (" + Path.GetFileName(projectPath) + ").");
 
 			if (Options.General.CopyOtherFiles)
-				FileUtil.CopyNonCodeFiles(projectFolder, targetPath, codeFiles);
+				FileSystem.CopyNonCodeFiles(projectFolder, targetPath, codeFiles);
 
-			ConversionStats.GetTotals(out int filesAfter, out int linesAfter, out int issuesAfter);
-			ConversionReport.Record(projectPath, targetPath, filesAfter - filesBefore, linesAfter - linesBefore, issuesAfter - issuesBefore);
+			StatusBarWin.RecordErrorTotals(out int filesAfter, out int linesAfter, out int issuesAfter);
+			Logger.LogConversionOutcomes(projectPath, targetPath, filesAfter - filesBefore, linesAfter - linesBefore, issuesAfter - issuesBefore);
 		}
 		finally
 		{
 			// EndProject runs even if the task throws or cancellation returns early, so the reader
 			// is never left mid-project.
-			ProjectReader.Instance.EndProject();
+			ProjectFile.Instance.ClearConversionData();
 
 			EndWait();
 		}
@@ -236,19 +236,19 @@ internal static class ProjectConversion
 
 		if (sourceFolder.Length == 0)
 		{
-			ShowWarning("Select a folder for the " + App.SourceLanguage + " source files.");
+			ShowWarning("Select a folder for the " + App.ProductNameForProject + " source files.");
 			MainWindow.FocusSourceFolder();
 			return false;
 		}
 
 		if (!Directory.Exists(sourceFolder))
 		{
-			ShowWarning("The " + App.SourceLanguage + " source folder specified was not found.");
+			ShowWarning("The " + App.ProductNameForProject + " source folder specified was not found.");
 			MainWindow.FocusSourceFolder();
 			return false;
 		}
 
-		if (!FileUtil.ValidateTarget(targetPath, sourceFolder, out string targetError))
+		if (!FileSystem.ValidateTargetPath(targetPath, sourceFolder, out string targetError))
 		{
 			ShowWarning(targetError);
 			MainWindow.FocusTarget();
@@ -263,25 +263,25 @@ internal static class ProjectConversion
 			MainWindow.HasResults = false;
 
 			int HiResTimingStart = Environment.TickCount;
-			ConversionStats.Reset();
+			StatusBarWin.ClearErrorAndWarningTotals();
 
-			TypeCache.Clear();
+			CodePostProcessor.Reset();
 
 			RecentPaths.TargetPath = targetPath;
 			RecentPaths.SourceFolder = sourceFolder;
 
 			var codeFiles = new List<string>();
-			FileUtil.FindFiles(sourceFolder, "*" + App.SourceFileExtension, codeFiles);
+			FileSystem.GetFilesFromProjectSourceFilesFolder(sourceFolder, "*" + App.ProductFileExtension, codeFiles);
 
 			var count = codeFiles.Count;
 			if (count == 0)
 			{
-				ShowWarning("No " + App.SourceLanguage + " source files were found in the folder specified.");
+				ShowWarning("No " + App.ProductNameForProject + " source files were found in the folder specified.");
 				MainWindow.FocusSourceFolder();
 				return false;
 			}
 
-			TypeInfoCache.Instance.ProjectAssemblies.Prepare(out string prepareError);
+			SymbolTables.Instance.FrameworkTypesLoader.LoadFrameworkAssemblies(out string prepareError);
 			if (prepareError.Length > 0)
 				ShowWarning(prepareError);
 			ExtractProjectTypeInfo();
@@ -290,7 +290,7 @@ internal static class ProjectConversion
 
 			// Folders are collected before conversion so CleanUpFolders can afterwards act on the
 			// target folders this run created.
-			FileUtil.CollectFolders(sourceFolder, targetPath, sourceFolder, targetPath, folders);
+			FileSystem.GetIncludedFilesRelativePaths(sourceFolder, targetPath, sourceFolder, targetPath, folders);
 
 			var relativePaths = new List<string>();
 			// Folder files have no linked relative paths, so a null is added per file to keep this
@@ -298,10 +298,10 @@ internal static class ProjectConversion
 			for (var i = 1; i <= count; i++)
 				relativePaths.Add(null);
 
-			var task = new ProjectConversionTask(codeFiles, sourceFolder, targetPath, relativePaths, !ConversionMode.IsPassThrough, true);
+			var task = new ConversionsTasker(codeFiles, sourceFolder, targetPath, relativePaths, !ConversionFlags.SkipCodeFormatting, true);
 			TaskRunner.Run(task);
-			var convertedCount = task.ConvertedFileCount;
-			if (App.CancelRequested)
+			var convertedCount = task.TargetFilesSavedCount;
+			if (App.Canceled)
 			{
 				ShowInfo("The folder conversion was cancelled.");
 				return false;
@@ -310,13 +310,13 @@ internal static class ProjectConversion
 			if (App.IsFreeEdition && EditionLimits.TryGetNotice(out string notice))
 				ShowWarning(notice);
 
-			ConversionStats.GetTotals(out int files, out int lines, out int issues);
-			ConversionReport.Record(sourceFolder, targetPath, files, lines, issues);
+			StatusBarWin.RecordErrorTotals(out int files, out int lines, out int issues);
+			Logger.LogConversionOutcomes(sourceFolder, targetPath, files, lines, issues);
 
 			if (Options.General.CopyOtherFiles)
-				FileUtil.CopyNonCodeFiles(sourceFolder, targetPath, codeFiles);
+				FileSystem.CopyNonCodeFiles(sourceFolder, targetPath, codeFiles);
 
-			FileUtil.CleanUpFolders(targetPath, folders);
+			FileSystem.RemoveEmptyUnlinkedUserInFolders(targetPath, folders);
 
 			if (!isSilent && !isBatch)
 				ReportConversion(HiResTimingStart, convertedCount);
@@ -349,12 +349,12 @@ internal static class ProjectConversion
 	/// </summary>
 	public static void ExtractProjectTypeInfo()
 	{
-		if (TypeInfoCache.Instance.ProjectAssemblies.ExtractionPending)
+		if (SymbolTables.Instance.FrameworkTypesLoader.LoadsAsynchronously)
 		{
 			var title = "Extracting .NET Type Information...";
 			var message = "Please wait for the extraction of .NET type information";
 
-			using (var dialog = new ProgressDialog(title, message, TypeInfoCache.Instance.ProjectAssemblies.Extract))
+			using (var dialog = new ProgressDialog(title, message, ConsoleStarter.WaitForFrameworkTypesLoading))
 			{
 				dialog.ShowDialog(MainWindow);
 			}
@@ -366,7 +366,7 @@ internal static class ProjectConversion
 		var title = "Extracting .NET Type Information...";
 		var message = "Please wait for the extraction of .NET type information";
 
-		using (var dialog = new ProgressDialog(title, message, TypeInfoCache.Instance.FrameworkAssemblies.Extract))
+		using (var dialog = new ProgressDialog(title, message, ConsoleStarter.WaitForProjectTypesLoading))
 		{
 			dialog.ShowDialog(MainWindow);
 		}
@@ -379,7 +379,7 @@ internal static class ProjectConversion
 	/// </summary>
 	public static void ConvertProjectGroup(string groupName)
 	{
-		var projects = ProjectGroups.GetProjects(groupName);
+		var projects = Migrations.GetProjectPaths(groupName);
 		if (projects == null)
 			return;
 
@@ -392,14 +392,14 @@ internal static class ProjectConversion
 
 		for (var index = 0; index < projectCount; index++)
 		{
-			var projectPath = projects[index].ProjectPath;
+			var projectPath = projects[index].ProjectFilePath;
 			var targetPath = projects[index].TargetPath;
 
 			MainWindow.SourceProjectPath = projectPath;
 			MainWindow.TargetPath = targetPath;
 
 			ConvertProject(projectPath, targetPath, true);
-			if (App.CancelRequested)
+			if (App.Canceled)
 			{
 				ShowInfo("The group conversion was cancelled.");
 				return;
@@ -442,7 +442,7 @@ internal static class ProjectConversion
 
 				// Only files that step outside the folder trigger this check. Sharing any path
 				// with the source could let their output land back among source files.
-				var sharesPath = FileUtil.HavePathInCommon(sourceFolder, targetPath);
+				var sharesPath = FileSystem.AreOnCommonPath(sourceFolder, targetPath);
 				if (sharesPath)
 				{
 					ShowWarning("The target folder cannot have any path in common with the source project folder when the source project has linked files.");
@@ -461,24 +461,24 @@ internal static class ProjectConversion
 		cancelled = false;
 		var userFileExists = File.Exists(userFilePath);
 
-		var failures = new List<ResolutionFailure>();
+		var failures = new List<UnresolvedAssembly>();
 		var userReferencePaths = new List<string>();
 		if (userFileExists)
 		{
-			ProjectReader.Instance.ReadUserFile(userFilePath, userReferencePaths);
+			ProjectFile.Instance.LoadReferencePathsFromUserFile(userFilePath, userReferencePaths);
 		}
 
 		try
 		{
-			ProjectReader.Instance.References.Clear();
-			ReferenceResolver.Resolve(projectFolder, referenceInfo, failures, userReferencePaths, out string ErrorMessage);
+			ProjectFile.Instance.ReferencedAssemblies.Clear();
+			AssemblyResolver.ResolveProjectReferences(projectFolder, referenceInfo, failures, userReferencePaths, out string ErrorMessage);
 
 			if (ErrorMessage.Length > 0)
 				ShowWarning(ErrorMessage);
 			// System.Core is added unless the project opts out, and only if it is not already
 			// present, so it is never duplicated.
-			if (!ProjectReader.Instance.OmitsSystemCore && !ProjectReader.Instance.References.Contains("System.Core"))
-				ProjectReader.Instance.References.Add("System.Core");
+			if (!ProjectFile.Instance.NoStandardLibrary && !ProjectFile.Instance.ReferencedAssemblies.Contains("System.Core"))
+				ProjectFile.Instance.ReferencedAssemblies.Add("System.Core");
 
 			if (failures.Count > 0 && !isBatch && !Options.Warnings.HideResolutionFailures)
 			{
@@ -495,9 +495,9 @@ internal static class ProjectConversion
 				}
 			}
 
-			if (ProjectReader.Instance.HasSharedAssemblies)
+			if (ProjectFile.Instance.HasSharedFiles)
 			{
-				ProjectReader.Instance.LoadAssemblySet("Default Shared Assemblies", out string loadError);
+				ProjectFile.Instance.LoadAssemblyGroup("Default Shared Assemblies", out string loadError);
 				if (loadError.Length > 0)
 					ShowWarning(loadError);
 			}
@@ -508,23 +508,23 @@ internal static class ProjectConversion
 			// It still runs if resolution throws, before the exception propagates.
 			if (!cancelled)
 			{
-				TypeInfoCache.Instance.ProjectAssemblies.Update(out var ErrorMessage);
+				SymbolTables.Instance.FrameworkTypesLoader.LoadProjectAssemblies(out var ErrorMessage);
 				if (ErrorMessage.Length > 0)
 					ShowWarning(ErrorMessage);
 				ExtractProjectTypeInfo();
 
-				TypeInfoCache.Instance.FrameworkAssemblies.Refresh();
+				SymbolTables.Instance.ProjectTypesLoader.StartLoading();
 				ExtractFrameworkTypeInfo();
 			}
 		}
 	}
 
-	private static void WriteResolutionFailures(List<ResolutionFailure> failures)
+	private static void WriteResolutionFailures(List<UnresolvedAssembly> failures)
 	{
 		try
 		{
 			foreach (var failure in failures)
-				failure.WriteToConsole();
+				failure.DisplayToConsole();
 		}
 		catch
 		{
@@ -576,17 +576,17 @@ internal static class ProjectConversion
 			if (File.Exists(args[0].Trim()))
 			{
 				var filePath = Path.GetFullPath(args[0].Trim());
-				if (TextUtil.MatchesEndingAt(filePath, filePath.Length - 1, App.SourceFileExtension, false, false))
+				if (TextUtil.MatchesEndingAt(filePath, filePath.Length - 1, App.ProductFileExtension, false, false))
 				{
 					var sourcePath = Path.GetFullPath(args[0].Trim());
 					var outputPath = Path.GetFullPath(args[1].Trim());
 
 					RecentPaths.FileFolder = Path.GetDirectoryName(sourcePath);
 
-					FileUtil.ReadText(sourcePath, out string sourceCode);
+					FileSystem.ReadFileText(sourcePath, out string sourceCode);
 
 					MainWindow.SourceCode = sourceCode;
-					SnippetConversion.Prepare(MainWindow.SourceCode, Path.GetFileName(sourcePath), Path.GetDirectoryName(sourcePath), false);
+					ConversionRunner.ConvertCode(MainWindow.SourceCode, Path.GetFileName(sourcePath), Path.GetDirectoryName(sourcePath), false);
 					if (MainWindow.ConvertedCode.Trim().Length == 0)
 					{
 						Console.WriteLine("There are no conversion results to save at this time.");
@@ -594,26 +594,26 @@ internal static class ProjectConversion
 					}
 
 					string convertedCode, headerCode;
-					if (ConversionMode.IsPassThrough)
+					if (ConversionFlags.SkipCodeFormatting)
 					{
 						convertedCode = MainWindow.ConvertedCode;
 						headerCode = "";
 					}
 					else
 					{
-						Session.ConvertingSnippet = true;
-						var baseName = FileUtil.GetBaseName(outputPath);
-						var task = new SnippetConversionTask(MainWindow.SourceCode, false, baseName, "", true);
-						SnippetConversion.Run(task);
-						convertedCode = task.Result;
+						ConversionState.SingleFileMode = true;
+						var baseName = FileSystem.GetRelativeTargetPath(outputPath);
+						var task = new FileConversionTask(MainWindow.SourceCode, false, baseName, "", true);
+						task.FinishConversionSynchronously();
+						convertedCode = task.ConvertedCode;
 						headerCode = task.HeaderResult;
 					}
 					// Reset on both branches, so the snippet flag never stays set after a
 					// command-line file conversion.
-					Session.ConvertingSnippet = false;
+					ConversionState.SingleFileMode = false;
 
-					ResultWriter.Save(outputPath, convertedCode, headerCode, !ConversionMode.IsPassThrough);
-					Console.WriteLine(ConversionStats.Summary);
+					SnippetConverter.SaveResult(outputPath, convertedCode, headerCode, !ConversionFlags.SkipCodeFormatting);
+					Console.WriteLine(StatusBarWin.FilesConvertedMessage);
 					return;
 				}
 			}
@@ -627,14 +627,14 @@ internal static class ProjectConversion
 		{
 			var argument = args[0].Trim();
 
-			if (TextTests.HasSuffix(argument, App.ProjectFileExtension))
+			if (TextUtil.EndsWithText(argument, App.ProjectFileExtension))
 			{
 				MainWindow.SourceProjectPath = Path.GetFullPath(argument);
 				return;
 			}
 
 			var groupName = argument;
-			if (ProjectGroups.Exists(groupName))
+			if (Migrations.ProjectGroupExists(groupName))
 				ConvertProjectGroup(groupName);
 			else
 				ShowWarning("The project group specified does not exist.");

@@ -848,7 +848,8 @@ internal static class Rewriter
 
   /// <summary>
   /// Operators ahead of the is/?? conversions: "is not" is marked " @not" for ConvertIsOperator,
-  /// "a ??= b" becomes "a = a ?? b", "x as T" becomes a dynamic_cast to T's C++ cast type, and a
+  /// "a ??= b" becomes "a = a ?? b", "x as T" becomes a dynamic_cast to T's C++ cast type (a
+  /// checked std::any_cast for an object in std::any), and a
   /// number concatenated to a string becomes its text (RewriteConcatenation).
   /// </summary>
   public static void RewriteOperators(ref string line)
@@ -880,7 +881,13 @@ internal static class Rewriter
       }
       int operandStart = line.LastIndexOf(operand, index, StringComparison.Ordinal);
       int typeEnd = line.IndexOf(typeName, index + 3, StringComparison.Ordinal) + typeName.Length;
-      string cast = "dynamic_cast<" + CppHelper.GetCastType(typeName) + ">(" + operand + ")";
+      string castType = CppHelper.GetCastType(typeName);
+      string cast = "dynamic_cast<" + castType + ">(" + operand + ")";
+      // An object held in std::any is taken out only when it holds that type.
+      if (Options.Cpp.UseStdAny && TypeResolver.GetBuiltInKind(TypeResolver.GetTypeName(operand, false)) == BuiltInType.Object)
+      {
+        cast = "(" + operand + ".type() == typeid(" + castType + ") ? std::any_cast<" + castType + ">(" + operand + ") : " + Keywords.Nullptr + ")";
+      }
       line = line.Substring(0, operandStart) + cast + line.Substring(typeEnd);
       index = operandStart;
     }
@@ -892,7 +899,7 @@ internal static class Rewriter
   /// C# '+' (and "+=") with a string operand concatenates, turning a number on the other side
   /// into its text; C++ has no such operator, so the number becomes std::to_wstring(n) (or
   /// std::to_string). A '+' chain runs left to right: once it holds a string, the operands after
-  /// it are concatenated too. A number bound to a stronger operator ("a * b") is left alone.
+  /// it are concatenated too. A product next to the '+' ("a * b") is converted as a whole.
   /// </summary>
   private static void RewriteConcatenation(ref string line)
   {
@@ -916,16 +923,39 @@ internal static class Rewriter
       int leftStart = leftEnd - left.Length;
       int rightStart = line.IndexOf(right, i + 1, StringComparison.Ordinal);
       int rightEnd = rightStart + right.Length;
+      bool leftIsText = leftEnd == stringEnd || IsTextOperand(left);
+      // A product or quotient next to the '+' binds first: it is the operand as a whole.
+      while ("*/%".IndexOf(StringUtil.CharBefore(line, leftStart - 1)) > -1)
+      {
+        int op = line.LastIndexOfAny("*/%".ToCharArray(), leftStart - 1);
+        string more = ExprUtil.OperandBefore(line, op, OperandOptions.None).Trim();
+        if (more.Length == 0)
+        {
+          break;
+        }
+        leftStart = line.Substring(0, op).TrimEnd().Length - more.Length;
+      }
+      while ("*/%".IndexOf(StringUtil.CharAfter(line, rightEnd)) > -1)
+      {
+        int op = line.IndexOfAny("*/%".ToCharArray(), rightEnd);
+        string more = ExprUtil.OperandAfter(line, op, OperandOptions.None);
+        if (more.Length == 0)
+        {
+          break;
+        }
+        rightEnd = line.IndexOf(more, op + 1, StringComparison.Ordinal) + more.Length;
+      }
+      left = line.Substring(leftStart, leftEnd - leftStart);
+      right = line.Substring(rightStart, rightEnd - rightStart);
       char beforeLeft = StringUtil.CharBefore(line, leftStart - 1);
       char afterRight = StringUtil.CharAfter(line, rightEnd);
-      bool leftIsText = leftEnd == stringEnd || IsTextOperand(left);
-      if (leftIsText && "*/%.".IndexOf(afterRight) == -1 && (!compound || afterRight == ';' || afterRight == '\0') && IsNumberOperand(right))
+      if (leftIsText && afterRight != '.' && (!compound || afterRight == ';' || afterRight == '\0') && IsNumberOperand(right))
       {
         string text = toText + "(" + right + ")";
         line = line.Substring(0, rightStart) + text + line.Substring(rightEnd);
         rightEnd = rightStart + text.Length;
       }
-      else if (!compound && !leftIsText && "+-*/%".IndexOf(beforeLeft) == -1 && IsTextOperand(right) && IsNumberOperand(left))
+      else if (!compound && !leftIsText && "+-".IndexOf(beforeLeft) == -1 && IsTextOperand(right) && IsNumberOperand(left))
       {
         string text = toText + "(" + left + ")";
         line = line.Substring(0, leftStart) + text + line.Substring(leftEnd);

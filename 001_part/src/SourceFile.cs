@@ -1,7 +1,7 @@
 using System.Text;
 
 /// <summary>
-/// A code file a part of a partial type came from. Public, as PartialTypeMerger's constructor takes it.
+/// The code file a part of a partial type came from (public: PartialTypeMerger takes it).
 /// </summary>
 public sealed class SourceFile
 {

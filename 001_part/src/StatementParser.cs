@@ -1,19 +1,9 @@
 using System;
 
-/// <summary>
-/// Recognises statement forms by their leading keywords and parses the small pieces MainPass needs
-/// from them: declarations in a for initializer and C-style casts.
-/// </summary>
 internal static class StatementParser
 {
   private static readonly string[] ControlKeywords = { "if", "while", "for", "foreach", "lock", "using", "fixed" };
 
-  /// <summary>
-  /// Outside a method body a control statement can carry its embedded statement on the same line,
-  /// as in "if (x) return;". The embedded statement is returned through embedded and wrapped in
-  /// braces on the line ("if (x) { return; }"), so the brace normalisation that follows gives the
-  /// header a block like any other.
-  /// </summary>
   public static void SplitEmbeddedStatement(ref string line, out string embedded)
   {
     embedded = "";
@@ -65,10 +55,6 @@ internal static class StatementParser
     return StartsWithKeywordParen(line.Trim(), "for");
   }
 
-  /// <summary>
-  /// A "while (...)" line. A condition followed by ';' closes a do-while loop; any other while line
-  /// is a loop header.
-  /// </summary>
   public static bool IsWhile(string line, out bool isWhileHeader, out bool isDoWhileEnd)
   {
     isWhileHeader = false;
@@ -85,21 +71,11 @@ internal static class StatementParser
     int openParen = trimmed.IndexOf('(');
     int closeParen = Brackets.FindClose(trimmed, openParen);
     string rest = closeParen == -1 ? "" : trimmed.Substring(closeParen + 1).Trim();
-    if (rest == ";")
-    {
-      isDoWhileEnd = true;
-    }
-    else
-    {
-      isWhileHeader = true;
-    }
+    isDoWhileEnd = rest == ";";
+    isWhileHeader = !isDoWhileEnd;
     return true;
   }
 
-  /// <summary>
-  /// Splits one declarator of a for initializer: "int i = 0" gives "i" and "int"; an assignment
-  /// such as "i = 0" gives "i" and an empty type.
-  /// </summary>
   public static void ParseDeclaration(string part, out string variableName, out string declaredType)
   {
     variableName = "";
@@ -120,11 +96,6 @@ internal static class StatementParser
     declaredType = target.Substring(0, nameIndex).Trim();
   }
 
-  /// <summary>
-  /// Recognises a C-style cast "(Type)operand" at parenIndex. operandStart is the index of the
-  /// cast's closing parenthesis and operand is the text after it up to the end of the operand, so
-  /// operandStart + operand.Length is the last character of the operand.
-  /// </summary>
   public static bool TryParseCast(ref string line, int parenIndex, out int operandStart, out string castType, out string operand)
   {
     operandStart = -1;
@@ -146,7 +117,7 @@ internal static class StatementParser
     {
       before--;
     }
-    if (before >= 0 && (char.IsLetterOrDigit(line[before]) || line[before] == '_' || line[before] == ')' || line[before] == ']' || line[before] == '>'))
+    if (before >= 0 && (StringUtil.IsIdentifierChar(line[before]) || line[before] == ')' || line[before] == ']' || line[before] == '>'))
     {
       string previousWord = Identifiers.LastIdentifier(line, before);
       if (previousWord != Keywords.Return && previousWord != "await" && previousWord != "case" && previousWord != "in")
@@ -154,11 +125,7 @@ internal static class StatementParser
         return false;
       }
     }
-    int start = closeParen + 1;
-    while (start < line.Length && line[start] == ' ')
-    {
-      start++;
-    }
+    int start = ExprUtil.SkipSpaces(line, closeParen + 1);
     if (start >= line.Length)
     {
       return false;
@@ -173,7 +140,7 @@ internal static class StatementParser
         return false;
       }
     }
-    else if (!(char.IsLetterOrDigit(first) || first == '_' || first == '@' || first == '(' || first == '"' || first == '\'' || first == '!' || first == '~'))
+    else if (!(StringUtil.IsIdentifierChar(first) || first == '@' || first == '(' || first == '"' || first == '\'' || first == '!' || first == '~'))
     {
       return false;
     }
@@ -214,7 +181,7 @@ internal static class StatementParser
       {
         depth--;
       }
-      else if (!(char.IsLetterOrDigit(c) || c == '_' || c == '.' || c == '?' || c == '[' || c == ']' || c == '*' || c == ':' || (depth > 0 && (c == ',' || c == ' '))))
+      else if (!(StringUtil.IsIdentifierChar(c) || c == '.' || c == '?' || c == '[' || c == ']' || c == '*' || c == ':' || (depth > 0 && (c == ',' || c == ' '))))
       {
         return false;
       }
@@ -222,10 +189,6 @@ internal static class StatementParser
     return depth == 0 && text != Keywords.This && text != Keywords.Base && text != "null" && text != "true" && text != "false";
   }
 
-  /// <summary>
-  /// Returns the index just past a unary operand starting at start: prefix operators, then a name,
-  /// literal or parenthesised expression, followed by member access, calls and indexing.
-  /// </summary>
   private static int ScanOperand(string line, int start)
   {
     int i = start;
@@ -258,7 +221,7 @@ internal static class StatementParser
     }
     else
     {
-      while (i < line.Length && (char.IsLetterOrDigit(line[i]) || line[i] == '_' || line[i] == '@' || line[i] == '.'))
+      while (i < line.Length && (StringUtil.IsIdentifierChar(line[i]) || line[i] == '@' || line[i] == '.'))
       {
         i++;
       }
@@ -274,18 +237,10 @@ internal static class StatementParser
         }
         i = close + 1;
       }
-      else if (line[i] == '.' && i + 1 < line.Length && (char.IsLetter(line[i + 1]) || line[i + 1] == '_'))
+      else if (line[i] == '.' && i + 1 < line.Length && (char.IsLetter(line[i + 1]) || line[i + 1] == '_') || line[i] == '-' && i + 2 < line.Length && line[i + 1] == '>' && (char.IsLetter(line[i + 2]) || line[i + 2] == '_'))
       {
-        i++;
-        while (i < line.Length && (char.IsLetterOrDigit(line[i]) || line[i] == '_'))
-        {
-          i++;
-        }
-      }
-      else if (line[i] == '-' && i + 2 < line.Length && line[i + 1] == '>' && (char.IsLetter(line[i + 2]) || line[i + 2] == '_'))
-      {
-        i += 2;
-        while (i < line.Length && (char.IsLetterOrDigit(line[i]) || line[i] == '_'))
+        i += line[i] == '.' ? 1 : 2;
+        while (i < line.Length && StringUtil.IsIdentifierChar(line[i]))
         {
           i++;
         }

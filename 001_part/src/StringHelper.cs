@@ -3,11 +3,6 @@ using System.Text;
 
 internal static class StringHelper
 {
-	public static bool StartsWithChar(string text, char c)
-	{
-		return !string.IsNullOrEmpty(text) && text[0] == c;
-	}
-
 	/// <summary>
 	/// Replaces the first (or every, if replaceAll) occurrence of oldText that lies in code; text
 	/// inside literals and comments is left alone. Unlike StringUtil.ReplaceWord, the match need

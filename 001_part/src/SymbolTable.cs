@@ -173,6 +173,9 @@ internal sealed class SymbolTable
     pendingMembers.Remove(ClassContext.Current.QualifiedName);
   }
 
+  // The types the file declares, as BeginFile read them.
+  public IReadOnlyList<TypeRecord> FileTypes => fileTypes;
+
   /// <summary>
   /// The declared type the class context is in, or null.
   /// </summary>
@@ -305,6 +308,21 @@ internal sealed class SymbolTable
   public bool IsKnownVariable(string name)
   {
     return locals.Exists(v => v.Name == name || v.NewName == name);
+  }
+
+  // The new name of a renamed member is written elsewhere in the file, so calls need a qualifier.
+  public bool _g3515(string name, string newName)
+  {
+    return newName != name && fileWords.Contains(newName);
+  }
+
+  // A static member named at pos without receiver and hidden by a local is reached through context.
+  public void _g4588(ref string code, int pos, string context, List<string> lines, int lineIndex, ref int position, bool option, MainPass state)
+  {
+    if (context.Length > 0 && _g3560.Receiver(code, pos).Length == 0 && IsKnownVariable(Identifiers.FirstIdentifier(code, pos)))
+    {
+      code = code.Insert(pos, context + "::");
+    }
   }
 
   public bool IsEventField(string name)
@@ -645,6 +663,28 @@ internal sealed class SymbolTable
   public void ConvertMemberCalls(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
     Track(state, lines, index);
+    // Calls of the file's methods go through ConverterParameters (params arrays, out variables,
+    // keyword renames); the "out" it leaves is dropped as ParameterConverter does.
+    string original = line;
+    foreach (TypeRecord type in fileTypes)
+    {
+      foreach (VariableRecord method in new HashSet<VariableRecord>(type.Members))
+      {
+        if (state != null && method.Flags.IsMethod && StringUtil.IndexOfWord(line, method.CppName, 0, true) > -1)
+        {
+          ConverterParameters parameters = ConverterParameters.FromMethod(new Copyright_Dorbevo_Software_Solutions_g4331(method, type), className, false);
+          if (method.NewName.Length > 0)
+          {
+            parameters.SetLibrary(_g4558.CppKeyword, false);
+          }
+          parameters.ProcessScope(ref line, className, className, false, lines, index, ref insertIndex, state);
+        }
+      }
+    }
+    if (line != original)
+    {
+      ParameterConverter.Convert(ref line, isDeclaration);
+    }
     EditLinks(ref line, (text, chain, k) =>
     {
       Link link = chain[k];
@@ -661,6 +701,14 @@ internal sealed class SymbolTable
         return null;
       }
       Link previous = chain[k - 1];
+      // The message of a std exception is what(), a narrow string: it is widened to the string
+      // type C# code expects of Message (UTF-8, as the thrown message was narrowed).
+      if (link.Name == "Message" && link.ArgsOpen < 0 && previous.ValueType != null && !previous.ValueType.IsPointer && ExceptionMapper.IsStdException(previous.ValueType.TypeName))
+      {
+        string what = text.Substring(chain[0].Start, link.SeparatorStart - chain[0].Start) + ".what()";
+        string widen = Options.Cpp.StringType == StringKind.StdWString ? "std::wstring_convert<std::codecvt_utf8<wchar_t>, wchar_t>()" : Options.Cpp.StringType == StringKind.StdU16String ? "std::wstring_convert<std::codecvt_utf8_utf16<char16_t>, char16_t>()" : Options.Cpp.StringType == StringKind.StdU32String ? "std::wstring_convert<std::codecvt_utf8<char32_t>, char32_t>()" : "";
+        return TextUtil.ReplaceAt(text, chain[0].Start, link.NameEnd - chain[0].Start, widen.Length > 0 ? widen + ".from_bytes(" + what + ")" : what);
+      }
       if (previous.IsBase)
       {
         TypeRecord baseType = CurrentType == null ? null : FindType(CurrentType.BaseName, -1);
@@ -1074,6 +1122,12 @@ internal sealed class SymbolTable
       {
         return null;
       }
+      // A property named like its type ("Color Color"): a name followed by a name ("Color c") is
+      // the type of a declaration.
+      if (k == 0 && chain.Count == 1 && after < text.Length && (char.IsLetter(text[after]) || text[after] == '_') && FindType(link.Name, -1) != null && Array.IndexOf(new[] { "is", "as", "in", "and", "or", "not", "when", "switch", "with" }, Identifiers.FirstWord(text, after)) == -1)
+      {
+        return null;
+      }
       return TextUtil.ReplaceAt(text, link.Start, link.NameEnd - link.Start, NameMapper.GetterPrefix + link.Name + "()");
     });
   }
@@ -1386,6 +1440,13 @@ internal sealed class SymbolTable
       return null;
     }
     VariableRecord member = type.FindMember(name);
+    // A property read already rewritten into its getter call ("getX()") still stands for the
+    // property, so the rest of its chain resolves.
+    if (member == null && name.Length > NameMapper.GetterPrefix.Length && name.StartsWith(NameMapper.GetterPrefix))
+    {
+      member = type.FindMember(name.Substring(NameMapper.GetterPrefix.Length));
+      member = member != null && member.Flags.IsProperty ? member : null;
+    }
     if (member != null)
     {
       return member;
@@ -1945,7 +2006,7 @@ internal sealed class SymbolTable
       SplitDeclaration(parameter, out string typeText, out string name, out _, out _, out _);
       if (name.Length > 0 && typeText.Length > 0)
       {
-        parameters.Add(new VariableRecord(name, MakeType(typeText), 0, null));
+        parameters.Add(new VariableRecord(name, MakeType(typeText), 0, new MemberFlags { IsParams = parameter.StartsWith("params ") }));
       }
     }
     return parameters;
@@ -2246,9 +2307,17 @@ internal sealed class SymbolTable
     return type;
   }
 
-  // A member whose name is reserved in C++ is found under its escaped name too.
-  private static void AddMember(TypeRecord owner, VariableRecord member)
+  // A member whose name is reserved in C++ is found under its escaped name too. Its modifiers
+  // are read from its header.
+  private static void AddMember(TypeRecord owner, VariableRecord member, string header)
   {
+    Func<string, bool> has = word => StringUtil.IndexOfWord(header, word, 0, true) > -1;
+    bool inInterface = owner.Kind == TypeKind.InterfaceType;
+    member.IsPrivate = !inInterface && !has("public") && !has("protected") && !has("internal");
+    member.IsOverride = has("override");
+    member.IsVirtual = has("virtual");
+    member.IsAbstract = inInterface || has("abstract");
+    member.IsExtern = has("extern");
     if (CppKeywords.IsReserved(member.Name))
     {
       member.NewName = Options.Naming.Escape(member.Name);
@@ -2291,7 +2360,7 @@ internal sealed class SymbolTable
     {
       SplitDeclaration(header.Substring(0, thisIndex) + "Item", out string indexerType, out _, out bool indexerStatic, out _, out _);
       var indexerFlags = new MemberFlags { IsIndexer = true, IsProperty = false, IsStatic = indexerStatic, HasGetter = true, HasSetter = terminator == '{' && StringUtil.IndexOfWord(code.Substring(stop, bodyEnd - stop), "set", 0, true) > -1 };
-      AddMember(owner, new VariableRecord("this[]", MakeType(indexerType), 0, indexerFlags));
+      AddMember(owner, new VariableRecord("this[]", MakeType(indexerType), 0, indexerFlags), header);
       return;
     }
     if (parenIndex > -1 && !isEvent)
@@ -2320,7 +2389,7 @@ internal sealed class SymbolTable
       }
       else if (methodName.Length > 0)
       {
-        AddMember(owner, method);
+        AddMember(owner, method, header);
       }
       return;
     }
@@ -2337,11 +2406,13 @@ internal sealed class SymbolTable
       string compact = body.Replace(" ", "").Replace("\n", "");
       bool isAuto = terminator == '{' && !body.Contains("{") && !body.Contains("=>") && hasGetter && owner.Kind != TypeKind.InterfaceType && StringUtil.IndexOfWord(header, "abstract", 0, true) == -1;
       // Auto properties without private accessors become plain fields when the option is on.
-      bool asField = isAuto && Options.General.ConvertAutoProperties && !compact.Contains("privateset") && !compact.Contains("privateget");
+      // As PropertyConverter.ConvertToField decides: virtual, override and explicit interface
+      // properties stay properties.
+      bool asField = isAuto && Options.General.ConvertAutoProperties && !compact.Contains("privateset") && !compact.Contains("privateget") && StringUtil.IndexOfWord(header, "virtual", 0, true) == -1 && StringUtil.IndexOfWord(header, "override", 0, true) == -1 && Identifiers.LastIdentifier(header, -1).IndexOf('.') == -1;
       var flags = new MemberFlags { IsProperty = !isEvent && !asField, IsField = asField, IsEvent = isEvent, IsStatic = isStaticProperty, HasGetter = hasGetter, HasSetter = hasSetter, IsAutoProperty = isAuto && !asField };
       if (propertyName.Length > 0)
       {
-        AddMember(owner, new VariableRecord(propertyName, MakeType(propertyType), 0, flags));
+        AddMember(owner, new VariableRecord(propertyName, MakeType(propertyType), 0, flags), header);
       }
       // MainPass's ExpandAutoProperty reads and writes the backing field; inside a type the field
       // comes through PendingMembers, declared from the original text (with any initializer).
@@ -2373,7 +2444,7 @@ internal sealed class SymbolTable
         continue;
       }
       var flags = new MemberFlags { IsField = !isEvent, IsEvent = isEvent, IsStatic = isStaticField, IsConst = isConstField, IsReadOnly = isReadOnlyField };
-      AddMember(owner, new VariableRecord(fieldName, MakeType(fieldType), 0, flags));
+      AddMember(owner, new VariableRecord(fieldName, MakeType(fieldType), 0, flags), header);
     }
   }
 }

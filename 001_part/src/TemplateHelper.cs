@@ -1,16 +1,8 @@
 using System.Collections.Generic;
 using System.Text;
 
-/// <summary>
-/// Helpers for text that is written away from its source place: definitions moved to the .cpp
-/// with the conditional directives around them, collected assembly attributes, and the normalized
-/// forms of template arguments, array ranks and definition parameter lists.
-/// </summary>
 internal static class TemplateHelper
 {
-  /// <summary>
-  /// The indent of a definition written inside the namespace blocks of the definitions file.
-  /// </summary>
   public static string TemplatePrefix
   {
     get
@@ -24,10 +16,6 @@ internal static class TemplateHelper
     }
   }
 
-  /// <summary>
-  /// Assembly and module attributes of an AssemblyInfo file are collected, to be written together
-  /// at the end by AppendCollected. Attributes of other files are not collected.
-  /// </summary>
   public static bool CollectAttribute(string line, string fileName, List<string> collected)
   {
     string name = System.IO.Path.GetFileNameWithoutExtension(fileName ?? "");
@@ -57,63 +45,35 @@ internal static class TemplateHelper
     }
   }
 
-  /// <summary>
-  /// Writes the conditional directives open now before text copied to the definitions.
-  /// </summary>
   public static void BeginConditional(StringBuilder output, DirectiveTracker directives)
   {
     output.Append(directives.OpenConditions());
   }
 
-  /// <summary>
-  /// Closes every conditional directive open now, after text copied to the definitions.
-  /// </summary>
   public static void EndConditional(StringBuilder output, DirectiveTracker directives)
   {
     output.Append(directives.CloseConditions());
   }
 
-  /// <summary>
-  /// Called before a definition header: the open conditional directives are repeated in the
-  /// definitions, and the directives that follow inside the body are recorded for the main output.
-  /// </summary>
   public static void WriteConditional(ref string pendingDirectives, StringBuilder definitionOutput, DirectiveTracker directives)
   {
     pendingDirectives = "";
-    // A definition header met while the previous one still waits for its body is an alternative
-    // header of a conditional group ("#if X / header / #else / header / #endif"). The directives
-    // between the two went to the main output only, so they are added to the definitions; the
-    // groups open before the first header are open there already.
+    // While marked, this header is an alternative ("#if X / header / #else / header"): only the
+    // directives since the previous header are missing from the definitions.
     string open = directives.Marked ? directives.TakeRecorded() : directives.OpenConditions();
-    if (open.Length > 0)
-    {
-      definitionOutput.Append(open.TrimStart('\r', '\n'));
-    }
+    definitionOutput.Append(open.TrimStart('\r', '\n'));
     if (!directives.Marked)
     {
       directives.Mark();
     }
   }
 
-  /// <summary>
-  /// Called when a definition body ends: the directives inside it that open, switch or close a
-  /// group reaching outside the body went only to the definitions, so they are written to the
-  /// main output too.
-  /// </summary>
   public static void FlushConditional(ref string pendingDirectives, StringBuilder mainOutput, DirectiveTracker directives)
   {
-    pendingDirectives += directives.TakeSinceMark();
-    if (pendingDirectives.Length > 0)
-    {
-      mainOutput.Append(pendingDirectives);
-    }
+    mainOutput.Append(pendingDirectives + directives.TakeSinceMark());
     pendingDirectives = "";
   }
 
-  /// <summary>
-  /// A class header naming its type arguments, "class Foo&lt;int&gt;", is a specialization and
-  /// gets "template&lt;&gt;". Space before the '&lt;' is removed.
-  /// </summary>
   public static void CheckSpecialization(ref string line, out bool isSpecialization)
   {
     isSpecialization = false;
@@ -124,21 +84,13 @@ internal static class TemplateHelper
       {
         continue;
       }
-      int nameStart = at + keyword.Length;
-      while (nameStart < line.Length && line[nameStart] == ' ')
-      {
-        nameStart++;
-      }
+      int nameStart = ExprUtil.SkipSpaces(line, at + keyword.Length);
       int nameEnd = nameStart;
-      while (nameEnd < line.Length && (char.IsLetterOrDigit(line[nameEnd]) || line[nameEnd] == '_'))
+      while (nameEnd < line.Length && StringUtil.IsIdentifierChar(line[nameEnd]))
       {
         nameEnd++;
       }
-      int angle = nameEnd;
-      while (angle < line.Length && line[angle] == ' ')
-      {
-        angle++;
-      }
+      int angle = ExprUtil.SkipSpaces(line, nameEnd);
       if (nameEnd > nameStart && angle < line.Length && line[angle] == '<')
       {
         line = line.Substring(0, nameEnd) + line.Substring(angle);
@@ -148,9 +100,6 @@ internal static class TemplateHelper
     }
   }
 
-  /// <summary>
-  /// Usings of .NET namespaces (System, Microsoft) name nothing in C++, so they are dropped.
-  /// </summary>
   public static bool IsIgnoredUsing(string line)
   {
     string text = (line ?? "").Trim().TrimEnd(';').Trim();
@@ -179,10 +128,6 @@ internal static class TemplateHelper
     return text == "System" || text.StartsWith("System.") || text == "Microsoft" || text.StartsWith("Microsoft.");
   }
 
-  /// <summary>
-  /// A rectangular rank becomes one bracket group per dimension: "[a, b]" becomes "[a][b]" and
-  /// "[,]" becomes "[][]". Jagged ranks such as "[n][]" keep their form.
-  /// </summary>
   public static void NormalizeArrayRank(ref string rank)
   {
     if (string.IsNullOrEmpty(rank))
@@ -231,10 +176,6 @@ internal static class TemplateHelper
     rank = result.ToString();
   }
 
-  /// <summary>
-  /// Type arguments in one spacing: no space around '&lt;' and '&gt;', one after each comma. For
-  /// example "&lt; int,List&lt;string &gt; &gt;" becomes "&lt;int, List&lt;string&gt;&gt;".
-  /// </summary>
   public static string NormalizeTypeArguments(string typeArguments)
   {
     if (string.IsNullOrEmpty(typeArguments))
@@ -254,7 +195,7 @@ internal static class TemplateHelper
           next++;
         }
         // A space is kept only between two words, as in "unsigned int".
-        if (result.Length > 0 && next < text.Length && IsWordChar(result[result.Length - 1]) && IsWordChar(text[next]))
+        if (result.Length > 0 && next < text.Length && StringUtil.IsIdentifierChar(result[result.Length - 1]) && StringUtil.IsIdentifierChar(text[next]))
         {
           result.Append(' ');
         }
@@ -274,15 +215,6 @@ internal static class TemplateHelper
     return result.ToString();
   }
 
-  private static bool IsWordChar(char c)
-  {
-    return char.IsLetterOrDigit(c) || c == '_';
-  }
-
-  /// <summary>
-  /// Removes the default values ("= value") from the parameter list that opens at parenIndex,
-  /// since C++ allows them only on the declaration.
-  /// </summary>
   public static void StripDefaultArguments(ref string line, int parenIndex)
   {
     if (parenIndex < 0 || parenIndex >= line.Length || line[parenIndex] != '(')

@@ -2,9 +2,7 @@ using System;
 
 internal static class TextHelper
 {
-	/// <summary>
-	/// Ordinal suffix test on the text as it is: trailing whitespace and line breaks count.
-	/// </summary>
+	// Unlike TextUtil.EndsWithText, trailing whitespace and line breaks count.
 	public static bool EndsWith(string text, string suffix)
 	{
 		return text != null && text.EndsWith(suffix, StringComparison.Ordinal);

@@ -1,11 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Converts class, struct, interface and enum headers. "public class A&lt;T&gt; : B, IC" becomes
-/// "class A" with the template parameters "&lt;T&gt;" and the base list "public B, public IC" given
-/// back for the caller to write. A nested type keeps its access modifier for the access section;
-/// a top-level type loses it, since C++ has none at namespace level.
-/// </summary>
 internal static class TypeHeaderConverter
 {
   public static void ConvertClass(ref string line, string className, bool isTopLevel, out string baseTypeText, out bool isStatic, out bool isAbstract, out string templateParameters, List<string> typeParameterNames, out string baseList)
@@ -38,10 +32,6 @@ internal static class TypeHeaderConverter
     line = StringUtil.GetIndent(line) + AccessPrefix(modifiers, isTopLevel) + "class " + interfaceName;
   }
 
-  /// <summary>
-  /// "public enum Color : byte" becomes "enum class Color : unsigned char" (the underlying type
-  /// mapped to C++).
-  /// </summary>
   public static void ConvertEnum(ref string line, string enumName)
   {
     string text = line.Trim().TrimEnd('{').TrimEnd();
@@ -57,10 +47,6 @@ internal static class TypeHeaderConverter
     line = StringUtil.GetIndent(line) + AccessPrefix(modifiers, isTopLevel) + "enum class " + enumName + (underlying.Length > 0 ? " : " + underlying : "");
   }
 
-  /// <summary>
-  /// Reads the modifiers, the type parameter list (with any where clauses after it) and the base
-  /// types of a type header whose keyword is given.
-  /// </summary>
   private static void ParseHeader(string line, string keyword, out List<string> modifiers, out string templateParameters, List<string> typeParameterNames, out List<string> bases)
   {
     string text = line.Trim().TrimEnd('{').TrimEnd();
@@ -142,10 +128,6 @@ internal static class TypeHeaderConverter
     return Keywords.Private + " ";
   }
 
-  /// <summary>
-  /// A base type is an interface when this file declares it as one, or when it follows the
-  /// "IName" convention and is not declared here as a class.
-  /// </summary>
   private static bool IsInterfaceName(string baseType)
   {
     ExprUtil.SplitBaseType(baseType, out string name, out _);

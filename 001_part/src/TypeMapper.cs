@@ -1,8 +1,32 @@
 using System;
 using System.Collections.Generic;
 
-internal static class TypeMapper
+internal sealed class TypeMapper
 {
+  // Type-name sites (TypeReplacement.Apply) waiting to be written: position, length, name, type.
+  private readonly List<Tuple<int, int, string, string>> replacements = new List<Tuple<int, int, string, string>>();
+
+  public static TypeMapper Instance { get; } = new TypeMapper();
+
+  public void AddReplacement(int position, int length, string name, string typeName, bool isQualified)
+  {
+    replacements.Add(Tuple.Create(position, length, name, isQualified ? typeName.Replace(".", "::") : typeName));
+  }
+
+  // Writes the recorded types into their text, last position first, and forgets them.
+  public void ApplyReplacements(ref string text)
+  {
+    replacements.Sort((a, b) => b.Item1.CompareTo(a.Item1));
+    foreach (var site in replacements)
+    {
+      if (site.Item1 + site.Item2 <= text.Length && text.Substring(site.Item1, site.Item2) == site.Item3)
+      {
+        text = TextUtil.ReplaceAt(text, site.Item1, site.Item2, site.Item4);
+      }
+    }
+    replacements.Clear();
+  }
+
   private static readonly Dictionary<string, string> fixedTypes = new Dictionary<string, string>
   {
     { "int", "int" }, { "Int32", "int" },

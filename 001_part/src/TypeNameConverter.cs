@@ -18,14 +18,6 @@ internal static class TypeNameConverter
 
   private static readonly HashSet<string> systemNamespaces = new HashSet<string> { "System", "Microsoft" };
 
-  /// <summary>
-  /// Converts every C# type name in the text to its C++ form: keyword and framework types, generic
-  /// collections (List&lt;T&gt; to std::vector&lt;T&gt;, ...), delegates (Func&lt;A, R&gt; to
-  /// std::function&lt;R(A)&gt;), Nullable&lt;T&gt;, arrays in type position (to std::vector with
-  /// UseVectorsForArrays) and "var" in a declaration. Class types used as type arguments become
-  /// smart pointers or pointers. Array creations ("new T[n]") are left to the creation converter,
-  /// and text already in C++ form is not changed again.
-  /// </summary>
   public static void ConvertTypes(ref string line)
   {
     if (string.IsNullOrEmpty(line))
@@ -35,12 +27,6 @@ internal static class TypeNameConverter
     line = Convert(line, line.Trim());
   }
 
-  /// <summary>
-  /// Replaces '.' with "::" in names that start with a namespace or a type, such as
-  /// "System.IO.File" or "Color.Red". Member access on variables, numbers and literals is kept.
-  /// A text that is only a list of names (a base list) is a list of types, and all of it is
-  /// converted.
-  /// </summary>
   public static void ConvertDottedNames(ref string line)
   {
     if (string.IsNullOrEmpty(line) || line.IndexOf('.') == -1)
@@ -71,14 +57,6 @@ internal static class TypeNameConverter
     line = result.ToString();
   }
 
-  /// <summary>
-  /// Converts a using directive. System namespaces (and Microsoft ones) are dropped with
-  /// ignoreUsing; other namespaces become "using namespace A::B;" with a declaration of the
-  /// namespace in extraUsing, so the directive compiles before anything is declared in it. An
-  /// alias of a type becomes "using X = T;" and is recorded in typeAliases, a namespace alias
-  /// becomes "namespace X = A::B;" (recorded in namespaceAliases), and "using static T;" is
-  /// recorded in staticUsings and dropped, since C++ cannot import static members.
-  /// </summary>
   public static void ConvertUsing(ref string line, Dictionary<string, string> typeAliases, Dictionary<string, string> namespaceAliases, Dictionary<string, string> staticUsings, out bool ignoreUsing, out bool isStaticUsing, out bool isNamespaceUsing, out string extraUsing)
   {
     ignoreUsing = false;
@@ -101,10 +79,7 @@ internal static class TypeNameConverter
       string typeName = text.Substring(Keywords.Static.Length).Trim().Replace("global::", "");
       isStaticUsing = true;
       ignoreUsing = true;
-      if (staticUsings != null)
-      {
-        staticUsings[Identifiers.LastSegment(typeName, -1)] = typeName;
-      }
+      staticUsings[Identifiers.LastSegment(typeName, -1)] = typeName;
       return;
     }
     int equalsIndex = text.IndexOf('=');
@@ -114,20 +89,14 @@ internal static class TypeNameConverter
       string target = text.Substring(equalsIndex + 1).Trim().Replace("global::", "");
       if (IsTypeTarget(target))
       {
-        if (typeAliases != null)
-        {
-          typeAliases[alias] = target;
-        }
+        typeAliases[alias] = target;
         string cppTarget = target;
         ConvertTypes(ref cppTarget);
         line = indent + Keywords.Using + " " + alias + " = " + QualifyChain(cppTarget, true) + ";";
       }
       else
       {
-        if (namespaceAliases != null)
-        {
-          namespaceAliases[alias] = target;
-        }
+        namespaceAliases[alias] = target;
         line = indent + "namespace " + alias + " = " + target.Replace(".", "::") + ";";
       }
       return;
@@ -164,15 +133,9 @@ internal static class TypeNameConverter
       bool afterNew = IsAfterWord(before, Keywords.New);
       bool qualified = before.EndsWith(".") || before.EndsWith("::") || before.EndsWith("->") || before.EndsWith("@");
       string name = StripSystem(chain);
-      if (qualified || name.IndexOf('.') > -1 || name.IndexOf(':') > -1 || IsContinuation(before, name, text, end))
-      {
-        result.Append(chain);
-        i = end;
-        continue;
-      }
-      int next = SkipSpaces(text, end);
+      int next = ExprUtil.SkipSpaces(text, end);
       // An array creation keeps its element type and rank for the creation converter.
-      if (afterNew && next < text.Length && text[next] == '[')
+      if (qualified || name.IndexOf('.') > -1 || name.IndexOf(':') > -1 || IsContinuation(before, name, text, end) || afterNew && next < text.Length && text[next] == '[')
       {
         result.Append(chain);
         i = end;
@@ -209,7 +172,7 @@ internal static class TypeNameConverter
         converted = chain;
       }
       // "T[]" and "T[,]" in type position become vectors; "new T[n]" was excluded above.
-      int rankStart = SkipSpaces(text, end);
+      int rankStart = ExprUtil.SkipSpaces(text, end);
       if (Options.Cpp.UseVectorsForArrays && rankStart < text.Length && text[rankStart] == '[' && !afterNew)
       {
         string ranks = "";
@@ -224,7 +187,7 @@ internal static class TypeNameConverter
           }
           ranks += text.Substring(position, close - position + 1);
           ranksEnd = close + 1;
-          position = SkipSpaces(text, close + 1);
+          position = ExprUtil.SkipSpaces(text, close + 1);
         }
         if (ranks.Length > 0)
         {
@@ -276,10 +239,6 @@ internal static class TypeNameConverter
     return mapped + "<" + string.Join(", ", converted) + ">";
   }
 
-  /// <summary>
-  /// A class type used inside a template argument list or as an array element is held by a smart
-  /// pointer (or a raw pointer), as declarations hold it.
-  /// </summary>
   private static string WrapReference(string type)
   {
     string text = type.Trim();
@@ -318,10 +277,6 @@ internal static class TypeNameConverter
     return result;
   }
 
-  /// <summary>
-  /// True when the word cannot start a type here because it continues a multi-word C++ type that
-  /// the text already holds ("long long", "unsigned char", "long double").
-  /// </summary>
   private static bool IsContinuation(string before, string name, string text, int end)
   {
     string previous = before.TrimEnd();
@@ -353,10 +308,6 @@ internal static class TypeNameConverter
     return next < text.Length && (text[next] == '.' || text[next] == '(' || next + 1 < text.Length && text[next] == ':' && text[next + 1] == ':');
   }
 
-  /// <summary>
-  /// After a type name: a declared name, a pointer or reference mark, the end of a cast or of a
-  /// type argument, or an array rank.
-  /// </summary>
   private static bool IsTypePosition(string text, int next)
   {
     if (next >= text.Length)
@@ -367,24 +318,12 @@ internal static class TypeNameConverter
     return IsNameStart(text, next) || c == '*' || c == '&' || c == '>' || c == ',' || c == ')' || c == '[' || c == '?';
   }
 
-  private static int SkipSpaces(string text, int index)
-  {
-    while (index < text.Length && text[index] == ' ')
-    {
-      index++;
-    }
-    return index;
-  }
-
   private static bool IsNameStart(string text, int index)
   {
     char c = text[index];
     return (char.IsLetter(c) || c == '_') && (index == 0 || !StringUtil.IsIdentifierChar(text[index - 1]) && text[index - 1] != '@');
   }
 
-  /// <summary>
-  /// The end of the dotted (or "::") name starting at start.
-  /// </summary>
   private static int ReadChain(string text, int start, bool withColons)
   {
     int end = start;
@@ -410,10 +349,6 @@ internal static class TypeNameConverter
     return end;
   }
 
-  /// <summary>
-  /// "System.String" and "System::Collections::Generic::List" lose their namespace when the last
-  /// part is a type the mapper converts; other chains are returned as they are.
-  /// </summary>
   private static string StripSystem(string chain)
   {
     string dotted = chain.Replace("::", ".");
@@ -452,11 +387,6 @@ internal static class TypeNameConverter
     return char.IsUpper(first[0]) && ClassContext.Current.IsKnownType(first) && !ClassContext.Current.IsTypeParameter(first);
   }
 
-  /// <summary>
-  /// Joins the type or namespace part of a chain with "::". The member access that follows a
-  /// variable, a property or a call keeps its dot: in "Config.Instance.Name" only
-  /// "Config::Instance" is qualified when Config is a type and Instance is not.
-  /// </summary>
   private static string QualifyChain(string chain, bool all)
   {
     if (all)

@@ -52,6 +52,9 @@ internal sealed class TypeRecord
     }
   }
 
+  // Every member as declared, overloads and members of one name included.
+  public List<VariableRecord> Declared { get; } = new List<VariableRecord>();
+
   public IEnumerable<VariableRecord> Members
   {
     get
@@ -66,6 +69,8 @@ internal sealed class TypeRecord
   /// </summary>
   public void AddMember(VariableRecord member)
   {
+    Declared.Add(member);
+    member.Owner = this;
     if (!members.ContainsKey(member.Name))
     {
       members[member.Name] = member;

@@ -28,16 +28,16 @@ internal sealed class TypeReplacement
 
 		// Array and generic type names are never classified as object types. VB syntax ends these
 		// with ')', other targets with '>' or ']'.
-		if (App.TargetIsVb)
+		if (App.IsCSharpToVb)
 		{
-			if (!TextTests.EndsWith(TypeName, ')'))
+			if (!TextUtil.EndsWithChar(TypeName, ')'))
 				_isObjectType = TypeClassifier.Classify(TypeName) == TypeCategory.Object;
 			else
 				_isObjectType = false;
 		}
 		else
 		{
-			if (!TextTests.EndsWith(TypeName, '>') && !TextTests.EndsWith(TypeName, ']'))
+			if (!TextUtil.EndsWithChar(TypeName, '>') && !TextUtil.EndsWithChar(TypeName, ']'))
 				_isObjectType = TypeClassifier.Classify(TypeName) == TypeCategory.Object;
 			else
 				_isObjectType = false;
@@ -52,7 +52,7 @@ internal sealed class TypeReplacement
 		// also falls back to it; for example, index 1 of "int" keeps TypeName.
 		if (_argumentIndex > -1 && typeArguments.Length > 0)
 		{
-			var arguments = GenericArguments.Split(typeArguments);
+			var arguments = GenericArgs.Split(typeArguments);
 
 			if (arguments.Count > _argumentIndex)
 				typeName = arguments[_argumentIndex];

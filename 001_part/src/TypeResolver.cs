@@ -34,9 +34,6 @@ internal static class TypeResolver
   private static readonly Regex integerLiteral = new Regex(@"^(0[xX][0-9a-fA-F_]+|0[bB][01_]+|[0-9][0-9_]*)([uU][lL]?|[lL][uU]?)?$");
   private static readonly Regex realLiteral = new Regex(@"^([0-9][0-9_]*)?(\.[0-9][0-9_]*)?([eE][+-]?[0-9]+)?([fFdDmM])?$");
 
-  /// <summary>
-  /// String for the string types, Object for object (C# and C++ spellings), None otherwise.
-  /// </summary>
   public static BuiltInType GetBuiltInKind(string typeName)
   {
     string name = (typeName ?? "").Trim();
@@ -67,18 +64,10 @@ internal static class TypeResolver
     return BuiltInType.None;
   }
 
-  /// <summary>
-  /// The C++ type of the expression (with its type arguments and array suffix when withArguments),
-  /// or "" when it cannot be told.
-  /// </summary>
+  // Every caller asks for the C++ type without its arguments.
   public static string GetTypeName(string expression, bool withArguments)
   {
-    if (!TryGetType(expression, out string typeName, out string typeArguments, out string arraySuffix, false, true))
-    {
-      return "";
-    }
-    string cppType = TypeMapper.ToCpp(typeName);
-    return withArguments ? cppType + typeArguments + arraySuffix : cppType;
+    return TryGetType(expression, out string typeName, out _, out _, false, true) ? TypeMapper.ToCpp(typeName) : "";
   }
 
   public static bool IsIntegerExpression(string expression)
@@ -91,19 +80,9 @@ internal static class TypeResolver
     return TryGetType(expression, out string typeName, out string typeArguments, out string arraySuffix, false, true) && arraySuffix.Length == 0 && typeArguments.Length == 0 && GetBuiltInKind(typeName) == BuiltInType.String;
   }
 
-  /// <summary>
-  /// Works out the type of an expression: literals, creations, casts, operators, known variables
-  /// and fields (from the symbol table), members of them, indexing and the common framework calls.
-  /// The type name comes back as the declaration spelled it (C# names for literals), split into
-  /// name, type arguments ("&lt;int&gt;") and array suffix ("[]"). With exactOnly, a binary
-  /// expression whose operands differ in type is not resolved. With searchMembers, "a.b" chains,
-  /// calls and indexers are followed as well as plain names.
-  /// </summary>
   public static bool TryGetType(string expression, out string typeName, out string typeArguments, out string arraySuffix, bool exactOnly, bool searchMembers)
   {
-    typeName = "";
-    typeArguments = "";
-    arraySuffix = "";
+    Clear(out typeName, out typeArguments, out arraySuffix);
     string text = ExprUtil.StripParentheses((expression ?? "").Trim().TrimEnd(';').Trim());
     if (text.Length == 0 || text == "null" || text == "nullptr" || text == "default")
     {
@@ -126,7 +105,8 @@ internal static class TypeResolver
       return Set(literalType, out typeName);
     }
     // Operators at the top level: the lowest-precedence one decides.
-    if (TrySplitTopLevel(text, "?", out string condition, out string branches) && branches.IndexOf(':') > -1)
+    string branches = ConditionalBranches(text);
+    if (branches.IndexOf(':') > -1)
     {
       string[] parts = StringUtil.SplitTopLevel(branches, ':', false);
       return TryGetType(parts[0], out typeName, out typeArguments, out arraySuffix, exactOnly, searchMembers) || (parts.Length > 1 && TryGetType(parts[parts.Length - 1], out typeName, out typeArguments, out arraySuffix, exactOnly, searchMembers));
@@ -148,7 +128,7 @@ internal static class TypeResolver
       ExprUtil.SplitType(text.Substring(asIndex + 2).Trim(), out typeName, out typeArguments, out arraySuffix);
       return typeName.Length > 0;
     }
-    if (TryGetArithmeticType(text, exactOnly, searchMembers, out typeName, out typeArguments, out arraySuffix))
+    if (TryGetArithmeticType(text, searchMembers, out typeName, out typeArguments, out arraySuffix))
     {
       return typeName.Length > 0;
     }
@@ -161,6 +141,13 @@ internal static class TypeResolver
       return true;
     }
     return TryGetChainType(text, searchMembers, out typeName, out typeArguments, out arraySuffix);
+  }
+
+  private static void Clear(out string typeName, out string typeArguments, out string arraySuffix)
+  {
+    typeName = "";
+    typeArguments = "";
+    arraySuffix = "";
   }
 
   private static bool Set(string value, out string typeName)
@@ -193,35 +180,22 @@ internal static class TypeResolver
     return false;
   }
 
-  private static bool TrySplitTopLevel(string text, string op, out string left, out string right)
+  // The text after the top-level '?' of a conditional expression, or "".
+  private static string ConditionalBranches(string text)
   {
-    left = "";
-    right = "";
-    int index = StringUtil.IndexOfOperator(text, op, 0, true);
+    int index = StringUtil.IndexOfOperator(text, "?", 0, true);
     // "?." and "??" are not the conditional operator; nullable types ("int?") have nothing after.
     while (index > -1 && (index + 1 < text.Length && (text[index + 1] == '.' || text[index + 1] == '?' || text[index + 1] == '[') || index > 0 && text[index - 1] == '?' || Brackets.IsInside(text, index, BracketKind.Round)))
     {
-      index = StringUtil.IndexOfOperator(text, op, index + 2, true);
+      index = StringUtil.IndexOfOperator(text, "?", index + 2, true);
     }
-    if (index <= 0 || index + 1 >= text.Length)
-    {
-      return false;
-    }
-    left = text.Substring(0, index).Trim();
-    right = text.Substring(index + 1).Trim();
-    return true;
+    return index <= 0 || index + 1 >= text.Length ? "" : text.Substring(index + 1).Trim();
   }
 
-  /// <summary>
-  /// Binary + - * / %: a string operand makes "+" a string concatenation; otherwise the widest
-  /// numeric operand type wins. Returns false when the text has no such operator at the top
-  /// level; true with an empty type when it has one but the operands cannot be resolved.
-  /// </summary>
-  private static bool TryGetArithmeticType(string text, bool exactOnly, bool searchMembers, out string typeName, out string typeArguments, out string arraySuffix)
+  // Every caller passes exactOnly false, so mixed operands resolve to the widest type.
+  private static bool TryGetArithmeticType(string text, bool searchMembers, out string typeName, out string typeArguments, out string arraySuffix)
   {
-    typeName = "";
-    typeArguments = "";
-    arraySuffix = "";
+    Clear(out typeName, out typeArguments, out arraySuffix);
     var operands = new List<string>();
     int depth = 0;
     int start = 0;
@@ -267,15 +241,11 @@ internal static class TypeResolver
     string widest = "";
     foreach (string operand in operands)
     {
-      if (!TryGetType(operand, out string operandType, out string operandArguments, out string operandSuffix, exactOnly, searchMembers))
+      if (!TryGetType(operand, out string operandType, out string operandArguments, out string operandSuffix, false, searchMembers))
       {
         if (StringUtil.IsStringLiteral(operand))
         {
           typeName = "string";
-          return true;
-        }
-        if (exactOnly)
-        {
           return true;
         }
         continue;
@@ -296,11 +266,6 @@ internal static class TypeResolver
           arraySuffix = operandSuffix;
         }
         continue;
-      }
-      if (exactOnly && widest.Length > 0 && widest != numeric)
-      {
-        typeName = "";
-        return true;
       }
       if (Array.IndexOf(numericOrder, numeric) > Array.IndexOf(numericOrder, widest))
       {
@@ -324,7 +289,6 @@ internal static class TypeResolver
       case "char":
       case "Char":
       case "wchar_t":
-        return "int";
       case "Int32":
         return "int";
       case "Int64":
@@ -352,15 +316,9 @@ internal static class TypeResolver
     return Array.IndexOf(numericOrder, typeName) > -1 ? typeName : "";
   }
 
-  /// <summary>
-  /// "T(...)", "T&lt;A&gt;(...)", "T[n]", "T[] {...}", "[] {...}" (element type from the first element)
-  /// and "T {...}", the text after "new".
-  /// </summary>
   private static bool TryGetCreationType(string text, out string typeName, out string typeArguments, out string arraySuffix)
   {
-    typeName = "";
-    typeArguments = "";
-    arraySuffix = "";
+    Clear(out typeName, out typeArguments, out arraySuffix);
     if (text.StartsWith("["))
     {
       int close = Brackets.FindCloseSquare(text, 0);
@@ -415,10 +373,7 @@ internal static class TypeResolver
         string rank = Brackets.Inner(text, position, close);
         arraySuffix += "[" + new string(',', rank.Length - rank.Replace(",", "").Length) + "]";
         position = close + 1;
-        while (position < text.Length && text[position] == ' ')
-        {
-          position++;
-        }
+        position = ExprUtil.SkipSpaces(text, position);
       }
     }
     ExprUtil.SplitType(type, out typeName, out typeArguments, out string declaredSuffix);
@@ -426,14 +381,9 @@ internal static class TypeResolver
     return typeName.Length > 0;
   }
 
-  /// <summary>
-  /// "(T)x", "static_cast&lt;T&gt;(x)" and similar casts.
-  /// </summary>
   private static bool TryGetCastType(string text, out string typeName, out string typeArguments, out string arraySuffix)
   {
-    typeName = "";
-    typeArguments = "";
-    arraySuffix = "";
+    Clear(out typeName, out typeArguments, out arraySuffix);
     foreach (string cast in new[] { "static_cast<", "dynamic_cast<", "reinterpret_cast<", "const_cast<", "std::static_pointer_cast<", "std::dynamic_pointer_cast<" })
     {
       if (text.StartsWith(cast))
@@ -464,15 +414,9 @@ internal static class TypeResolver
     return false;
   }
 
-  /// <summary>
-  /// Names, member chains, calls and indexers: "x", "this.x", "a.b" (registered members),
-  /// "x[0]", "x.Count", "x.ToString()".
-  /// </summary>
   private static bool TryGetChainType(string text, bool searchMembers, out string typeName, out string typeArguments, out string arraySuffix)
   {
-    typeName = "";
-    typeArguments = "";
-    arraySuffix = "";
+    Clear(out typeName, out typeArguments, out arraySuffix);
     text = text.Replace("->", ".").Replace("?.", ".").TrimEnd('!');
     if (text.StartsWith("this."))
     {
@@ -586,9 +530,7 @@ internal static class TypeResolver
 
   private static bool TryGetVariableType(string name, out string typeName, out string typeArguments, out string arraySuffix)
   {
-    typeName = "";
-    typeArguments = "";
-    arraySuffix = "";
+    Clear(out typeName, out typeArguments, out arraySuffix);
     if (AnonymousTypes.TryGetTypeName(name, out string anonymousType))
     {
       typeName = anonymousType;
@@ -625,10 +567,6 @@ internal static class TypeResolver
     return typeName.Length > 0;
   }
 
-  /// <summary>
-  /// Turns a collection type into its element type: arrays lose one rank, lists give their
-  /// argument, dictionaries their value type and strings a char.
-  /// </summary>
   private static bool ElementType(ref string typeName, ref string typeArguments, ref string arraySuffix)
   {
     if (arraySuffix.Length > 0)

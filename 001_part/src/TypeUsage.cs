@@ -1,15 +1,9 @@
-using System;
 using System.Collections.Generic;
 
 internal static class TypeUsage
 {
   private static readonly HashSet<string> usedTypes = new HashSet<string>();
 
-  /// <summary>
-  /// Records a type named by a snippet (for example in an "is" pattern). Built-in types need no
-  /// declaration; other types are registered once with the header writer under their C++ name and
-  /// type argument count.
-  /// </summary>
   public static void Register(string typeName)
   {
     ExprUtil.SplitType(typeName, out string name, out string typeArguments, out _);

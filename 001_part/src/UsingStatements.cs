@@ -2,12 +2,6 @@ using System;
 
 internal static class UsingStatements
 {
-	/// <summary>
-	/// A C# using directive left in the C++ text gets its C++ form: "using A.B;" and
-	/// "using namespace A.B;" become "using namespace A::B;", and an alias "using X = A.B;"
-	/// becomes "using X = A::B;". "global::" becomes "::". Using statements (with '(') and
-	/// "using static" lines are left alone.
-	/// </summary>
 	public static void ConvertUsingStatements(ref string line)
 	{
 		string indent = StringUtil.GetIndent(line);

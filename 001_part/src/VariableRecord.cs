@@ -16,6 +16,13 @@ internal sealed class VariableRecord
   // The name used in C++ when the symbol had to be renamed; empty when it keeps its name.
   public string NewName { get; set; } = "";
   public TypeRecord TypeInfo { get; set; }
+  // The type that declares the member (null for locals and parameters) and its modifiers.
+  public TypeRecord Owner { get; set; }
+  public bool IsPrivate { get; set; }
+  public bool IsOverride { get; set; }
+  public bool IsVirtual { get; set; }
+  public bool IsAbstract { get; set; }
+  public bool IsExtern { get; set; }
   public int Depth { get; private set; }
   public MemberFlags Flags { get; private set; }
   // foreach variables; IsKeys and IsValues mark a loop over a dictionary's Keys or Values, which in
@@ -26,6 +33,15 @@ internal sealed class VariableRecord
   public bool IsDisposable { get; set; }
   // Parameters of a method member, in order.
   public System.Collections.Generic.List<VariableRecord> Parameters { get; } = new System.Collections.Generic.List<VariableRecord>();
+
+  // A method bound to an interface: declared by one, or by a type listing one that declares it.
+  public bool ImplementsInterface
+  {
+    get
+    {
+      return Owner != null && (Owner.Kind == TypeKind.InterfaceType || Owner.BaseTypes.Exists(b => SymbolTable.Current.FindType(b) is TypeRecord t && t.Kind == TypeKind.InterfaceType && t.FindMember(Name) != null));
+    }
+  }
 
   public bool IsField
   {

@@ -11,7 +11,7 @@ public static class _g3828
             int BypassIndex = -1;
             // The marker goes right after each match, so the search restarts one character later
             // and moves past it.
-            while ((BypassIndex = _g3397._g3448(code, BypassConversion, BypassIndex + 1, true)) > -1)
+            while ((BypassIndex = StringUtil.IndexOfWord(code, BypassConversion, BypassIndex + 1, true)) > -1)
             {
                 code = code.Insert(BypassIndex + BypassConversion.Length, BypassMarker);
             }
@@ -23,7 +23,7 @@ public static class _g3828
             {
                 string ClassName = BypassConversion.Substring(NamespaceIndex + 1);
                 int ClassIndex = -1;
-                while ((ClassIndex = _g3397._g3448(code, ClassName, ClassIndex + 1, true)) > -1)
+                while ((ClassIndex = StringUtil.IndexOfWord(code, ClassName, ClassIndex + 1, true)) > -1)
                 {
                     code = code.Insert(ClassIndex + ClassName.Length, BypassMarker);
                 }

@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// The program's start. With "-console" as the last argument the conversion runs without a
-/// window.
+/// window; otherwise the main window opens and converts the arguments, if any, once shown.
 /// </summary>
 internal static class CSharpToCPlusConsole
 {
@@ -12,7 +12,7 @@ internal static class CSharpToCPlusConsole
         if (args.Length > 0 && args[args.Length - 1] == "-console")
             ConsoleStarter.ConsoleConvert(args, true);
         else
-            ConsoleStarter.ConsoleConvert(args, false);
+            System.Windows.Forms.Application.Run(new CSharptoCPlus.MainWindow(args));
     }
 
     /// <summary>

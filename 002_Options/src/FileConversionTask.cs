@@ -38,12 +38,17 @@ internal sealed class FileConversionTask
         string headerFileName = _headerFileName.Length > 0 ? _headerFileName : (baseName.Length > 0 ? baseName + ".h" : "");
         string header, source;
         Notes.Recorded.Clear();
-        MainPass.Execute(_sourceCode, false, _trackLines, false, true, out header, out source, _fileName, headerFileName);
+        // The names of the bypass list are tagged so that the passes leave them alone.
+        string code = _sourceCode;
+        _g3828._g3830(ref code);
+        MainPass.Execute(code, false, _trackLines, false, true, out header, out source, _fileName, headerFileName);
         if (_format)
         {
             header = FinalPass.Execute(header, false, _fileName);
             source = FinalPass.Execute(source, true, _fileName);
         }
+        _g3828.Copyright_LorriVik_g3831(ref header);
+        _g3828.Copyright_LorriVik_g3831(ref source);
         foreach (string note in Notes.Recorded)
             StatusBarWin.AddWarning(_fileName + ": " + note.Trim());
         HeaderResult = header;

@@ -127,6 +127,25 @@ internal static class FileSystem
     }
 
     /// <summary>
+    /// Copies every file under the source folder that is not a code file (bin and obj left out)
+    /// to the same relative path under the target.
+    /// </summary>
+    public static void CopyNonCodeFiles(string sourceFolder, string targetFolder, List<string> codeFiles)
+    {
+        var files = new List<string>();
+        GetFilesFromProjectSourceFilesFolder(sourceFolder, "*", files);
+        foreach (string file in files)
+        {
+            string relative = GetRelativePath(sourceFolder, file);
+            if (file.EndsWith(App.ProductFileExtension, StringComparison.OrdinalIgnoreCase) || codeFiles.Contains(relative))
+                continue;
+            string target = Path.Combine(targetFolder, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(file, target, true);
+        }
+    }
+
+    /// <summary>
     /// Writes the list of code files for which no converted file stands under the target to
     /// "unconverted.txt" in the target folder.
     /// </summary>

@@ -8,24 +8,22 @@ internal static class NameConflictChecker
 {
     private static bool IsEnclosingTypeName(string name)
     {
-        string currentTypeName = TypeContext.Instance.GetCurrentTypeName();
+        string currentTypeName = ClassContext.Current.GetClassName();
         if (currentTypeName.Length == 0)
         {
             return false;
         }
-        string simpleTypeName;
-        TypeNames.GetSimpleName(currentTypeName, out simpleTypeName);
+        string simpleTypeName = Identifiers.LastSegment(currentTypeName, -1);
         if (simpleTypeName.Length > 0 && name.TrimStart(new char[] { '@' }) == simpleTypeName.TrimStart(new char[] { '@' }))
         {
             return true;
         }
         List<string> enclosingTypeNames;
-        if (MemberTables.Instance.TryGetEnclosingTypeNames(TypeContext.Instance.CurrentType, out enclosingTypeNames))
+        if (MemberTables.Instance.TryGetEnclosingTypeNames(ClassContext.Current.QualifiedName, out enclosingTypeNames))
         {
             foreach (string enclosingTypeName in enclosingTypeNames)
             {
-                string simpleEnclosingTypeName;
-                TypeNames.GetSimpleName(enclosingTypeName, out simpleEnclosingTypeName);
+                string simpleEnclosingTypeName = Identifiers.LastSegment(enclosingTypeName, -1);
                 if (simpleEnclosingTypeName.Length > 0 && name.TrimStart(new char[] { '@' }) == simpleEnclosingTypeName.TrimStart(new char[] { '@' }))
                 {
                     return true;
@@ -44,22 +42,22 @@ internal static class NameConflictChecker
     /// Any override, virtual or abstract method counts as a match without a search. Otherwise base
     /// types are searched for a method with the same original name and matching parameters.
     /// </summary>
-    public static bool MatchesBaseTypeMethod(string methodName, IReadOnlyList<ParameterEntry> parameters, bool isOverride, bool isVirtual, bool isAbstract)
+    public static bool MatchesBaseTypeMethod(string methodName, IReadOnlyList<VariableRecord> parameters, bool isOverride, bool isVirtual, bool isAbstract)
     {
         if (isOverride | isVirtual | isAbstract)
         {
             return true;
         }
-        var baseTypes = new HashSet<TypeEntry>();
-        MemberTables.Instance.CollectBaseTypes(TypeContext.Instance.CurrentType, TypeContext.Instance.CurrentNamespace, baseTypes);
-        foreach (TypeEntry baseType in baseTypes)
+        var baseTypes = new HashSet<TypeRecord>();
+        MemberTables.Instance.CollectBaseTypes(ClassContext.Current.QualifiedName, ClassContext.Current.NamespaceName, baseTypes);
+        foreach (TypeRecord baseType in baseTypes)
         {
-            IReadOnlyList<MethodEntry> methods = MemberTables.Instance.GetMethods(baseType.Namespace, baseType.Name);
+            IReadOnlyList<VariableRecord> methods = MemberTables.Instance.GetMethods(baseType.Namespace, baseType.Name);
             if (methods != null)
             {
-                foreach (MethodEntry method in methods)
+                foreach (VariableRecord method in methods)
                 {
-                    if (method.Identifier.OriginalName == methodName && MemberTables.Instance.ParametersMatch(parameters, method.Parameters))
+                    if (method.Name == methodName && MemberTables.Instance.ParametersMatch(parameters, method.Parameters))
                     {
                         return true;
                     }
@@ -98,7 +96,7 @@ internal static class NameConflictChecker
         }
     }
 
-    public static void CheckMethodName(string name, string newName, bool renameRequested, bool isOverride, bool isVirtual, bool isAbstract, bool skipCheck, IReadOnlyList<ParameterEntry> parameters, out NameConflictKind conflict, out bool blocked)
+    public static void CheckMethodName(string name, string newName, bool renameRequested, bool isOverride, bool isVirtual, bool isAbstract, bool skipCheck, IReadOnlyList<VariableRecord> parameters, out NameConflictKind conflict, out bool blocked)
     {
         conflict = NameConflictKind.None;
         blocked = false;
@@ -122,8 +120,8 @@ internal static class NameConflictChecker
                 blocked = true;
                 return;
             }
-            FieldEntry field;
-            MethodEntry method;
+            VariableRecord field;
+            VariableRecord method;
             if (MemberTables.Instance.HasMethod(newName, out method))
             {
                 // A same-named method with different parameters is an overload and is allowed.
@@ -179,7 +177,7 @@ internal static class NameConflictChecker
                 field.MarkForRename();
                 return;
             }
-            else if (MemberTables.Instance.HasInheritedMethod(newName, out method) && name != method.Identifier.OriginalName && MemberTables.Instance.ParametersMatch(parameters, method.Parameters))
+            else if (MemberTables.Instance.HasInheritedMethod(newName, out method) && name != method.Name && MemberTables.Instance.ParametersMatch(parameters, method.Parameters))
             {
                 if (renameRequested)
                 {
@@ -209,13 +207,13 @@ internal static class NameConflictChecker
             conflict = NameConflictKind.MemberSameNameAsEnclosingType;
             return;
         }
-        FieldEntry sameNameField;
+        VariableRecord sameNameField;
         if (!App.AllowEnclosingTypeNameMembers && MemberTables.Instance.HasField(name, out sameNameField))
         {
             sameNameField.MarkForRename();
             return;
         }
-        MethodEntry sameNameMethod;
+        VariableRecord sameNameMethod;
         if (MemberTables.Instance.HasInheritedMethod(name, out sameNameMethod) && MemberTables.Instance.ParametersMatch(parameters, sameNameMethod.Parameters))
         {
             if (sameNameMethod.IsPrivate)
@@ -269,7 +267,7 @@ internal static class NameConflictChecker
                 blocked = true;
                 return;
             }
-            FieldEntry field;
+            VariableRecord field;
             if (MemberTables.Instance.HasField(newName, out field))
             {
                 // Only a private field can be moved aside, and only for a non-requested rename.
@@ -293,13 +291,13 @@ internal static class NameConflictChecker
             conflict = NameConflictKind.MemberSameNameAsEnclosingType;
             return;
         }
-        FieldEntry sameNameField;
+        VariableRecord sameNameField;
         if (MemberTables.Instance.HasField(name, out sameNameField))
         {
             sameNameField.MarkForRename();
             return;
         }
-        MethodEntry sameNameMethod;
+        VariableRecord sameNameMethod;
         if (MemberTables.Instance.HasInheritedMethod(name, out sameNameMethod))
         {
             // An inherited method bound elsewhere cannot be renamed, so the field itself is

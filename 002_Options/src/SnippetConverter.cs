@@ -25,13 +25,21 @@ internal static class SnippetConverter
         try
         {
             runConversion(task);
-            convertedCode = (task.HeaderResult.Trim() + Environment.NewLine + Environment.NewLine + task.ConvertedCode.Trim()).Trim();
+            convertedCode = JoinResults(task.ConvertedCode, task.HeaderResult);
         }
         catch (InsufficientExecutionStackException)
         {
             recursionLimitExceeded = true;
         }
         messages = string.Join(Environment.NewLine, StatusBarWin.WarningDescriptions.GetRange(warningsBefore, StatusBarWin.WarningDescriptions.Count - warningsBefore));
+    }
+
+    /// <summary>
+    /// The header followed by the definitions, as one text.
+    /// </summary>
+    public static string JoinResults(string code, string header)
+    {
+        return (header.Trim() + Environment.NewLine + Environment.NewLine + code.Trim()).Trim();
     }
 
     /// <summary>

@@ -46,7 +46,7 @@ public class FinalPassTests
     {
         try
         {
-            Options.General.UsePragmaOnce = false;
+            ApplicationRegistryKey.SetBool("use_pragma_once", false);
             string guarded = FinalPass.Execute("class A\r\n{\r\n};\r\n", false, "/src/Shapes.cs");
             Assert.Contains("#ifndef", guarded);
             Assert.DoesNotContain("#pragma once", guarded);
@@ -55,7 +55,7 @@ public class FinalPassTests
         }
         finally
         {
-            Options.General.UsePragmaOnce = true;
+            ApplicationRegistryKey.SetBool("use_pragma_once", true);
             ModuleOptions.ConvertToModule = false;
         }
     }

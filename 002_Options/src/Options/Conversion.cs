@@ -3,78 +3,40 @@ using System.Collections.Generic;
 
 namespace Options
 {
-	/// <summary>
-	/// Conversion choices of the final pass, stored under ApplicationRegistryKey.
-	/// </summary>
 	internal static class Conversion
 	{
-		/// <summary>
-		/// On by default: a C# constructor never converts implicitly, so a one-parameter C++
-		/// constructor is declared explicit.
-		/// </summary>
 		public static bool ExplicitConstructors
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetBool("explicit_constructors", true);
 			}
-			set
-			{
-				ApplicationRegistryKey.SetBool("explicit_constructors", value);
-			}
 		}
 
-		/// <summary>
-		/// Text put at the top of every converted header (empty by default).
-		/// </summary>
 		public static string OuterCLIOpenCode
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetString("outer_open_code", "");
 			}
-			set
-			{
-				ApplicationRegistryKey.SetString("outer_open_code", value);
-			}
 		}
 
-		/// <summary>
-		/// Text put at the top of every converted source file (empty by default).
-		/// </summary>
 		public static string OuterCLIOpenCodeSourceSupplement
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetString("outer_open_code_source", "");
 			}
-			set
-			{
-				ApplicationRegistryKey.SetString("outer_open_code_source", value);
-			}
 		}
 
-		/// <summary>
-		/// Text put before the dedicated-file tag of a module snippet that exports no class (empty
-		/// by default).
-		/// </summary>
 		public static string CLIMainSupplement
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetString("main_supplement", "");
 			}
-			set
-			{
-				ApplicationRegistryKey.SetString("main_supplement", value);
-			}
 		}
 
-		/// <summary>
-		/// With ExplicitConstructors, a constructor declaration with exactly one parameter inside
-		/// its class gets "explicit". The class is the nearest enclosing "class"/"struct" header
-		/// above the line.
-		/// </summary>
 		public static void FixConstructors(ref string line, List<string> lines, int index)
 		{
 			if (!ExplicitConstructors)

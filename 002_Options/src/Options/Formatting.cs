@@ -3,77 +3,40 @@ using System.Collections.Generic;
 
 namespace Options
 {
-	/// <summary>
-	/// Layout choices applied to each line the final pass writes, stored under
-	/// ApplicationRegistryKey, and the layout fixes that follow them.
-	/// </summary>
 	internal static class Formatting
 	{
-		/// <summary>
-		/// Off by default (Allman, as the main pass writes): a lone "{" line is joined to the line
-		/// before it.
-		/// </summary>
 		public static bool BracesOnSameLine
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetBool("braces_on_same_line", false);
 			}
-			set
-			{
-				ApplicationRegistryKey.SetBool("braces_on_same_line", value);
-			}
 		}
 
-		/// <summary>
-		/// Leading runs of four spaces become tabs.
-		/// </summary>
 		public static bool IndentWithTabs
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetBool("indent_with_tabs", false);
 			}
-			set
-			{
-				ApplicationRegistryKey.SetBool("indent_with_tabs", value);
-			}
 		}
 
-		/// <summary>
-		/// A comment gets one space after its "//" (or "///").
-		/// </summary>
 		public static bool SpaceAfterCommentTag
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetBool("space_after_comment_tag", false);
 			}
-			set
-			{
-				ApplicationRegistryKey.SetBool("space_after_comment_tag", value);
-			}
 		}
 
-		/// <summary>
-		/// A function whose parameters became C++ references gets a note line.
-		/// </summary>
 		public static bool NoteParameterTypeChanges
 		{
 			get
 			{
 				return ApplicationRegistryKey.GetBool("note_parameter_type_changes", false);
 			}
-			set
-			{
-				ApplicationRegistryKey.SetBool("note_parameter_type_changes", value);
-			}
 		}
 
-		/// <summary>
-		/// With BracesOnSameLine, a code line followed by a lone "{" line takes the brace, and the
-		/// brace line is marked "ignore". A comment line (isCommentLine) is never joined.
-		/// </summary>
 		public static void FixBraces(ref string line, List<string> lines, int index, bool isCommentLine)
 		{
 			if (isCommentLine || !BracesOnSameLine || index + 1 >= lines.Count)
@@ -92,10 +55,6 @@ namespace Options
 			}
 		}
 
-		/// <summary>
-		/// Trailing whitespace goes; with IndentWithTabs, each leading run of four spaces becomes a
-		/// tab.
-		/// </summary>
 		public static void FixSpacing(ref string line)
 		{
 			line = line.TrimEnd();
@@ -107,11 +66,6 @@ namespace Options
 			}
 		}
 
-		/// <summary>
-		/// Formats a comment (a whole comment line, or "//" plus an end comment): trailing
-		/// whitespace goes and, with SpaceAfterCommentTag, the text after the tag starts with one
-		/// space.
-		/// </summary>
 		public static string FormatComment(string comment)
 		{
 			string result = comment.TrimEnd();
@@ -136,10 +90,6 @@ namespace Options
 			return result;
 		}
 
-		/// <summary>
-		/// A function header with a non-const reference parameter (a C# ref or out parameter) gets
-		/// a note line after it.
-		/// </summary>
 		public static void CheckForParameterTypeChanges(string line, List<string> lines, int index)
 		{
 			string code = line.Trim();
@@ -167,13 +117,6 @@ namespace Options
 			}
 		}
 
-		/// <summary>
-		/// Gives each untyped parameter of a C++ lambda ("[&amp;](a, b)") the type "auto". A
-		/// parameter list broken over several lines is joined into this line first, which moves
-		/// index past the joined lines. A line holding only the capture ("[&amp;]") is joined to
-		/// the next line instead: that line gets the joined text and this one is skipped
-		/// (skipLineFinalization), so the joined line is fixed when it is reached.
-		/// </summary>
 		public static void FixLambdaParameterTypes(ref string line, List<string> lines, ref int index, out bool skipLineFinalization)
 		{
 			skipLineFinalization = false;

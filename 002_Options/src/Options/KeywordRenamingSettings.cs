@@ -48,7 +48,7 @@ namespace Options
 			if (KeywordRenamingSuffix)
 			{
 				identifierWithToken = baseIdentifier + KeywordRenamingToken;
-				if (StringHelper.StartsWithChar(identifierWithToken, '@'))
+				if (TextUtil.StartsWithChar(identifierWithToken, '@'))
 				{
 					identifierWithToken = identifierWithToken.Substring(1);
 				}
@@ -57,7 +57,7 @@ namespace Options
 			{
                 // In prefix mode the '@' must come off the base name, since it would otherwise end
                 // up inside the result.
-                if (StringHelper.StartsWithChar(baseIdentifier, '@'))
+                if (TextUtil.StartsWithChar(baseIdentifier, '@'))
                 {
 					identifierWithToken = KeywordRenamingToken + baseIdentifier.Substring(1);
                 }

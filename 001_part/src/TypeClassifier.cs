@@ -1,0 +1,7 @@
+internal static class TypeClassifier
+{
+	public static TypeCategory Classify(string typeName)
+	{
+		return CppHelper.IsValueType(typeName, false) ? TypeCategory.Value : TypeCategory.Object;
+	}
+}

@@ -1,0 +1,22 @@
+using System;
+
+namespace People
+{
+    public class Base
+    {
+        public virtual int Rank() { return 0; }
+    }
+
+    partial class Person : Base
+    {
+        public int CompareTo(object other)
+        {
+            return age - ((Person)other).age;
+        }
+
+        public override int Rank()
+        {
+            return age * 2;
+        }
+    }
+}
