@@ -2308,13 +2308,13 @@ internal sealed class SymbolTable
   }
 
   // A member whose name is reserved in C++ is found under its escaped name too. Its modifiers
-  // are read from its header.
+  // are read from its header; a virtual or abstract member counts as bound by overriding too.
   private static void AddMember(TypeRecord owner, VariableRecord member, string header)
   {
     Func<string, bool> has = word => StringUtil.IndexOfWord(header, word, 0, true) > -1;
     bool inInterface = owner.Kind == TypeKind.InterfaceType;
     member.IsPrivate = !inInterface && !has("public") && !has("protected") && !has("internal");
-    member.IsOverride = has("override");
+    member.IsOverride = has("override") || has("virtual") || has("abstract");
     member.IsVirtual = has("virtual");
     member.IsAbstract = inInterface || has("abstract");
     member.IsExtern = has("extern");
