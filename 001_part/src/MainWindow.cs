@@ -168,15 +168,15 @@ namespace CSharptoCPlus
 		}
 
 		/// <summary>
-		/// Lists the .h and .cpp files under the target folder.
+		/// Lists the .h and .cpp files under the last run's target folder.
 		/// </summary>
 		public void ShowResults()
 		{
 			resultsList.Items.Clear();
-			foreach (string file in Directory.GetFiles(TargetPath, "*", SearchOption.AllDirectories))
+			foreach (string file in Directory.GetFiles(RecentPaths.TargetPath, "*", SearchOption.AllDirectories))
 			{
 				if (file.EndsWith(".h") || file.EndsWith(".cpp"))
-					resultsList.Items.Add(FileSystem.GetRelativePath(TargetPath, file));
+					resultsList.Items.Add(FileSystem.GetRelativePath(RecentPaths.TargetPath, file));
 			}
 		}
 

@@ -37,4 +37,17 @@ internal static class TestData
         }
         return writer.ToString();
     }
+
+    /// <summary>
+    /// Converts the code as a single file through the console start and gives the header and
+    /// the source, joined.
+    /// </summary>
+    public static string ConvertFile(string code, string name = "Code")
+    {
+        string folder = NewFolder();
+        File.WriteAllText(System.IO.Path.Combine(folder, name + ".cs"), code);
+        string target = System.IO.Path.Combine(folder, "out", name + ".cpp");
+        Output(() => ConsoleStarter.ConsoleConvert(new[] { System.IO.Path.Combine(folder, name + ".cs"), target, "-console" }, true));
+        return File.ReadAllText(System.IO.Path.ChangeExtension(target, ".h")) + File.ReadAllText(target);
+    }
 }

@@ -1,0 +1,94 @@
+using Xunit;
+
+public class NameTests
+{
+    private const string Words = @"namespace Demo
+{
+    public class Words
+    {
+        private int delete = 1;
+
+        public int template(int x)
+        {
+            return x + delete;
+        }
+
+        public int Run()
+        {
+            return template(delete);
+        }
+    }
+}
+";
+
+    [Fact]
+    public void CppKeywordsAreRenamedInDeclarationsAndUses()
+    {
+        string converted = TestData.ConvertFile(Words);
+        Assert.Contains("int delete_Keyword = 1;", converted);
+        Assert.Contains("int template_Keyword(int x);", converted);
+        Assert.Contains("return template_Keyword(delete_Keyword);", converted);
+        Assert.DoesNotContain("template(", converted);
+    }
+
+    [Fact]
+    public void RenamingFollowsThePrefixSettings()
+    {
+        try
+        {
+            ApplicationRegistryKey.SetString("keyword_renaming_token", "kw_");
+            ApplicationRegistryKey.SetBool("keyword_renaming_suffix", false);
+            string converted = TestData.ConvertFile(Words);
+            Assert.Contains("return kw_template(kw_delete);", converted);
+        }
+        finally
+        {
+            ApplicationRegistryKey.SetString("keyword_renaming_token", "_Keyword");
+            ApplicationRegistryKey.SetBool("keyword_renaming_suffix", true);
+        }
+    }
+
+    [Fact]
+    public void CheckerSettlesClashingMemberNames()
+    {
+        string converted = TestData.ConvertFile(@"public class Total
+{
+    private int total;
+    private int count;
+
+    public int count()
+    {
+        return total;
+    }
+
+    public void Total()
+    {
+    }
+}
+");
+        Assert.Contains("int count_Keyword;", converted);
+        Assert.Contains("int count();", converted);
+        Assert.Contains(Notes.Message(NoteKind.MemberSameNameAsEnclosingType).Trim(), converted);
+    }
+
+    [Fact]
+    public void OverridesKeepTheirNamesAndOverloadsStay()
+    {
+        string converted = TestData.ConvertFile(@"public abstract class Animal
+{
+    public abstract string Speak();
+    public virtual int Legs() { return 4; }
+    public int Feed(int a) { return a; }
+    public int Feed(string a) { return 1; }
+}
+
+public class Dog : Animal
+{
+    public override string Speak() { return ""Woof""; }
+    public override int Legs() { return 4; }
+}
+");
+        Assert.DoesNotContain("_Keyword", converted);
+        Assert.Contains("int Feed(const std::wstring &a);", converted);
+    }
+}
