@@ -1,8 +1,3 @@
-/// <summary>
-/// Gives accessor and event lines C++ access words: internal becomes public, "protected internal"
-/// and "private protected" become protected. An init accessor is a setter in C++. An event line
-/// without an access modifier gets private, the C# default.
-/// </summary>
 internal static class AccessorConverter
 {
   public static void Convert(ref string line, bool isEvent)

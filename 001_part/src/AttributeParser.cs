@@ -1,8 +1,3 @@
-/// <summary>
-/// Takes the attribute sections off the front of a line. "[Serializable][DllImport("a.dll")] int
-/// F();" leaves "int F();" in line and "[Serializable][DllImport("a.dll")]" (with the line's indent)
-/// in attributeText, qualified names written with "::" like the C++ around them.
-/// </summary>
 internal static class AttributeParser
 {
   public static void Extract(ref string line, out string attributeText)
@@ -29,10 +24,6 @@ internal static class AttributeParser
     line = text.Length == 0 ? "" : indent + text;
   }
 
-  /// <summary>
-  /// "MethodImplOptions.AggressiveInlining" becomes "MethodImplOptions::AggressiveInlining"; dots
-  /// in string literals and numbers are kept.
-  /// </summary>
   private static string QualifyNames(string section)
   {
     var result = new System.Text.StringBuilder();

@@ -1,17 +1,10 @@
 using System.Collections.Generic;
 using System.Text;
 
-/// <summary>
-/// One open C# block on MainPass's block stack: its kind, whether its opening brace has come, and
-/// its indent. A switch block also rewrites its case labels; a switch on strings becomes an
-/// if/else chain, since C++ switches only on integral and enum values.
-/// </summary>
 internal sealed class Block
 {
   private string switchExpression = "";
-  // A case section brace (or an if/else branch of a rewritten switch) is open.
   private bool caseOpen;
-  // A rewritten switch has written its first "if", so later labels become "else if".
   private bool wroteCondition;
 
   public Block(BlockType type, string indent)
@@ -19,10 +12,6 @@ internal sealed class Block
   {
   }
 
-  /// <summary>
-  /// extraText is kept for the block's end: the condition of a while loop, or the cleanup text
-  /// written before the closing brace of a converted using block.
-  /// </summary>
   public Block(BlockType type, string indent, string extraText)
     : this(type, BlockState.WaitingForOpeningBrace, indent)
   {
@@ -41,9 +30,6 @@ internal sealed class Block
   public string Indent { get; private set; }
   public string ExtraText { get; private set; } = "";
 
-  /// <summary>
-  /// Set for a switch rewritten into an if/else chain: its break lines produce no output.
-  /// </summary>
   public bool SuppressOutput { get; private set; }
 
   public Block Clone
@@ -59,10 +45,6 @@ internal sealed class Block
     State = BlockState.WaitingForClosingBrace;
   }
 
-  /// <summary>
-  /// Writes the end of the block: an open case section brace, the cleanup of a using block, then
-  /// the closing line itself with its trailing comment, unless emitClose is false.
-  /// </summary>
   public void Close(string line, bool emitClose, StringBuilder output, ref string trailingComment)
   {
     if (caseOpen)
@@ -86,11 +68,6 @@ internal sealed class Block
     }
   }
 
-  /// <summary>
-  /// Called for the switch statement line. A switch with a string case label cannot stay a C++
-  /// switch: the statement line is replaced (by a temporary holding the value when the expression
-  /// is a call) and the case labels become an if/else chain in HandleCase and HandleDefault.
-  /// </summary>
   public void ConvertSwitch(ref string line, string switchExpression, List<string> lines, int index)
   {
     this.switchExpression = (switchExpression ?? "").Trim();
@@ -147,13 +124,6 @@ internal sealed class Block
     return false;
   }
 
-  /// <summary>
-  /// Handles a case label line of this switch. In a rewritten switch the labels of one section
-  /// (following label lines are joined and marked "ignore") become "if (x == a || x == b)" or
-  /// "else if (...)", and the section gets a brace. In a C++ switch, a section that declares a
-  /// local and is followed by another label is braced, since C++ cannot jump past an
-  /// initialization.
-  /// </summary>
   public void HandleCase(ref string line, MainPass state, List<string> lines, int index, ref bool openCaseBrace)
   {
     if (Type != BlockType.SwitchBlock)
@@ -177,7 +147,6 @@ internal sealed class Block
     string lineIndent = StringUtil.GetIndent(line);
     if (rest.Length > 0)
     {
-      // Code after the label goes on a line of its own inside the section.
       if (code.Length > 0)
       {
         lines.Insert(index + 1, lineIndent + Preprocessor.IndentUnit + code);
@@ -233,7 +202,6 @@ internal sealed class Block
     caseOpen = true;
   }
 
-  // A rewritten switch has no break: a trailing "break;" after a label's code is dropped.
   private static string WithoutBreak(string code)
   {
     string text = code.TrimEnd();
@@ -244,10 +212,6 @@ internal sealed class Block
     return text;
   }
 
-  /// <summary>
-  /// Handles "default:". In a rewritten switch it becomes the final "else" branch (defaultHandled);
-  /// in a C++ switch it only closes the brace of the previous section.
-  /// </summary>
   public void HandleDefault(ref string line, MainPass state, ref bool openCaseBrace, out bool defaultHandled)
   {
     defaultHandled = false;
@@ -269,9 +233,6 @@ internal sealed class Block
     }
   }
 
-  /// <summary>
-  /// A section needs its own scope when it declares a local and another label follows it.
-  /// </summary>
   private static bool SectionNeedsBrace(List<string> lines, int index)
   {
     if (lines == null)
@@ -316,10 +277,6 @@ internal sealed class Block
     return false;
   }
 
-  /// <summary>
-  /// Reads "case a: case b: default: rest" from the start of a trimmed line. The label values go
-  /// to values and the code after the last label to rest.
-  /// </summary>
   internal static bool ParseLabels(string text, out List<string> values, out bool hasDefault, out string rest)
   {
     values = new List<string>();
@@ -357,7 +314,6 @@ internal sealed class Block
     return found;
   }
 
-  // The ':' that ends a label: outside literals and brackets, and not part of "::" or "?:".
   private static int LabelColon(string text, int start)
   {
     string code = IncludeTracker.CodeOnly(text);

@@ -1,11 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-/// <summary>
-/// Looks at the source lines around the line being converted: where a block or a statement ends,
-/// whether a header has a body, and puts braces around the unbraced bodies of control statements,
-/// since MainPass's block stack matches braces.
-/// </summary>
 internal static class BlockScanner
 {
   private static readonly string[] ParenHeaders = { "if", "for", "foreach", "while", "lock", "using", "fixed", "switch", "catch" };
@@ -17,9 +12,6 @@ internal static class BlockScanner
     return text.Length > 0 && text != "ignore" && !text.StartsWith("//") && !text.StartsWith("#");
   }
 
-  /// <summary>
-  /// The first line from start on that holds code, or -1.
-  /// </summary>
   public static int NextCodeLine(List<string> lines, int start)
   {
     for (int i = Math.Max(start, 0); i < lines.Count; i++)
@@ -32,9 +24,6 @@ internal static class BlockScanner
     return -1;
   }
 
-  /// <summary>
-  /// The number of '{' minus the number of '}' in the code of a line.
-  /// </summary>
   public static int BraceBalance(string line)
   {
     int balance = 0;
@@ -52,37 +41,30 @@ internal static class BlockScanner
     return balance;
   }
 
-  /// <summary>
-  /// The line holding the '}' that matches the first '{' at or after line start, or -1.
-  /// </summary>
   public static int FindBlockEnd(List<string> lines, int start)
   {
-    if (lines == null || start < 0)
-    {
-      return -1;
-    }
+    return lines == null || start < 0 ? -1 : FindClose(lines, start, '{', '}', out _);
+  }
+
+  private static int FindClose(List<string> lines, int start, char open, char close, out string after)
+  {
+    after = "";
     int depth = 0;
     bool opened = false;
     for (int i = start; i < lines.Count; i++)
     {
-      if (lines[i] == "ignore")
+      string code = IncludeTracker.CodeOnly(lines[i]);
+      for (int j = 0; j < code.Length; j++)
       {
-        continue;
-      }
-      foreach (char c in IncludeTracker.CodeOnly(lines[i]))
-      {
-        if (c == '{')
+        if (code[j] == open)
         {
           depth++;
           opened = true;
         }
-        else if (c == '}' && opened)
+        else if (code[j] == close && opened && --depth == 0)
         {
-          depth--;
-          if (depth == 0)
-          {
-            return i;
-          }
+          after = code.Substring(j + 1).Trim();
+          return i;
         }
       }
     }
@@ -94,22 +76,17 @@ internal static class BlockScanner
     return HasBody(line, lines, index, out _);
   }
 
-  /// <summary>
-  /// Whether the header at index has a braced body, on its own line or on the header line itself
-  /// (braceLine). A header ending in ';' or "=>" has none. A header whose parentheses stay open
-  /// continues on the following lines; "where" constraint lines are skipped.
-  /// </summary>
   public static bool HasBody(string line, List<string> lines, int index, out int braceLine)
   {
     braceLine = -1;
     string code = IncludeTracker.CodeOnly(line).Trim();
-    int parens = Count(code, '(') - Count(code, ')');
+    int parens = TextUtil.CountOf(code, "(") - TextUtil.CountOf(code, ")");
     int last = index;
     while (parens > 0 && lines != null && last + 1 < lines.Count)
     {
       last++;
       string more = IncludeTracker.CodeOnly(lines[last]).Trim();
-      parens += Count(more, '(') - Count(more, ')');
+      parens += TextUtil.CountOf(more, "(") - TextUtil.CountOf(more, ")");
       code = more;
     }
     if (code.EndsWith(";") || code.EndsWith("=>"))
@@ -125,10 +102,10 @@ internal static class BlockScanner
     {
       return false;
     }
-    int next = NextCodeLineAfterBranches(lines, last + 1);
+    int next = NextCodeLine(lines, last + 1);
     while (next > -1 && lines[next].Trim().StartsWith("where "))
     {
-      next = NextCodeLineAfterBranches(lines, next + 1);
+      next = NextCodeLine(lines, next + 1);
     }
     if (next > -1 && lines[next].Trim().StartsWith("{"))
     {
@@ -138,57 +115,6 @@ internal static class BlockScanner
     return false;
   }
 
-  // Like NextCodeLine, but the other branches of a conditional group ("#else" up to its
-  // "#endif") are skipped: alternative headers in "#if X / header / #else / header / #endif"
-  // share the body after the group.
-  private static int NextCodeLineAfterBranches(List<string> lines, int start)
-  {
-    for (int i = Math.Max(start, 0); i < lines.Count; i++)
-    {
-      string keyword = DirectiveTracker.Keyword(lines[i]);
-      if (keyword == "else" || keyword == "elif")
-      {
-        int depth = 1;
-        while (depth > 0 && ++i < lines.Count)
-        {
-          string inner = DirectiveTracker.Keyword(lines[i]);
-          if (inner == "if")
-          {
-            depth++;
-          }
-          else if (inner == "endif")
-          {
-            depth--;
-          }
-        }
-        continue;
-      }
-      if (IsCodeLine(lines[i]))
-      {
-        return i;
-      }
-    }
-    return -1;
-  }
-
-  private static int Count(string text, char c)
-  {
-    int count = 0;
-    foreach (char ch in text)
-    {
-      if (ch == c)
-      {
-        count++;
-      }
-    }
-    return count;
-  }
-
-  /// <summary>
-  /// Puts braces, at the indent of the header, around the unbraced body of the control statement
-  /// at index, and around the bodies of the else-if and else branches that follow an if. A body
-  /// on the header line itself is left as it is.
-  /// </summary>
   public static void NormalizeBraces(List<string> lines, int index)
   {
     if (lines == null || index < 0 || index >= lines.Count)
@@ -205,8 +131,6 @@ internal static class BlockScanner
     {
       return;
     }
-    // The line converter may have moved the body to a line of its own already, leaving the
-    // source line as it was; the body is then the next line.
     int split = after.Length > 0 ? NextCodeLine(lines, headerEnd + 1) : -1;
     if (split > -1 && IncludeTracker.CodeOnly(lines[split]).Trim() == after)
     {
@@ -214,9 +138,6 @@ internal static class BlockScanner
     }
     if (after.Length > 0)
     {
-      // The body shares the header line ("if (x) return;"), which is converted as it is. An empty
-      // block after it gives the block pushed for the header its braces; "{}" after a complete
-      // statement changes nothing. Not done when an else follows, which the block would cut off.
       int statementEnd = SimpleEnd(lines, headerEnd);
       int following = statementEnd == -1 ? -1 : NextCodeLine(lines, statementEnd + 1);
       if (statementEnd > -1 && keyword != "do" && (following == -1 || !HeaderKeyword(lines[following]).StartsWith("else")))
@@ -259,7 +180,6 @@ internal static class BlockScanner
     }
   }
 
-  // The control keyword a line starts with ("else if" for an else-if), or "".
   private static string HeaderKeyword(string line)
   {
     string text = line.Trim();
@@ -297,7 +217,6 @@ internal static class BlockScanner
     return text.StartsWith(word) && (text.Length == word.Length || !(char.IsLetterOrDigit(text[word.Length]) || text[word.Length] == '_'));
   }
 
-  // The line on which the header of a control statement ends, and the code after it there.
   private static int HeaderEnd(List<string> lines, int index, string keyword, out string after)
   {
     after = "";
@@ -308,37 +227,9 @@ internal static class BlockScanner
       after = text.Substring(at + keyword.Length).Trim();
       return index;
     }
-    int depth = 0;
-    bool opened = false;
-    for (int i = index; i < lines.Count; i++)
-    {
-      string code = IncludeTracker.CodeOnly(lines[i]);
-      for (int j = 0; j < code.Length; j++)
-      {
-        if (code[j] == '(')
-        {
-          depth++;
-          opened = true;
-        }
-        else if (code[j] == ')' && opened)
-        {
-          depth--;
-          if (depth == 0)
-          {
-            after = code.Substring(j + 1).Trim();
-            return i;
-          }
-        }
-      }
-    }
-    return -1;
+    return FindClose(lines, index, '(', ')', out after);
   }
 
-  /// <summary>
-  /// The last line of the statement that starts at line start: a braced block, a control
-  /// statement with its body (and its else, catch, finally or while tail), or a simple statement
-  /// ending in ';'.
-  /// </summary>
   public static int StatementEnd(List<string> lines, int start)
   {
     if (start < 0 || start >= lines.Count)
@@ -397,7 +288,6 @@ internal static class BlockScanner
     return bodyEnd;
   }
 
-  // A statement ends on the first line where its brackets are balanced and its code ends in ';'.
   private static int SimpleEnd(List<string> lines, int start)
   {
     int depth = 0;
@@ -408,17 +298,7 @@ internal static class BlockScanner
         continue;
       }
       string code = IncludeTracker.CodeOnly(lines[i]);
-      foreach (char c in code)
-      {
-        if (c == '(' || c == '[' || c == '{')
-        {
-          depth++;
-        }
-        else if (c == ')' || c == ']' || c == '}')
-        {
-          depth--;
-        }
-      }
+      depth += LineClassifier.Depth(code);
       if (depth <= 0 && code.TrimEnd().EndsWith(";"))
       {
         return i;
@@ -431,10 +311,6 @@ internal static class BlockScanner
     return -1;
   }
 
-  /// <summary>
-  /// Comments out the header line and its whole body: the braced block, or the statement up to its
-  /// ';' (an expression body, for example).
-  /// </summary>
   public static void CommentOutBlock(ref string line, List<string> lines, int index)
   {
     int end;
@@ -454,9 +330,6 @@ internal static class BlockScanner
     CommentOutRange(lines, index + 1, end);
   }
 
-  /// <summary>
-  /// Comments out the block or statement that follows the line at index.
-  /// </summary>
   public static void CommentOutFollowing(List<string> lines, int index)
   {
     int next = NextCodeLine(lines, index + 1);
@@ -482,10 +355,6 @@ internal static class BlockScanner
     }
   }
 
-  /// <summary>
-  /// Adds to found every line from start on whose code contains text, up to the end of the block
-  /// that holds line start, or to the end of the lines with toEnd.
-  /// </summary>
   public static void FindLines(List<string> lines, string text, int start, bool ignoreCase, bool toEnd, List<string> found)
   {
     var comparison = ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;

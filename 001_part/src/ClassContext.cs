@@ -1,11 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 
-/// <summary>
-/// The single tracker of where the conversion is: the namespaces, the nested types and the member
-/// being converted. Current is the one instance; the preprocessor saves and restores copies of it
-/// around conditional branches.
-/// </summary>
 internal sealed class ClassContext
 {
   private sealed class TypeFrame
@@ -22,14 +17,12 @@ internal sealed class ClassContext
     public string BaseTypeArguments = "";
     public int BaseTypeArgumentCount;
     public List<string> TypeParameters = new List<string>();
-    public Dictionary<string, List<string>> Constraints = new Dictionary<string, List<string>>();
     public List<string> NestedTypes = new List<string>();
 
     public TypeFrame Copy()
     {
       var copy = (TypeFrame)MemberwiseClone();
       copy.TypeParameters = new List<string>(TypeParameters);
-      copy.Constraints = Constraints.ToDictionary(p => p.Key, p => new List<string>(p.Value));
       copy.NestedTypes = new List<string>(NestedTypes);
       return copy;
     }
@@ -44,8 +37,6 @@ internal sealed class ClassContext
 
   public static ClassContext Current { get; internal set; } = new ClassContext();
 
-  public string FileName { get; private set; } = "";
-  public bool IsSnippet { get; private set; }
   public string MemberLine { get; private set; } = "";
   public string MemberName { get; private set; } = "";
 
@@ -57,13 +48,8 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// Starts a new file (or snippet): no namespace, no type, no member.
-  /// </summary>
   public void Reset(bool isSnippet, string fileName)
   {
-    IsSnippet = isSnippet;
-    FileName = fileName ?? "";
     types = new List<TypeFrame>();
     namespaces = new List<string>();
     declaredTypes = new Dictionary<string, TypeKind>();
@@ -101,9 +87,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// The full dotted name of the namespace, for example "A.B" inside "namespace A { namespace B".
-  /// </summary>
   public string NamespaceName
   {
     get
@@ -112,7 +95,6 @@ internal sealed class ClassContext
     }
   }
 
-  // A number for the namespace (_g2950._g2959).
   public int Copyright_Dorbevo_Software_Solutions_g3336
   {
     get
@@ -121,15 +103,11 @@ internal sealed class ClassContext
     }
   }
 
-  // The type parameter of the current type at the index, or "".
   public string _g993(int index)
   {
     return Top != null && index < Top.TypeParameters.Count ? Top.TypeParameters[index] : "";
   }
 
-  /// <summary>
-  /// The innermost namespace as its statement names it.
-  /// </summary>
   public string GetNamespace()
   {
     return namespaces.Count > 0 ? namespaces[namespaces.Count - 1] : "";
@@ -148,13 +126,6 @@ internal sealed class ClassContext
     };
     AddTypeParameters(frame, typeParameters);
     AddTypeParameters(frame, typeParameterNames);
-    if (constraints != null)
-    {
-      foreach (var pair in constraints)
-      {
-        frame.Constraints[pair.Key] = new List<string>(pair.Value);
-      }
-    }
     if (Top != null)
     {
       Top.NestedTypes.Add(frame.Name);
@@ -198,7 +169,6 @@ internal sealed class ClassContext
     }
   }
 
-  // "out T" and "typename T" are reduced to "T".
   private static string CleanTypeParameter(string name)
   {
     string clean = (name ?? "").Trim();
@@ -229,17 +199,6 @@ internal sealed class ClassContext
     }
   }
 
-  public int BaseTypeArgumentCount
-  {
-    get
-    {
-      return Top == null ? 0 : Top.BaseTypeArgumentCount;
-    }
-  }
-
-  /// <summary>
-  /// The first base type named in the declaration, class or interface, without type arguments.
-  /// </summary>
   public string DeclaredBaseClass
   {
     get
@@ -248,9 +207,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// The base type with its type arguments, in C# form, for example "List&lt;int&gt;".
-  /// </summary>
   public string BaseClass
   {
     get
@@ -296,9 +252,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// The names of the enclosing types and the current type, for example "Outer.Inner".
-  /// </summary>
   public string QualifiedName
   {
     get
@@ -307,9 +260,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// The C++ scope of a member defined outside its class, for example "Outer::Inner&lt;T&gt;::".
-  /// </summary>
   public string ScopePrefix
   {
     get
@@ -328,9 +278,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// The template headers of the current type and its enclosing types, outermost first.
-  /// </summary>
   public string TemplateHeader
   {
     get
@@ -371,10 +318,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// A class that roots its own hierarchy: it has no base class, only interfaces if anything. Such
-  /// a class derives from enable_shared_from_this itself; a class with a base class inherits it.
-  /// </summary>
   public bool IsReferenceType
   {
     get
@@ -403,7 +346,6 @@ internal sealed class ClassContext
     {
       return known.Kind == TypeKind.InterfaceType;
     }
-    // The .NET naming rule: an interface name is 'I' followed by a capital letter.
     return simple.Length > 1 && simple[0] == 'I' && char.IsUpper(simple[1]);
   }
 
@@ -423,10 +365,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// Starts a member from its header line. The type parameters of a generic method are taken from
-  /// it, and temporary names are numbered again from the first.
-  /// </summary>
   public void BeginMember(string line)
   {
     MemberLine = line ?? "";
@@ -489,9 +427,6 @@ internal sealed class ClassContext
     memberTypeParameters = new List<string>();
   }
 
-  /// <summary>
-  /// The next number for a temporary name in the current member: 1, 2, ...
-  /// </summary>
   public int NextTempNumber()
   {
     return ++tempCount;
@@ -507,9 +442,6 @@ internal sealed class ClassContext
     return memberTypeParameters.Contains(clean) || types.Any(t => t.TypeParameters.Contains(clean));
   }
 
-  /// <summary>
-  /// A built-in type, a type declared in this file so far, or a type the symbol table knows.
-  /// </summary>
   public bool IsKnownType(string name)
   {
     string clean = (name ?? "").Trim().TrimEnd('*', '&').Trim();
@@ -529,10 +461,6 @@ internal sealed class ClassContext
     return SymbolTable.Current.FindType(dotted) != null;
   }
 
-  /// <summary>
-  /// The scope that names of the types nested in the current type take in its member bodies, or ""
-  /// when no member is being converted or the type declares no nested type.
-  /// </summary>
   public string LocalTypePrefix
   {
     get
@@ -545,9 +473,6 @@ internal sealed class ClassContext
     }
   }
 
-  /// <summary>
-  /// The types declared inside the current type so far.
-  /// </summary>
   public IReadOnlyList<string> NestedTypes
   {
     get

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
-/// <summary>
-/// The C++ side of the main pass: access sections, pointer marks and smart pointers, default
-/// values, parameter passing, arrays and vectors, wide string literals, static members and the
-/// statement rewrites only C++ needs.
-/// </summary>
 internal static class CppHelper
 {
   private static readonly HashSet<string> primitiveTypes = new HashSet<string>
@@ -17,26 +14,18 @@ internal static class CppHelper
     "unsigned long long", "long double", "unsigned", "signed", "size_t", "ptrdiff_t", "intptr_t", "uintptr_t", "int8_t", "int16_t", "int32_t",
     "int64_t", "uint8_t", "uint16_t", "uint32_t", "uint64_t"
   };
-  // Framework structs and C++ library types that hold a value, not an object reference.
   private static readonly HashSet<string> knownValueTypes = new HashSet<string>
   {
     "DateTime", "TimeSpan", "DateTimeOffset", "Guid", "KeyValuePair", "Nullable", "ValueTuple", "CancellationToken", "Span", "ReadOnlySpan",
     "Point", "PointF", "Size", "SizeF", "Rectangle", "RectangleF", "Color", "Vector2", "Vector3", "Complex", "BigInteger",
     "std::pair", "std::tuple", "std::optional", "std::complex", "std::chrono::duration", "std::chrono::system_clock::time_point"
   };
-  private static readonly string[] gcCalls = { "GC.", "System.GC." };
-  // Kept per file (cleared by NeedsSharedFromThis, which runs once at the start of a top-level run).
   private static readonly Dictionary<string, string> lockFields = new Dictionary<string, string>();
   private static readonly HashSet<string> valueTypeNames = new HashSet<string>();
-  private static readonly HashSet<string> disposableLocals = new HashSet<string>();
   private static readonly List<int> gotoSwitches = new List<int>();
   private static string currentTypeName = "";
   private static bool pendingInlineStatic;
 
-  /// <summary>
-  /// The std::mutex member of the current type that lock(this) locks, or "" when the type has
-  /// none yet. A type declared in several parts keeps the field of its first part.
-  /// </summary>
   public static string LockFieldName
   {
     get
@@ -45,32 +34,20 @@ internal static class CppHelper
     }
   }
 
-  /// <summary>
-  /// True when the current type holds fields that its Dispose() must delete.
-  /// </summary>
   public static bool HasDisposableFields
   {
     get
     {
-      IReadOnlyList<string> fields = SymbolTable.Current.DisposableFields;
-      return fields != null && fields.Count > 0;
+      return SymbolTable.Current.DisposableFields?.Count > 0;
     }
   }
 
-  /// <summary>
-  /// With raw pointers a disposable type owns its pointer fields, so its Dispose() deletes them
-  /// (as a destructor would). Smart pointers release them by themselves.
-  /// </summary>
   public static bool GeneratesDestructor
   {
     get
     {
-      if (Options.Cpp.UseSmartPointers)
-      {
-        return false;
-      }
       TypeRecord current = SymbolTable.Current.CurrentType;
-      return current != null && current.IsDisposable;
+      return !Options.Cpp.UseSmartPointers && current != null && current.IsDisposable;
     }
   }
 
@@ -83,31 +60,14 @@ internal static class CppHelper
     }
   }
 
-  /// <summary>
-  /// True when some line passes "this" on as a value (an argument, an assigned or returned value),
-  /// which needs shared_from_this with smart pointers. Called once at the start of every top-level
-  /// run, it also clears what is kept per file.
-  /// </summary>
   public static bool NeedsSharedFromThis(List<string> lines)
   {
     lockFields.Clear();
     valueTypeNames.Clear();
-    disposableLocals.Clear();
     gotoSwitches.Clear();
     currentTypeName = "";
     pendingInlineStatic = false;
-    if (lines == null)
-    {
-      return false;
-    }
-    foreach (string line in lines)
-    {
-      if (ThisValueIndexes(line).Count > 0)
-      {
-        return true;
-      }
-    }
-    return false;
+    return lines != null && lines.Exists(line => ThisValueIndexes(line).Count > 0);
   }
 
   public static void SetCurrentTypeName(string typeName)
@@ -115,32 +75,12 @@ internal static class CppHelper
     currentTypeName = (typeName ?? "").Trim();
   }
 
-  /// <summary>
-  /// Records a local declared by a using statement; the object it holds is disposed when the
-  /// using scope closes.
-  /// </summary>
+  // Nothing to record: a smart pointer releases the resource when its scope ends, and with raw
+  // pointers the symbol table's scope cleanup deletes locals of IDisposable types.
   public static void RegisterDisposableLocal(string variableName)
   {
-    if (!string.IsNullOrEmpty(variableName))
-    {
-      disposableLocals.Add(variableName.Trim());
-    }
   }
 
-  /// <summary>
-  /// True once for a local registered by RegisterDisposableLocal: the declaration that registers
-  /// the variable claims it, so that the variable is marked disposable (and cleaned up when its
-  /// scope closes) while a later variable of the same name is not.
-  /// </summary>
-  internal static bool ClaimDisposableLocal(string variableName)
-  {
-    return variableName != null && disposableLocals.Remove(variableName.Trim());
-  }
-
-  /// <summary>
-  /// A nested type cannot derive from its enclosing type in C++, since that type is still
-  /// incomplete where the nested type is defined.
-  /// </summary>
   public static void ConvertBaseInitializer(ref string trailingComment)
   {
     Notes.Add(NoteKind.NestedTypeDerivesFromEnclosingType);
@@ -148,32 +88,17 @@ internal static class CppHelper
     trailingComment = trailingComment.Trim().Length == 0 ? hint : trailingComment.TrimEnd() + ";" + hint;
   }
 
-  /// <summary>
-  /// Joins an initializer list that continues on the following lines ("= {", "new T[]" followed
-  /// by a "{" line, object and collection initializers) into this line, so that it is converted
-  /// as one statement; the joined lines become "ignore". Index initializers ("[k] = v") become
-  /// pairs ("{k, v}") and collection expressions ("= [a, b]") braced lists.
-  /// </summary>
   public static void ConvertInitializers(ref string line, List<string> lines, int index)
   {
     if (string.IsNullOrEmpty(line))
     {
       return;
     }
-    if (lines != null && index > -1)
-    {
-      JoinInitializerLines(ref line, lines, index);
-    }
+    JoinInitializerLines(ref line, lines, index);
     ConvertIndexInitializers(ref line);
     ConvertCollectionExpressions(ref line);
   }
 
-  /// <summary>
-  /// Prepares a static field. A declaration of several fields is split, the first one staying on
-  /// the line and the others inserted after insertIndex as their own declarations. A field with
-  /// an initializer is marked so that FinishDeclaration makes it "inline static" (C++17), which
-  /// lets the initializer stay in the class.
-  /// </summary>
   public static void ConvertStaticField(ref string line, ref int insertIndex, List<string> lines)
   {
     string code = line.TrimEnd();
@@ -182,18 +107,13 @@ internal static class CppHelper
       return;
     }
     string[] parts = StringUtil.SplitTopLevel(code.Substring(0, code.Length - 1), ',', true);
-    if (parts.Length > 1 && lines != null)
+    int nameStart = parts.Length > 1 ? DeclaratorStart(parts[0]) : -1;
+    if (nameStart > 0)
     {
-      int nameStart = DeclaratorStart(parts[0]);
-      if (nameStart > 0)
+      line = parts[0].TrimEnd() + ";";
+      for (int i = 1; i < parts.Length; i++)
       {
-        string prefix = parts[0].Substring(0, nameStart);
-        line = parts[0].TrimEnd() + ";";
-        for (int i = 1; i < parts.Length; i++)
-        {
-          insertIndex++;
-          lines.Insert(insertIndex, prefix + parts[i].Trim() + ";");
-        }
+        lines.Insert(++insertIndex, parts[0].Substring(0, nameStart) + parts[i].Trim() + ";");
       }
     }
     pendingInlineStatic = FieldInitializerIndex(line) > -1;
@@ -201,48 +121,24 @@ internal static class CppHelper
 
   public static void GetWhileCondition(string line, out string condition)
   {
-    condition = "";
     int whileIndex = StringUtil.IndexOfWord(line, Keywords.While, 0, true);
-    if (whileIndex == -1)
-    {
-      return;
-    }
-    int openParen = StringUtil.IndexOfCode(line, '(', whileIndex);
-    if (openParen > -1)
-    {
-      condition = Brackets.Inner(line, openParen).Trim();
-    }
+    int openParen = whileIndex == -1 ? -1 : StringUtil.IndexOfCode(line, '(', whileIndex);
+    condition = openParen == -1 ? "" : Brackets.Inner(line, openParen).Trim();
   }
 
-  /// <summary>
-  /// C++ has no "goto case X;". In the switch around the case line, each such statement becomes
-  /// "goto case_X;", and a label "case_X:" is inserted as a source line after the case label it
-  /// names (after insertIndex for the current one). Sections that need braces are left to
-  /// Block.HandleCase.
-  /// </summary>
   public static void ConvertCase(string line, List<string> lines, int index, ref int insertIndex)
   {
-    if (lines == null || index < 0 || index >= lines.Count)
+    int switchOpen = index - 1;
+    int depth = 0;
+    while (switchOpen >= 0 && (depth += BlockScanner.BraceBalance(lines[switchOpen])) <= 0)
     {
-      return;
+      switchOpen--;
     }
-    int switchOpen = EnclosingSwitchBrace(lines, index);
     int switchEnd = switchOpen == -1 ? -1 : BlockScanner.FindBlockEnd(lines, switchOpen);
-    if (switchEnd == -1)
-    {
-      return;
-    }
     var labels = new Dictionary<string, string>();
     for (int i = switchOpen + 1; i < switchEnd; i++)
     {
       string text = lines[i].Trim();
-      if (StringUtil.StartsWithToken(text, 0, Keywords.Switch, false, true))
-      {
-        // A nested switch owns its own goto statements.
-        int nestedEnd = BlockScanner.FindBlockEnd(lines, i);
-        i = nestedEnd > i ? nestedEnd : i;
-        continue;
-      }
       if (!StringUtil.StartsWithToken(text, 0, "goto case ", false, true) || !TextUtil.EndsWithChar(text, ';'))
       {
         continue;
@@ -250,18 +146,20 @@ internal static class CppHelper
       string value = text.Substring("goto case ".Length).TrimEnd(';', ' ');
       if (!labels.TryGetValue(value, out string label))
       {
-        label = CaseLabelName(value, switchOpen);
+        if (!gotoSwitches.Contains(switchOpen))
+        {
+          gotoSwitches.Add(switchOpen);
+        }
+        int position = gotoSwitches.IndexOf(switchOpen);
+        label = "case_" + new string(value.Select(c => StringUtil.IsIdentifierChar(c) ? c : '_').ToArray()) + (position == 0 ? "" : "_" + (position + 1));
         labels[value] = label;
       }
       lines[i] = StringUtil.GetIndent(lines[i]) + "goto " + label + ";";
     }
-    if (labels.Count == 0)
+    for (int i = switchEnd - 1; i >= index && labels.Count > 0; i--)
     {
-      return;
-    }
-    for (int i = switchEnd - 1; i >= index; i--)
-    {
-      if (!IsCaseLabel(lines[i]) || !labels.TryGetValue(CaseValue(lines[i]), out string label))
+      Match match = Regex.Match(lines[i], @"^\s*case\s+(.*?)(?<!:):(?!:)");
+      if (!match.Success || !labels.TryGetValue(match.Groups[1].Value.Trim(), out string label))
       {
         continue;
       }
@@ -278,9 +176,6 @@ internal static class CppHelper
     }
   }
 
-  /// <summary>
-  /// In a static class, "TypeName.Member" names a static member, which C++ reaches with "::".
-  /// </summary>
   public static void ConvertStaticMembers(ref string line)
   {
     string typeName = ClassContext.Current.GetClassName();
@@ -299,30 +194,17 @@ internal static class CppHelper
     }
   }
 
-  /// <summary>
-  /// Statements that have no meaning in C++, such as calls to the garbage collector, are commented
-  /// out with a note. Returns true when the line is finished.
-  /// </summary>
   public static bool TryConvertSpecialStatement(ref string line)
   {
-    string statement = line.Trim();
-    foreach (string prefix in gcCalls)
+    if (!(TextUtil.StartsWithCode(line, "GC.") || TextUtil.StartsWithCode(line, "System.GC.")) || !TextUtil.EndsWithChar(line, ';'))
     {
-      if (statement.StartsWith(prefix, StringComparison.Ordinal) && TextUtil.EndsWithChar(statement, ';'))
-      {
-        Notes.Add(NoteKind.GarbageCollectorCall);
-        line = Comments.CommentOut(line);
-        return true;
-      }
+      return false;
     }
-    return false;
+    Notes.Add(NoteKind.GarbageCollectorCall);
+    line = Comments.CommentOut(line);
+    return true;
   }
 
-  /// <summary>
-  /// With smart pointers, a pointer to a class type ("Foo*" or "Foo *") becomes
-  /// std::shared_ptr&lt;Foo&gt;. A C# pointer declaration of several variables ("int* a, b") gets
-  /// the pointer mark on each name, since in C++ it binds to the name.
-  /// </summary>
   public static void ConvertPointers(ref string line)
   {
     if (string.IsNullOrEmpty(line) || line.IndexOf('*') == -1)
@@ -336,11 +218,6 @@ internal static class CppHelper
     SplitPointerDeclarators(ref line);
   }
 
-  /// <summary>
-  /// Member access through a pointer takes "->": on this, on variables held through a pointer and
-  /// on expressions whose type is a class type. base.Member becomes Base::Member, and names that
-  /// start with a type or namespace take "::".
-  /// </summary>
   public static void ConvertMemberAccess(ref string line)
   {
     if (string.IsNullOrEmpty(line) || line.IndexOf('.') == -1)
@@ -358,7 +235,7 @@ internal static class CppHelper
         continue;
       }
       string left = ExprUtil.OperandBefore(line, i, OperandOptions.None);
-      if (left.Length == 0 || left.Length != left.TrimEnd().Length || MemberOperator(left) == null)
+      if (left.Length == 0 || left.Length != left.TrimEnd().Length || !IsHeldThroughPointer(left))
       {
         continue;
       }
@@ -368,11 +245,6 @@ internal static class CppHelper
     }
   }
 
-  /// <summary>
-  /// String literals become literals of the C++ string type (L"..." for std::wstring), also those
-  /// that the steps after Rewriter.RewriteStringLiterals wrote. The message given to a std
-  /// exception stays a narrow literal, since those take char strings.
-  /// </summary>
   public static void ConvertStrings(ref string line)
   {
     if (string.IsNullOrEmpty(line) || line.IndexOf('"') == -1)
@@ -384,74 +256,46 @@ internal static class CppHelper
     int quote = -1;
     while ((quote = line.IndexOf(prefix, quote + 1, StringComparison.Ordinal)) > -1)
     {
-      if (quote > 0 && StringUtil.IsIdentifierChar(line[quote - 1]))
+      int end = quote + prefix.Length;
+      while (end < line.Length && line[end] != '"')
       {
-        continue;
+        end += line[end] == '\\' ? 2 : 1;
       }
-      int end = LiteralEnd(line, quote + prefix.Length - 1);
-      string literal = line.Substring(quote + prefix.Length - 1, end - quote - prefix.Length + 1);
-      if (IsNarrowArgument(line, quote) && IsAscii(literal))
+      if ((quote == 0 || !StringUtil.IsIdentifierChar(line[quote - 1])) && IsNarrowArgument(line, quote) && line.Substring(quote, Math.Min(end, line.Length) - quote).All(c => c < 128))
       {
         line = line.Remove(quote, prefix.Length - 1);
       }
     }
   }
 
-  /// <summary>
-  /// "this" passed on as a value: a struct passes a copy, "*this"; with smart pointers a class
-  /// passes shared_from_this(), except in a constructor, which cannot call shared_from_this, so
-  /// there "this" is kept with a note. Class returns are left to ConvertReturnWithSmartPointers.
-  /// </summary>
   public static void ConvertConstructorCall(ref string line, bool isConstructor)
   {
-    if (ThisValueIndexes(line).Count == 0)
+    bool isStruct = ClassContext.Current.CurrentKind == TypeKind.DotNetStructType;
+    if (ThisValueIndexes(line).Count == 0 || (!isStruct && (!Options.Cpp.UseSmartPointers || StringUtil.StartsWithToken(line, 0, Keywords.Return, true, true))))
     {
       return;
     }
-    if (ClassContext.Current.CurrentKind == TypeKind.DotNetStructType)
-    {
-      ReplaceThisValues(ref line, "*" + Keywords.This);
-      return;
-    }
-    if (!Options.Cpp.UseSmartPointers || StringUtil.StartsWithToken(line, 0, Keywords.Return, true, true))
-    {
-      return;
-    }
-    if (isConstructor)
+    if (isConstructor && !isStruct)
     {
       Notes.Add(NoteKind.SharedFromThisInConstructor);
       return;
     }
-    ReplaceThisValues(ref line, "shared_from_this()");
+    ReplaceThisValues(ref line);
   }
 
-  /// <summary>
-  /// "return this" returns shared_from_this() when smart pointers are used (a copy, "*this", in a
-  /// struct).
-  /// </summary>
   public static void ConvertReturnWithSmartPointers(ref string line, IncludeTracker includes)
   {
     if (!StringUtil.StartsWithToken(line, 0, Keywords.Return, true, true) || ThisValueIndexes(line).Count == 0)
     {
       return;
     }
-    if (ClassContext.Current.CurrentKind == TypeKind.DotNetStructType)
-    {
-      ReplaceThisValues(ref line, "*" + Keywords.This);
-      return;
-    }
-    ReplaceThisValues(ref line, "shared_from_this()");
-    if (includes != null)
+    ReplaceThisValues(ref line);
+    if (includes != null && ClassContext.Current.CurrentKind != TypeKind.DotNetStructType)
     {
       includes.AddMemory();
     }
   }
 
-  /// <summary>
-  /// The last touches of a converted line: a cast of a std::any value (a C# object) becomes
-  /// std::any_cast, nameof(x) becomes the literal of the name, and a doubled ';' at the end is
-  /// dropped.
-  /// </summary>
   public static void FinishLine(ref string line)
   {
     if (string.IsNullOrEmpty(line))
@@ -461,8 +305,7 @@ internal static class CppHelper
     line = line.TrimEnd();
     if (Options.Cpp.UseStdAny && line.IndexOf("cast<", StringComparison.Ordinal) > -1)
     {
-      ConvertAnyCasts(ref line, "static_cast<", false);
-      ConvertAnyCasts(ref line, "std::static_pointer_cast<", true);
+      ConvertAnyCasts(ref line);
     }
     int nameofIndex = -1;
     while ((nameofIndex = StringUtil.IndexOfWord(line, "nameof", nameofIndex + 1, true)) > -1)
@@ -477,13 +320,7 @@ internal static class CppHelper
       {
         break;
       }
-      string name = Brackets.Inner(line, openParen, closeParen).Replace("->", ".").Replace("::", ".").Trim();
-      int angle = name.IndexOf('<');
-      if (angle > 0)
-      {
-        name = name.Substring(0, angle);
-      }
-      name = Identifiers.LastSegment(name, -1);
+      string name = Identifiers.LastSegment(Brackets.Inner(line, openParen, closeParen).Replace("->", ".").Replace("::", ".").Trim().Split('<')[0], -1);
       line = line.Substring(0, nameofIndex) + StringPrefix + "\"" + name + "\"" + line.Substring(closeParen + 1);
     }
     if (line.EndsWith(";;", StringComparison.Ordinal) && StringUtil.IndexOfWord(line, Keywords.For, 0, true) == -1)
@@ -492,67 +329,33 @@ internal static class CppHelper
     }
   }
 
-  /// <summary>
-  /// Moves a method body line from its place in the class to the indent of a definition outside
-  /// the class: the part of its indent beyond methodIndent is kept.
-  /// </summary>
   public static void ReindentForDefinition(ref string line, string methodIndent)
   {
     string indent = StringUtil.GetIndent(line);
-    string target = TemplateHelper.TemplatePrefix;
-    if (methodIndent.Length > 0 && indent.StartsWith(methodIndent, StringComparison.Ordinal))
-    {
-      line = target + line.Substring(methodIndent.Length);
-    }
-    else if (indent.Length < methodIndent.Length)
-    {
-      line = target + line.TrimStart();
-    }
-    else
-    {
-      line = target + line;
-    }
+    line = TemplateHelper.TemplatePrefix + (methodIndent.Length > 0 && indent.StartsWith(methodIndent, StringComparison.Ordinal) ? line.Substring(methodIndent.Length) : indent.Length < methodIndent.Length ? line.TrimStart() : line);
   }
 
-  /// <summary>
-  /// Finishes a declaration line. Its access modifier is removed and, inside a type, written as
-  /// an access section ("public:") when it differs from the current one. A type header writes the
-  /// section in its enclosing type but leaves currentAccessModifier to the new type. A static field
-  /// with an initializer becomes "inline static", and a std::mutex field is remembered as the lock
-  /// field of its type.
-  /// </summary>
   public static void FinishDeclaration(ref string line, bool isTypeDeclaration, bool isTypeHeader, bool isDelegate, bool isAccessor, bool isLocal, StringBuilder output, ref string currentAccessModifier)
   {
     bool inlineStatic = pendingInlineStatic;
     pendingInlineStatic = false;
-    if (isLocal || string.IsNullOrEmpty(line))
+    if (string.IsNullOrEmpty(line))
     {
       return;
     }
     string access = "";
     int segmentStart = 0;
-    while (segmentStart < line.Length)
+    foreach (string segment in line.Split('\n'))
     {
-      int segmentEnd = line.IndexOf('\n', segmentStart);
-      string segment = segmentEnd == -1 ? line.Substring(segmentStart) : line.Substring(segmentStart, segmentEnd - segmentStart);
       string trimmed = segment.TrimStart();
       access = ReadAccess(trimmed, out int length);
       if (length > 0)
       {
-        int keywordStart = segmentStart + (segment.Length - trimmed.Length);
-        int keywordEnd = keywordStart + length;
-        while (keywordEnd < line.Length && line[keywordEnd] == ' ')
-        {
-          keywordEnd++;
-        }
-        line = line.Remove(keywordStart, keywordEnd - keywordStart);
+        int keywordStart = segmentStart + segment.Length - trimmed.Length;
+        line = line.Substring(0, keywordStart) + line.Substring(keywordStart + length).TrimStart(' ');
         break;
       }
-      if (segmentEnd == -1)
-      {
-        break;
-      }
-      segmentStart = segmentEnd + 1;
+      segmentStart += segment.Length + 1;
     }
     string declaration = line.Trim();
     if (inlineStatic && TextUtil.StartsWithCode(declaration, Keywords.Static + " ") && FieldInitializerIndex(declaration) > -1)
@@ -575,25 +378,16 @@ internal static class CppHelper
     {
       return;
     }
-    if (opensType)
+    if (opensType || access != currentAccessModifier)
     {
       AppendSection(output, StringUtil.GetIndent(line), access);
-    }
-    else if (access != currentAccessModifier)
-    {
-      AppendSection(output, StringUtil.GetIndent(line), access);
-      currentAccessModifier = access;
+      currentAccessModifier = opensType ? currentAccessModifier : access;
     }
   }
 
-  /// <summary>
-  /// Opens the first access section of a type with "public:" (so that members the converter
-  /// generates, such as a default constructor, are reachable) unless public is current already.
-  /// indent is the indent of the members. Returns whether a section was written.
-  /// </summary>
   public static bool WriteAccessModifier(StringBuilder output, ref string currentAccessModifier, string indent)
   {
-    if (output == null || currentAccessModifier == Keywords.Public)
+    if (currentAccessModifier == Keywords.Public)
     {
       return false;
     }
@@ -602,38 +396,15 @@ internal static class CppHelper
     return true;
   }
 
-  /// <summary>
-  /// The C++ access of the modifier that starts the line ("internal" is public, "protected
-  /// internal" and "private protected" are protected), or "".
-  /// </summary>
   public static string GetAccessModifier(string line)
   {
     return ReadAccess((line ?? "").TrimStart(), out _);
   }
 
-  /// <summary>
-  /// Removes from a definition header written outside its class the access modifier and the
-  /// other specifiers only a declaration in the class may carry: virtual and explicit before it,
-  /// override and final after the parameter list.
-  /// </summary>
   public static void StripAccessModifier(ref string line)
   {
     string indent = StringUtil.GetIndent(line);
-    string text = line.TrimStart();
-    bool changed = true;
-    while (changed)
-    {
-      ReadAccess(text, out int length);
-      foreach (string specifier in new[] { Keywords.Virtual, "explicit" })
-      {
-        if (length == 0 && StringUtil.StartsWithToken(text, 0, specifier + " ", false, true))
-        {
-          length = specifier.Length;
-        }
-      }
-      changed = length > 0;
-      text = text.Substring(length).TrimStart();
-    }
+    string text = Regex.Replace(line.TrimStart(), @"^((protected internal|internal protected|private protected|public|private|protected|internal)\b\s*|(virtual|explicit) \s*)*", "");
     int openParen = StringUtil.IndexOfCode(text, '(', 0);
     int closeParen = openParen == -1 ? -1 : Brackets.FindClose(text, openParen);
     if (closeParen > -1)
@@ -645,64 +416,28 @@ internal static class CppHelper
     line = indent + text;
   }
 
-  /// <summary>
-  /// Removes the default values of the parameters, which C++ allows only on the declaration.
-  /// </summary>
   public static void StripDefaultValues(ref string line)
   {
     int openParen = StringUtil.IndexOfCode(line, '(', 0);
     int closeParen = Brackets.FindClose(line, openParen);
-    if (openParen == -1 || closeParen == -1 || StringUtil.IndexOfCode(line, "=", openParen, true) == -1)
-    {
-      return;
-    }
     string[] parameters = StringUtil.SplitTopLevel(Brackets.Inner(line, openParen, closeParen), ',', false);
-    bool changed = false;
-    for (int i = 0; i < parameters.Length; i++)
+    if (closeParen > -1 && parameters.Any(parameter => TopLevelAssignment(parameter) > -1))
     {
-      int equalsIndex = TopLevelAssignment(parameters[i]);
-      if (equalsIndex > -1)
-      {
-        parameters[i] = parameters[i].Substring(0, equalsIndex).TrimEnd();
-        changed = true;
-      }
-      parameters[i] = parameters[i].Trim();
-    }
-    if (changed)
-    {
-      line = line.Substring(0, openParen + 1) + string.Join(", ", parameters) + line.Substring(closeParen);
+      line = line.Substring(0, openParen + 1) + string.Join(", ", parameters.Select(parameter => parameter.Split('=')[0].Trim())) + line.Substring(closeParen);
     }
   }
 
-  /// <summary>
-  /// Moves the assignments to fields that open a constructor body ("x = value;" or
-  /// "this.x = value;") into the member initializer list ("x(value)"), as far as the values do not
-  /// read other fields. The moved lines become "ignore".
-  /// </summary>
   public static void ExtractMemberInitializers(ref string line, List<string> lines, int start, int blockEnd, out string fieldInitializers)
   {
     fieldInitializers = "";
-    var fieldNames = new HashSet<string>();
-    var fields = SymbolTable.Current.Fields;
-    if (fields != null)
-    {
-      foreach (var field in fields)
-      {
-        fieldNames.Add(field.Name);
-      }
-    }
+    var fieldNames = new HashSet<string>(SymbolTable.Current.Fields?.Select(field => field.Name) ?? new string[0]);
     int braceLine = BlockScanner.NextCodeLine(lines, start);
     if (fieldNames.Count == 0 || braceLine == -1 || braceLine >= blockEnd || lines[braceLine].Trim() != "{")
     {
       return;
     }
-    var parameterNames = new HashSet<string>();
-    int openParen = StringUtil.IndexOfCode(line, '(', 0);
-    foreach (string parameter in StringUtil.SplitTopLevel(Brackets.Inner(line, openParen), ',', true))
-    {
-      int equalsIndex = TopLevelAssignment(parameter);
-      parameterNames.Add(Identifiers.LastIdentifier((equalsIndex > -1 ? parameter.Substring(0, equalsIndex) : parameter).Trim(), -1));
-    }
+    string[] parameters = StringUtil.SplitTopLevel(Brackets.Inner(line, StringUtil.IndexOfCode(line, '(', 0)), ',', true);
+    var parameterNames = new HashSet<string>(parameters.Select(parameter => Identifiers.LastIdentifier(parameter.Split('=')[0].Trim(), -1)));
     var initializers = new List<string>();
     for (int i = braceLine + 1; i < blockEnd; i++)
     {
@@ -727,7 +462,7 @@ internal static class CppHelper
       {
         target = target.Substring(Keywords.This.Length + 1);
       }
-      if (!fieldNames.Contains(target) || target.IndexOf('.') > -1 || value.Length == 0 || ReadsMembers(value, fieldNames, parameterNames))
+      if (!fieldNames.Contains(target) || ReadsMembers(value, fieldNames, parameterNames))
       {
         break;
       }
@@ -743,19 +478,10 @@ internal static class CppHelper
     fieldInitializers = string.Join(", ", initializers);
   }
 
-  /// <summary>
-  /// C++ has no static constructor. Its body becomes the constructor of a nested class
-  /// StaticConstructor, of which the type holds one static instance; the new lines are inserted
-  /// into the source in place of the static constructor and converted in turn.
-  /// </summary>
   public static void ConvertStaticConstructor(string line, List<string> lines, int index)
   {
     int braceLine = BlockScanner.NextCodeLine(lines, index + 1);
-    if (braceLine == -1 || !lines[braceLine].Trim().StartsWith("{"))
-    {
-      return;
-    }
-    int blockEnd = BlockScanner.FindBlockEnd(lines, braceLine);
+    int blockEnd = braceLine == -1 || !lines[braceLine].Trim().StartsWith("{") ? -1 : BlockScanner.FindBlockEnd(lines, braceLine);
     if (blockEnd == -1)
     {
       return;
@@ -776,36 +502,21 @@ internal static class CppHelper
     lines.Insert(braceLine, indent + "private class StaticConstructor");
   }
 
-  /// <summary>
-  /// With vectors for arrays, an array return type "T[]" becomes std::vector&lt;T&gt; (nested for
-  /// each further dimension): typeName and typeArguments take the vector, rank becomes "".
-  /// </summary>
   public static void AdjustArrayType(ref string rank, ref string typeName, ref string typeArguments)
   {
-    int dimensions = CountDimensions(rank);
-    if (dimensions == 0)
+    if (DimensionSizes(rank).Count == 0)
     {
       return;
     }
-    string inner = ElementType(typeName, typeArguments, "");
-    for (int i = 1; i < dimensions; i++)
-    {
-      inner = "std::vector<" + inner + ">";
-    }
+    typeArguments = GetArrayType(typeName, rank, typeArguments, "").Substring("std::vector".Length);
     typeName = "std::vector";
-    typeArguments = "<" + inner + ">";
     rank = "";
   }
 
-  /// <summary>
-  /// The C++ type of an array: a std::vector of the element type, nested once per dimension
-  /// ("[,]" and "[][]" both give two). The element keeps its pointer suffix, or takes the one its
-  /// type needs when pointerSuffix is "".
-  /// </summary>
   public static string GetArrayType(string typeName, string rank, string typeArguments, string pointerSuffix)
   {
     string result = ElementType(typeName, typeArguments, pointerSuffix);
-    int dimensions = Math.Max(CountDimensions(rank), 1);
+    int dimensions = Math.Max(DimensionSizes(rank).Count, 1);
     for (int i = 0; i < dimensions; i++)
     {
       result = "std::vector<" + result + ">";
@@ -813,14 +524,9 @@ internal static class CppHelper
     return result;
   }
 
-  /// <summary>
-  /// "new T[n]" as a C++ array creation: the element type with its pointer ("new Foo*[n]" or
-  /// "new std::shared_ptr&lt;Foo&gt;[n]"), rank as given (it may be inferred from the
-  /// initializer), and "()" so that the elements start zeroed as in C#.
-  /// </summary>
   public static void ConvertArrayCreation(ref string line, int newIndex, string rank, int squareIndex, int squareEnd, string typeName, string typeArguments)
   {
-    if (newIndex < 0 || squareEnd < newIndex || squareEnd >= line.Length)
+    if (squareEnd < newIndex)
     {
       return;
     }
@@ -833,114 +539,47 @@ internal static class CppHelper
     line = TextUtil.ReplaceAt(line, newIndex, 1 + rankEnd - newIndex, creation);
   }
 
-  /// <summary>
-  /// "new T[a][b]" (or "new T[a, b]") with vectors: nested std::vector values sized per
-  /// dimension, "std::vector&lt;std::vector&lt;T&gt;&gt;(a, std::vector&lt;T&gt;(b))", which a
-  /// std::vector declaration takes as it is. An empty dimension (a jagged array) leaves its
-  /// vectors empty.
-  /// </summary>
   public static void ConvertArrayCreationToVector(ref string line, int newIndex, string rank, int squareIndex, int squareEnd, string typeName, string typeArguments)
   {
-    if (newIndex < 0 || squareEnd < newIndex || squareEnd >= line.Length)
-    {
-      return;
-    }
     List<string> sizes = DimensionSizes(rank);
-    if (sizes.Count == 0)
+    if (squareEnd < newIndex || sizes.Count == 0)
     {
       return;
     }
-    string element = ElementType(typeName, typeArguments, "");
-    var types = new string[sizes.Count];
-    string type = element;
-    for (int i = sizes.Count - 1; i >= 0; i--)
-    {
-      type = "std::vector<" + type + ">";
-      types[i] = type;
-    }
+    string type = ElementType(typeName, typeArguments, "");
     string value = "";
     for (int i = sizes.Count - 1; i >= 0; i--)
     {
-      if (sizes[i].Length == 0)
-      {
-        value = i == 0 ? types[0] + "()" : "";
-        continue;
-      }
-      value = types[i] + "(" + sizes[i] + (value.Length > 0 ? ", " + value : "") + ")";
+      type = "std::vector<" + type + ">";
+      value = sizes[i].Length == 0 ? (i == 0 ? type + "()" : "") : type + "(" + sizes[i] + (value.Length > 0 ? ", " + value : "") + ")";
     }
     int rankEnd = RankEnd(line, squareIndex, squareEnd);
     line = TextUtil.ReplaceAt(line, newIndex, 1 + rankEnd - newIndex, value);
   }
 
-  /// <summary>
-  /// The rank "[n]" of "new T[] { ... }", n being the number of elements of the initializer.
-  /// </summary>
   public static string InferArrayDimension(string line, int braceIndex)
   {
     int braceEnd = Brackets.FindClose(line, braceIndex);
-    if (braceEnd == -1)
-    {
-      return "[]";
-    }
-    string elements = Brackets.Inner(line, braceIndex, braceEnd);
-    return "[" + StringUtil.SplitTopLevel(elements, ',', true).Length + "]";
+    return braceEnd == -1 ? "[]" : "[" + StringUtil.SplitTopLevel(Brackets.Inner(line, braceIndex, braceEnd), ',', true).Length + "]";
   }
 
-  /// <summary>
-  /// True when "new" at newIndex creates a value: a struct, enum, primitive, string or a C++
-  /// library value type. Such a creation loses its "new".
-  /// </summary>
   public static bool IsValueTypeCreation(string line, int newIndex)
   {
-    int i = newIndex + Keywords.New.Length;
-    while (i < line.Length && char.IsWhiteSpace(line[i]))
-    {
-      i++;
-    }
-    int nameStart = i;
-    while (i < line.Length && (StringUtil.IsIdentifierChar(line[i]) || line[i] == '.' || line[i] == ':'))
-    {
-      i++;
-    }
-    string typeName = line.Substring(nameStart, i - nameStart);
-    if (typeName.Length == 0)
+    string typeName = Identifiers.FirstWord(line, newIndex + Keywords.New.Length);
+    if (typeName.Length == 0 || ExceptionMapper.IsStdException(typeName))
     {
       return false;
     }
-    bool hasTypeArguments = i < line.Length && line[i] == '<';
-    if (ExceptionMapper.IsStdException(typeName))
-    {
-      return false;
-    }
-    if (IsStringType(typeName) || IsValueType(typeName, hasTypeArguments))
-    {
-      return true;
-    }
-    return typeName.StartsWith("std::", StringComparison.Ordinal) && !TypeMapper.IsCollection(typeName) && typeName != "std::shared_ptr";
+    int end = line.IndexOf(typeName, newIndex + Keywords.New.Length, StringComparison.Ordinal) + typeName.Length;
+    return IsStringType(typeName) || IsValueType(typeName, end < line.Length && line[end] == '<') || typeName.StartsWith("std::", StringComparison.Ordinal) && !TypeMapper.IsCollection(typeName) && typeName != "std::shared_ptr";
   }
 
-  /// <summary>
-  /// Without smart pointers, an object created with new as a call argument is owned by no one;
-  /// its type is written in C++ form and a note says that it is not deleted.
-  /// </summary>
   public static void ConvertTemporaryCreation(ref string line, ref int newIndex, string cppType, string typeArguments, int parenIndex, int argumentsEnd)
   {
-    if (newIndex < 0 || parenIndex <= newIndex || parenIndex >= line.Length)
-    {
-      return;
-    }
-    string creation = Keywords.New + " " + cppType.Replace(".", "::") + typeArguments;
-    line = line.Substring(0, newIndex) + creation + line.Substring(parenIndex);
+    line = line.Substring(0, newIndex) + Keywords.New + " " + cppType.Replace(".", "::") + typeArguments + line.Substring(parenIndex);
     Notes.Add(NoteKind.TemporaryObjectNotDeleted);
-    // newIndex stays on the "new", so that creations nested in the arguments are still found.
-    newIndex = Math.Min(newIndex, line.Length - 1);
   }
 
-  /// <summary>
-  /// The C++ type to cast to: class types their smart pointer (std::shared_ptr&lt;Foo&gt;, which
-  /// Rewriter.RewriteCasts turns into the pointer casts) or pointer ("Foo*"), value types stay as
-  /// they are, arrays become their vector type, and "T?" a std::optional.
-  /// </summary>
   public static string GetCastType(string typeName)
   {
     string text = (typeName ?? "").Trim();
@@ -972,61 +611,31 @@ internal static class CppHelper
     return cppName + cppArguments + pointerSuffix;
   }
 
-  /// <summary>
-  /// "*" for a type that C++ holds through a pointer (classes, interfaces, object without
-  /// std::any), "" for values (primitives, enums, structs, strings, collections, delegates and
-  /// other library types). A type parameter takes a pointer only when typeParametersArePointers.
-  /// </summary>
   public static string GetPointerSuffix(string cppType, bool typeParametersArePointers)
   {
     string text = (cppType ?? "").Trim();
-    if (text.Length == 0 || text.EndsWith("*", StringComparison.Ordinal) || text.EndsWith("&", StringComparison.Ordinal) || text.EndsWith("]", StringComparison.Ordinal) || text.EndsWith("?", StringComparison.Ordinal))
+    if (text.Length == 0 || "*&]?".IndexOf(text[text.Length - 1]) > -1)
     {
       return "";
     }
     ExprUtil.SplitBaseType(text, out string name, out string typeArguments);
-    switch (name)
+    if (name == "auto" || name == "var" || name == "void" || name == "dynamic" || ClassContext.Current.IsTypeParameter(name))
     {
-      case "auto":
-      case "var":
-      case "void":
-      case "dynamic":
-        return "";
-    }
-    if (ClassContext.Current.IsTypeParameter(name))
-    {
-      return typeParametersArePointers ? "*" : "";
+      return "";
     }
     if (TypeResolver.GetBuiltInKind(name) == BuiltInType.Object)
     {
       return Options.Cpp.UseStdAny ? "" : "*";
     }
-    if (IsStringType(name) || name.StartsWith("std::", StringComparison.Ordinal) || TypeMapper.IsCollection(name) || IsValueType(name, typeArguments.Length > 0))
-    {
-      return "";
-    }
-    int argumentCount = typeArguments.Length == 0 ? 0 : StringUtil.SplitTopLevel(typeArguments.Substring(1, typeArguments.Length - 2), ',', false).Length;
-    if (TypeMapper.IsDelegateType(name, argumentCount))
-    {
-      return "";
-    }
-    return "*";
+    bool isValue = IsStringType(name) || name.StartsWith("std::", StringComparison.Ordinal) || TypeMapper.IsCollection(name) || IsValueType(name, typeArguments.Length > 0);
+    return isValue || TypeMapper.IsDelegateType(name, GenericArgs.Count(typeArguments)) ? "" : "*";
   }
 
-  /// <summary>
-  /// The text between a type and a declared name: the pointer or reference mark bound to the
-  /// name ("Foo *x", "const T &x"), or a plain space.
-  /// </summary>
   public static string FormatPointer(string pointerMark)
   {
-    string mark = (pointerMark ?? "").Trim();
-    return mark.Length == 0 ? " " : " " + mark;
+    return " " + (pointerMark ?? "").Trim();
   }
 
-  /// <summary>
-  /// True for a C# value type: primitives, enums, structs (of the project, the symbol table or the
-  /// framework), nullable types and C++ value templates such as std::pair.
-  /// </summary>
   public static bool IsValueType(string typeName, bool hasTypeArguments)
   {
     string text = (typeName ?? "").Trim();
@@ -1053,61 +662,25 @@ internal static class CppHelper
     {
       return record.IsEnum || record.Kind == TypeKind.DotNetStructType;
     }
-    string simpleName = name.Substring(Math.Max(name.LastIndexOf(':'), name.LastIndexOf('.')) + 1);
-    if (valueTypeNames.Contains(name) || valueTypeNames.Contains(simpleName) || knownValueTypes.Contains(name) || name.StartsWith("std::chrono::", StringComparison.Ordinal))
+    if (valueTypeNames.Contains(name) || valueTypeNames.Contains(Identifiers.LastSegment(name, -1)) || knownValueTypes.Contains(name) || name.StartsWith("std::chrono::", StringComparison.Ordinal))
     {
       return true;
     }
     return name == ClassContext.Current.GetClassName() && ClassContext.Current.CurrentKind == TypeKind.DotNetStructType;
   }
 
-  /// <summary>
-  /// How a parameter is passed: ref and out by reference; strings, params lists and values that
-  /// C++ holds by value though C# holds them by reference (collections, delegates, std::any) by
-  /// const reference when they are input; primitives, enums and structs by value (as C# copies
-  /// them); class types through their pointer.
-  /// </summary>
   public static void GetParameterPassing(string typeName, bool isString, bool isValueType, bool isRef, bool isOut, bool isInput, bool isParams, out bool passConst, out bool passByReference)
   {
-    passConst = false;
-    passByReference = false;
-    if (isRef || isOut)
-    {
-      passByReference = true;
-      return;
-    }
-    if (!isInput || isValueType)
-    {
-      return;
-    }
-    if (isString || isParams)
-    {
-      passConst = true;
-      passByReference = true;
-      return;
-    }
     string name = (typeName ?? "").Trim();
-    if (name.Length == 0 || ClassContext.Current.IsTypeParameter(name) || IsPrimitive(name))
-    {
-      return;
-    }
-    if (GetPointerSuffix(name, false).Length == 0)
-    {
-      passConst = true;
-      passByReference = true;
-    }
+    passConst = !isValueType && (isString || (name.Length > 0 && !ClassContext.Current.IsTypeParameter(name) && !IsPrimitive(name) && GetPointerSuffix(name, false).Length == 0));
+    passByReference = passConst;
   }
 
-  /// <summary>
-  /// The C++ default value of a type: false, 0, a zero character, an empty string literal, a
-  /// value-initialised struct, enum, collection or type parameter ("T()"), std::nullopt for "T?",
-  /// and nullptr for class types (or when isPointer).
-  /// </summary>
   public static string GetDefaultValue(string typeName, string typeArguments, bool isPointer)
   {
     string text = (typeName ?? "").Trim();
     string arguments = (typeArguments ?? "").Trim();
-    if (isPointer || text.Length == 0 || text.EndsWith("*", StringComparison.Ordinal) || text.EndsWith("]", StringComparison.Ordinal))
+    if (text.Length == 0 || text.EndsWith("*", StringComparison.Ordinal) || text.EndsWith("]", StringComparison.Ordinal))
     {
       return Keywords.Nullptr;
     }
@@ -1147,15 +720,11 @@ internal static class CppHelper
     {
       return "0";
     }
-    if (ClassContext.Current.IsTypeParameter(name))
-    {
-      return name + "()";
-    }
     if (TypeResolver.GetBuiltInKind(name) == BuiltInType.Object)
     {
       return Options.Cpp.UseStdAny ? "std::any()" : Keywords.Nullptr;
     }
-    if (name == "std::shared_ptr" || name == "std::unique_ptr" || name == "std::weak_ptr" || name == "std::function")
+    if (Regex.IsMatch(name, "^std::(shared_ptr|unique_ptr|weak_ptr|function)$"))
     {
       return Keywords.Nullptr;
     }
@@ -1172,41 +741,16 @@ internal static class CppHelper
     return Keywords.Nullptr;
   }
 
-  /// <summary>
-  /// A class that derives from a base holding enable_shared_from_this gets a shared_from_this that
-  /// returns its own type, when its body passes "this" on as a value. The helper is written before
-  /// the closing brace at index.
-  /// </summary>
   public static void WriteSharedFromThisHelper(string indent, StringBuilder output, string className, string baseClass, List<string> lines, int index)
   {
-    if (output == null || string.IsNullOrEmpty(className) || lines == null || index < 0 || index >= lines.Count)
-    {
-      return;
-    }
-    int depth = 0;
-    int bodyStart = -1;
-    for (int i = index; i >= 0 && bodyStart == -1; i--)
-    {
-      string code = IncludeTracker.CodeOnly(lines[i]);
-      for (int j = code.Length - 1; j >= 0; j--)
-      {
-        if (code[j] == '}')
-        {
-          depth++;
-        }
-        else if (code[j] == '{' && --depth == 0)
-        {
-          bodyStart = i;
-          break;
-        }
-      }
-    }
     bool passesThis = false;
-    for (int i = Math.Max(bodyStart, 0); i <= index && !passesThis; i++)
+    int depth = 0;
+    for (int i = index; i >= 0 && (depth > 0 || i == index); i--)
     {
-      passesThis = ThisValueIndexes(lines[i]).Count > 0;
+      depth -= BlockScanner.BraceBalance(lines[i]);
+      passesThis |= ThisValueIndexes(lines[i]).Count > 0;
     }
-    if (!passesThis)
+    if (string.IsNullOrEmpty(className) || !passesThis)
     {
       return;
     }
@@ -1229,15 +773,8 @@ internal static class CppHelper
   {
     get
     {
-      switch (Options.Cpp.StringType)
-      {
-        case StringKind.StdU16String:
-          return "u";
-        case StringKind.StdU32String:
-          return "U";
-        default:
-          return "L";
-      }
+      StringKind kind = Options.Cpp.StringType;
+      return kind == StringKind.StdU16String ? "u" : kind == StringKind.StdU32String ? "U" : "L";
     }
   }
 
@@ -1253,33 +790,16 @@ internal static class CppHelper
 
   private static bool IsPrimitive(string name)
   {
-    string text = (name ?? "").Trim();
-    if (text.StartsWith("std::", StringComparison.Ordinal))
-    {
-      text = text.Substring("std::".Length);
-    }
+    string text = Regex.Replace((name ?? "").Trim(), "^std::", "");
     return primitiveTypes.Contains(text) || text.StartsWith("DorbevoCoreTemp", StringComparison.Ordinal);
   }
 
   private static TypeRecord FindTypeRecord(string name, bool hasTypeArguments)
   {
     string dotted = name.Replace("::", ".");
-    if (!hasTypeArguments)
-    {
-      return SymbolTable.Current.FindType(dotted, 0);
-    }
-    for (int count = 1; count <= 4; count++)
-    {
-      TypeRecord record = SymbolTable.Current.FindType(dotted, count);
-      if (record != null)
-      {
-        return record;
-      }
-    }
-    return null;
+    return hasTypeArguments ? Enumerable.Range(1, 4).Select(count => SymbolTable.Current.FindType(dotted, count)).FirstOrDefault(record => record != null) : SymbolTable.Current.FindType(dotted, 0);
   }
 
-  // The element type of an array or vector: class types as std::shared_ptr<T> or T*.
   private static string ElementType(string typeName, string typeArguments, string pointerSuffix)
   {
     string name = (typeName ?? "").Trim();
@@ -1296,7 +816,6 @@ internal static class CppHelper
     return cppName + typeArguments + suffix;
   }
 
-  // The end of the rank groups ("[3][4]") that start at squareIndex; squareEnd closes the first.
   private static int RankEnd(string line, int squareIndex, int squareEnd)
   {
     int end = squareEnd;
@@ -1310,12 +829,6 @@ internal static class CppHelper
       end = close;
     }
     return end;
-  }
-
-  // "[]" is 1, "[,]" and "[][]" are 2, "[5]" is 1.
-  private static int CountDimensions(string rank)
-  {
-    return DimensionSizes(rank).Count;
   }
 
   private static List<string> DimensionSizes(string rank)
@@ -1339,7 +852,6 @@ internal static class CppHelper
     return sizes;
   }
 
-  // The access keyword(s) at the start of the text as C++ access, with the length they take.
   private static string ReadAccess(string text, out int length)
   {
     length = 0;
@@ -1349,35 +861,19 @@ internal static class CppHelper
       if (StringUtil.StartsWithToken(text, 0, form, false, true) && (text.Length == form.Length || !StringUtil.IsIdentifierChar(text[form.Length])))
       {
         length = form.Length;
-        switch (form)
-        {
-          case "public":
-          case "internal":
-            return Keywords.Public;
-          case "private":
-            return Keywords.Private;
-          default:
-            return Keywords.Protected;
-        }
+        return form == "public" || form == "internal" ? Keywords.Public : form == "private" ? Keywords.Private : Keywords.Protected;
       }
     }
     return "";
   }
 
-  // Writes "access:" one level left of the members. A section left empty just before is replaced.
   private static void AppendSection(StringBuilder output, string memberIndent, string access)
   {
     string text = output.ToString().TrimEnd();
     int lineStart = text.LastIndexOf('\n') + 1;
-    string lastLine = text.Substring(lineStart).Trim();
-    if (lastLine == Keywords.Public + ":" || lastLine == Keywords.Private + ":" || lastLine == Keywords.Protected + ":")
+    if (Regex.IsMatch(text.Substring(lineStart).Trim(), "^(public|private|protected):$"))
     {
-      int cut = lineStart == 0 ? 0 : lineStart - 1;
-      if (cut > 0 && text[cut - 1] == '\r')
-      {
-        cut--;
-      }
-      output.Length = cut;
+      output.Length = Math.Max(0, lineStart - (lineStart > 1 && text[lineStart - 2] == '\r' ? 2 : 1));
     }
     output.Append("\r\n" + SectionIndent(memberIndent) + access + ":");
   }
@@ -1385,36 +881,19 @@ internal static class CppHelper
   private static string SectionIndent(string memberIndent)
   {
     string unit = Preprocessor.IndentUnit;
-    if (unit.Length > 0 && memberIndent.EndsWith(unit, StringComparison.Ordinal))
-    {
-      return memberIndent.Substring(0, memberIndent.Length - unit.Length);
-    }
-    return memberIndent.Length > 0 ? memberIndent.Substring(0, memberIndent.Length - 1) : "";
+    int cut = unit.Length > 0 && memberIndent.EndsWith(unit, StringComparison.Ordinal) ? unit.Length : Math.Min(1, memberIndent.Length);
+    return memberIndent.Substring(0, memberIndent.Length - cut);
   }
 
-  // Remembers the structs and enums of the file, which are value types.
   private static void RecordDeclaredType(string declaration, bool isTypeDeclaration, bool isTypeHeader)
   {
-    if (!isTypeDeclaration && !isTypeHeader)
+    Match match = Regex.Match(declaration, @"^(struct|enum( class| struct)?) +(\w+)");
+    if ((isTypeDeclaration || isTypeHeader) && match.Success)
     {
-      return;
-    }
-    string text = declaration;
-    foreach (string keyword in new[] { "struct ", "enum class ", "enum struct ", "enum " })
-    {
-      if (text.StartsWith(keyword, StringComparison.Ordinal))
-      {
-        string name = Identifiers.FirstIdentifier(text.Substring(keyword.Length), 0);
-        if (name.Length > 0)
-        {
-          valueTypeNames.Add(name);
-        }
-        return;
-      }
+      valueTypeNames.Add(match.Groups[3].Value);
     }
   }
 
-  // The index of the '=' of a plain assignment at the top level of the text, or -1.
   private static int TopLevelAssignment(string text)
   {
     bool[] mask = StringUtil.CodeMask(text);
@@ -1426,15 +905,8 @@ internal static class CppHelper
         continue;
       }
       char c = text[i];
-      if (c == '(' || c == '[' || c == '{')
-      {
-        depth++;
-      }
-      else if (c == ')' || c == ']' || c == '}')
-      {
-        depth--;
-      }
-      else if (c == '=' && depth == 0)
+      depth += "([{".IndexOf(c) > -1 ? 1 : ")]}".IndexOf(c) > -1 ? -1 : 0;
+      if (c == '=' && depth == 0)
       {
         char before = i > 0 ? text[i - 1] : ' ';
         char after = i + 1 < text.Length ? text[i + 1] : ' ';
@@ -1447,7 +919,6 @@ internal static class CppHelper
     return -1;
   }
 
-  // The '=' of a field initializer: an assignment before any parameter list.
   private static int FieldInitializerIndex(string declaration)
   {
     int equalsIndex = TopLevelAssignment(declaration);
@@ -1455,129 +926,34 @@ internal static class CppHelper
     return equalsIndex > -1 && (parenIndex == -1 || equalsIndex < parenIndex) ? equalsIndex : -1;
   }
 
-  // Where the declared name of "modifiers Type name [= value]" starts.
   private static int DeclaratorStart(string declarator)
   {
     int equalsIndex = TopLevelAssignment(declarator);
     string left = (equalsIndex > -1 ? declarator.Substring(0, equalsIndex) : declarator).TrimEnd();
-    int start = left.Length;
-    while (start > 0 && StringUtil.IsIdentifierChar(left[start - 1]))
-    {
-      start--;
-    }
+    int start = left.Length - Identifiers.LastIdentifier(left, -1).Length;
     return start == left.Length ? -1 : start;
   }
 
-  // The line of the '{' that opens the switch block enclosing line index, or -1.
-  private static int EnclosingSwitchBrace(List<string> lines, int index)
-  {
-    int depth = 0;
-    for (int i = index - 1; i >= 0; i--)
-    {
-      if (lines[i] == "ignore")
-      {
-        continue;
-      }
-      depth += BlockScanner.BraceBalance(lines[i]);
-      if (depth > 0)
-      {
-        if (StringUtil.StartsWithToken(lines[i], 0, Keywords.Switch, true, true))
-        {
-          return i;
-        }
-        int header = i - 1;
-        while (header >= 0 && (lines[header].Trim().Length == 0 || lines[header] == "ignore" || lines[header].Trim().StartsWith("//")))
-        {
-          header--;
-        }
-        return header >= 0 && StringUtil.StartsWithToken(lines[header], 0, Keywords.Switch, true, true) ? i : -1;
-      }
-    }
-    return -1;
-  }
-
-  // The value of "case value:" (up to the first ':' that is not part of "::").
-  private static string CaseValue(string line)
-  {
-    string text = line.Trim().Substring(Keywords.Case.Length);
-    bool[] mask = StringUtil.CodeMask(text);
-    for (int i = 0; i < text.Length; i++)
-    {
-      if (mask[i] && text[i] == ':' && (i + 1 >= text.Length || text[i + 1] != ':') && (i == 0 || text[i - 1] != ':'))
-      {
-        return text.Substring(0, i).Trim();
-      }
-    }
-    return text.Trim();
-  }
-
-  // "case_" and the value spelled as an identifier; a switch other than the first one of the
-  // file to use goto case adds its line number, so that labels in one method stay distinct.
-  private static string CaseLabelName(string value, int switchLine)
-  {
-    var name = new StringBuilder("case_");
-    foreach (char c in value)
-    {
-      name.Append(StringUtil.IsIdentifierChar(c) ? c : '_');
-    }
-    if (!gotoSwitches.Contains(switchLine))
-    {
-      gotoSwitches.Add(switchLine);
-    }
-    int position = gotoSwitches.IndexOf(switchLine);
-    return position == 0 ? name.ToString() : name + "_" + (position + 1);
-  }
-
-  private static bool IsCaseLabel(string line)
-  {
-    string text = line.Trim();
-    return StringUtil.StartsWithToken(text, 0, Keywords.Case, false, true) || TextUtil.RemoveWhitespace(text).StartsWith(Keywords.Default + ":", StringComparison.Ordinal);
-  }
-
-  // True when the value names a field other than a parameter of the same name, or this.
   private static bool ReadsMembers(string value, HashSet<string> fieldNames, HashSet<string> parameterNames)
   {
     bool[] mask = StringUtil.CodeMask(value);
-    int i = 0;
-    while (i < value.Length)
+    foreach (Match word in Regex.Matches(value, @"(?<![\w.])[\p{L}_]\w*"))
     {
-      if (!mask[i] || !IsNameStart(value[i]) || (i > 0 && (StringUtil.IsIdentifierChar(value[i - 1]) || value[i - 1] == '.')))
-      {
-        i++;
-        continue;
-      }
-      int end = i;
-      while (end < value.Length && StringUtil.IsIdentifierChar(value[end]))
-      {
-        end++;
-      }
-      string word = value.Substring(i, end - i);
-      if (word == Keywords.This || word == Keywords.Base || (fieldNames.Contains(word) && !parameterNames.Contains(word)))
+      if (mask[word.Index] && (word.Value == Keywords.This || word.Value == Keywords.Base || (fieldNames.Contains(word.Value) && !parameterNames.Contains(word.Value))))
       {
         return true;
       }
-      i = end;
     }
     return false;
   }
 
-  // The indexes of "this" used as a value: followed by ')', ',', ';', ':', '}' or the end.
   private static List<int> ThisValueIndexes(string line)
   {
     var found = new List<int>();
-    if (string.IsNullOrEmpty(line) || line.IndexOf(Keywords.This, StringComparison.Ordinal) == -1)
-    {
-      return found;
-    }
     int index = -1;
-    while ((index = StringUtil.IndexOfWord(line, Keywords.This, index + 1, true)) > -1)
+    while (line != null && line.Contains(Keywords.This) && (index = StringUtil.IndexOfWord(line, Keywords.This, index + 1, true)) > -1)
     {
-      if (index > 0 && StringUtil.CharBefore(line, index - 1) == '*')
-      {
-        continue;
-      }
-      char next = StringUtil.CharAfter(line, index + Keywords.This.Length);
-      if (next == ')' || next == ',' || next == ';' || next == ':' || next == '}' || next == '\0')
+      if (StringUtil.CharBefore(line, index - 1) != '*' && ");,:}\0".IndexOf(StringUtil.CharAfter(line, index + Keywords.This.Length)) > -1)
       {
         found.Add(index);
       }
@@ -1585,8 +961,9 @@ internal static class CppHelper
     return found;
   }
 
-  private static void ReplaceThisValues(ref string line, string replacement)
+  private static void ReplaceThisValues(ref string line)
   {
+    string replacement = ClassContext.Current.CurrentKind == TypeKind.DotNetStructType ? "*" + Keywords.This : "shared_from_this()";
     List<int> indexes = ThisValueIndexes(line);
     for (int i = indexes.Count - 1; i >= 0; i--)
     {
@@ -1594,113 +971,40 @@ internal static class CppHelper
     }
   }
 
-  // "->" when the expression before a '.' is held through a pointer, or null to keep the '.'.
-  private static string MemberOperator(string expression)
+  private static bool IsHeldThroughPointer(string expression)
   {
-    if (char.IsDigit(expression[0]) || expression[expression.Length - 1] == '"' || expression[expression.Length - 1] == '\'')
-    {
-      return null;
-    }
+    char last = expression[expression.Length - 1];
     string dotted = expression.Replace("->", ".").Replace("::", ".");
     if (dotted.StartsWith(Keywords.This + ".", StringComparison.Ordinal))
     {
       dotted = dotted.Substring(Keywords.This.Length + 1);
     }
+    if (char.IsDigit(expression[0]) || last == '"' || last == '\'')
+    {
+      return false;
+    }
     if (Identifiers.IsSimpleName(dotted) && dotted.IndexOf('.') == -1)
     {
       VariableRecord variable = SymbolTable.Current.FindVariable(dotted);
-      if (variable != null)
-      {
-        return variable.TypeInfo != null && variable.TypeInfo.IsPointer ? "->" : null;
-      }
-      return null;
+      return variable?.TypeInfo != null && variable.TypeInfo.IsPointer;
     }
-    if (TypeResolver.TryGetType(dotted, out string typeName, out string typeArguments, out string arraySuffix, false, true) && arraySuffix.Length == 0)
-    {
-      if (typeName.StartsWith("std::shared_ptr", StringComparison.Ordinal) || typeName.StartsWith("std::unique_ptr", StringComparison.Ordinal))
-      {
-        return "->";
-      }
-      string cppName = TypeMapper.ToCpp(typeName);
-      if (!ClassContext.Current.IsTypeParameter(typeName) && GetPointerSuffix(cppName + typeArguments, false).Length > 0)
-      {
-        return "->";
-      }
-    }
-    return null;
+    return TypeResolver.TryGetType(dotted, out string typeName, out string typeArguments, out string arraySuffix, false, true) && arraySuffix.Length == 0 && (typeName.StartsWith("std::shared_ptr", StringComparison.Ordinal) || typeName.StartsWith("std::unique_ptr", StringComparison.Ordinal) || (!ClassContext.Current.IsTypeParameter(typeName) && GetPointerSuffix(TypeMapper.ToCpp(typeName) + typeArguments, false).Length > 0));
   }
 
-  // static_cast<T>(o) and std::static_pointer_cast<T>(o) of a std::any o become std::any_cast.
-  private static void ConvertAnyCasts(ref string line, string cast, bool isPointerCast)
+  private static void ConvertAnyCasts(ref string line)
   {
-    int castIndex = -1;
-    while ((castIndex = StringUtil.IndexOfCode(line, cast, castIndex + 1, true)) > -1)
+    line = Regex.Replace(line, @"(?<![\w:])(static_cast|std::static_pointer_cast)<([^()]+?)>\(\s*([\w.@]+)\s*\)", match =>
     {
-      if (castIndex > 0 && (StringUtil.IsIdentifierChar(line[castIndex - 1]) || line[castIndex - 1] == ':'))
+      string operand = match.Groups[3].Value;
+      if (!Identifiers.IsSimpleName(operand) || TypeResolver.GetBuiltInKind(SymbolTable.Current.GetVariableType(operand)) != BuiltInType.Object)
       {
-        continue;
+        return match.Value;
       }
-      int angleStart = castIndex + cast.Length - 1;
-      int angleEnd = Brackets.FindCloseAngle(line, angleStart);
-      if (angleEnd == -1 || angleEnd + 1 >= line.Length || line[angleEnd + 1] != '(')
-      {
-        continue;
-      }
-      int closeParen = Brackets.FindClose(line, angleEnd + 1);
-      string operand = Brackets.Inner(line, angleEnd + 1, closeParen).Trim();
-      if (closeParen == -1 || !Identifiers.IsSimpleName(operand) || TypeResolver.GetBuiltInKind(SymbolTable.Current.GetVariableType(operand)) != BuiltInType.Object)
-      {
-        continue;
-      }
-      string target = Brackets.Inner(line, angleStart, angleEnd).Trim();
-      if (isPointerCast)
-      {
-        target = "std::shared_ptr<" + target + ">";
-      }
-      line = line.Substring(0, castIndex) + "std::any_cast<" + target + ">(" + operand + ")" + line.Substring(closeParen + 1);
-    }
+      string target = match.Groups[2].Value.Trim();
+      return "std::any_cast<" + (match.Groups[1].Value == "static_cast" ? target : "std::shared_ptr<" + target + ">") + ">(" + operand + ")";
+    });
   }
 
-  private static bool IsAscii(string text)
-  {
-    foreach (char c in text)
-    {
-      if (c > 127)
-      {
-        return false;
-      }
-    }
-    return true;
-  }
-
-  // The index after the string or character literal whose quote is at start.
-  private static int LiteralEnd(string line, int start)
-  {
-    char quote = line[start];
-    bool verbatim = start > 0 && line[start - 1] == '@';
-    int i = start + 1;
-    while (i < line.Length)
-    {
-      if (!verbatim && line[i] == '\\')
-      {
-        i += 2;
-        continue;
-      }
-      if (line[i] == quote)
-      {
-        if (verbatim && i + 1 < line.Length && line[i + 1] == quote)
-        {
-          i += 2;
-          continue;
-        }
-        return i + 1;
-      }
-      i++;
-    }
-    return line.Length;
-  }
-
-  // A literal that is the argument of a std exception constructor (or of extern "C") stays narrow.
   private static bool IsNarrowArgument(string line, int quoteIndex)
   {
     string before = line.Substring(0, quoteIndex).TrimEnd();
@@ -1708,18 +1012,8 @@ internal static class CppHelper
     {
       return true;
     }
-    if (!before.EndsWith("(", StringComparison.Ordinal))
-    {
-      return false;
-    }
-    before = before.Substring(0, before.Length - 1).TrimEnd();
-    int start = before.Length;
-    while (start > 0 && (StringUtil.IsIdentifierChar(before[start - 1]) || before[start - 1] == ':'))
-    {
-      start--;
-    }
-    string called = before.Substring(start);
-    return called.Length > 0 && (ExceptionMapper.IsStdException(called) || (called.StartsWith("std::", StringComparison.Ordinal) && (called.EndsWith("_error", StringComparison.Ordinal) || called.EndsWith("exception", StringComparison.Ordinal) || called == "std::invalid_argument" || called == "std::out_of_range" || called == "std::length_error" || called == "std::domain_error")));
+    string called = before.EndsWith("(", StringComparison.Ordinal) ? Identifiers.LastIdentifier(before.Substring(0, before.Length - 1), -1) : "";
+    return called.Length > 0 && (ExceptionMapper.IsStdException(called) || (called.StartsWith("std::", StringComparison.Ordinal) && (called.EndsWith("_error", StringComparison.Ordinal) || called.EndsWith("exception", StringComparison.Ordinal))));
   }
 
   private static void ConvertClassPointers(ref string line)
@@ -1732,15 +1026,11 @@ internal static class CppHelper
         continue;
       }
       char next = StringUtil.CharAfter(line, star + 1);
-      if (!(IsNameStart(next) || next == '>' || next == ',' || next == ')' || next == '&' || next == '\0'))
+      if (!IsNameStart(next) && ">,)&\0".IndexOf(next) == -1)
       {
         continue;
       }
-      int typeEnd = star;
-      while (typeEnd > 0 && line[typeEnd - 1] == ' ')
-      {
-        typeEnd--;
-      }
+      int typeEnd = line.Substring(0, star).TrimEnd(' ').Length;
       int typeStart = typeEnd;
       if (typeStart > 0 && line[typeStart - 1] == '>')
       {
@@ -1761,27 +1051,17 @@ internal static class CppHelper
       string type = line.Substring(typeStart, typeEnd - typeStart);
       ExprUtil.SplitBaseType(type, out string name, out _);
       string before = line.Substring(0, typeStart).TrimEnd();
-      if (before.EndsWith(Keywords.New, StringComparison.Ordinal) || before.EndsWith("_cast<", StringComparison.Ordinal) || SymbolTable.Current.FindVariable(name) != null)
+      if (before.EndsWith(Keywords.New, StringComparison.Ordinal) || before.EndsWith("_cast<", StringComparison.Ordinal) || SymbolTable.Current.FindVariable(name) != null || !ClassContext.Current.IsKnownType(name) || GetPointerSuffix(name, false) != "*")
       {
         continue;
       }
-      if (!ClassContext.Current.IsKnownType(name) || GetPointerSuffix(name, false) != "*")
-      {
-        continue;
-      }
-      string replacement = "std::shared_ptr<" + type.Replace(".", "::") + ">" + (IsNameStart(next) ? " " : "");
-      int replaceEnd = star + 1;
-      while (replaceEnd < line.Length && line[replaceEnd] == ' ' && IsNameStart(next))
-      {
-        replaceEnd++;
-      }
-      line = line.Substring(0, typeStart) + replacement + line.Substring(replaceEnd);
+      string rest = line.Substring(star + 1);
+      line = line.Substring(0, typeStart) + "std::shared_ptr<" + type.Replace(".", "::") + ">" + (IsNameStart(next) ? " " + rest.TrimStart(' ') : rest);
       mask = StringUtil.CodeMask(line);
       star = typeStart;
     }
   }
 
-  // "int* a, b;" declares two pointers in C#: "int *a, *b;".
   private static void SplitPointerDeclarators(ref string line)
   {
     string text = line.Trim();
@@ -1800,33 +1080,18 @@ internal static class CppHelper
     {
       return;
     }
-    var result = new StringBuilder(StringUtil.GetIndent(line) + text.Substring(0, star).TrimEnd() + FormatPointer("*") + declarators[0].Trim());
-    for (int i = 1; i < declarators.Length; i++)
-    {
-      string declarator = declarators[i].Trim();
-      result.Append(", " + (declarator.StartsWith("*", StringComparison.Ordinal) ? "" : "*") + declarator);
-    }
-    line = result.Append(';').ToString();
+    line = StringUtil.GetIndent(line) + text.Substring(0, star).TrimEnd() + FormatPointer("*") + string.Join(", ", declarators.Select((declarator, i) => (i == 0 || declarator.Trim().StartsWith("*", StringComparison.Ordinal) ? "" : "*") + declarator.Trim())) + ";";
   }
 
   private static void JoinInitializerLines(ref string line, List<string> lines, int index)
   {
     string code = line.TrimEnd();
-    bool braceOnNextLine = false;
-    if (OpenInitializerBrace(code) == -1)
+    bool braceOnNextLine = OpenInitializerBrace(code) == -1;
+    int next = BlockScanner.NextCodeLine(lines, index + 1);
+    if (braceOnNextLine && (code.Length == 0 || ";{}".IndexOf(code[code.Length - 1]) > -1 || next == -1 || !lines[next].Trim().StartsWith("{") || OpenInitializerBrace(code + " {") == -1))
     {
-      if (code.Length == 0 || TextUtil.EndsWithChar(code, ';') || TextUtil.EndsWithChar(code, '{') || TextUtil.EndsWithChar(code, '}'))
-      {
-        return;
-      }
-      int next = BlockScanner.NextCodeLine(lines, index + 1);
-      if (next == -1 || !lines[next].Trim().StartsWith("{") || OpenInitializerBrace(code + " {") == -1)
-      {
-        return;
-      }
-      braceOnNextLine = true;
+      return;
     }
-    // The lines are joined only when the braces close before a preprocessor line.
     int balance = braceOnNextLine ? 0 : BlockScanner.BraceBalance(code);
     var pieces = new List<string>();
     int last = -1;
@@ -1859,14 +1124,13 @@ internal static class CppHelper
     {
       return;
     }
-    // A statement that goes on after its closing brace ("}", then ");") takes those lines too.
     string joined = code + " " + string.Join(" ", pieces);
     int tail = BlockScanner.NextCodeLine(lines, last + 1);
-    while (!TextUtil.EndsWithChar(joined, ';') && tail > -1 && ");,.".IndexOf(lines[tail].Trim()[0]) > -1 && !lines[tail].Trim().StartsWith("#"))
+    while (!TextUtil.EndsWithChar(joined, ';') && tail > -1 && ");,.".IndexOf(lines[tail].Trim()[0]) > -1)
     {
       string piece = lines[tail];
       Comments.ExtractTrailingComment(ref piece, out _);
-      joined += piece.Trim().StartsWith(".") || piece.Trim().StartsWith(")") || piece.Trim().StartsWith(";") || piece.Trim().StartsWith(",") ? piece.Trim() : " " + piece.Trim();
+      joined += piece.Trim();
       last = tail;
       tail = BlockScanner.NextCodeLine(lines, last + 1);
     }
@@ -1880,32 +1144,26 @@ internal static class CppHelper
     line = joined;
   }
 
-  // The outermost '{' left open on the line, when it opens an initializer; otherwise -1.
   private static int OpenInitializerBrace(string code)
   {
     bool[] mask = StringUtil.CodeMask(code);
-    var open = new Stack<int>();
+    int depth = 0;
+    int brace = -1;
     for (int i = 0; i < code.Length; i++)
     {
-      if (!mask[i])
+      if (mask[i] && code[i] == '{' && depth++ == 0)
       {
-        continue;
+        brace = i;
       }
-      if (code[i] == '{')
+      else if (mask[i] && code[i] == '}' && depth > 0)
       {
-        open.Push(i);
-      }
-      else if (code[i] == '}' && open.Count > 0)
-      {
-        open.Pop();
+        depth--;
       }
     }
-    if (open.Count == 0)
+    if (depth == 0)
     {
       return -1;
     }
-    int[] unclosed = open.ToArray();
-    int brace = unclosed[unclosed.Length - 1];
     string before = code.Substring(0, brace).TrimEnd();
     if (before.Length == 0 || before.EndsWith("=>", StringComparison.Ordinal))
     {
@@ -1924,31 +1182,15 @@ internal static class CppHelper
     return newIndex > -1 && IsCreationTail(before.Substring(newIndex + Keywords.New.Length)) ? brace : -1;
   }
 
-  // True for the rest of "new Type<Args>(arguments)[rank]": its parentheses balance, and outside
-  // them there is nothing but the type and its rank.
   private static bool IsCreationTail(string text)
   {
     bool[] mask = StringUtil.CodeMask(text);
     int depth = 0;
-    for (int i = 0; i < text.Length; i++)
+    for (int i = 0; i < text.Length && depth >= 0; i++)
     {
-      if (!mask[i])
-      {
-        continue;
-      }
       char c = text[i];
-      if (c == '(')
-      {
-        depth++;
-      }
-      else if (c == ')')
-      {
-        if (--depth < 0)
-        {
-          return false;
-        }
-      }
-      else if (depth == 0 && !(StringUtil.IsIdentifierChar(c) || char.IsWhiteSpace(c) || ".:<>,[]?".IndexOf(c) > -1))
+      depth += mask[i] && c == '(' ? 1 : mask[i] && c == ')' ? -1 : 0;
+      if (mask[i] && depth == 0 && c != ')' && !StringUtil.IsIdentifierChar(c) && !char.IsWhiteSpace(c) && ".:<>,[]?".IndexOf(c) == -1)
       {
         return false;
       }
@@ -1958,10 +1200,6 @@ internal static class CppHelper
 
   private static void ConvertIndexInitializers(ref string line)
   {
-    if (line.IndexOf('[') == -1 || line.IndexOf('{') == -1)
-    {
-      return;
-    }
     int brace = -1;
     while ((brace = StringUtil.IndexOfCode(line, '{', brace + 1)) > -1)
     {
@@ -1970,19 +1208,16 @@ internal static class CppHelper
       {
         return;
       }
-      string[] items = StringUtil.SplitTopLevel(Brackets.Inner(line, brace, close), ',', true);
       var pairs = new List<string>();
-      foreach (string item in items)
+      foreach (string item in StringUtil.SplitTopLevel(Brackets.Inner(line, brace, close), ',', true))
       {
-        string text = item.Trim();
-        int squareEnd = text.StartsWith("[") ? Brackets.FindClose(text, 0) : -1;
-        string rest = squareEnd == -1 ? "" : text.Substring(squareEnd + 1).TrimStart();
-        if (!rest.StartsWith("=") || rest.StartsWith("=="))
+        Match match = Regex.Match(item.Trim(), @"^\[(.*)\]\s*=(?!=)(.*)$");
+        if (!match.Success)
         {
           pairs.Clear();
           break;
         }
-        pairs.Add("{" + Brackets.Inner(text, 0, squareEnd).Trim() + ", " + rest.Substring(1).Trim() + "}");
+        pairs.Add("{" + match.Groups[1].Value.Trim() + ", " + match.Groups[2].Value.Trim() + "}");
       }
       if (pairs.Count > 0)
       {
@@ -1991,7 +1226,6 @@ internal static class CppHelper
     }
   }
 
-  // "x = [a, b]" and "return [a, b]" (C# collection expressions) become braced lists.
   private static void ConvertCollectionExpressions(ref string line)
   {
     int square = -1;

@@ -1,23 +1,14 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Converts field and local variable declarations: the C# type becomes its C++ form (class types
-/// as std::shared_ptr or pointers, arrays and collections as their std forms, var as auto), const
-/// fields become static constexpr, and locals are registered in the symbol table.
-/// </summary>
 internal static class DeclarationConverter
 {
   private static readonly string[] Modifiers = { "public", "private", "protected", "internal", "static", "readonly", "volatile", "const", "new", "unsafe", "fixed", "required", "scoped" };
 
-  /// <summary>
-  /// "private int x = 5;" becomes "private int x = 5;" with the type in C++ form. Initializers are
-  /// left to the expression converters that run later on the line.
-  /// </summary>
   public static void ConvertField(ref string line, bool isLocal)
   {
     string indent = StringUtil.GetIndent(line);
     string text = line.Trim();
-    if (!ParseDeclaration(text, !isLocal, out string declarationText, out string typeName, out string cppType, out string arraySuffix, out List<string> names, out bool hasInitializer, out List<string> values, out bool isPointer, out string typeArguments, out string pointerSuffix, out bool isConst, out bool isVar))
+    if (!ParseDeclaration(text, !isLocal, out string declarationText, out string typeName, out _, out string arraySuffix, out _, out _, out _, out _, out _, out _, out _, out _))
     {
       return;
     }
@@ -31,16 +22,7 @@ internal static class DeclarationConverter
           cppModifiers += Keywords.Public + " ";
           break;
         case "const":
-          // A C# constant is a compile-time value: a class constant becomes static constexpr for
-          // built-in types and static inline const otherwise, a local constant stays const.
-          if (isLocal)
-          {
-            cppModifiers += IsLiteralType(typeName, arraySuffix) ? "constexpr " : "const ";
-          }
-          else
-          {
-            cppModifiers += IsLiteralType(typeName, arraySuffix) ? "static constexpr " : "static inline const ";
-          }
+          cppModifiers += (isLocal ? "" : "static ") + (IsLiteralType(typeName, arraySuffix) ? "constexpr " : isLocal ? "const " : "inline const ");
           break;
         case "new":
         case "volatile":
@@ -58,14 +40,10 @@ internal static class DeclarationConverter
     line = indent + cppModifiers + declarationText + rest.Substring(typeEnd).TrimStart();
   }
 
-  /// <summary>
-  /// Converts a local declaration statement and registers its variables at the current depth.
-  /// A var declaration becomes auto and is registered with the type of its initializer.
-  /// </summary>
   public static void ConvertLocal(ref string line, MainPass state, List<string> lines, int index)
   {
     string text = line.Trim();
-    if (!ParseDeclaration(text, false, out string declarationText, out string typeName, out string cppType, out string arraySuffix, out List<string> names, out bool hasInitializer, out List<string> values, out bool isPointer, out string typeArguments, out string pointerSuffix, out bool isConst, out bool isVar))
+    if (!ParseDeclaration(text, false, out _, out string typeName, out string cppType, out string arraySuffix, out List<string> names, out _, out List<string> values, out _, out string typeArguments, out _, out _, out bool isVar))
     {
       return;
     }
@@ -95,12 +73,6 @@ internal static class DeclarationConverter
     }
   }
 
-  /// <summary>
-  /// Splits "[modifiers] Type a = 1, b" into its parts. declarationText is the C++ type text ready
-  /// to be followed by the first name; typeName, typeArguments and arraySuffix are the C# type's
-  /// parts and cppType the mapped name. isPointer and pointerSuffix describe an explicit C# pointer
-  /// type such as "int*". Returns false when the text is not a declaration.
-  /// </summary>
   public static bool ParseDeclaration(string declaration, bool isField, out string declarationText, out string typeName, out string cppType, out string arraySuffix, out List<string> names, out bool hasInitializer, out List<string> values, out bool isPointer, out string typeArguments, out string pointerSuffix, out bool isConst, out bool isVar)
   {
     declarationText = "";
@@ -169,23 +141,11 @@ internal static class DeclarationConverter
       return true;
     }
     cppType = TypeMapper.ToCpp(typeName);
-    if (isPointer)
-    {
-      declarationText = ConvertType(typeText, out _) + CppHelper.FormatPointer(pointerSuffix);
-    }
-    else
-    {
-      string typePart = ConvertType(typeText, out string cppPointer);
-      declarationText = typePart + CppHelper.FormatPointer(cppPointer);
-    }
+    declarationText = ConvertType(typeText, out string cppPointer);
+    declarationText += CppHelper.FormatPointer(isPointer ? pointerSuffix : cppPointer);
     return true;
   }
 
-  /// <summary>
-  /// Converts one C# type to its C++ text. Class types become std::shared_ptr&lt;T&gt; when smart
-  /// pointers are used for them; otherwise their pointer mark is returned in pointerSuffix, so
-  /// that the caller can place it before the name. Type arguments are converted the same way.
-  /// </summary>
   internal static string ConvertType(string csType, out string pointerSuffix)
   {
     pointerSuffix = "";
@@ -221,7 +181,6 @@ internal static class DeclarationConverter
       pointerSuffix = pointer;
       return cppName + cppArguments;
     }
-    // Only a value type needs std::optional for "T?"; a reference type is nullable already.
     if (isNullable)
     {
       return "std::optional<" + cppName + cppArguments + ">";
@@ -248,20 +207,13 @@ internal static class DeclarationConverter
     return "<" + result + ">";
   }
 
-  /// <summary>
-  /// Returns the leading modifier words and the index where the type starts.
-  /// </summary>
   internal static string LeadingModifiers(string text, out int typeStart)
   {
     string modifiers = "";
     typeStart = 0;
     while (true)
     {
-      int start = typeStart;
-      while (start < text.Length && text[start] == ' ')
-      {
-        start++;
-      }
+      int start = ExprUtil.SkipSpaces(text, typeStart);
       int end = start;
       while (end < text.Length && char.IsLetter(text[end]))
       {
@@ -277,10 +229,6 @@ internal static class DeclarationConverter
     }
   }
 
-  /// <summary>
-  /// Returns the index just past a C# type starting at start: a dotted name with type arguments,
-  /// a nullable mark, array ranks and pointer marks. A tuple type "(int, string)" is taken whole.
-  /// </summary>
   internal static int ScanType(string text, int start)
   {
     int i = start;
@@ -347,9 +295,6 @@ internal static class DeclarationConverter
 
   private static readonly string[] BuiltInValueTypes = { "bool", "char", "byte", "sbyte", "short", "ushort", "int", "uint", "long", "ulong", "float", "double", "decimal", "nint", "nuint", "Boolean", "Char", "Byte", "SByte", "Int16", "UInt16", "Int32", "UInt32", "Int64", "UInt64", "Single", "Double", "Decimal" };
 
-  /// <summary>
-  /// The C# built-in numeric, bool and char types, by keyword or by System name.
-  /// </summary>
   internal static bool IsBuiltInValueType(string typeName)
   {
     string name = typeName.StartsWith("System.") ? typeName.Substring("System.".Length) : typeName;

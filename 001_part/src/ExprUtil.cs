@@ -60,7 +60,6 @@ internal static class ExprUtil
     for (int i = Math.Max(start, 0); i < lines.Count; i++)
     {
       string trimmed = lines[i].Trim();
-      // Every caller skips comment lines.
       if (trimmed.Length == 0 || trimmed == "ignore" || trimmed.StartsWith("//"))
       {
         continue;
@@ -168,7 +167,6 @@ internal static class ExprUtil
       }
       if (char.IsWhiteSpace(c) || c == ',' || IsOperatorChar(c))
       {
-        // A leading unary operator on a single term does not need parentheses.
         if (i == 0 && (c == '!' || c == '-' || c == '~'))
         {
           continue;
@@ -290,7 +288,6 @@ internal static class ExprUtil
       }
       start = i + 1;
     }
-    // "new T(...)" and "await x" are one operand.
     int k = SkipSpace(line, start - 1, -1);
     foreach (string word in new[] { "new", "await" })
     {
@@ -373,18 +370,14 @@ internal static class ExprUtil
     {
       i += 2;
     }
-    if (i >= line.Length || i <= start)
-    {
-      return i <= start ? "" : line.Substring(start).TrimEnd();
-    }
-    return line.Substring(start, i - start).TrimEnd();
+    return i <= start ? "" : line.Substring(start, i - start).TrimEnd();
   }
 
   private static bool IsTypeList(string text)
   {
     foreach (char c in text)
     {
-      if (!(IsIdentifierChar(c) || c == ',' || c == '.' || c == ':' || c == '<' || c == '>' || c == '[' || c == ']' || c == '?' || c == '*' || c == '&' || c == ' ' || c == '(' || c == ')'))
+      if (!IsIdentifierChar(c) && ",.:<>[]?*& ()".IndexOf(c) == -1)
       {
         return false;
       }
@@ -434,7 +427,6 @@ internal static class ExprUtil
         text.Append("\r\n" + indent + part.Trim());
       }
     }
-    // A do-while condition is computed again at the end of the body, before "} while".
     if (context == StatementContext.DoWhileBlock && assignment.Length > 0 && line.TrimStart().StartsWith("}"))
     {
       line = indent + Preprocessor.IndentUnit + assignment.Trim() + "\r\n" + line;
@@ -538,7 +530,6 @@ internal static class ExprUtil
     int after = SkipSpace(line, end + 1, 1);
     if (before >= 0 && line[before] == '(' && after < line.Length && line[after] == ')' && Brackets.FindClose(line, before) == after)
     {
-      // Already "(new T(...))": the chain follows the closing parenthesis.
       if (At(line, after + 1) != '.' && !StringUtil.StartsWithToken(line, after + 1, "->", false, true))
       {
         return false;
@@ -599,7 +590,6 @@ internal static class ExprUtil
         return false;
       }
       string rest = text.Substring(close + 1).TrimStart();
-      // "(int a, int b) = ..." declares its elements; "(int, string) x ..." declares x.
       bool elementsNamed = true;
       foreach (string part in parts)
       {

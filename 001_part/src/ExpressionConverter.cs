@@ -40,7 +40,6 @@ internal sealed class ExpressionConverter
         continue;
       }
       int bodyStart = ExprUtil.SkipSpaces(line, arrow + 2);
-      // "x =>" at the end of a line with its expression on the next line: the line is joined.
       if (bodyStart >= line.Length && lines != null && index + 1 < lines.Count && !lines[index + 1].Trim().StartsWith("{") && lines[index + 1].Trim().Length > 0)
       {
         line = line.TrimEnd() + " " + lines[index + 1].Trim();
@@ -153,7 +152,6 @@ internal sealed class ExpressionConverter
         start--;
       }
       parameters = line.Substring(start, end - start + 1);
-      // "_" alone is a discard pattern of a switch arm, and a leading digit a constant.
       if (parameters == "_" || char.IsDigit(parameters[0]))
       {
         return false;
@@ -164,8 +162,6 @@ internal sealed class ExpressionConverter
     {
       return false;
     }
-    // What stands before the parameters tells a lambda from an expression-bodied member
-    // ("int Total() =>", "string Name =>"): a name there is a return type or a method name.
     int before = parameterStart - 1;
     while (before >= 0 && line[before] == ' ')
     {
@@ -210,7 +206,6 @@ internal sealed class ExpressionConverter
         converted.Add("auto " + parameter.TrimStart('@'));
         continue;
       }
-      // "ref int x" and "out int x" take the argument by reference.
       string byReference = "";
       foreach (string modifier in new[] { "ref ", "out ", "in " })
       {
@@ -324,7 +319,6 @@ internal sealed class ExpressionConverter
           break;
         case "ToList":
         case "ToArray":
-          // A copy of a container is the container itself in C++ (copied by value).
           replacement = argument.Length == 0 ? target : "";
           break;
         default:

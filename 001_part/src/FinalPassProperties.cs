@@ -7,11 +7,6 @@ internal static class FinalPassProperties
 	private static readonly Regex accessLabel = new Regex("^\\s*(?:public|protected|private)\\s*:\\s*$");
 	private static readonly Regex accessorList = new Regex("\\s*\\{\\s*(?:(?:public|protected|private|internal)\\s+)?get\\s*;\\s*(?:(?:(?:public|protected|private|internal)\\s+)?(?:set|init)\\s*;)?\\s*\\}\\s*(;?)");
 
-	/// <summary>
-	/// A C# auto-property accessor list left on a declaration ("int X { get; set; }", "int X {
-	/// get; } = 5;") has no C++ form: the member becomes a plain data member ("int X;",
-	/// "int X = 5;").
-	/// </summary>
 	public static void FixPropertyAccess(ref string line, List<string> lines, int index)
 	{
 		FixPropertyBlock(ref line, lines, index);
@@ -34,13 +29,6 @@ internal static class FinalPassProperties
 			line = line.Substring(0, m.Index) + ";" + (rest.Length > 0 ? " " + rest : "");
 		}
 	}
-	/// <summary>
-	/// MainPass writes a property as a block: "T Name" / "{" / "T get();" / "void set(T value);" /
-	/// "}", and its accessor definitions as "T C::Name::get()". C++ has no properties: the block
-	/// becomes the accessor methods "T getName();" / "void setName(T value);" (NameMapper's
-	/// prefixes), which keep the property's static, and a definition becomes "T C::getName()". An
-	/// indexer's accessors are getIndexer and setIndexer, as SymbolTable's access rewrites call them.
-	/// </summary>
 	private static void FixPropertyBlock(ref string line, List<string> lines, int index)
 	{
 		string code = line.Trim();
@@ -53,7 +41,6 @@ internal static class FinalPassProperties
 		{
 			return;
 		}
-		// An accessor definition outside its class.
 		Match scoped = accessorName.Match(code);
 		if (scoped.Success && scoped.Groups[1].Success && lines[open].Trim().StartsWith("{") && code.IndexOf('(') == scoped.Index + scoped.Length - 1)
 		{
@@ -69,8 +56,6 @@ internal static class FinalPassProperties
 		string accessorIndent = null;
 		for (; close < lines.Count && !(lines[close].Trim() == "}" && StringUtil.GetIndent(lines[close]) == braceIndent); close++)
 		{
-			// Blank lines, access labels and accessor bodies (deeper, or braces at accessor level)
-			// pass; every other line must be an accessor.
 			string text = lines[close];
 			string trimmed = text.Trim();
 			bool inBody = accessorIndent != null && text.StartsWith(accessorIndent) && (StringUtil.GetIndent(text).Length > accessorIndent.Length || trimmed == "{" || trimmed == "}");
@@ -96,7 +81,6 @@ internal static class FinalPassProperties
 		{
 			if (accessLabel.IsMatch(lines[i]) && indent.Length < accessorIndent.Length && lines[i].StartsWith(accessorIndent.Substring(0, accessorIndent.Length - indent.Length)))
 			{
-				// An access label keeps its distance from the accessors it precedes.
 				lines[i] = lines[i].Substring(accessorIndent.Length - indent.Length);
 			}
 			if (!lines[i].StartsWith(accessorIndent) || accessLabel.IsMatch(lines[i]))

@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Classifies C# lines at class and namespace level, and answers the small questions about lines
-/// that MainPass asks: names, access modifiers, accessors, patterns and statement forms.
-/// </summary>
 internal static class LineClassifier
 {
   private static readonly string[] MemberModifiers = { "public", "private", "protected", "internal", "static", "abstract", "sealed", "partial", "readonly", "unsafe", "new", "virtual", "override", "extern", "async", "file", "required", "const", "volatile", "fixed" };
@@ -11,10 +7,6 @@ internal static class LineClassifier
   private static readonly string[] StatementKeywords = { "return", "throw", "goto", "yield", "await", "new", "case", "else", "using", "lock", "delete", "typeof", "sizeof", "if", "while", "for", "foreach", "switch", "do", "try", "catch", "finally", "break", "continue", "var", "default", "checked", "unchecked", "fixed", "base", "this" };
   private static readonly string[] UnsupportedWords = { "__arglist", "__makeref", "__reftype", "__refvalue" };
 
-  /// <summary>
-  /// Returns the kind of a line at class or namespace level. hasBody tells whether a brace block
-  /// follows the line. isTupleMember is set for a field or property whose type is a tuple.
-  /// </summary>
   public static LineKind Classify(string line, bool hasBody, string className, out bool isTupleMember)
   {
     isTupleMember = false;
@@ -53,7 +45,6 @@ internal static class LineClassifier
     }
     if (body.StartsWith("("))
     {
-      // A tuple type: a following name and '(' make a method, anything else a field or property.
       int tupleEnd = Brackets.FindClose(body, 0);
       string afterTuple = tupleEnd == -1 ? "" : body.Substring(tupleEnd + 1).TrimStart();
       string memberName = Identifiers.FirstIdentifier(afterTuple, 0);
@@ -95,14 +86,12 @@ internal static class LineClassifier
       GetAccessors(accessors, out bool hasGetter, out bool hasSetter);
       if ((hasGetter || hasSetter) && accessors.IndexOf('{', 1) == -1 && StringUtil.IndexOfCode(accessors, "=>", 0, true) == -1)
       {
-        // An abstract property declares its accessors only.
         return modifiers.Contains("abstract") ? LineKind.AbstractMethodHeader : LineKind.AutomaticProperty;
       }
       return LineKind.MethodHeader;
     }
     if (hasBody && (Identifiers.LastIdentifier(body, -1).Length > 0 || body.EndsWith("]") && StringUtil.IndexOfWord(body, Keywords.This, 0, true) > -1))
     {
-      // A property or indexer header whose accessors follow on the next lines.
       return LineKind.MethodHeader;
     }
     if (text.EndsWith(";") || equalsIndex > -1)
@@ -116,9 +105,6 @@ internal static class LineClassifier
     return LineKind.Other;
   }
 
-  /// <summary>
-  /// Returns "public", "private", "protected" or "internal" from the leading modifiers, or "".
-  /// </summary>
   public static string GetAccessModifier(string line)
   {
     foreach (string modifier in GetModifiers(line.Trim(), out _))
@@ -136,10 +122,6 @@ internal static class LineClassifier
     return GetAccessModifier(line).Length > 0;
   }
 
-  /// <summary>
-  /// Lines whose constructs have no C++ form at all (the undocumented __arglist family and the
-  /// dynamic type) are skipped: the caller comments them out.
-  /// </summary>
   public static bool ShouldSkip(string line)
   {
     foreach (string word in UnsupportedWords)
@@ -149,12 +131,10 @@ internal static class LineClassifier
         return true;
       }
     }
-    return StringUtil.IndexOfWord(line, "dynamic", 0, true) > -1 && StringUtil.IndexOfWord(line, "dynamic", 0, true) == StringUtil.IndexOfCode(line, "dynamic", 0, true);
+    int dynamic = StringUtil.IndexOfWord(line, "dynamic", 0, true);
+    return dynamic > -1 && dynamic == StringUtil.IndexOfCode(line, "dynamic", 0, true);
   }
 
-  /// <summary>
-  /// An add or remove accessor, or an event declared with an accessor block.
-  /// </summary>
   public static bool IsEventAccessor(string line)
   {
     string text = line.Trim().TrimEnd(';').Trim();
@@ -172,9 +152,6 @@ internal static class LineClassifier
     return kind == LineKind.ClassHeader || kind == LineKind.StructureHeader || kind == LineKind.InterfaceHeader || kind == LineKind.EnumHeader || kind == LineKind.RecordHeader || kind == LineKind.DelegateDeclaration;
   }
 
-  /// <summary>
-  /// A member header whose return type is a C# tuple, such as "(int, string) Find(...)".
-  /// </summary>
   public static bool ReturnsTuple(string line)
   {
     string text = line.Trim();
@@ -188,9 +165,6 @@ internal static class LineClassifier
     return close > -1 && Identifiers.FirstIdentifier(body.Substring(close + 1).TrimStart(), 0).Length > 0;
   }
 
-  /// <summary>
-  /// A parameter list with __arglist, a function pointer type or a tuple-typed parameter.
-  /// </summary>
   public static bool HasUnsupportedSignature(string line)
   {
     int open = GetParameterStart(line);
@@ -222,10 +196,6 @@ internal static class LineClassifier
     return false;
   }
 
-  /// <summary>
-  /// The name of a method, constructor, operator ("operator+"), property or indexer ("this").
-  /// Works on C# headers and on converted C++ headers.
-  /// </summary>
   public static string GetMethodName(string line)
   {
     string text = line.Trim();
@@ -295,10 +265,6 @@ internal static class LineClassifier
     return GetTypeName(line, "enum");
   }
 
-  /// <summary>
-  /// Records the declared type with the prescan, so that later lines know whether the name is a
-  /// reference type (class, interface, record, delegate) or a value type (struct, enum).
-  /// </summary>
   public static void RegisterTypeName(string line, string name)
   {
     if (name.Length == 0)
@@ -310,10 +276,6 @@ internal static class LineClassifier
     LinePreScan.Register(name, keyword, ClassContext.Current.QualifiedName);
   }
 
-  /// <summary>
-  /// Reads the type parameters of a type header ("class A&lt;T, U&gt;") and its where clauses;
-  /// constraints maps each constrained parameter to its constraint list.
-  /// </summary>
   public static void GetTypeParameterConstraints(string line, out List<string> typeParameters, out Dictionary<string, List<string>> constraints)
   {
     typeParameters = new List<string>();
@@ -343,9 +305,6 @@ internal static class LineClassifier
     ParseWhereClauses(text, constraints);
   }
 
-  /// <summary>
-  /// Fills constraints from every "where T : a, b" clause of the text.
-  /// </summary>
   internal static void ParseWhereClauses(string text, Dictionary<string, List<string>> constraints)
   {
     int whereIndex = StringUtil.IndexOfWord(text, "where", 0, true);
@@ -374,24 +333,16 @@ internal static class LineClassifier
   public static bool IsForEach(string line, out bool isAwaitForEach)
   {
     string text = line.Trim();
-    isAwaitForEach = false;
-    if (StringUtil.StartsWithToken(text, 0, "await", true, true))
+    isAwaitForEach = StringUtil.StartsWithToken(text, 0, "await", true, true);
+    if (isAwaitForEach)
     {
       text = text.Substring("await".Length).TrimStart();
-      isAwaitForEach = true;
     }
     bool isForEach = StringUtil.StartsWithToken(text, 0, "foreach", true, true) && text.Substring("foreach".Length).TrimStart().StartsWith("(");
-    if (!isForEach)
-    {
-      isAwaitForEach = false;
-    }
+    isAwaitForEach &= isForEach;
     return isForEach;
   }
 
-  /// <summary>
-  /// "case Type name:" declares a pattern variable; "case (1, 2):" and "case Point(1, 2):" are
-  /// positional patterns.
-  /// </summary>
   public static void CheckCasePattern(string line, out bool isPatternVariable, out bool isPositionalPattern)
   {
     isPatternVariable = false;
@@ -437,10 +388,6 @@ internal static class LineClassifier
     }
   }
 
-  /// <summary>
-  /// A local function header: "[modifiers] Type Name[&lt;T&gt;](parameters)" with nothing after
-  /// it but a where clause, or a constructor of className.
-  /// </summary>
   public static bool IsMethodHeader(string line, string className)
   {
     string text = line.Trim();
@@ -489,10 +436,6 @@ internal static class LineClassifier
     return Identifiers.IsSimpleName(name);
   }
 
-  /// <summary>
-  /// Event handler wireups: "x.E += new SomeHandler(M)" anywhere, and inside a designer method also
-  /// "x.E += M" with a plain method name.
-  /// </summary>
   public static bool IsStatementOfKind(string line, SpecialStatement kind, bool inDesignerMethod)
   {
     string operatorText = kind == SpecialStatement.AddHandlerStatement ? "+=" : "-=";
@@ -520,10 +463,6 @@ internal static class LineClassifier
     return Identifiers.IsSimpleName(handlerName) && SymbolTable.Current.FindVariable(handlerName) == null;
   }
 
-  /// <summary>
-  /// Adds notes for statement constructs that C++ cannot express: the dynamic type, goto case and
-  /// checked/unchecked expressions.
-  /// </summary>
   public static void CheckUnsupported(string line)
   {
     if (StringUtil.IndexOfWord(line, "dynamic", 0, true) > -1)
@@ -540,86 +479,54 @@ internal static class LineClassifier
     }
   }
 
-  /// <summary>
-  /// The index of the '(' that opens the parameter list of a header, skipping attributes and type
-  /// argument lists, or -1.
-  /// </summary>
   public static int GetParameterStart(string line)
   {
-    int start = 0;
-    string text = line;
-    while (start < text.Length && char.IsWhiteSpace(text[start]))
+    int start = line.Length - line.TrimStart().Length;
+    while (start < line.Length && line[start] == '[')
     {
-      start++;
-    }
-    while (start < text.Length && text[start] == '[')
-    {
-      int close = Brackets.FindClose(text, start);
+      int close = Brackets.FindClose(line, start);
       if (close == -1)
       {
         return -1;
       }
       start = close + 1;
     }
-    int open = ParameterOpen(text.Substring(start));
+    int open = ParameterOpen(line.Substring(start));
     return open == -1 ? -1 : open + start;
   }
 
-  /// <summary>
-  /// For the '(' at openIndex, parameterStart is the first index inside the parentheses and
-  /// parameterEnd the index of the matching ')'. Both are -1 when there is no list.
-  /// </summary>
   public static void GetParameterRange(string line, int openIndex, out int parameterStart, out int parameterEnd)
   {
-    parameterStart = -1;
-    parameterEnd = -1;
-    if (openIndex < 0 || openIndex >= line.Length)
-    {
-      return;
-    }
     int close = Brackets.FindClose(line, openIndex);
-    if (close == -1)
-    {
-      return;
-    }
-    parameterStart = openIndex + 1;
+    parameterStart = close == -1 ? -1 : openIndex + 1;
     parameterEnd = close;
   }
 
-  /// <summary>
-  /// Reads an accessor list such as "{ get; private set; }"; init counts as a setter.
-  /// </summary>
   public static void GetAccessors(string braceText, out bool hasGetter, out bool hasSetter)
   {
     hasGetter = StringUtil.IndexOfWord(braceText, Keywords.Get, 0, true) > -1;
     hasSetter = StringUtil.IndexOfWord(braceText, Keywords.Set, 0, true) > -1 || StringUtil.IndexOfWord(braceText, "init", 0, true) > -1;
   }
 
-  /// <summary>
-  /// Recognises lines made of one block keyword or brace. break is a break-out line and continue
-  /// an other keyword line; both are kept as they are. In an enum only braces count.
-  /// </summary>
   public static void ClassifyBlockKeyword(string line, bool inEnum, out bool isBlockKeyword, out bool isTry, out bool isCatch, out bool isFinally, out bool isElse, out bool isDo, out bool isChecked, out bool isUnchecked, out bool isUnsafe, out bool isOpenBrace, out bool isCloseBrace, out bool isBreakOut, out bool isOther)
   {
     string text = line.Trim();
+    string word = inEnum ? "" : text;
     isOpenBrace = text == "{";
     isCloseBrace = text == "}" || text == "};";
-    isTry = !inEnum && text == "try";
-    isCatch = !inEnum && text == "catch";
-    isFinally = !inEnum && text == "finally";
-    isElse = !inEnum && text == "else";
-    isDo = !inEnum && text == "do";
-    isChecked = !inEnum && text == "checked";
-    isUnchecked = !inEnum && text == "unchecked";
-    isUnsafe = !inEnum && text == "unsafe";
-    isBreakOut = !inEnum && text == Keywords.Break + ";";
-    isOther = !inEnum && text == Keywords.Continue + ";";
+    isTry = word == "try";
+    isCatch = word == "catch";
+    isFinally = word == "finally";
+    isElse = word == "else";
+    isDo = word == "do";
+    isChecked = word == "checked";
+    isUnchecked = word == "unchecked";
+    isUnsafe = word == "unsafe";
+    isBreakOut = word == Keywords.Break + ";";
+    isOther = word == Keywords.Continue + ";";
     isBlockKeyword = isOpenBrace || isCloseBrace || isTry || isCatch || isFinally || isElse || isDo || isChecked || isUnchecked || isUnsafe || isBreakOut || isOther;
   }
 
-  /// <summary>
-  /// The word "await" at index is the await operator when an operand follows it.
-  /// </summary>
   public static bool IsAwaitAt(string line, int index)
   {
     if (index > 0 && (line[index - 1] == '.' || char.IsLetterOrDigit(line[index - 1]) || line[index - 1] == '_'))
@@ -635,9 +542,6 @@ internal static class LineClassifier
     return rest.Length > 0 && (char.IsLetter(rest[0]) || rest[0] == '_' || rest[0] == '(' || rest[0] == '@');
   }
 
-  /// <summary>
-  /// A local or field declaration statement: a type followed by a name, in C# or converted form.
-  /// </summary>
   public static bool IsDeclaration(string line)
   {
     string text = line.Trim();
@@ -649,9 +553,6 @@ internal static class LineClassifier
     return DeclarationConverter.ParseDeclaration(text, false, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _, out _);
   }
 
-  /// <summary>
-  /// The C# type of an expression, with its type arguments and array suffix, or "" when unknown.
-  /// </summary>
   public static string GetTypeOfExpression(string expression)
   {
     if (TypeResolver.TryGetType(expression.Trim(), out string typeName, out string typeArguments, out string arraySuffix, false, true))
@@ -661,9 +562,6 @@ internal static class LineClassifier
     return "";
   }
 
-  /// <summary>
-  /// "public event EventHandler&lt;T&gt; Changed;" gives "Changed" and "EventHandler&lt;T&gt;".
-  /// </summary>
   public static void ParseEvent(string line, out string eventName, out string delegateType)
   {
     eventName = "";
@@ -682,11 +580,6 @@ internal static class LineClassifier
     eventName = (equalsIndex > -1 ? declarator.Substring(0, equalsIndex) : declarator).Trim();
   }
 
-  /// <summary>
-  /// An "is" pattern of the C# 9 forms that ConvertIsOperator leaves as they are (no C++ test):
-  /// a parenthesized or combined pattern ("(A or B)"), a property or list pattern, "var x". A type
-  /// name alone ("is Circle", "is List&lt;int&gt;") is not one: it becomes a cast test.
-  /// </summary>
   public static bool IsTypePattern(string pattern)
   {
     string text = pattern.Trim();
@@ -697,9 +590,6 @@ internal static class LineClassifier
     return text == "var" || text == "_" || "({[<>".IndexOf(text[0]) > -1 || StringUtil.IndexOfWord(text, "or", 0, true) > -1 || StringUtil.IndexOfWord(text, "and", 0, true) > -1;
   }
 
-  /// <summary>
-  /// Returns the loop variable declaration of a foreach ("int size") and the index of its "in".
-  /// </summary>
   public static string GetForEachVariable(string line, int openParen, out int inIndex)
   {
     inIndex = -1;
@@ -720,10 +610,6 @@ internal static class LineClassifier
     return "";
   }
 
-  /// <summary>
-  /// The modifier words at the start of a trimmed member line (attributes skipped) and the index
-  /// where the rest begins.
-  /// </summary>
   internal static List<string> GetModifiers(string text, out int rest)
   {
     var modifiers = new List<string>();
@@ -735,11 +621,7 @@ internal static class LineClassifier
       {
         break;
       }
-      index = close + 1;
-      while (index < text.Length && text[index] == ' ')
-      {
-        index++;
-      }
+      index = ExprUtil.SkipSpaces(text, close + 1);
     }
     while (true)
     {
@@ -751,18 +633,10 @@ internal static class LineClassifier
         return modifiers;
       }
       modifiers.Add(word);
-      index = end;
-      while (index < text.Length && text[index] == ' ')
-      {
-        index++;
-      }
+      index = ExprUtil.SkipSpaces(text, end);
     }
   }
 
-  /// <summary>
-  /// The '(' of a header's parameter list in text starting at a member's type or name: the first
-  /// '(' outside type argument lists that follows a name.
-  /// </summary>
   private static int ParameterOpen(string text)
   {
     int angle = 0;
@@ -816,7 +690,7 @@ internal static class LineClassifier
     return -1;
   }
 
-  private static int Depth(string text)
+  internal static int Depth(string text)
   {
     int depth = 0;
     foreach (char c in text)

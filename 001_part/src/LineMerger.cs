@@ -20,8 +20,6 @@ internal static class LineMerger
     JoinContinuations(ref line, lines, index, state);
     text = line.Trim();
     string indent = StringUtil.GetIndent(line);
-    // An accessor with its body on the line ("get => x;", "private set { x = value; }") is
-    // replaced by its spread lines, which HandleBlockKeyword meets in turn.
     if (IsAccessorWithBody(text, out string accessorHeader, out string accessorBody))
     {
       var spread = new List<string> { indent + accessorHeader };
@@ -48,7 +46,6 @@ internal static class LineMerger
       var spread = new List<string>();
       if (LineClassifier.GetParameterStart(header) == -1)
       {
-        // An expression-bodied property or indexer gets a getter.
         spread.Add(indent + "{");
         spread.Add(indent + Preprocessor.IndentUnit + Keywords.Get);
         spread.AddRange(SpreadBody("=> " + expression, indent + Preprocessor.IndentUnit, false));
@@ -268,21 +265,12 @@ internal static class LineMerger
     bool[] mask = StringUtil.CodeMask(block);
     int depth = 0;
     int parens = 0;
-    string Indent(int level)
-    {
-      var builder = new StringBuilder(indent);
-      for (int i = 0; i < level; i++)
-      {
-        builder.Append(Preprocessor.IndentUnit);
-      }
-      return builder.ToString();
-    }
     void Flush(int level)
     {
       string statement = current.ToString().Trim();
       if (statement.Length > 0)
       {
-        result.Add(Indent(level) + statement);
+        result.Add(indent + TextUtil.Indentation(level) + statement);
       }
       current.Clear();
     }
@@ -309,14 +297,14 @@ internal static class LineMerger
       else if (c == '{')
       {
         Flush(depth);
-        result.Add(Indent(depth) + "{");
+        result.Add(indent + TextUtil.Indentation(depth) + "{");
         depth++;
       }
       else if (c == '}')
       {
         Flush(depth);
         depth--;
-        result.Add(Indent(depth) + "}");
+        result.Add(indent + TextUtil.Indentation(depth) + "}");
       }
       else if (c == ';')
       {
@@ -351,7 +339,6 @@ internal static class LineMerger
     }
     LineClassifier.GetModifiers(beforeParen.Trim(), out int rest);
     string remainder = beforeParen.Trim().Substring(rest).Trim();
-    // A constructor has only its name before the parameters.
     return Identifiers.IsSimpleName(remainder);
   }
 

@@ -1837,7 +1837,7 @@ internal sealed class MainPass
     // constructor keeps its field initializers in the body instead of moving them to the member
     // initializer list.
     bool callsThis = StringUtil.IndexOfWord(line, Keywords.This + "(", 0, true) > -1 || StringUtil.IndexOfWord(line, Keywords.This + " (", 0, true) > -1;
-    MemberHeaderConverter.Convert(ref line, lines, index, state, out BlockType blockType, ClassContext.Current.GetClassName(), false, false, false, true, out templateText, false, out isOverride, state.isStaticMember, isDispose, out string initializer, out ReturnTypeDetails returnType, out bool isConstMethod, out PropertyDetails property, out string operatorParameter);
+    MemberHeaderConverter.Convert(ref line, lines, index, state, out BlockType blockType, ClassContext.Current.GetClassName(), false, false, false, true, out templateText, false, out isOverride, state.isStaticMember, isDispose, out string initializer, out ReturnTypeInfo returnType, out bool isConstMethod, out PropertyDetails property, out string operatorParameter);
     state.operatorParameterName = operatorParameter;
     state.currentProperty = property;
     if (Options.Cpp.SplitDefinitions)

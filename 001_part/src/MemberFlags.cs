@@ -1,7 +1,3 @@
-/// <summary>
-/// What a member is: its kind (field, property, method, event, indexer), its modifiers and the
-/// accessors a property has. A fresh instance describes a plain instance member with no flags set.
-/// </summary>
 internal sealed class MemberFlags
 {
   public bool IsField { get; set; }
@@ -15,10 +11,8 @@ internal sealed class MemberFlags
   public bool IsReadOnly { get; set; }
   public bool HasGetter { get; set; }
   public bool HasSetter { get; set; }
-  // An auto property keeps its value in a generated backing field.
   public bool IsAutoProperty { get; set; }
   public int ParameterCount { get; set; }
-  // A parameter declared "params".
   public bool IsParams { get; set; }
 
   public MemberFlags Clone

@@ -1,25 +1,8 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Converts a C# method, constructor, destructor, operator, property, indexer or delegate header
-/// into its C++ declaration. The access modifier stays at the front for the caller's access
-/// sections; everything else is C++: mapped return and parameter types, references for ref/out,
-/// template headers for generic methods, virtual, "= 0" for abstract members and "final" for
-/// sealed overrides.
-/// </summary>
 internal static class MemberHeaderConverter
 {
-  /// <summary>
-  /// isDeclarationOnly: the member has no body here (abstract, partial), so the result ends with
-  /// ';'. isInterfaceMember: the caller adds virtual and "= 0" itself. hasBody: a body follows.
-  /// isDelegate: the header keeps its "delegate" keyword for the caller's alias rewrite.
-  /// Through the out parameters come the block the body opens, the template header of a generic
-  /// method, whether the member overrides, a constructor's base or this initializer ("base(x)"),
-  /// the declared return type, whether the member is readonly (const in C++), the property details
-  /// of a property or indexer, and the parameter of an operator that becomes "this" when the
-  /// operator is written as a member.
-  /// </summary>
-  public static void Convert(ref string line, List<string> lines, int index, MainPass state, out BlockType blockType, string className, bool isDeclarationOnly, bool isLocalFunction, bool isInterfaceMember, bool hasBody, out string templateText, bool isDelegate, out bool isOverride, bool isStatic, bool isDispose, out string initializer, out ReturnTypeDetails returnType, out bool isConstMethod, out PropertyDetails property, out string operatorParameter)
+  public static void Convert(ref string line, List<string> lines, int index, MainPass state, out BlockType blockType, string className, bool isDeclarationOnly, bool isLocalFunction, bool isInterfaceMember, bool hasBody, out string templateText, bool isDelegate, out bool isOverride, bool isStatic, bool isDispose, out string initializer, out ReturnTypeInfo returnType, out bool isConstMethod, out PropertyDetails property, out string operatorParameter)
   {
     blockType = BlockType.MethodBlock;
     templateText = "";
@@ -72,8 +55,6 @@ internal static class MemberHeaderConverter
       ConvertProperty(body, accessorText, modifiers, access, isVirtual, isOverride, isStatic, isInterfaceMember || isDeclarationOnly, lines, index, out string propertyLine, out property, out returnType);
       if ((isInterfaceMember || isDeclarationOnly) && accessorText.Length > 0)
       {
-        // An interface or abstract property becomes its pure virtual accessors. For an interface
-        // the caller adds the last "= 0;", which is why the block is reported as a method.
         line = indent + propertyLine + (isInterfaceMember ? "" : " = 0;");
         return;
       }
@@ -113,8 +94,6 @@ internal static class MemberHeaderConverter
         returnText = TypeText(beforeOperator);
         returnType = Details(beforeOperator);
       }
-      // An operator whose first operand is the class itself becomes a member operator: that
-      // parameter is dropped and stands for this. Any other operator is a friend function.
       string prefix = access.Length > 0 ? access + " " : "";
       if (parameterTypes.Count > 0 && IsOwnType(parameterTypes[0], className))
       {
@@ -156,7 +135,6 @@ internal static class MemberHeaderConverter
       typeText = "";
       name = "~" + name;
     }
-    // An explicit interface implementation "int IFoo.Bar()" is a public member named Bar.
     if (name.IndexOf('.') > -1)
     {
       name = Identifiers.LastSegment(name, -1);
@@ -216,12 +194,7 @@ internal static class MemberHeaderConverter
     }
   }
 
-  /// <summary>
-  /// A property header "public int Count" or indexer "public T this[int i]". Its line keeps the
-  /// access, static and virtual words and the C++ type; an interface property with an accessor
-  /// list becomes "T getX() = 0; virtual void setX(T value)".
-  /// </summary>
-  private static void ConvertProperty(string body, string accessorText, List<string> modifiers, string access, bool isVirtual, bool isOverride, bool isStatic, bool isInterfaceMember, List<string> lines, int index, out string propertyLine, out PropertyDetails property, out ReturnTypeDetails returnType)
+  private static void ConvertProperty(string body, string accessorText, List<string> modifiers, string access, bool isVirtual, bool isOverride, bool isStatic, bool isInterfaceMember, List<string> lines, int index, out string propertyLine, out PropertyDetails property, out ReturnTypeInfo returnType)
   {
     property = new PropertyDetails();
     string typeText;
@@ -258,7 +231,6 @@ internal static class MemberHeaderConverter
     property.IsOverride = isOverride;
     property.IsSealed = modifiers.Contains("sealed");
     property.IsStatic = isStatic;
-    // An auto property expanded by MainPass reads and writes its generated backing field.
     int probeEnd = lines == null ? 0 : System.Math.Min(lines.Count, index + 12);
     for (int i = index + 1; i < probeEnd; i++)
     {
@@ -275,7 +247,6 @@ internal static class MemberHeaderConverter
     {
       LineClassifier.GetAccessors(accessorText, out bool hasGetter, out bool hasSetter);
       string getter = typePart + NameMapper.GetterPrefix + name + "(" + property.IndexerParameters + ")";
-      // The value is passed as MainPass passes it to a class's setter, so implementations match.
       ExprUtil.SplitType(cppType, out string typeName, out string typeArguments, out string arraySuffix);
       bool isString = cppType == "std::wstring";
       CppHelper.GetParameterPassing(typeName, isString, !isString && CppHelper.IsValueType(typeName, typeArguments.Length > 0), false, false, true, false, out bool passConst, out bool passByReference);
@@ -301,9 +272,6 @@ internal static class MemberHeaderConverter
     }
   }
 
-  /// <summary>
-  /// internal is public in C++; "protected internal" and "private protected" are protected.
-  /// </summary>
   private static string CppAccess(List<string> modifiers)
   {
     if (modifiers.Contains("protected"))
@@ -321,9 +289,6 @@ internal static class MemberHeaderConverter
     return "";
   }
 
-  /// <summary>
-  /// The C++ form of a return type, followed by its separator (and pointer mark) before the name.
-  /// </summary>
   private static string TypeText(string csType)
   {
     if (csType.Trim() == Keywords.Void)
@@ -334,10 +299,10 @@ internal static class MemberHeaderConverter
     return cppType + CppHelper.FormatPointer(pointer);
   }
 
-  private static ReturnTypeDetails Details(string csType)
+  private static ReturnTypeInfo Details(string csType)
   {
     ExprUtil.SplitType(csType.Trim().TrimEnd('?'), out string typeName, out string typeArguments, out string rank);
-    return new ReturnTypeDetails(typeName, typeArguments, rank);
+    return new ReturnTypeInfo(typeName, typeArguments, rank);
   }
 
   private static bool IsOwnType(string csType, string className)
@@ -346,10 +311,6 @@ internal static class MemberHeaderConverter
     return className.Length > 0 && (typeName == className || ClassContext.Current.GetClassName() == typeName);
   }
 
-  /// <summary>
-  /// Registers the parameters as variables of the member's block, one level below the current
-  /// depth, so the body's lines know their types.
-  /// </summary>
   private static void RegisterParameters(List<string> names, List<string> csTypes, MainPass state)
   {
     if (state == null)

@@ -1,20 +1,7 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// Property conversions outside the header converter: auto properties turned into plain fields,
-/// and object initializers ("new T { A = 1 }") left in declarations, which become an immediately
-/// invoked lambda that creates the object and sets its members.
-/// </summary>
 internal static class PropertyConverter
 {
-  private static readonly HashSet<string> fieldProperties = new HashSet<string>();
-
-  /// <summary>
-  /// "public string Name { get; set; } = x;" becomes the field "public string Name = x;" and kind
-  /// becomes FieldDeclaration. Virtual, abstract, override and explicit interface properties stay
-  /// properties, since a field cannot take their part. The converted property is recorded under
-  /// its type's name (IsFieldProperty).
-  /// </summary>
   public static void ConvertToField(ref string line, ref LineKind kind, string typeName)
   {
     string text = line.Trim();
@@ -54,22 +41,8 @@ internal static class PropertyConverter
     }
     line = StringUtil.GetIndent(line) + header + initializer + ";";
     kind = LineKind.FieldDeclaration;
-    fieldProperties.Add(typeName + "." + name);
   }
 
-  /// <summary>
-  /// True when the auto property typeName.name was converted to a field.
-  /// </summary>
-  public static bool IsFieldProperty(string typeName, string name)
-  {
-    return fieldProperties.Contains(typeName + "." + name);
-  }
-
-  /// <summary>
-  /// An object initializer that is still in a declaration, "x = new T(a) { A = 1, B = 2 }", becomes
-  /// "x = [&amp;] { auto o = new T(a); o.A = 1; o.B = 2; return o; }()", which later steps give
-  /// their C++ creation and member access. Collection initializers are left alone.
-  /// </summary>
   public static void ConvertFieldInitializers(ref string line, List<string> lines, int index, ref int insertIndex, bool isDeclaration)
   {
     if (!isDeclaration)
@@ -79,21 +52,13 @@ internal static class PropertyConverter
     int newIndex = -1;
     while ((newIndex = StringUtil.IndexOfWord(line, Keywords.New, newIndex + 1, true)) > -1)
     {
-      int typeStart = newIndex + Keywords.New.Length;
-      while (typeStart < line.Length && line[typeStart] == ' ')
-      {
-        typeStart++;
-      }
+      int typeStart = ExprUtil.SkipSpaces(line, newIndex + Keywords.New.Length);
       int typeEnd = DeclarationConverter.ScanType(line, typeStart);
       if (typeEnd <= typeStart)
       {
         continue;
       }
-      int position = typeEnd;
-      while (position < line.Length && line[position] == ' ')
-      {
-        position++;
-      }
+      int position = ExprUtil.SkipSpaces(line, typeEnd);
       if (position < line.Length && line[position] == '(')
       {
         int argumentsEnd = Brackets.FindClose(line, position);
@@ -104,10 +69,7 @@ internal static class PropertyConverter
         position = argumentsEnd + 1;
       }
       int creationEnd = position;
-      while (position < line.Length && line[position] == ' ')
-      {
-        position++;
-      }
+      position = ExprUtil.SkipSpaces(line, position);
       if (position >= line.Length || line[position] != '{')
       {
         continue;

@@ -1,7 +1,3 @@
-/// <summary>
-/// What the header converter learned about a property or indexer: its C++ type, the C# type it came
-/// from, its name, indexer parameters and its virtual/override/sealed modifiers.
-/// </summary>
 internal sealed class PropertyDetails
 {
   public string Name { get; set; } = "";

@@ -4,10 +4,6 @@ using System.Text;
 
 internal static class StringUtil
 {
-  /// <summary>
-  /// The indent of the line being converted. MainPass sets it for every top-level line, and the
-  /// helpers that insert generated lines use it.
-  /// </summary>
   public static string CurrentIndent { get; set; } = "";
 
   public static string GetIndent(string line)
@@ -38,11 +34,6 @@ internal static class StringUtil
     return char.IsLetterOrDigit(c) || c == '_';
   }
 
-  /// <summary>
-  /// Marks each character of the text that is code: false inside string and character literals
-  /// (quotes and prefixes included) and inside comments. Verbatim (@"...") and interpolated
-  /// strings are handled; an unterminated literal or comment runs to the end of the text.
-  /// </summary>
   public static bool[] CodeMask(string text)
   {
     var mask = new bool[text.Length];
@@ -50,8 +41,6 @@ internal static class StringUtil
     return mask;
   }
 
-  // Marks code from i on and returns where it stopped: the end of the text, or (inHole) the '}'
-  // that closes an interpolation hole. The code inside a hole is code; the braces are not.
   private static int ScanCode(string text, int i, bool[] mask, bool inHole)
   {
     int depth = 0;
@@ -60,7 +49,6 @@ internal static class StringUtil
       char c = text[i];
       if (c == '/' && i + 1 < text.Length && text[i + 1] == '/')
       {
-        // A line comment runs to the end of its line.
         while (i < text.Length && text[i] != '\n')
         {
           i++;
@@ -92,8 +80,6 @@ internal static class StringUtil
     return i;
   }
 
-  // Skips the literal whose quote is at i (its prefix, such as @, $ or L, is unmarked too) and
-  // returns the index after its closing quote.
   private static int ScanLiteral(string text, int i, bool[] mask)
   {
     char quote = text[i];
@@ -189,10 +175,6 @@ internal static class StringUtil
     return string.Compare(text, index, value, 0, value.Length, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase) == 0;
   }
 
-  /// <summary>
-  /// True when an occurrence of value at index stands as a whole word: an edge of the value that
-  /// is an identifier character must not touch another identifier character.
-  /// </summary>
   private static bool IsWholeWordAt(string text, int index, string value)
   {
     if (value.Length == 0)
@@ -211,25 +193,22 @@ internal static class StringUtil
     return true;
   }
 
-  /// <summary>
-  /// True when the text at index (after any whitespace, if skipWhitespace) begins with the token.
-  /// A token ending in an identifier character must end there as a word, so "return" does not
-  /// match "returnValue".
-  /// </summary>
+  private static int Skip(string text, int i, bool skipWhitespace, int step)
+  {
+    while (skipWhitespace && i >= 0 && i < text.Length && char.IsWhiteSpace(text[i]))
+    {
+      i += step;
+    }
+    return i;
+  }
+
   public static bool StartsWithToken(string text, int index, string token, bool skipWhitespace, bool caseSensitive)
   {
     if (text == null || index < 0)
     {
       return false;
     }
-    int i = index;
-    if (skipWhitespace)
-    {
-      while (i < text.Length && char.IsWhiteSpace(text[i]))
-      {
-        i++;
-      }
-    }
+    int i = Skip(text, index, skipWhitespace, 1);
     return MatchAt(text, i, token, caseSensitive) && IsWholeWordAt(text, i, token);
   }
 
@@ -239,35 +218,17 @@ internal static class StringUtil
     {
       return false;
     }
-    int i = index;
-    if (skipWhitespace)
-    {
-      while (i < text.Length && char.IsWhiteSpace(text[i]))
-      {
-        i++;
-      }
-    }
+    int i = Skip(text, index, skipWhitespace, 1);
     return i < text.Length && text[i] == token;
   }
 
-  /// <summary>
-  /// True when the text that ends at endIndex (before any trailing whitespace, if skipWhitespace)
-  /// ends with the token as a whole word.
-  /// </summary>
   public static bool EndsWithToken(string text, int endIndex, string token, bool skipWhitespace, bool caseSensitive)
   {
     if (text == null || endIndex < 0 || endIndex >= text.Length)
     {
       return false;
     }
-    int i = endIndex;
-    if (skipWhitespace)
-    {
-      while (i >= 0 && char.IsWhiteSpace(text[i]))
-      {
-        i--;
-      }
-    }
+    int i = Skip(text, endIndex, skipWhitespace, -1);
     int start = i - token.Length + 1;
     return MatchAt(text, start, token, caseSensitive) && IsWholeWordAt(text, start, token);
   }
@@ -278,20 +239,10 @@ internal static class StringUtil
     {
       return false;
     }
-    int i = endIndex;
-    if (skipWhitespace)
-    {
-      while (i >= 0 && char.IsWhiteSpace(text[i]))
-      {
-        i--;
-      }
-    }
+    int i = Skip(text, endIndex, skipWhitespace, -1);
     return i >= 0 && text[i] == token;
   }
 
-  /// <summary>
-  /// The first index at or after start where value occurs in code, outside literals and comments.
-  /// </summary>
   public static int IndexOfCode(string text, string value, int start, bool caseSensitive)
   {
     return IndexOfMatch(text, value, start, caseSensitive, false);
@@ -299,32 +250,14 @@ internal static class StringUtil
 
   public static int IndexOfCode(string text, char value, int start)
   {
-    if (text == null || start >= text.Length)
-    {
-      return -1;
-    }
-    bool[] mask = CodeMask(text);
-    for (int i = Math.Max(start, 0); i < text.Length; i++)
-    {
-      if (text[i] == value && mask[i])
-      {
-        return i;
-      }
-    }
-    return -1;
+    return IndexOfMatch(text, value.ToString(), start, true, false);
   }
 
-  /// <summary>
-  /// The first index at or after start where word occurs as a whole word in code.
-  /// </summary>
   public static int IndexOfWord(string text, string word, int start, bool caseSensitive)
   {
     return IndexOfMatch(text, word, start, caseSensitive, true);
   }
 
-  /// <summary>
-  /// The last index at or before start where word begins as a whole word in code.
-  /// </summary>
   public static int LastIndexOfWord(string text, string word, int start, bool caseSensitive)
   {
     if (text == null || string.IsNullOrEmpty(word) || start < 0)
@@ -359,10 +292,6 @@ internal static class StringUtil
     return -1;
   }
 
-  /// <summary>
-  /// The first index at or after start of the operator in code, where it is not part of a longer
-  /// operator: "??" does not match inside "??=" or "???".
-  /// </summary>
   public static int IndexOfOperator(string text, string op, int start, bool caseSensitive)
   {
     int index = Math.Max(start, 0);
@@ -380,9 +309,6 @@ internal static class StringUtil
     return -1;
   }
 
-  /// <summary>
-  /// True when the whole (trimmed) text is one string literal, such as "a", @"a", $"a" or L"a".
-  /// </summary>
   public static bool IsStringLiteral(string text)
   {
     string trimmed = text.Trim();
@@ -406,7 +332,6 @@ internal static class StringUtil
         return false;
       }
     }
-    // A closing quote in the middle would start a second literal.
     string body = trimmed.Substring(quote);
     int closing = FindLiteralEnd(body, trimmed.Substring(0, quote).IndexOf('@') > -1);
     return closing == body.Length - 1;
@@ -434,20 +359,26 @@ internal static class StringUtil
     return -1;
   }
 
-  /// <summary>
-  /// Replaces the first (or every, if replaceAll) occurrence of oldText, as plain text.
-  /// </summary>
   public static string ReplaceText(string text, string oldText, string newText, bool replaceAll, bool caseSensitive)
+  {
+    return Replace(text, oldText, newText, replaceAll, position => text.IndexOf(oldText, position, caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase));
+  }
+
+  public static string ReplaceWord(string text, string oldWord, string newWord, bool replaceAll, bool caseSensitive)
+  {
+    return Replace(text, oldWord, newWord, replaceAll, position => IndexOfWord(text, oldWord, position, caseSensitive));
+  }
+
+  private static string Replace(string text, string oldText, string newText, bool replaceAll, Func<int, int> find)
   {
     if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldText))
     {
       return text;
     }
-    var comparison = caseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
     var result = new StringBuilder();
     int position = 0;
     int index;
-    while ((index = text.IndexOf(oldText, position, comparison)) > -1)
+    while ((index = find(position)) > -1)
     {
       result.Append(text, position, index - position).Append(newText);
       position = index + oldText.Length;
@@ -460,36 +391,6 @@ internal static class StringUtil
     return result.ToString();
   }
 
-  /// <summary>
-  /// Replaces the first (or every, if replaceAll) whole-word occurrence of oldWord in code; text
-  /// inside literals and comments is left alone.
-  /// </summary>
-  public static string ReplaceWord(string text, string oldWord, string newWord, bool replaceAll, bool caseSensitive)
-  {
-    if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldWord))
-    {
-      return text;
-    }
-    var result = new StringBuilder();
-    int position = 0;
-    int index;
-    while ((index = IndexOfWord(text, oldWord, position, caseSensitive)) > -1)
-    {
-      result.Append(text, position, index - position).Append(newWord);
-      position = index + oldWord.Length;
-      if (!replaceAll)
-      {
-        break;
-      }
-    }
-    result.Append(text, position, text.Length - position);
-    return result.ToString();
-  }
-
-  /// <summary>
-  /// Splits the text at each separator that stands at the top level: outside (), [], {}, generic
-  /// argument lists, literals and comments. Empty parts are kept unless removeEmpty.
-  /// </summary>
   public static string[] SplitTopLevel(string text, char separator, bool removeEmpty)
   {
     var parts = new List<string>();

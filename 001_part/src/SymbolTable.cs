@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
-/// <summary>
-/// What the main pass knows about names: the types declared in the file (read by BeginFile) and
-/// those the project and framework loaders add (AddType), the scopes of local variables, pending
-/// class members and method renames. The Convert* members rewrite a C# statement line into C++
-/// with that knowledge: member access through pointers, static and enum qualification, string and
-/// collection members, property getters and setters, indexers and null checks.
-/// </summary>
 internal sealed class SymbolTable
 {
   private enum Shape
@@ -28,7 +23,6 @@ internal sealed class SymbolTable
     Class
   }
 
-  // A name in a member access chain such as "a.b(x)[i]->c", with the type it resolves to.
   private sealed class Link
   {
     public int Start;
@@ -48,15 +42,13 @@ internal sealed class SymbolTable
     public bool IsBase;
   }
 
-  private static readonly HashSet<string> modifiers = new HashSet<string> { "public", "private", "protected", "internal", "static", "readonly", "const", "virtual", "override", "abstract", "sealed", "new", "extern", "unsafe", "volatile", "async", "partial", "event", "fixed", "required", "ref", "out", "in", "params", "this", "scoped" };
-  private static readonly HashSet<string> numberTypes = new HashSet<string> { "int", "long", "short", "byte", "sbyte", "uint", "ulong", "ushort", "float", "double", "decimal", "Int16", "Int32", "Int64", "UInt16", "UInt32", "UInt64", "Byte", "SByte", "Single", "Double", "Decimal", "size_t", "long long", "unsigned int", "unsigned long long", "unsigned short", "unsigned char", "signed char", "std::int64_t", "std::uint64_t", "std::int8_t", "std::uint8_t", "std::int16_t", "std::uint16_t", "std::int32_t", "std::uint32_t" };
-  private static readonly HashSet<string> notHeads = new HashSet<string> { "new", "return", "typeof", "sizeof", "nameof", "is", "as", "var", "auto", "if", "while", "for", "foreach", "switch", "case", "else", "throw", "await", "default", "null", "nullptr", "true", "false", "operator", "delete", "const", "static", "out", "ref", "in", "std", "template", "typename", "using", "goto", "do", "catch", "try", "lock", "checked", "unchecked", "yield", "break", "continue" };
-
+  private static readonly HashSet<string> modifiers = new HashSet<string>("public private protected internal static readonly const virtual override abstract sealed new extern unsafe volatile async partial event fixed required ref out in params this scoped".Split(' '));
+  private static readonly Dictionary<string, Shape> shapes = new Dictionary<string, Shape>();
+  private static readonly HashSet<string> notHeads = new HashSet<string>("new return typeof sizeof nameof is as var auto if while for foreach switch case else throw await default null nullptr true false operator delete const static out ref in std template typename using goto do catch try lock checked unchecked yield break continue".Split(' '));
+  private static readonly Dictionary<string, string> memberTemplates = new Dictionary<string, string>();
   private readonly List<VariableRecord> locals = new List<VariableRecord>();
   private readonly List<TypeRecord> fileTypes = new List<TypeRecord>();
   private readonly List<TypeRecord> addedTypes = new List<TypeRecord>();
-  // Members queued per type (by qualified name) for its opening brace. The prescan queues the
-  // backing fields of the auto properties that MainPass expands into accessors.
   private readonly Dictionary<string, List<string>> pendingMembers = new Dictionary<string, List<string>>();
   private string sourceText = "";
   private readonly Dictionary<string, string> methodRenames = new Dictionary<string, string>();
@@ -66,10 +58,25 @@ internal sealed class SymbolTable
 
   public static SymbolTable Current { get; private set; } = new SymbolTable();
 
-  /// <summary>
-  /// Starts a file: forgets the locals, types, words and pending members of the previous one
-  /// (loader types and renames stay) and reads the declarations of this one.
-  /// </summary>
+  static SymbolTable()
+  {
+    string[] groups = { "", "string|String|std::wstring|std::string|std::u16string|std::u32string", "List|IList|ICollection|IReadOnlyList|IReadOnlyCollection|Collection|IEnumerable|std::vector", "Dictionary|IDictionary|IReadOnlyDictionary|SortedDictionary|SortedList|ConcurrentDictionary|std::unordered_map|std::map", "HashSet|ISet|SortedSet|std::unordered_set|std::set", "KeyValuePair|std::pair", "", "int|long|short|byte|sbyte|uint|ulong|ushort|float|double|decimal|Int16|Int32|Int64|UInt16|UInt32|UInt64|Byte|SByte|Single|Double|Decimal|size_t|long long|unsigned int|unsigned long long|unsigned short|unsigned char|signed char|std::int64_t|std::uint64_t|std::int8_t|std::uint8_t|std::int16_t|std::uint16_t|std::int32_t|std::uint32_t", "bool|Boolean", "char|Char|wchar_t" };
+    for (int i = 0; i < groups.Length; i++)
+    {
+      foreach (string name in groups[i].Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+      {
+        shapes[name] = (Shape)i;
+      }
+    }
+    // Keys: "T" string, "D" dictionary, "S" set, "P" pair, "L" list, "*" any collection; "#n" the argument
+    // count. Templates: {0} receiver, {1} "." or "->", {2} arguments, {3} collection value, {4} {5} first
+    // and second argument, {6} string type; "#f" calls StringHelper::f, "#" the member's own name.
+    foreach (string entry in "NumberToString() #toString|BoolToString() ({0} ? \"True\" : \"False\")|CharToString() {6}(1, {0})|TLength {0}{1}length()|TSubstring() {0}{1}substr({2})|TIndexOf() static_cast<int>({0}{1}find({2}))|TLastIndexOf() static_cast<int>({0}{1}rfind({2}))|TContains() ({0}{1}find({2}) != {6}::npos)|TStartsWith() {0}{1}starts_with({2})|TEndsWith() {0}{1}ends_with({2})|TCompareTo() {0}{1}compare({2})|TEquals() ({0} == {2})|TToString() {0}|TClone() {0}|TInsert() {6}({0}).insert({2})|TRemove() {6}({0}).erase({2})|TToUpper() #toUpper|TToUpperInvariant() #toUpper|TToLower() #toLower|TToLowerInvariant() #toLower|TTrim() #|TTrimStart() #|TTrimEnd() #|TReplace() #|TSplit() #|TPadLeft() #|TPadRight() #|PKey {0}{1}first|PValue {0}{1}second|*Count {0}{1}size()|*Length {0}{1}size()|*LongLength {0}{1}size()|*Count()#0 {0}{1}size()|*Clear() {0}{1}clear()|*Any()#0 !{0}{1}empty()|DContainsKey() ({0}{1}find({2}) != {3}.end())|DAdd()#2 {0}{1}emplace({2})|DRemove()#1 {0}{1}erase({2})|SAdd() {0}{1}insert({2})|SContains() ({0}{1}find({2}) != {3}.end())|SRemove() {0}{1}erase({2})|LAdd() {0}{1}push_back({2})|LAddRange() {0}{1}insert({3}.end(), {2}.begin(), {2}.end())|LInsert()#2 {0}{1}insert({3}.begin() + {4}, {5})|LRemoveAt() {0}{1}erase({3}.begin() + {2})|LRemove() {0}{1}erase(std::remove({3}.begin(), {3}.end(), {2}), {3}.end())|LContains() (std::find({3}.begin(), {3}.end(), {2}) != {3}.end())|LSort()#0 std::sort({3}.begin(), {3}.end())|LReverse()#0 std::reverse({3}.begin(), {3}.end())|LFirst()#0 {0}{1}front()|LLast()#0 {0}{1}back()|LToList() {3}|LToArray() {3}".Split('|'))
+    {
+      memberTemplates[entry.Substring(0, entry.IndexOf(' '))] = entry.Substring(entry.IndexOf(' ') + 1);
+    }
+  }
+
   public void BeginFile(IList<string> lines)
   {
     locals.Clear();
@@ -77,54 +84,21 @@ internal sealed class SymbolTable
     pendingMembers.Clear();
     fileWords.Clear();
     lastState = null;
-    string text = string.Join("\n", lines);
-    sourceText = text;
+    string text = sourceText = string.Join("\n", lines);
     bool[] mask = StringUtil.CodeMask(text);
-    var clean = new StringBuilder(text.Length);
-    for (int i = 0; i < text.Length; i++)
+    string code = Regex.Replace(new string(text.Select((c, i) => mask[i] || c == '\n' ? c : ' ').ToArray()), @"(?m)^[^\S\n]*#.*$", m => new string(' ', m.Length));
+    foreach (Match word in Regex.Matches(code, @"[\p{L}\p{Nd}_]+"))
     {
-      clean.Append(mask[i] || text[i] == '\n' ? text[i] : ' ');
-    }
-    // Preprocessor lines are blanked so that their words are not read as declarations.
-    string[] cleanLines = clean.ToString().Split('\n');
-    for (int i = 0; i < cleanLines.Length; i++)
-    {
-      if (cleanLines[i].TrimStart().StartsWith("#"))
-      {
-        cleanLines[i] = new string(' ', cleanLines[i].Length);
-      }
-    }
-    string code = string.Join("\n", cleanLines);
-    int start = 0;
-    for (int i = 0; i <= code.Length; i++)
-    {
-      if (i == code.Length || !StringUtil.IsIdentifierChar(code[i]))
-      {
-        if (i > start)
-        {
-          fileWords.Add(code.Substring(start, i - start));
-        }
-        start = i + 1;
-      }
+      fileWords.Add(word.Value);
     }
     ScanBlock(code, 0, code.Length, "", null);
-    foreach (TypeRecord type in fileTypes)
+    foreach (VariableRecord member in fileTypes.SelectMany(type => type.Members))
     {
-      foreach (VariableRecord member in type.Members)
-      {
-        FixPointer(member.TypeInfo);
-        foreach (VariableRecord parameter in member.Parameters)
-        {
-          FixPointer(parameter.TypeInfo);
-        }
-      }
+      FixPointer(member.TypeInfo);
+      member.Parameters.ForEach(parameter => FixPointer(parameter.TypeInfo));
     }
   }
 
-  /// <summary>
-  /// Adds a type known from outside the file (project or framework). File types of the same name
-  /// still win in lookups.
-  /// </summary>
   public void AddType(TypeRecord type)
   {
     if (type != null)
@@ -133,19 +107,10 @@ internal sealed class SymbolTable
     }
   }
 
-  /// <summary>
-  /// Plans a rename of a method of a type: its definition takes the new name through
-  /// TryGetRenamedMethod and its calls through ConvertMemberCalls.
-  /// </summary>
   public void AddMethodRename(string typeName, string methodName, string newName, RenameKind kind)
   {
     methodRenames[typeName + "." + methodName] = newName;
     renameKinds[typeName + "." + methodName] = kind;
-  }
-
-  public void AddPendingMember(string member)
-  {
-    AddPendingMember(ClassContext.Current.QualifiedName, member);
   }
 
   private void AddPendingMember(string typeName, string member)
@@ -157,45 +122,17 @@ internal sealed class SymbolTable
     members.Add(member);
   }
 
-  /// <summary>
-  /// The members queued for the current type.
-  /// </summary>
-  public IReadOnlyList<string> PendingMembers
-  {
-    get
-    {
-      return pendingMembers.TryGetValue(ClassContext.Current.QualifiedName, out List<string> members) ? members : null;
-    }
-  }
+  public IReadOnlyList<string> PendingMembers => pendingMembers.TryGetValue(ClassContext.Current.QualifiedName, out List<string> members) ? members : null;
 
   public void ClearPendingMembers()
   {
     pendingMembers.Remove(ClassContext.Current.QualifiedName);
   }
 
-  // The types the file declares, as BeginFile read them.
   public IReadOnlyList<TypeRecord> FileTypes => fileTypes;
 
-  /// <summary>
-  /// The declared type the class context is in, or null.
-  /// </summary>
-  public TypeRecord CurrentType
-  {
-    get
-    {
-      string qualified = ClassContext.Current.QualifiedName;
-      if (qualified.Length == 0)
-      {
-        return null;
-      }
-      return FindType(qualified, -1) ?? FindType(ClassContext.Current.GetClassName(), -1);
-    }
-  }
+  public TypeRecord CurrentType => ClassContext.Current.QualifiedName.Length == 0 ? null : FindType(ClassContext.Current.QualifiedName, -1) ?? FindType(ClassContext.Current.GetClassName(), -1);
 
-  /// <summary>
-  /// Finds a type by simple, nested ("Outer.Inner") or namespace-qualified name, with "::" or "."
-  /// separators. A negative typeArgumentCount matches any count.
-  /// </summary>
   public TypeRecord FindType(string name, int typeArgumentCount = -1)
   {
     if (string.IsNullOrEmpty(name))
@@ -203,69 +140,38 @@ internal sealed class SymbolTable
       return null;
     }
     name = name.Replace("::", ".").Trim();
-    if (name.StartsWith("global."))
-    {
-      name = name.Substring("global.".Length);
-    }
+    name = name.StartsWith("global.") ? name.Substring("global.".Length) : name;
     TypeRecord simpleMatch = null;
-    foreach (List<TypeRecord> types in new[] { fileTypes, addedTypes })
+    foreach (TypeRecord type in fileTypes.Concat(addedTypes).Where(t => typeArgumentCount < 0 || t.TypeArgumentCount == typeArgumentCount))
     {
-      foreach (TypeRecord type in types)
+      string qualified = type.QualifiedName.Length > 0 ? type.QualifiedName : type.Name;
+      if (qualified == name || (type.Namespace.Length > 0 && type.Namespace + "." + qualified == name))
       {
-        if (typeArgumentCount >= 0 && type.TypeArgumentCount != typeArgumentCount)
-        {
-          continue;
-        }
-        string qualified = type.QualifiedName.Length > 0 ? type.QualifiedName : type.Name;
-        if (qualified == name || (type.Namespace.Length > 0 && type.Namespace + "." + qualified == name))
-        {
-          return type;
-        }
-        if (simpleMatch == null && type.Name == name)
-        {
-          simpleMatch = type;
-        }
+        return type;
       }
+      simpleMatch = simpleMatch ?? (type.Name == name ? type : null);
     }
     string kind = simpleMatch == null ? SymbolTables.Instance.GetTypeKind(typeArgumentCount > 0 ? name + "`" + typeArgumentCount : name) : "";
     if (kind.Length > 0 && TypeMapper.ToCpp(name) == name)
     {
-      // A type the framework or project loaders found that has no standard C++ form.
       simpleMatch = new TypeRecord(name, "", "", name) { Kind = kind == "interface" ? TypeKind.InterfaceType : kind == "struct" || kind == "enum" ? TypeKind.DotNetStructType : TypeKind.ClassType, IsEnum = kind == "enum", IsDelegate = kind == "delegate", TypeArgumentCount = Math.Max(typeArgumentCount, 0) };
     }
     return simpleMatch;
   }
 
-  /// <summary>
-  /// Registers a local variable, parameter or (with isField) a field of the current type, and
-  /// returns its record. A name that is reserved in C++ gets a new name in NewName.
-  /// </summary>
   public VariableRecord Register(string name, string typeName, bool isField, int depth, bool isStatic, string typeArguments, string arraySuffix, bool isLoopVariable, bool isKeys, bool isValues, bool isConst, bool isPointer, string originalTypeName, bool isEvent, bool isDisposable)
   {
     var type = new TypeRecord(typeName, typeArguments, arraySuffix, originalTypeName);
     FixPointer(type);
-    type.IsPointer |= isPointer;
-    var flags = new MemberFlags { IsField = isField, IsStatic = isStatic, IsConst = isConst, IsEvent = isEvent };
-    var variable = new VariableRecord(name, type, depth, flags) { IsLoopVariable = isLoopVariable, IsKeys = isKeys, IsValues = isValues, IsDisposable = isDisposable };
+    var variable = new VariableRecord(name, type, depth, new MemberFlags { IsConst = isConst }) { IsLoopVariable = isLoopVariable, IsKeys = isKeys, IsValues = isValues };
     if (CppKeywords.IsReserved(name))
     {
       variable.NewName = Options.Naming.Escape(name);
     }
-    if (isField && CurrentType != null)
-    {
-      CurrentType.AddMember(variable);
-    }
-    else
-    {
-      locals.Add(variable);
-    }
+    locals.Add(variable);
     return variable;
   }
 
-  /// <summary>
-  /// Finds a local (innermost first), then a member of the current type or its bases. A dotted
-  /// name is resolved as a member chain.
-  /// </summary>
   public VariableRecord FindVariable(string name)
   {
     name = (name ?? "").Trim();
@@ -276,29 +182,15 @@ internal sealed class SymbolTable
         return FindMember(CurrentType, name.Substring(prefix.Length), 0);
       }
     }
-    for (int i = locals.Count - 1; i >= 0; i--)
-    {
-      if (locals[i].Name == name || locals[i].NewName == name)
-      {
-        return locals[i];
-      }
-    }
-    VariableRecord member = FindMember(CurrentType, name, 0);
-    if (member != null)
+    VariableRecord member = locals.LastOrDefault(v => v.Name == name || v.NewName == name) ?? FindMember(CurrentType, name, 0);
+    if (member != null || name.IndexOf('.') == -1 && name.IndexOf("->") == -1)
     {
       return member;
-    }
-    if (name.IndexOf('.') == -1 && name.IndexOf("->") == -1)
-    {
-      return null;
     }
     List<Link> chain = SingleChain(name);
     return chain != null && chain.Count > 1 ? chain[chain.Count - 1].Symbol : null;
   }
 
-  /// <summary>
-  /// The C# type name of a variable or member chain expression, or "" when it is not known.
-  /// </summary>
   public string GetVariableType(string name)
   {
     TypeRecord type = ResolveExpression(name);
@@ -310,13 +202,11 @@ internal sealed class SymbolTable
     return locals.Exists(v => v.Name == name || v.NewName == name);
   }
 
-  // The new name of a renamed member is written elsewhere in the file, so calls need a qualifier.
   public bool _g3515(string name, string newName)
   {
     return newName != name && fileWords.Contains(newName);
   }
 
-  // A static member named at pos without receiver and hidden by a local is reached through context.
   public void _g4588(ref string code, int pos, string context, List<string> lines, int lineIndex, ref int position, bool option, MainPass state)
   {
     if (context.Length > 0 && _g3560.Receiver(code, pos).Length == 0 && IsKnownVariable(Identifiers.FirstIdentifier(code, pos)))
@@ -331,10 +221,6 @@ internal sealed class SymbolTable
     return variable != null && variable.Flags.IsEvent;
   }
 
-  /// <summary>
-  /// Whether the file names any known type of the namespace. A namespace of which no type is known
-  /// counts as used.
-  /// </summary>
   public bool IsNamespaceUsed(string namespaceName, string fileName)
   {
     namespaceName = (namespaceName ?? "").Replace("::", ".").Trim();
@@ -342,27 +228,10 @@ internal sealed class SymbolTable
     {
       return true;
     }
-    bool anyKnown = false;
-    foreach (List<TypeRecord> types in new[] { fileTypes, addedTypes })
-    {
-      foreach (TypeRecord type in types)
-      {
-        if (type.Namespace == namespaceName || type.Namespace.StartsWith(namespaceName + "."))
-        {
-          anyKnown = true;
-          if (fileWords.Contains(type.Name))
-          {
-            return true;
-          }
-        }
-      }
-    }
-    return !anyKnown || fileWords.Contains(Identifiers.LastSegment(namespaceName, -1));
+    List<TypeRecord> known = fileTypes.Concat(addedTypes).Where(type => type.Namespace == namespaceName || type.Namespace.StartsWith(namespaceName + ".")).ToList();
+    return known.Count == 0 || known.Exists(type => fileWords.Contains(type.Name)) || fileWords.Contains(Identifiers.LastSegment(namespaceName, -1));
   }
 
-  /// <summary>
-  /// A constant pattern: a literal, an enum member or a const member.
-  /// </summary>
   public bool IsConstantPattern(string pattern)
   {
     string text = (pattern ?? "").Trim();
@@ -370,32 +239,15 @@ internal sealed class SymbolTable
     {
       return false;
     }
-    if (text == "true" || text == "false" || StringUtil.IsStringLiteral(text) || text[0] == '\'')
-    {
-      return true;
-    }
     string number = text.TrimStart('-', '+');
-    if (number.Length > 0 && (char.IsDigit(number[0]) || (number[0] == '.' && number.Length > 1 && char.IsDigit(number[1]))))
+    if (text == "true" || text == "false" || StringUtil.IsStringLiteral(text) || text[0] == '\'' || number.Length > 0 && (char.IsDigit(number[0]) || (number[0] == '.' && number.Length > 1 && char.IsDigit(number[1]))))
     {
       return true;
     }
     List<Link> chain = SingleChain(text);
-    if (chain == null)
-    {
-      return false;
-    }
-    Link last = chain[chain.Count - 1];
-    if (chain.Count > 1 && chain[chain.Count - 2].StaticType != null && chain[chain.Count - 2].StaticType.IsEnum)
-    {
-      return true;
-    }
-    return last.Symbol != null && last.Symbol.Flags.IsConst;
+    return chain != null && (chain.Count > 1 && chain[chain.Count - 2].StaticType != null && chain[chain.Count - 2].StaticType.IsEnum || chain[chain.Count - 1].Symbol != null && chain[chain.Count - 1].Symbol.Flags.IsConst);
   }
 
-  /// <summary>
-  /// The planned new name of the member being converted (ClassContext's member, else the member
-  /// named by the current statement).
-  /// </summary>
   public bool TryGetRenamedMethod(out string renamed)
   {
     return TryGetRenamedMethod(out renamed, out _);
@@ -403,7 +255,6 @@ internal sealed class SymbolTable
 
   public bool TryGetRenamedMethod(out string renamed, out RenameKind kind)
   {
-    renamed = "";
     kind = RenameKind.None;
     string method = ClassContext.Current.MemberName;
     if (method.Length == 0)
@@ -422,10 +273,6 @@ internal sealed class SymbolTable
     return true;
   }
 
-  /// <summary>
-  /// Records that a method of the current type was renamed for the given reason, so that calls
-  /// to it are renamed too.
-  /// </summary>
   public void RegisterRename(string methodName, RenameKind kind)
   {
     string key = RenameKey(CurrentType, methodName);
@@ -436,112 +283,36 @@ internal sealed class SymbolTable
     }
   }
 
-  /// <summary>
-  /// Ends the scopes at depth and deeper: their locals are cleaned up (without smart pointers)
-  /// and forgotten. Locals registered outside any block (snippets) end with any scope.
-  /// </summary>
   public void CloseScope(int depth, StringBuilder output)
   {
     EmitCleanup(depth, output, "", true);
     locals.RemoveAll(v => v.Depth >= depth || v.Depth <= 0);
   }
 
-  /// <summary>
-  /// Writes the cleanup of the locals that a return, throw, break or continue leaves: all locals of
-  /// the method with wholeMethod, else those at depth and deeper. keptValue (the returned or thrown
-  /// value) is not cleaned up.
-  /// </summary>
   public void EmitScopeCleanup(int depth, StringBuilder output, bool wholeMethod, string keptValue, bool loopExit)
   {
-    EmitCleanup(wholeMethod && !loopExit ? 1 : depth, output, keptValue ?? "", false);
+    EmitCleanup(wholeMethod ? 1 : depth, output, keptValue ?? "", false);
   }
 
-  /// <summary>
-  /// The instance fields of the current type.
-  /// </summary>
-  public IReadOnlyList<VariableRecord> Fields
-  {
-    get
-    {
-      var fields = new List<VariableRecord>();
-      if (CurrentType != null)
-      {
-        foreach (VariableRecord member in CurrentType.Members)
-        {
-          if (member.Flags.IsField && !member.Flags.IsStatic && !member.Flags.IsConst)
-          {
-            fields.Add(member);
-          }
-        }
-      }
-      return fields;
-    }
-  }
+  public IReadOnlyList<VariableRecord> Fields => CurrentType == null ? new List<VariableRecord>() : CurrentType.Members.Where(m => m.Flags.IsField && !m.Flags.IsStatic && !m.Flags.IsConst).ToList();
 
-  /// <summary>
-  /// "delete field;" for each instance field of the current type that holds a disposable object
-  /// through a pointer.
-  /// </summary>
-  public IReadOnlyList<string> DisposableFields
-  {
-    get
-    {
-      var statements = new List<string>();
-      foreach (VariableRecord fieldRecord in Fields)
-      {
-        if (NeedsCleanup(fieldRecord))
-        {
-          statements.Add("delete " + fieldRecord.CppName + ";");
-        }
-      }
-      return statements;
-    }
-  }
+  public IReadOnlyList<string> DisposableFields => Fields.Where(NeedsCleanup).Select(f => "delete " + f.CppName + ";").ToList();
 
-  // C# zero-initializes struct fields; C++ does so only through a constructor.
-  public bool NeedsDefaultConstructor
-  {
-    get
-    {
-      return CurrentType != null && CurrentType.Kind == TypeKind.DotNetStructType && Fields.Count > 0;
-    }
-  }
+  public bool NeedsDefaultConstructor => CurrentType != null && CurrentType.Kind == TypeKind.DotNetStructType && Fields.Count > 0;
 
-  public bool HasDefaultConstructor
-  {
-    get
-    {
-      return CurrentType != null && CurrentType.HasDefaultConstructor;
-    }
-  }
+  public bool HasDefaultConstructor => CurrentType != null && CurrentType.HasDefaultConstructor;
 
-  /// <summary>
-  /// The C# declaration of the backing field of an auto property line, with the property's
-  /// initializer: "private [static] [readonly] T backingName [= value];".
-  /// </summary>
   public string GetBackingField(string line, bool isReadOnly)
   {
     int brace = line.IndexOf('{');
     string header = (brace > -1 ? line.Substring(0, brace) : line).TrimEnd();
-    string initializer = "";
     int braceEnd = brace > -1 ? Brackets.FindClose(line, brace) : -1;
-    if (braceEnd > -1)
-    {
-      string rest = line.Substring(braceEnd + 1).Trim().TrimEnd(';').Trim();
-      if (rest.StartsWith("="))
-      {
-        initializer = rest.Substring(1).Trim();
-      }
-    }
+    string rest = braceEnd > -1 ? line.Substring(braceEnd + 1).Trim().TrimEnd(';').Trim() : "";
+    string initializer = rest.StartsWith("=") ? rest.Substring(1).Trim() : "";
     SplitDeclaration(header, out string typeText, out string name, out bool isStatic, out _, out _);
     return StringUtil.GetIndent(line) + Keywords.Private + " " + (isStatic ? Keywords.Static + " " : "") + (isReadOnly ? "readonly " : "") + typeText + " " + BackingFieldName(name) + (initializer.Length > 0 ? " = " + initializer : "") + ";";
   }
 
-  /// <summary>
-  /// Registers the variables a local declaration line declares, at the current block depth. For
-  /// var the type is inferred from the initializer. A declared name that had to be renamed is
-  /// renamed in the line.
-  /// </summary>
   public void ConvertDeclaration(ref string line, bool isLocalDeclaration)
   {
     if (!isLocalDeclaration)
@@ -550,18 +321,12 @@ internal sealed class SymbolTable
     }
     string text = line.Trim().TrimEnd(';').Trim();
     bool isConst = false;
-    while (true)
+    for (string word = Identifiers.FirstWord(text, 0); Array.IndexOf(new[] { "const", "readonly", "static", "ref", "scoped", "unsafe" }, word) > -1; word = Identifiers.FirstWord(text, 0))
     {
-      string word = Identifiers.FirstWord(text, 0);
-      if (word == "const" || word == "readonly" || word == "static" || word == "ref" || word == "scoped" || word == "unsafe")
-      {
-        isConst |= word == "const";
-        text = text.Substring(text.IndexOf(word) + word.Length).TrimStart();
-        continue;
-      }
-      break;
+      isConst |= word == "const";
+      text = text.Substring(text.IndexOf(word) + word.Length).TrimStart();
     }
-    int typeEnd = TypeTextEnd(text, 0);
+    int typeEnd = TypeTextEnd(text);
     if (typeEnd <= 0)
     {
       return;
@@ -601,14 +366,9 @@ internal sealed class SymbolTable
     }
   }
 
-  /// <summary>
-  /// Assignments to properties become setter calls ("obj.Name = v" -> "obj.setName(v)", compound
-  /// operators through the getter), to indexers of declared types "setIndexer(i, v)". A get-only
-  /// auto property assigned in its own class is assigned through its backing field.
-  /// </summary>
   public void ConvertAssignment(ref string line, MainPass state)
   {
-    Track(state, null, -1);
+    lastState = state ?? lastState;
     int operatorIndex = TopLevelAssignment(line, out string op);
     if (operatorIndex <= 0 || op == "??=")
     {
@@ -622,23 +382,21 @@ internal sealed class SymbolTable
     }
     string indent = StringUtil.GetIndent(line);
     string value = line.Substring(operatorIndex + op.Length).Trim();
-    bool hasSemicolon = value.EndsWith(";");
+    string end = value.EndsWith(";") ? ";" : "";
     value = value.TrimEnd(';').TrimEnd();
-    string end = hasSemicolon ? ";" : "";
     string binary = op.Substring(0, op.Length - 1);
+    string operand = ExprUtil.NeedsParentheses(value) ? "(" + value + ")" : value;
     Link last = chain[chain.Count - 1];
     string receiver = target.Substring(0, last.Start);
     if (last.Indexers.Count == 1 && last.ArgsOpen < 0)
     {
       TypeRecord indexed = last.Type;
-      VariableRecord indexer = indexed == null ? null : FindMember(FindDeclared(indexed), "this[]", 0);
-      if (indexer != null)
+      if (indexed != null && FindMember(FindDeclared(indexed), "this[]", 0) != null)
       {
         int[] brackets = last.Indexers[0];
         string arguments = target.Substring(brackets[0] + 1, brackets[1] - brackets[0] - 1);
         string owner = target.Substring(0, brackets[0]) + (indexed.IsPointer ? "->" : ".");
-        string newValue = binary.Length == 0 ? value : owner + NameMapper.GetterPrefix + "Indexer(" + arguments + ") " + binary + " " + (ExprUtil.NeedsParentheses(value) ? "(" + value + ")" : value);
-        line = indent + owner + SetterPrefix + "Indexer(" + arguments + ", " + newValue + ")" + end;
+        line = indent + owner + SetterPrefix + "Indexer(" + arguments + ", " + (binary.Length == 0 ? value : owner + NameMapper.GetterPrefix + "Indexer(" + arguments + ") " + binary + " " + operand) + ")" + end;
       }
       return;
     }
@@ -651,20 +409,12 @@ internal sealed class SymbolTable
       line = indent + receiver + BackingFieldName(last.Name) + " " + op + " " + value + end;
       return;
     }
-    string operand = ExprUtil.NeedsParentheses(value) ? "(" + value + ")" : value;
-    string setterValue = binary.Length == 0 ? value : receiver + NameMapper.GetterPrefix + last.Name + "() " + binary + " " + operand;
-    line = indent + receiver + SetterPrefix + last.Name + "(" + setterValue + ")" + end;
+    line = indent + receiver + SetterPrefix + last.Name + "(" + (binary.Length == 0 ? value : receiver + NameMapper.GetterPrefix + last.Name + "() " + binary + " " + operand) + ")" + end;
   }
 
-  /// <summary>
-  /// Member access by the kind of its receiver: "->" through pointers and this, "::" after type
-  /// names and base; calls to renamed methods take the new name.
-  /// </summary>
   public void ConvertMemberCalls(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
-    // Calls of the file's methods go through ConverterParameters (params arrays, out variables,
-    // keyword renames); the "out" it leaves is dropped as ParameterConverter does.
+    lastState = state ?? lastState;
     string original = line;
     foreach (TypeRecord type in fileTypes)
     {
@@ -701,18 +451,17 @@ internal sealed class SymbolTable
         return null;
       }
       Link previous = chain[k - 1];
-      // The message of a std exception is what(), a narrow string: it is widened to the string
-      // type C# code expects of Message (UTF-8, as the thrown message was narrowed).
       if (link.Name == "Message" && link.ArgsOpen < 0 && previous.ValueType != null && !previous.ValueType.IsPointer && ExceptionMapper.IsStdException(previous.ValueType.TypeName))
       {
         string what = text.Substring(chain[0].Start, link.SeparatorStart - chain[0].Start) + ".what()";
-        string widen = Options.Cpp.StringType == StringKind.StdWString ? "std::wstring_convert<std::codecvt_utf8<wchar_t>, wchar_t>()" : Options.Cpp.StringType == StringKind.StdU16String ? "std::wstring_convert<std::codecvt_utf8_utf16<char16_t>, char16_t>()" : Options.Cpp.StringType == StringKind.StdU32String ? "std::wstring_convert<std::codecvt_utf8<char32_t>, char32_t>()" : "";
-        return TextUtil.ReplaceAt(text, chain[0].Start, link.NameEnd - chain[0].Start, widen.Length > 0 ? widen + ".from_bytes(" + what + ")" : what);
+        StringKind kind = Options.Cpp.StringType;
+        string unit = kind == StringKind.StdWString ? "wchar_t" : kind == StringKind.StdU16String ? "char16_t" : kind == StringKind.StdU32String ? "char32_t" : "";
+        return TextUtil.ReplaceAt(text, chain[0].Start, link.NameEnd - chain[0].Start, unit.Length > 0 ? "std::wstring_convert<std::codecvt_utf8" + (unit == "char16_t" ? "_utf16" : "") + "<" + unit + ">, " + unit + ">().from_bytes(" + what + ")" : what);
       }
       if (previous.IsBase)
       {
-        TypeRecord baseType = CurrentType == null ? null : FindType(CurrentType.BaseName, -1);
-        string baseName = baseType != null ? baseType.CppName : (CurrentType != null ? CurrentType.BaseName.Replace(".", "::") : "");
+        TypeRecord current = CurrentType;
+        string baseName = current == null ? "" : FindType(current.BaseName, -1)?.CppName ?? current.BaseName.Replace(".", "::");
         return baseName.Length == 0 ? null : TextUtil.ReplaceAt(text, previous.Start, link.Start - previous.Start, baseName + "::");
       }
       if (previous.IsThis || (previous.ValueType != null && previous.ValueType.IsPointer && previous.StaticType == null))
@@ -727,13 +476,8 @@ internal sealed class SymbolTable
     });
   }
 
-  /// <summary>
-  /// Indexing a declared type with an indexer becomes its getter ("obj->getIndexer(i)"); indexing a
-  /// collection or string held through a pointer dereferences it ("(*list)[i]").
-  /// </summary>
   public void ConvertIndexers(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
     EditLinks(ref line, (text, chain, k) =>
     {
       Link link = chain[k];
@@ -742,10 +486,6 @@ internal sealed class SymbolTable
         return null;
       }
       int[] brackets = link.Indexers[0];
-      if (link.IsThis && IsDeclaredName(text, link.Start))
-      {
-        return null;
-      }
       if (FindMember(FindDeclared(link.Type), "this[]", 0) != null)
       {
         string arguments = text.Substring(brackets[0] + 1, brackets[1] - brackets[0] - 1);
@@ -756,19 +496,15 @@ internal sealed class SymbolTable
       if (link.Type.IsPointer && (shape == Shape.List || shape == Shape.Dictionary || shape == Shape.String || shape == Shape.Array))
       {
         int start = chain[0].Start;
-        string receiver = text.Substring(start, brackets[0] - start);
-        return TextUtil.ReplaceAt(text, start, brackets[0] - start, "(*" + receiver + ")");
+        return TextUtil.ReplaceAt(text, start, brackets[0] - start, "(*" + text.Substring(start, brackets[0] - start) + ")");
       }
       return null;
     });
   }
 
-  /// <summary>
-  /// "Enum.Value" becomes "Enum::Value", with the member name mapped when enum names are mapped.
-  /// </summary>
   public void ConvertEnumAccess(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
+    lastState = state ?? lastState;
     EditLinks(ref line, (text, chain, k) =>
     {
       if (k == 0 || chain[k - 1].StaticType == null || !chain[k - 1].StaticType.IsEnum)
@@ -776,32 +512,16 @@ internal sealed class SymbolTable
         return null;
       }
       Link link = chain[k];
-      string name = link.Name;
-      if (NameMapper.EnumMode != NameMappingMode.None && chain[k - 1].StaticType.EnumMembers.Contains(name) && NameMapper.TryMapEnumMember(name, out string mapped) && mapped != name)
-      {
-        name = mapped;
-      }
-      if (link.Separator == "::" && name == link.Name)
-      {
-        return null;
-      }
-      return TextUtil.ReplaceAt(text, link.SeparatorStart, link.NameEnd - link.SeparatorStart, "::" + name);
+      string name = NameMapper.EnumMode != NameMappingMode.None && chain[k - 1].StaticType.EnumMembers.Contains(link.Name) && NameMapper.TryMapEnumMember(link.Name, out string mapped) ? mapped : link.Name;
+      return link.Separator == "::" && name == link.Name ? null : TextUtil.ReplaceAt(text, link.SeparatorStart, link.NameEnd - link.SeparatorStart, "::" + name);
     });
   }
 
-  /// <summary>
-  /// In an enum member line "Name = value", references to other members of the same enum take
-  /// their mapped names.
-  /// </summary>
   public void ConvertEnumValue(ref string line, MainPass state)
   {
     int equals = line.IndexOf('=');
-    if (equals == -1 || state == null)
-    {
-      return;
-    }
     string qualified = ClassContext.Current.QualifiedName;
-    TypeRecord enumType = FindType((qualified.Length > 0 ? qualified + "." : "") + state.CurrentEnumName, -1) ?? FindType(state.CurrentEnumName, -1);
+    TypeRecord enumType = equals == -1 || state == null ? null : FindType((qualified.Length > 0 ? qualified + "." : "") + state.CurrentEnumName, -1) ?? FindType(state.CurrentEnumName, -1);
     if (enumType == null)
     {
       return;
@@ -818,23 +538,17 @@ internal sealed class SymbolTable
     line = line.Substring(0, equals + 1) + value;
   }
 
-  /// <summary>
-  /// Statement forms: "P++" and "--P" on a property go through its getter and setter; a foreach
-  /// variable over a dictionary's Keys or Values reads the pair's first or second; renamed locals
-  /// take their new names.
-  /// </summary>
   public void ConvertStatement(ref string line, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
+    lastState = state ?? lastState;
     string statement = line.Trim().TrimEnd(';').Trim();
     foreach (string step in new[] { "++", "--" })
     {
       if (statement.Length > 2 && (statement.StartsWith(step) || statement.EndsWith(step)))
       {
         string target = statement.StartsWith(step) ? statement.Substring(2).Trim() : statement.Substring(0, statement.Length - 2).Trim();
-        List<Link> chain = SingleChain(target);
-        Link last = chain == null ? null : chain[chain.Count - 1];
-        if (last != null && last.Symbol != null && last.Symbol.Flags.IsProperty && last.ArgsOpen < 0 && last.Indexers.Count == 0)
+        Link last = SingleChain(target)?.Last();
+        if (last?.Symbol != null && last.Symbol.Flags.IsProperty && last.ArgsOpen < 0 && last.Indexers.Count == 0)
         {
           string receiver = target.Substring(0, last.Start);
           line = StringUtil.GetIndent(line) + receiver + SetterPrefix + last.Name + "(" + receiver + NameMapper.GetterPrefix + last.Name + "() " + step[0] + " 1);";
@@ -855,275 +569,70 @@ internal sealed class SymbolTable
       }
       string following = text.Substring(link.End).TrimStart();
       bool isLoopDeclaration = following.StartsWith(":") && !following.StartsWith("::");
-      if ((link.Symbol.IsKeys || link.Symbol.IsValues) && !isLoopDeclaration && (chain.Count == 1 || (chain[1].Name != "first" && chain[1].Name != "second")))
-      {
-        return text.Insert(link.NameEnd, link.Symbol.IsKeys ? ".first" : ".second");
-      }
-      return null;
+      return (link.Symbol.IsKeys || link.Symbol.IsValues) && !isLoopDeclaration && (chain.Count == 1 || (chain[1].Name != "first" && chain[1].Name != "second")) ? text.Insert(link.NameEnd, link.Symbol.IsKeys ? ".first" : ".second") : null;
     });
   }
 
-  /// <summary>
-  /// Members of strings become their std::basic_string forms ("s.Length" -> "s.length()",
-  /// "s.Substring(i)" -> "s.substr(i)", "s.Contains(x)" -> "(s.find(x) != std::wstring::npos)");
-  /// those without one go through the StringHelper class. ToString on numbers becomes
-  /// std::to_wstring.
-  /// </summary>
   public void ConvertStringMembers(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
-    string stringType = TypeMapper.ToCpp("string");
-    EditLinks(ref line, (text, chain, k) =>
-    {
-      if (k == 0)
-      {
-        return null;
-      }
-      Link link = chain[k];
-      Shape owner = ShapeOf(chain[k - 1].ValueType);
-      if (owner == Shape.Unknown || chain[k - 1].StaticType != null && chain[k - 1].ArgsOpen < 0)
-      {
-        return null;
-      }
-      int start = chain[0].Start;
-      string receiver = text.Substring(start, link.SeparatorStart - start);
-      string arguments = link.ArgsOpen > -1 ? text.Substring(link.ArgsOpen + 1, link.ArgsClose - link.ArgsOpen - 1) : "";
-      bool isCall = link.ArgsOpen > -1;
-      int end = isCall ? link.ArgsClose + 1 : link.NameEnd;
-      string replacement = null;
-      if (link.Name == "ToString" && isCall && arguments.Length == 0 && owner != Shape.String)
-      {
-        if (owner == Shape.Number)
-        {
-          replacement = stringType == "std::wstring" ? "std::to_wstring(" + receiver + ")" : StringHelperCall("toString", receiver, "");
-        }
-        else if (owner == Shape.Bool)
-        {
-          replacement = "(" + receiver + " ? \"True\" : \"False\")";
-        }
-        else if (owner == Shape.Char)
-        {
-          replacement = stringType + "(1, " + receiver + ")";
-        }
-      }
-      else if (owner == Shape.String)
-      {
-        string sep = link.Separator == "->" ? "->" : ".";
-        switch (isCall ? link.Name + "()" : link.Name)
-        {
-          case "Length":
-            replacement = receiver + sep + "length()";
-            break;
-          case "Substring()":
-            replacement = receiver + sep + "substr(" + arguments + ")";
-            break;
-          case "IndexOf()":
-            replacement = "static_cast<int>(" + receiver + sep + "find(" + arguments + "))";
-            break;
-          case "LastIndexOf()":
-            replacement = "static_cast<int>(" + receiver + sep + "rfind(" + arguments + "))";
-            break;
-          case "Contains()":
-            replacement = "(" + receiver + sep + "find(" + arguments + ") != " + stringType + "::npos)";
-            break;
-          case "StartsWith()":
-            replacement = receiver + sep + "starts_with(" + arguments + ")";
-            break;
-          case "EndsWith()":
-            replacement = receiver + sep + "ends_with(" + arguments + ")";
-            break;
-          case "CompareTo()":
-            replacement = receiver + sep + "compare(" + arguments + ")";
-            break;
-          case "Equals()":
-            replacement = "(" + receiver + " == " + arguments + ")";
-            break;
-          case "ToString()":
-          case "Clone()":
-            replacement = receiver;
-            break;
-          case "Insert()":
-            replacement = stringType + "(" + receiver + ").insert(" + arguments + ")";
-            break;
-          case "Remove()":
-            replacement = stringType + "(" + receiver + ").erase(" + arguments + ")";
-            break;
-          case "ToUpper()":
-          case "ToUpperInvariant()":
-            replacement = StringHelperCall("toUpper", receiver, "");
-            break;
-          case "ToLower()":
-          case "ToLowerInvariant()":
-            replacement = StringHelperCall("toLower", receiver, "");
-            break;
-          case "Trim()":
-          case "TrimStart()":
-          case "TrimEnd()":
-          case "Replace()":
-          case "Split()":
-          case "PadLeft()":
-          case "PadRight()":
-            replacement = StringHelperCall(char.ToLowerInvariant(link.Name[0]) + link.Name.Substring(1), receiver, arguments);
-            break;
-        }
-      }
-      return replacement == null ? null : TextUtil.ReplaceAt(text, start, end - start, replacement);
-    });
+    lastState = state ?? lastState;
+    EditLinks(ref line, (text, chain, k) => BuiltInMember(text, chain, k, true));
   }
 
-  /// <summary>
-  /// Members of lists, arrays, dictionaries, sets and key-value pairs become their std forms:
-  /// Count/Length -> size(), Add -> push_back/emplace/insert, ContainsKey -> find(k) != end(),
-  /// Key/Value -> first/second, and so on.
-  /// </summary>
   public void ConvertCollectionMembers(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
-    EditLinks(ref line, (text, chain, k) =>
-    {
-      if (k == 0)
-      {
-        return null;
-      }
-      Link link = chain[k];
-      Shape owner = ShapeOf(chain[k - 1].ValueType);
-      if (owner != Shape.List && owner != Shape.Array && owner != Shape.Dictionary && owner != Shape.Set && owner != Shape.Pair)
-      {
-        return null;
-      }
-      if (owner == Shape.Array && !Options.Cpp.UseVectorsForArrays)
-      {
-        return null;
-      }
-      int start = chain[0].Start;
-      string receiver = text.Substring(start, link.SeparatorStart - start);
-      string sep = link.Separator == "->" ? "->" : ".";
-      string value = sep == "->" ? "(*" + receiver + ")" : receiver;
-      string arguments = link.ArgsOpen > -1 ? text.Substring(link.ArgsOpen + 1, link.ArgsClose - link.ArgsOpen - 1) : "";
-      string[] parts = StringUtil.SplitTopLevel(arguments, ',', false);
-      bool isCall = link.ArgsOpen > -1;
-      int end = isCall ? link.ArgsClose + 1 : link.NameEnd;
-      string member = isCall ? link.Name + "()" : link.Name;
-      string replacement = null;
-      if (owner == Shape.Pair)
-      {
-        replacement = member == "Key" ? receiver + sep + "first" : member == "Value" ? receiver + sep + "second" : null;
-      }
-      else if ((member == "Count" || member == "Length" || member == "LongLength") || (member == "Count()" && arguments.Length == 0))
-      {
-        replacement = receiver + sep + "size()";
-      }
-      else if (member == "Clear()")
-      {
-        replacement = receiver + sep + "clear()";
-      }
-      else if (member == "Any()" && arguments.Length == 0)
-      {
-        replacement = "!" + receiver + sep + "empty()";
-      }
-      else if (owner == Shape.Dictionary)
-      {
-        if (member == "ContainsKey()")
-        {
-          replacement = "(" + receiver + sep + "find(" + arguments + ") != " + value + ".end())";
-        }
-        else if (member == "Add()" && parts.Length == 2)
-        {
-          replacement = receiver + sep + "emplace(" + arguments + ")";
-        }
-        else if (member == "Remove()" && parts.Length == 1)
-        {
-          replacement = receiver + sep + "erase(" + arguments + ")";
-        }
-      }
-      else if (owner == Shape.Set)
-      {
-        if (member == "Add()")
-        {
-          replacement = receiver + sep + "insert(" + arguments + ")";
-        }
-        else if (member == "Contains()")
-        {
-          replacement = "(" + receiver + sep + "find(" + arguments + ") != " + value + ".end())";
-        }
-        else if (member == "Remove()")
-        {
-          replacement = receiver + sep + "erase(" + arguments + ")";
-        }
-      }
-      else
-      {
-        switch (member)
-        {
-          case "Add()":
-            replacement = receiver + sep + "push_back(" + arguments + ")";
-            break;
-          case "AddRange()":
-            replacement = receiver + sep + "insert(" + value + ".end(), " + arguments + ".begin(), " + arguments + ".end())";
-            break;
-          case "Insert()":
-            replacement = parts.Length == 2 ? receiver + sep + "insert(" + value + ".begin() + " + parts[0].Trim() + ", " + parts[1].Trim() + ")" : null;
-            break;
-          case "RemoveAt()":
-            replacement = receiver + sep + "erase(" + value + ".begin() + " + arguments + ")";
-            break;
-          case "Remove()":
-            replacement = receiver + sep + "erase(std::remove(" + value + ".begin(), " + value + ".end(), " + arguments + "), " + value + ".end())";
-            break;
-          case "Contains()":
-            replacement = "(std::find(" + value + ".begin(), " + value + ".end(), " + arguments + ") != " + value + ".end())";
-            break;
-          case "Sort()":
-            replacement = arguments.Length == 0 ? "std::sort(" + value + ".begin(), " + value + ".end())" : null;
-            break;
-          case "Reverse()":
-            replacement = arguments.Length == 0 ? "std::reverse(" + value + ".begin(), " + value + ".end())" : null;
-            break;
-          case "First()":
-            replacement = arguments.Length == 0 ? receiver + sep + "front()" : null;
-            break;
-          case "Last()":
-            replacement = arguments.Length == 0 ? receiver + sep + "back()" : null;
-            break;
-          case "ToList()":
-          case "ToArray()":
-            replacement = value;
-            break;
-        }
-      }
-      return replacement == null ? null : TextUtil.ReplaceAt(text, start, end - start, replacement);
-    });
+    EditLinks(ref line, (text, chain, k) => BuiltInMember(text, chain, k, false));
   }
 
-  /// <summary>
-  /// Reads of properties go through their getters: "obj.Name" -> "obj.getName()", and "Name" in
-  /// its own class -> "getName()".
-  /// </summary>
+  private string BuiltInMember(string text, List<Link> chain, int k, bool strings)
+  {
+    Link link = chain[k];
+    Shape owner = k == 0 ? Shape.Unknown : ShapeOf(chain[k - 1].ValueType);
+    if (strings ? owner == Shape.Unknown || chain[k - 1].StaticType != null && chain[k - 1].ArgsOpen < 0 : owner < Shape.List || owner > Shape.Array || owner == Shape.Array && !Options.Cpp.UseVectorsForArrays)
+    {
+      return null;
+    }
+    int start = chain[0].Start;
+    string receiver = text.Substring(start, link.SeparatorStart - start);
+    string sep = link.Separator == "->" ? "->" : ".";
+    bool isCall = link.ArgsOpen > -1;
+    string arguments = isCall ? text.Substring(link.ArgsOpen + 1, link.ArgsClose - link.ArgsOpen - 1) : "";
+    string[] parts = StringUtil.SplitTopLevel(arguments, ',', false);
+    string member = isCall ? link.Name + "()" : link.Name;
+    string count = "#" + (arguments.Length == 0 ? 0 : parts.Length);
+    string letter = owner == Shape.Dictionary ? "D" : owner == Shape.Set ? "S" : owner == Shape.Pair ? "P" : "L";
+    string stringType = TypeMapper.ToCpp("string");
+    string template = null;
+    foreach (string key in strings ? new[] { owner == Shape.String ? "T" + member : arguments.Length == 0 ? owner + member : "" } : new[] { letter + member + count, letter + member, "*" + member + count, "*" + member })
+    {
+      if (template == null)
+      {
+        memberTemplates.TryGetValue(key, out template);
+      }
+    }
+    if (template == null)
+    {
+      return null;
+    }
+    if (template == "#toString" && stringType == "std::wstring")
+    {
+      template = "std::to_wstring({0})";
+    }
+    string replacement = template == "#" ? StringHelperCall(char.ToLowerInvariant(link.Name[0]) + link.Name.Substring(1), receiver, arguments) : template[0] == '#' ? StringHelperCall(template.Substring(1), receiver, "") : string.Format(template, receiver, sep, arguments, sep == "->" ? "(*" + receiver + ")" : receiver, parts[0].Trim(), parts.Length > 1 ? parts[1].Trim() : "", stringType);
+    return TextUtil.ReplaceAt(text, start, (isCall ? link.ArgsClose + 1 : link.NameEnd) - start, replacement);
+  }
+
   public void ConvertPropertyAccess(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
     EditLinks(ref line, (text, chain, k) =>
     {
       Link link = chain[k];
-      if (link.Symbol == null || !link.Symbol.Flags.IsProperty || link.ArgsOpen > -1)
+      int after = ExprUtil.SkipSpaces(text, link.NameEnd);
+      if (link.Symbol == null || !link.Symbol.Flags.IsProperty || link.ArgsOpen > -1 || k == 0 && IsKnownVariable(link.Name) || after < text.Length && text[after] == '=' && (after + 1 >= text.Length || text[after + 1] != '='))
       {
         return null;
       }
-      if (k == 0 && IsKnownVariable(link.Name))
-      {
-        return null;
-      }
-      int after = link.NameEnd;
-      while (after < text.Length && text[after] == ' ')
-      {
-        after++;
-      }
-      if (after < text.Length && text[after] == '=' && (after + 1 >= text.Length || text[after + 1] != '='))
-      {
-        return null;
-      }
-      // A property named like its type ("Color Color"): a name followed by a name ("Color c") is
-      // the type of a declaration.
+      // "Color Color": a name followed by a name is a declaration's type.
       if (k == 0 && chain.Count == 1 && after < text.Length && (char.IsLetter(text[after]) || text[after] == '_') && FindType(link.Name, -1) != null && Array.IndexOf(new[] { "is", "as", "in", "and", "or", "not", "when", "switch", "with" }, Identifiers.FirstWord(text, after)) == -1)
       {
         return null;
@@ -1132,70 +641,42 @@ internal sealed class SymbolTable
     });
   }
 
-  /// <summary>
-  /// Comparisons with null: strings and collections (values in C++) test empty(), everything else
-  /// compares with nullptr.
-  /// </summary>
   public void ConvertNullChecks(ref string line, string className, bool isDeclaration, List<string> lines, int index, ref int insertIndex, MainPass state)
   {
-    Track(state, lines, index);
     for (int guard = 0; guard < 50; guard++)
     {
-      bool changed = false;
+      string before = line;
       bool[] mask = StringUtil.CodeMask(line);
-      for (int i = 0; i + 1 < line.Length && !changed; i++)
+      for (int i = 0; i + 1 < line.Length && line == before; i++)
       {
         if (!mask[i] || (line[i] != '=' && line[i] != '!') || line[i + 1] != '=' || (i > 0 && "=!<>".IndexOf(line[i - 1]) > -1) || (i + 2 < line.Length && line[i + 2] == '='))
         {
           continue;
         }
-        bool negated = line[i] == '!';
         string left = ExprUtil.OperandBefore(line, i, OperandOptions.None).Trim();
         string right = ExprUtil.OperandAfter(line, i + 1, OperandOptions.None).Trim();
         bool nullRight = right == "null" || right == Keywords.Nullptr;
-        bool nullLeft = left == "null" || left == Keywords.Nullptr;
-        if (nullRight == nullLeft)
-        {
-          continue;
-        }
         string operand = nullRight ? left : right;
-        Shape shape = ShapeOf(ResolveExpression(operand));
         int leftStart = TextUtil.LastIndexOfBefore(line, left, i);
         int rightStart = TextUtil.IndexOfText(line, right, i + 2);
-        if (leftStart < 0 || rightStart < 0)
+        if (nullRight == (left == "null" || left == Keywords.Nullptr) || leftStart < 0 || rightStart < 0)
         {
           continue;
         }
+        Shape shape = ShapeOf(ResolveExpression(operand));
         if (shape == Shape.String || shape == Shape.List || shape == Shape.Dictionary || shape == Shape.Set)
         {
-          line = TextUtil.ReplaceAt(line, leftStart, rightStart + right.Length - leftStart, (negated ? "!" : "") + operand + ".empty()");
-          changed = true;
+          line = TextUtil.ReplaceAt(line, leftStart, rightStart + right.Length - leftStart, (line[i] == '!' ? "!" : "") + operand + ".empty()");
         }
-        else if (nullRight && right == "null")
+        else if (right == "null" || left == "null")
         {
-          line = TextUtil.ReplaceAt(line, rightStart, right.Length, Keywords.Nullptr);
-          changed = true;
-        }
-        else if (nullLeft && left == "null")
-        {
-          line = TextUtil.ReplaceAt(line, leftStart, left.Length, Keywords.Nullptr);
-          changed = true;
+          line = right == "null" ? TextUtil.ReplaceAt(line, rightStart, right.Length, Keywords.Nullptr) : TextUtil.ReplaceAt(line, leftStart, left.Length, Keywords.Nullptr);
         }
       }
-      if (!changed)
+      if (line == before)
       {
         return;
       }
-    }
-  }
-
-  // Remembers the converting state, whose block depth places the locals ConvertDeclaration
-  // registers.
-  private void Track(MainPass state, List<string> lines, int index)
-  {
-    if (state != null)
-    {
-      lastState = state;
     }
   }
 
@@ -1205,11 +686,8 @@ internal sealed class SymbolTable
     {
       return;
     }
-    // The statements take the indent of the last line written, one level deeper after an opening
-    // brace. A scope whose last statement returns or throws needs no cleanup at its end.
     string text = output.ToString();
-    int lineStart = text.LastIndexOf('\n') + 1;
-    string lastLine = text.Substring(lineStart);
+    string lastLine = text.Substring(text.LastIndexOf('\n') + 1);
     string lastStatement = lastLine.Trim();
     if (closing && (StringUtil.StartsWithToken(lastStatement, 0, "return", false, true) || StringUtil.StartsWithToken(lastStatement, 0, Keywords.Throw, false, true)))
     {
@@ -1228,27 +706,13 @@ internal sealed class SymbolTable
 
   private bool NeedsCleanup(VariableRecord variable)
   {
-    if (variable.IsDisposable)
-    {
-      return true;
-    }
     TypeRecord declared = FindDeclared(variable.TypeInfo);
     return variable.TypeInfo.IsPointer && declared != null && declared.IsDisposable;
   }
 
-  private static string RenameKey(TypeRecord type, string method)
-  {
-    return (type == null ? ClassContext.Current.QualifiedName : type.QualifiedName) + "." + method;
-  }
+  private static string RenameKey(TypeRecord type, string method) => (type == null ? ClassContext.Current.QualifiedName : type.QualifiedName) + "." + method;
 
-  // The setter prefix follows the getter prefix of the naming convention ("get" -> "set").
-  private static string SetterPrefix
-  {
-    get
-    {
-      return NameMapper.GetterPrefix.Replace("Get", "Set").Replace(Keywords.Get, Keywords.Set);
-    }
-  }
+  private static string SetterPrefix => NameMapper.GetterPrefix.Replace("Get", "Set").Replace(Keywords.Get, Keywords.Set);
 
   private static string StringHelperCall(string function, string receiver, string arguments)
   {
@@ -1256,7 +720,6 @@ internal sealed class SymbolTable
     return "StringHelper::" + function + "(" + receiver + (arguments.Trim().Length > 0 ? ", " + arguments.Trim() : "") + ")";
   }
 
-  // Mirrors the backing field name ExpandAutoProperty gives an auto property.
   private static string BackingFieldName(string propertyName)
   {
     if (propertyName.IndexOf('.') > -1)
@@ -1275,21 +738,6 @@ internal sealed class SymbolTable
     return MainPass.TempPrivatePrefix + bare;
   }
 
-  // Whether the name at start follows a type, as in "int this[int i]", rather than starting an
-  // expression.
-  private static bool IsDeclaredName(string text, int start)
-  {
-    string before = text.Substring(0, start).TrimEnd();
-    if (before.Length == 0 || !(StringUtil.IsIdentifierChar(before[before.Length - 1]) || before.EndsWith(">")))
-    {
-      return false;
-    }
-    string word = Identifiers.LastIdentifier(before, -1);
-    return Array.IndexOf(new[] { "return", "throw", "case", "else", "await", "in", "yield", "do" }, word) == -1;
-  }
-
-  // Applies one edit at a time, reparsing after each, until the edit function has nothing left
-  // to change. Each edit must turn its match into text that no longer matches.
   private void EditLinks(ref string line, Func<string, List<Link>, int, string> edit)
   {
     for (int guard = 0; guard < 100; guard++)
@@ -1300,10 +748,6 @@ internal sealed class SymbolTable
         for (int k = 0; k < chain.Count && edited == null; k++)
         {
           edited = edit(line, chain, k);
-        }
-        if (edited != null)
-        {
-          break;
         }
       }
       if (edited == null || edited == line)
@@ -1326,7 +770,6 @@ internal sealed class SymbolTable
     return chain[chain.Count - 1].End == text.Length ? chain : null;
   }
 
-  // The type of a literal, a creation ("new T(...)") or a member chain; null when not known.
   private TypeRecord ResolveExpression(string expression)
   {
     string text = ExprUtil.StripParentheses((expression ?? "").Trim());
@@ -1334,37 +777,17 @@ internal sealed class SymbolTable
     {
       return null;
     }
-    if (StringUtil.IsStringLiteral(text) || text.StartsWith("$\"") || text.StartsWith("@\""))
+    bool isReal = text.IndexOf('.') > -1 || text.EndsWith("f") || text.EndsWith("d") || text.EndsWith("m");
+    string literal = StringUtil.IsStringLiteral(text) || text.StartsWith("$\"") || text.StartsWith("@\"") ? "string" : text == "true" || text == "false" ? "bool" : text[0] == '\'' ? "char" : !char.IsDigit(text[0]) ? "" : text.StartsWith("0x") ? "int" : isReal ? (text.EndsWith("f") ? "float" : "double") : text.EndsWith("L") ? "long" : "int";
+    if (literal.Length > 0)
     {
-      return MakeType("string");
+      return MakeType(literal);
     }
-    if (text == "true" || text == "false")
+    string created = text.Length > 4 ? text.Substring(4).TrimStart() : "";
+    int end = TypeTextEnd(created);
+    if (StringUtil.StartsWithToken(text, 0, "new ", false, true) && end > 0)
     {
-      return MakeType("bool");
-    }
-    if (text[0] == '\'')
-    {
-      return MakeType("char");
-    }
-    if (char.IsDigit(text[0]))
-    {
-      bool isReal = text.IndexOf('.') > -1 || text.EndsWith("f") || text.EndsWith("d") || text.EndsWith("m");
-      return MakeType(text.StartsWith("0x") ? "int" : isReal ? (text.EndsWith("f") ? "float" : "double") : text.EndsWith("L") ? "long" : "int");
-    }
-    if (StringUtil.StartsWithToken(text, 0, "new ", false, true))
-    {
-      string created = text.Substring(4).TrimStart();
-      int end = TypeTextEnd(created, 0);
-      if (end > 0)
-      {
-        string typeText = created.Substring(0, end).Trim();
-        string rest = created.Substring(end).TrimStart();
-        if (rest.StartsWith("["))
-        {
-          typeText += "[]";
-        }
-        return MakeType(typeText);
-      }
+      return MakeType(created.Substring(0, end).Trim() + (created.Substring(end).TrimStart().StartsWith("[") ? "[]" : ""));
     }
     List<Link> chain = SingleChain(text);
     return chain == null ? null : chain[chain.Count - 1].ValueType;
@@ -1380,13 +803,9 @@ internal sealed class SymbolTable
 
   private TypeRecord InstanceOf(TypeRecord declared)
   {
-    var type = new TypeRecord(declared.CppName, "", "", declared.QualifiedName.Length > 0 ? declared.QualifiedName : declared.Name);
-    type.IsPointer = !declared.IsEnum && declared.Kind != TypeKind.DotNetStructType;
-    return type;
+    return new TypeRecord(declared.CppName, "", "", declared.QualifiedName.Length > 0 ? declared.QualifiedName : declared.Name) { IsPointer = !declared.IsEnum && declared.Kind != TypeKind.DotNetStructType };
   }
 
-  // Class and interface instances are held through pointers; value types, strings and collections
-  // are not. Unknown types follow CppHelper's rule.
   private void FixPointer(TypeRecord type)
   {
     if (type == null)
@@ -1394,29 +813,9 @@ internal sealed class SymbolTable
       return;
     }
     string name = type.OriginalTypeName;
-    if (type.ArraySuffix.Length > 0 || name == "var" || name == "auto" || name.Length == 0)
-    {
-      type.IsPointer = false;
-      return;
-    }
-    TypeRecord declared = FindDeclared(type);
-    if (declared != null)
-    {
-      type.IsPointer = !declared.IsEnum && declared.Kind != TypeKind.DotNetStructType;
-      return;
-    }
-    Shape shape = ShapeOf(type);
-    if (shape != Shape.Unknown)
-    {
-      type.IsPointer = false;
-      return;
-    }
-    if (ClassContext.Current.IsTypeParameter(name))
-    {
-      type.IsPointer = false;
-      return;
-    }
-    type.IsPointer = CppHelper.GetPointerSuffix(type.TypeName, false).Length > 0;
+    bool plain = type.ArraySuffix.Length > 0 || name == "var" || name == "auto" || name.Length == 0;
+    TypeRecord declared = plain ? null : FindDeclared(type);
+    type.IsPointer = !plain && (declared != null ? !declared.IsEnum && declared.Kind != TypeKind.DotNetStructType : ShapeOf(type) == Shape.Unknown && !ClassContext.Current.IsTypeParameter(name) && CppHelper.GetPointerSuffix(type.TypeName, false).Length > 0);
   }
 
   private TypeRecord FindDeclared(TypeRecord type)
@@ -1440,36 +839,26 @@ internal sealed class SymbolTable
       return null;
     }
     VariableRecord member = type.FindMember(name);
-    // A property read already rewritten into its getter call ("getX()") still stands for the
-    // property, so the rest of its chain resolves.
     if (member == null && name.Length > NameMapper.GetterPrefix.Length && name.StartsWith(NameMapper.GetterPrefix))
     {
       member = type.FindMember(name.Substring(NameMapper.GetterPrefix.Length));
       member = member != null && member.Flags.IsProperty ? member : null;
     }
-    if (member != null)
-    {
-      return member;
-    }
     foreach (string baseName in type.BaseTypes)
     {
       ExprUtil.SplitBaseType(baseName, out string simpleName, out string arguments);
-      TypeRecord baseType = FindType(simpleName, arguments.Length > 0 ? GenericArgs.Count(arguments) : -1);
-      member = baseType == type ? null : FindMember(baseType, name, depth + 1);
-      if (member != null)
-      {
-        return member;
-      }
+      TypeRecord baseType = member != null ? type : FindType(simpleName, arguments.Length > 0 ? GenericArgs.Count(arguments) : -1);
+      member = baseType == type ? member : FindMember(baseType, name, depth + 1);
     }
-    return null;
+    return member;
   }
 
   private static string BareName(string name)
   {
     name = (name ?? "").Trim();
-    foreach (string prefix in new[] { "global::", "System.Collections.Generic.", "System.Collections.", "System.", "std::" })
+    foreach (string prefix in new[] { "global::", "System.Collections.Generic.", "System.Collections.", "System." })
     {
-      if (name.StartsWith(prefix) && !(prefix == "std::"))
+      if (name.StartsWith(prefix))
       {
         name = name.Substring(prefix.Length);
       }
@@ -1487,60 +876,9 @@ internal sealed class SymbolTable
     {
       return Shape.Array;
     }
-    string name = BareName(type.OriginalTypeName);
-    string cpp = type.TypeName;
-    if (name == "string" || name == "String" || cpp == "std::wstring" || cpp == "std::string" || cpp == "std::u16string" || cpp == "std::u32string")
+    if (shapes.TryGetValue(BareName(type.OriginalTypeName), out Shape shape) || shapes.TryGetValue(type.TypeName, out shape) && (shape == Shape.String || shape == Shape.List || shape == Shape.Dictionary || shape == Shape.Number))
     {
-      return Shape.String;
-    }
-    switch (name)
-    {
-      case "List":
-      case "IList":
-      case "ICollection":
-      case "IReadOnlyList":
-      case "IReadOnlyCollection":
-      case "Collection":
-      case "IEnumerable":
-      case "std::vector":
-        return Shape.List;
-      case "Dictionary":
-      case "IDictionary":
-      case "IReadOnlyDictionary":
-      case "SortedDictionary":
-      case "SortedList":
-      case "ConcurrentDictionary":
-      case "std::unordered_map":
-      case "std::map":
-        return Shape.Dictionary;
-      case "HashSet":
-      case "ISet":
-      case "SortedSet":
-      case "std::unordered_set":
-      case "std::set":
-        return Shape.Set;
-      case "KeyValuePair":
-      case "std::pair":
-        return Shape.Pair;
-      case "bool":
-      case "Boolean":
-        return Shape.Bool;
-      case "char":
-      case "Char":
-      case "wchar_t":
-        return Shape.Char;
-    }
-    if (cpp == "std::vector")
-    {
-      return Shape.List;
-    }
-    if (cpp == "std::unordered_map" || cpp == "std::map")
-    {
-      return Shape.Dictionary;
-    }
-    if (numberTypes.Contains(name) || numberTypes.Contains(cpp))
-    {
-      return Shape.Number;
+      return shape;
     }
     TypeRecord declared = FindDeclared(type);
     if (declared != null)
@@ -1552,89 +890,46 @@ internal sealed class SymbolTable
 
   private TypeRecord TypeArgument(TypeRecord type, int position)
   {
-    if (type == null || type.TypeArguments.Length < 2)
-    {
-      return null;
-    }
-    string[] arguments = StringUtil.SplitTopLevel(type.TypeArguments.Substring(1, type.TypeArguments.Length - 2), ',', false);
-    return position < arguments.Length ? MakeType(arguments[position]) : null;
+    string argument = type == null ? "" : GenericArgs.GetArgument(type.TypeArguments, position);
+    return argument.Length == 0 ? null : MakeType(argument);
   }
 
-  // The type of value[i].
   private TypeRecord ElementOf(TypeRecord type)
   {
-    if (type == null)
+    if (type != null && type.ArraySuffix.Length > 0)
     {
-      return null;
-    }
-    if (type.ArraySuffix.Length > 0)
-    {
-      int open = type.ArraySuffix.LastIndexOf('[');
-      var element = new TypeRecord(type.TypeName, type.TypeArguments, type.ArraySuffix.Substring(0, open), type.OriginalTypeName);
+      var element = new TypeRecord(type.TypeName, type.TypeArguments, type.ArraySuffix.Substring(0, type.ArraySuffix.LastIndexOf('[')), type.OriginalTypeName);
       FixPointer(element);
       return element;
     }
-    switch (ShapeOf(type))
-    {
-      case Shape.String:
-        return MakeType("char");
-      case Shape.List:
-        return TypeArgument(type, 0);
-      case Shape.Dictionary:
-        return TypeArgument(type, 1);
-    }
-    VariableRecord indexer = FindMember(FindDeclared(type), "this[]", 0);
-    return indexer == null ? null : indexer.TypeInfo;
+    Shape shape = ShapeOf(type);
+    return shape == Shape.String ? MakeType("char") : shape == Shape.List || shape == Shape.Dictionary ? TypeArgument(type, shape == Shape.List ? 0 : 1) : FindMember(FindDeclared(type), "this[]", 0)?.TypeInfo;
   }
 
-  // The type of the framework member of a string, collection or pair.
   private TypeRecord BuiltInMemberType(TypeRecord owner, string member, bool isCall)
   {
     Shape shape = ShapeOf(owner);
-    switch (member)
+    string known = Array.IndexOf(new[] { "Length", "Count", "IndexOf", "LastIndexOf", "CompareTo" }, member) > -1 ? "int" : Array.IndexOf(new[] { "Contains", "ContainsKey", "StartsWith", "EndsWith", "Equals", "Any" }, member) > -1 ? "bool" : member == "ToString" ? "string" : "";
+    if (known.Length > 0)
     {
-      case "Length":
-      case "Count":
-      case "IndexOf":
-      case "LastIndexOf":
-      case "CompareTo":
-        return shape == Shape.Unknown ? null : MakeType("int");
-      case "ToString":
-        return isCall ? MakeType("string") : null;
-      case "Contains":
-      case "ContainsKey":
-      case "StartsWith":
-      case "EndsWith":
-      case "Equals":
-      case "Any":
-        return shape == Shape.Unknown ? null : MakeType("bool");
+      return (member == "ToString" ? isCall : shape != Shape.Unknown) ? MakeType(known) : null;
     }
     if (shape == Shape.String)
     {
-      return member == "Split" ? MakeType("string[]") : MakeType("string");
+      return MakeType(member == "Split" ? "string[]" : "string");
     }
     if (shape == Shape.Pair)
     {
-      return member == "Key" ? TypeArgument(owner, 0) : member == "Value" ? TypeArgument(owner, 1) : null;
+      return member == "Key" || member == "Value" ? TypeArgument(owner, member == "Key" ? 0 : 1) : null;
     }
     if (shape == Shape.Dictionary && (member == "Keys" || member == "Values"))
     {
       TypeRecord part = TypeArgument(owner, member == "Keys" ? 0 : 1);
       return part == null ? null : MakeType("List<" + part.OriginalTypeName + part.TypeArguments + part.ArraySuffix + ">");
     }
-    if ((shape == Shape.List || shape == Shape.Array) && (member == "First" || member == "Last" || member == "ElementAt"))
-    {
-      return ElementOf(owner);
-    }
-    if ((shape == Shape.List || shape == Shape.Array) && (member == "ToList" || member == "ToArray"))
-    {
-      return owner;
-    }
-    return null;
+    return shape != Shape.List && shape != Shape.Array ? null : member == "First" || member == "Last" || member == "ElementAt" ? ElementOf(owner) : member == "ToList" || member == "ToArray" ? owner : null;
   }
 
-  // Finds the member access chains of a line, outermost first in text order; names inside call
-  // arguments and indexers start chains of their own.
   private List<List<Link>> ParseChains(string line)
   {
     var chains = new List<List<Link>>();
@@ -1648,12 +943,8 @@ internal sealed class SymbolTable
         i++;
         continue;
       }
-      int before = i - 1;
-      while (before >= 0 && line[before] == ' ')
-      {
-        before--;
-      }
-      bool isMember = before >= 0 && (line[before] == '.' || (before > 0 && line[before] == '>' && line[before - 1] == '-') || (before > 0 && line[before] == ':' && line[before - 1] == ':'));
+      int before = line.Substring(0, i).TrimEnd(' ').Length - 1;
+      bool isMember = before >= 0 && (line[before] == '.' || before > 0 && (line.Substring(before - 1, 2) == "->" || line.Substring(before - 1, 2) == "::"));
       bool afterNew = before >= 2 && line.Substring(0, before + 1).EndsWith("new") && (before < 3 || !StringUtil.IsIdentifierChar(line[before - 3]));
       List<Link> chain = ReadChain(line, mask, i);
       if (!isMember && !afterNew && chain.Count > 0 && !notHeads.Contains(chain[0].Name))
@@ -1690,7 +981,7 @@ internal sealed class SymbolTable
       var link = new Link { Start = nameStart, Name = line.Substring(nameStart, i - nameStart).TrimStart('@'), Separator = separator, SeparatorStart = separatorStart };
       if (i < line.Length && line[i] == '<')
       {
-        int close = GenericEnd(line, i);
+        int close = Brackets.FindCloseAngle(line, i);
         if (close > -1 && (close + 1 == line.Length || "(.:".IndexOf(line[close + 1]) > -1 || (close + 2 < line.Length && line[close + 1] == '-' && line[close + 2] == '>')))
         {
           i = close + 1;
@@ -1722,55 +1013,20 @@ internal sealed class SymbolTable
       }
       link.End = i;
       chain.Add(link);
-      if (i + 1 < line.Length && line[i] == '.' && mask[i] && (char.IsLetter(line[i + 1]) || line[i + 1] == '_' || line[i + 1] == '@'))
-      {
-        separator = ".";
-        separatorStart = i;
-        i++;
-      }
-      else if (i + 2 < line.Length && ((line[i] == '-' && line[i + 1] == '>') || (line[i] == ':' && line[i + 1] == ':')) && (char.IsLetter(line[i + 2]) || line[i + 2] == '_'))
-      {
-        separator = line.Substring(i, 2);
-        separatorStart = i;
-        i += 2;
-      }
-      else
+      bool dot = i + 1 < line.Length && line[i] == '.' && mask[i] && (char.IsLetter(line[i + 1]) || line[i + 1] == '_' || line[i + 1] == '@');
+      if (!dot && !(i + 2 < line.Length && (line.Substring(i, 2) == "->" || line.Substring(i, 2) == "::") && (char.IsLetter(line[i + 2]) || line[i + 2] == '_')))
       {
         break;
       }
+      separator = dot ? "." : line.Substring(i, 2);
+      separatorStart = i;
+      i += separator.Length;
     }
     return chain;
   }
 
-  // The closing '>' of type arguments starting at open, or -1 when the '<' is an operator.
-  private static int GenericEnd(string line, int open)
-  {
-    int depth = 0;
-    for (int i = open; i < line.Length; i++)
-    {
-      char c = line[i];
-      if (c == '<')
-      {
-        depth++;
-      }
-      else if (c == '>')
-      {
-        if (--depth == 0)
-        {
-          return i;
-        }
-      }
-      else if (!(StringUtil.IsIdentifierChar(c) || " ,.:[]*&?".IndexOf(c) > -1))
-      {
-        return -1;
-      }
-    }
-    return -1;
-  }
-
   private void ResolveChain(List<Link> chain)
   {
-    string prefix = "";
     for (int k = 0; k < chain.Count; k++)
     {
       Link link = chain[k];
@@ -1790,18 +1046,10 @@ internal sealed class SymbolTable
         {
           link.Symbol = FindVariable(link.Name);
           TypeRecord namedType = FindType(link.Name, -1);
-          // A member named like its type ("Kind Kind") is the type when the next name is one of
-          // the type's static members or enum values.
-          if (link.Symbol != null && namedType != null && chain.Count > 1 && link.ArgsOpen < 0 && link.Indexers.Count == 0)
+          // "Kind Kind": the type when the next name is a static member or enum value.
+          if (link.Symbol == null || namedType != null && chain.Count > 1 && link.ArgsOpen < 0 && link.Indexers.Count == 0 && (namedType.EnumMembers.Contains(chain[1].Name) || namedType.FindMember(chain[1].Name)?.Flags.IsStatic == true))
           {
-            VariableRecord next = namedType.FindMember(chain[1].Name);
-            if (namedType.EnumMembers.Contains(chain[1].Name) || (next != null && next.Flags.IsStatic))
-            {
-              link.Symbol = null;
-            }
-          }
-          if (link.Symbol == null)
-          {
+            link.Symbol = null;
             link.StaticType = namedType;
           }
         }
@@ -1816,14 +1064,15 @@ internal sealed class SymbolTable
         }
         else if (previous.StaticType != null && !(previous.ArgsOpen > -1))
         {
-          link.Symbol = FindMember(previous.StaticType, link.Name, 0);
-          if (link.Symbol == null && previous.StaticType.IsEnum && previous.StaticType.EnumMembers.Contains(link.Name))
+          TypeRecord staticType = previous.StaticType;
+          link.Symbol = FindMember(staticType, link.Name, 0);
+          if (link.Symbol == null && staticType.IsEnum && staticType.EnumMembers.Contains(link.Name))
           {
-            link.Type = InstanceOf(previous.StaticType);
+            link.Type = InstanceOf(staticType);
           }
           else if (link.Symbol == null)
           {
-            link.StaticType = FindType((previous.StaticType.QualifiedName.Length > 0 ? previous.StaticType.QualifiedName : previous.StaticType.Name) + "." + link.Name, -1);
+            link.StaticType = FindType((staticType.QualifiedName.Length > 0 ? staticType.QualifiedName : staticType.Name) + "." + link.Name, -1);
           }
         }
         else if (owner != null)
@@ -1834,11 +1083,6 @@ internal sealed class SymbolTable
             link.Type = BuiltInMemberType(owner, link.Name, isCall);
           }
         }
-        else if (prefix.Length > 0)
-        {
-          // An unresolved head may be a namespace: "Geometry.Color".
-          link.StaticType = FindType(prefix + "." + link.Name, -1);
-        }
       }
       if (link.Symbol != null)
       {
@@ -1848,59 +1092,39 @@ internal sealed class SymbolTable
       {
         link.Type = InstanceOf(link.StaticType);
       }
-      TypeRecord value = link.Type;
-      foreach (int[] indexer in link.Indexers)
-      {
-        value = ElementOf(value);
-      }
-      link.ValueType = value;
-      bool resolved = link.Type != null || link.StaticType != null || link.IsThis || link.IsBase || link.Symbol != null;
-      prefix = !resolved && !isCall && link.Indexers.Count == 0 && (k == 0 || prefix.Length > 0) ? (prefix.Length > 0 ? prefix + "." : "") + link.Name : "";
+      link.ValueType = link.Indexers.Aggregate(link.Type, (value, indexer) => ElementOf(value));
     }
   }
 
-  // The end of a type at position start of text ("List<int>[] x" -> 9), or -1.
-  private static int TypeTextEnd(string text, int start)
+  private static int TypeTextEnd(string text)
   {
-    int i = start;
+    int i = 0;
     while (i < text.Length && (StringUtil.IsIdentifierChar(text[i]) || text[i] == '.' || text[i] == '@' || (text[i] == ':' && i + 1 < text.Length && text[i + 1] == ':')))
     {
       i += text[i] == ':' ? 2 : 1;
     }
-    if (i == start)
+    int close = i > 0 && i < text.Length && text[i] == '<' ? Brackets.FindCloseAngle(text, i) : i - 1;
+    if (i == 0 || close == -1)
     {
       return -1;
     }
-    if (i < text.Length && text[i] == '<')
-    {
-      int close = GenericEnd(text, i);
-      if (close == -1)
-      {
-        return -1;
-      }
-      i = close + 1;
-    }
+    i = close + 1;
     while (i < text.Length && (text[i] == '?' || text[i] == '*'))
     {
       i++;
     }
     while (i < text.Length && text[i] == '[')
     {
-      int close = text.IndexOf(']', i);
+      close = text.IndexOf(']', i);
       if (close == -1 || text.Substring(i + 1, close - i - 1).Trim(',', ' ').Length > 0)
       {
         break;
       }
       i = close + 1;
     }
-    if (i >= text.Length || text[i] != ' ')
-    {
-      return -1;
-    }
-    return i;
+    return i < text.Length && text[i] == ' ' ? i : -1;
   }
 
-  // The index of the first assignment operator outside brackets (=, +=, <<=, ??=, ...), or -1.
   private static int TopLevelAssignment(string text, out string op)
   {
     op = "";
@@ -1930,24 +1154,12 @@ internal sealed class SymbolTable
           i++;
           continue;
         }
-        int start = i;
-        if (previous == '<' || previous == '>')
+        bool doubled = i >= 2 && text[i - 2] == previous;
+        if ((previous == '<' || previous == '>') && !doubled)
         {
-          // "<=" and ">=" compare; "<<=" and ">>=" assign.
-          if (i < 2 || text[i - 2] != previous)
-          {
-            continue;
-          }
-          start = i - 2;
+          continue;
         }
-        else if ("+-*/%&|^".IndexOf(previous) > -1)
-        {
-          start = i - 1;
-        }
-        else if (previous == '?' && i >= 2 && text[i - 2] == '?')
-        {
-          start = i - 2;
-        }
+        int start = (previous == '<' || previous == '>' || previous == '?') && doubled ? i - 2 : "+-*/%&|^".IndexOf(previous) > -1 ? i - 1 : i;
         op = text.Substring(start, i - start + 1);
         return start;
       }
@@ -1955,54 +1167,32 @@ internal sealed class SymbolTable
     return -1;
   }
 
-  // Splits "modifiers Type name" into its type text and name.
   private static void SplitDeclaration(string header, out string typeText, out string name, out bool isStatic, out bool isConst, out bool isReadOnly)
   {
     isStatic = false;
     isConst = false;
     isReadOnly = false;
     string text = header.Trim();
-    while (true)
+    for (string word = Identifiers.FirstWord(text, 0); modifiers.Contains(word) && word != "this"; word = Identifiers.FirstWord(text, 0))
     {
-      string word = Identifiers.FirstWord(text, 0);
-      if (word.Length == 0 || !modifiers.Contains(word) || word == "this")
-      {
-        break;
-      }
       isStatic |= word == "static" || word == "const";
       isConst |= word == "const";
       isReadOnly |= word == "readonly";
       text = text.Substring(text.IndexOf(word) + word.Length).TrimStart();
     }
-    int nameStart = text.Length;
-    while (nameStart > 0 && (StringUtil.IsIdentifierChar(text[nameStart - 1]) || text[nameStart - 1] == '@' || text[nameStart - 1] == '.'))
-    {
-      nameStart--;
-    }
-    name = text.Substring(nameStart).Trim();
-    typeText = text.Substring(0, nameStart).Trim();
+    Match last = Regex.Match(text, @"[\p{L}\p{Nd}_@.]*$");
+    name = last.Value.Trim();
+    typeText = text.Substring(0, last.Index).Trim();
   }
 
   private List<VariableRecord> ParseParameters(string text)
   {
     var parameters = new List<VariableRecord>();
-    if (text.Trim().Length == 0)
-    {
-      return parameters;
-    }
     foreach (string part in StringUtil.SplitTopLevel(text, ',', false))
     {
-      string parameter = part.Trim();
-      while (parameter.StartsWith("["))
-      {
-        int close = Brackets.FindCloseSquare(parameter, 0);
-        parameter = close == -1 ? "" : parameter.Substring(close + 1).Trim();
-      }
+      string parameter = SkipAttributes(part.Trim());
       int equals = TopLevelAssignment(parameter, out _);
-      if (equals > -1)
-      {
-        parameter = parameter.Substring(0, equals).Trim();
-      }
+      parameter = equals > -1 ? parameter.Substring(0, equals).Trim() : parameter;
       SplitDeclaration(parameter, out string typeText, out string name, out _, out _, out _);
       if (name.Length > 0 && typeText.Length > 0)
       {
@@ -2012,42 +1202,23 @@ internal sealed class SymbolTable
     return parameters;
   }
 
-  // Reads the declarations between pos and end of comment- and string-free code: namespaces,
-  // types (with their members) and enum members.
   private void ScanBlock(string code, int pos, int end, string namespaceName, TypeRecord owner)
   {
     while (pos < end)
     {
-      while (pos < end && char.IsWhiteSpace(code[pos]))
-      {
-        pos++;
-      }
+      pos = SkipWhiteSpace(code, pos, end);
       if (pos >= end)
       {
         return;
       }
-      if (code[pos] == '[')
+      if (code[pos] == '[' || code[pos] == ';' || code[pos] == '}')
       {
-        int close = MatchClose(code, pos, end);
-        pos = close == -1 ? end : close + 1;
-        continue;
-      }
-      if (code[pos] == ';' || code[pos] == '}')
-      {
-        pos++;
+        pos = code[pos] == '[' ? MatchClose(code, pos, end) + 1 : pos + 1;
         continue;
       }
       int stop = HeaderEnd(code, pos, end, out char terminator);
       string header = code.Substring(pos, stop - pos).Trim();
-      int bodyEnd = stop;
-      if (terminator == '{')
-      {
-        bodyEnd = MatchClose(code, stop, end);
-        if (bodyEnd == -1)
-        {
-          bodyEnd = end;
-        }
-      }
+      int bodyEnd = terminator == '{' ? MatchClose(code, stop, end) : stop;
       int parenIndex = TopLevelParen(header);
       string typeKeyword = TypeKeyword(header, parenIndex);
       if (StringUtil.IndexOfWord(header, "namespace", 0, true) == 0)
@@ -2069,23 +1240,10 @@ internal sealed class SymbolTable
         if (terminator == '{' && type != null)
         {
           string body = code.Substring(stop + 1, Math.Max(0, bodyEnd - stop - 1));
-          type.UsesLock = UsesLock(body);
+          type.UsesLock = Regex.IsMatch(body, @"\block\s*\(");
           if (type.IsEnum)
           {
-            foreach (string member in StringUtil.SplitTopLevel(body, ',', false))
-            {
-              string memberText = member.Trim();
-              while (memberText.StartsWith("["))
-              {
-                int close = Brackets.FindCloseSquare(memberText, 0);
-                memberText = close == -1 ? "" : memberText.Substring(close + 1).Trim();
-              }
-              string memberName = Identifiers.FirstIdentifier(memberText, 0);
-              if (memberName.Length > 0)
-              {
-                type.EnumMembers.Add(memberName);
-              }
-            }
+            type.EnumMembers.AddRange(StringUtil.SplitTopLevel(body, ',', false).Select(member => Identifiers.FirstIdentifier(SkipAttributes(member.Trim()), 0)).Where(name => name.Length > 0));
           }
           else
           {
@@ -2093,37 +1251,20 @@ internal sealed class SymbolTable
           }
         }
       }
-      else if (StringUtil.IndexOfWord(header, "delegate", 0, true) > -1 && parenIndex > -1 && terminator == ';')
-      {
-        ReadDelegate(header, parenIndex, namespaceName, owner);
-      }
       else if (owner != null && header.Length > 0)
       {
         ReadMember(header, parenIndex, terminator, code, stop, bodyEnd, owner);
       }
-      if (terminator == '{')
+      pos = terminator == '>' ? HeaderEnd(code, stop + 2, end, out _) + 1 : bodyEnd + 1;
+      int next = SkipWhiteSpace(code, pos, end);
+      if (terminator == '{' && next < end && code[next] == '=' && owner != null)
       {
-        pos = bodyEnd + 1;
-        // A property initializer follows its accessor block: "{ get; set; } = value;".
-        int next = pos;
-        while (next < end && char.IsWhiteSpace(code[next]))
-        {
-          next++;
-        }
-        if (next < end && code[next] == '=' && owner != null)
-        {
-          pos = HeaderEnd(code, next + 1, end, out _) + 1;
-        }
-      }
-      else
-      {
-        pos = terminator == '>' ? HeaderEnd(code, stop + 2, end, out _) + 1 : stop + 1;
+        pos = HeaderEnd(code, next + 1, end, out _) + 1;
       }
     }
   }
 
-  // The end of a declaration header: the index of its '{', ';' or "=>" at the top level. After a
-  // top-level '=' (an initializer) braces nest and only ';' ends it.
+  // The '{', ';' or "=>" ending a header; after a top-level '=' only ';' ends it.
   private static int HeaderEnd(string code, int pos, int end, out char terminator)
   {
     int depth = 0;
@@ -2141,19 +1282,9 @@ internal sealed class SymbolTable
       }
       else if (depth == 0)
       {
-        if (c == ';')
+        if (c == ';' || c == '{' || c == '}' || c == '=' && i + 1 < end && code[i + 1] == '>' && !inInitializer)
         {
-          terminator = ';';
-          return i;
-        }
-        if (c == '=' && i + 1 < end && code[i + 1] == '>' && !inInitializer)
-        {
-          terminator = '>';
-          return i;
-        }
-        if (c == '{' || c == '}')
-        {
-          terminator = c == '{' ? '{' : ';';
+          terminator = c == '{' ? '{' : c == '=' ? '>' : ';';
           return i;
         }
         if (c == '=' && i + 1 < end && code[i + 1] != '=' && "=!<>".IndexOf(code[i - 1]) == -1)
@@ -2166,42 +1297,40 @@ internal sealed class SymbolTable
     return end;
   }
 
-  // A lock statement: the word "lock" followed by '('.
-  private static bool UsesLock(string body)
+  private static string SkipAttributes(string text)
   {
-    int at = -1;
-    while ((at = StringUtil.IndexOfWord(body, "lock", at + 1, true)) > -1)
+    while (text.StartsWith("["))
     {
-      int next = at + "lock".Length;
-      while (next < body.Length && char.IsWhiteSpace(body[next]))
-      {
-        next++;
-      }
-      if (next < body.Length && body[next] == '(')
-      {
-        return true;
-      }
+      int close = Brackets.FindCloseSquare(text, 0);
+      text = close == -1 ? "" : text.Substring(close + 1).Trim();
     }
-    return false;
+    return text;
+  }
+
+  private static int SkipWhiteSpace(string code, int pos, int end)
+  {
+    while (pos < end && char.IsWhiteSpace(code[pos]))
+    {
+      pos++;
+    }
+    return pos;
   }
 
   private static int MatchClose(string code, int open, int end)
   {
-    char openChar = code[open];
-    char closeChar = openChar == '{' ? '}' : openChar == '(' ? ')' : ']';
     int depth = 0;
     for (int i = open; i < end; i++)
     {
-      if (code[i] == openChar)
+      if (code[i] == code[open])
       {
         depth++;
       }
-      else if (code[i] == closeChar && --depth == 0)
+      else if (code[i] == (code[open] == '{' ? '}' : ']') && --depth == 0)
       {
         return i;
       }
     }
-    return -1;
+    return end;
   }
 
   private static int TopLevelParen(string header)
@@ -2245,54 +1374,39 @@ internal sealed class SymbolTable
     {
       return null;
     }
-    string modifiersText = header.Substring(0, at);
     var type = new TypeRecord(name, "", "", name)
     {
       Namespace = namespaceName,
       QualifiedName = owner != null ? owner.QualifiedName + "." + name : name,
       Kind = keyword == "struct" || header.Contains("record struct") ? TypeKind.DotNetStructType : keyword == "interface" ? TypeKind.InterfaceType : TypeKind.ClassType,
       IsEnum = keyword == "enum",
-      IsStatic = StringUtil.IndexOfWord(modifiersText, "static", 0, true) > -1
+      IsStatic = StringUtil.IndexOfWord(header.Substring(0, at), "static", 0, true) > -1
     };
     int afterName = rest.IndexOf(name) + name.Length;
     if (afterName < rest.Length && rest[afterName] == '<')
     {
-      int close = GenericEnd(rest, afterName);
+      int close = Brackets.FindCloseAngle(rest, afterName);
       if (close > -1)
       {
-        foreach (string parameter in StringUtil.SplitTopLevel(rest.Substring(afterName + 1, close - afterName - 1), ',', false))
-        {
-          type.TypeParameters.Add(Identifiers.LastIdentifier(parameter.Trim(), -1));
-        }
+        type.TypeParameters.AddRange(StringUtil.SplitTopLevel(rest.Substring(afterName + 1, close - afterName - 1), ',', false).Select(parameter => Identifiers.LastIdentifier(parameter.Trim(), -1)));
         type.TypeArgumentCount = type.TypeParameters.Count;
         afterName = close + 1;
       }
     }
     string bases = rest.Substring(Math.Min(afterName, rest.Length)).Trim();
     int paren = bases.StartsWith("(") ? Brackets.FindClose(bases, 0) : -1;
-    if (paren > -1)
-    {
-      bases = bases.Substring(paren + 1).Trim();
-    }
+    bases = paren > -1 ? bases.Substring(paren + 1).Trim() : bases;
     int where = StringUtil.IndexOfWord(bases, "where", 0, true);
-    if (where > -1)
-    {
-      bases = bases.Substring(0, where);
-    }
+    bases = where > -1 ? bases.Substring(0, where) : bases;
     if (bases.StartsWith(":") && !type.IsEnum)
     {
       foreach (string baseText in StringUtil.SplitTopLevel(bases.Substring(1), ',', false))
       {
         string baseName = baseText.Trim();
-        int argumentsParen = baseName.IndexOf('(');
-        baseName = argumentsParen > -1 ? baseName.Substring(0, argumentsParen).Trim() : baseName;
+        baseName = baseName.IndexOf('(') > -1 ? baseName.Substring(0, baseName.IndexOf('(')).Trim() : baseName;
         type.BaseTypes.Add(baseName);
-        if (baseName == "IDisposable" || baseName == "System.IDisposable")
-        {
-          type.IsDisposable = true;
-        }
+        type.IsDisposable |= baseName == "IDisposable" || baseName == "System.IDisposable";
       }
-      // The first base of a class names its base class unless it is an interface ("IName").
       string first = type.BaseTypes.Count > 0 ? type.BaseTypes[0] : "";
       ExprUtil.SplitBaseType(first, out string firstName, out _);
       string simple = Identifiers.LastSegment(firstName, -1);
@@ -2307,8 +1421,6 @@ internal sealed class SymbolTable
     return type;
   }
 
-  // A member whose name is reserved in C++ is found under its escaped name too. Its modifiers
-  // are read from its header; a virtual or abstract member counts as bound by overriding too.
   private static void AddMember(TypeRecord owner, VariableRecord member, string header)
   {
     Func<string, bool> has = word => StringUtil.IndexOfWord(header, word, 0, true) > -1;
@@ -2325,36 +1437,15 @@ internal sealed class SymbolTable
     owner.AddMember(member);
   }
 
-  private void ReadDelegate(string header, int parenIndex, string namespaceName, TypeRecord owner)
-  {
-    string beforeParen = header.Substring(0, parenIndex).TrimEnd();
-    int count = 0;
-    if (beforeParen.EndsWith(">"))
-    {
-      int open = beforeParen.LastIndexOf('<');
-      count = open > -1 ? StringUtil.SplitTopLevel(beforeParen.Substring(open + 1, beforeParen.Length - open - 2), ',', false).Length : 0;
-      beforeParen = open > -1 ? beforeParen.Substring(0, open) : beforeParen;
-    }
-    string name = Identifiers.LastIdentifier(beforeParen, -1);
-    if (name.Length > 0)
-    {
-      fileTypes.Add(new TypeRecord(name, "", "", name) { Namespace = namespaceName, QualifiedName = owner != null ? owner.QualifiedName + "." + name : name, IsDelegate = true, TypeArgumentCount = count });
-    }
-  }
-
   private void ReadMember(string header, int parenIndex, char terminator, string code, int stop, int bodyEnd, TypeRecord owner)
   {
     header = header.Replace('\n', ' ').Replace('\r', ' ').Replace('\t', ' ');
-    while (header.StartsWith("["))
-    {
-      int close = Brackets.FindCloseSquare(header, 0);
-      header = close == -1 ? "" : header.Substring(close + 1).Trim();
-    }
-    if (header.Length == 0 || StringUtil.IndexOfWord(header, "operator", 0, true) > -1 || header.StartsWith("~") || StringUtil.IndexOfWord(header, "delegate", 0, true) > -1)
+    Func<string, bool> has = word => StringUtil.IndexOfWord(header, word, 0, true) > -1;
+    if (header.Length == 0 || has("operator") || header.StartsWith("~") || has("delegate"))
     {
       return;
     }
-    bool isEvent = StringUtil.IndexOfWord(header, "event", 0, true) > -1;
+    bool isEvent = has("event");
     int thisIndex = StringUtil.IndexOfWord(header, "this", 0, true);
     if (thisIndex > -1 && header.IndexOf('[', thisIndex) > -1 && (parenIndex == -1 || parenIndex > thisIndex))
     {
@@ -2366,19 +1457,12 @@ internal sealed class SymbolTable
     if (parenIndex > -1 && !isEvent)
     {
       string beforeParen = header.Substring(0, parenIndex).TrimEnd();
-      if (beforeParen.EndsWith(">"))
-      {
-        int open = beforeParen.LastIndexOf('<');
-        beforeParen = open > -1 ? beforeParen.Substring(0, open) : beforeParen;
-      }
-      SplitDeclaration(beforeParen, out string returnType, out string methodName, out bool isStaticMethod, out _, out _);
+      int open = beforeParen.EndsWith(">") ? beforeParen.LastIndexOf('<') : -1;
+      SplitDeclaration(open > -1 ? beforeParen.Substring(0, open) : beforeParen, out string returnType, out string methodName, out bool isStaticMethod, out _, out _);
       int close = Brackets.FindClose(header, parenIndex);
       string parameterText = close > -1 ? header.Substring(parenIndex + 1, close - parenIndex - 1) : "";
       bool isConstructor = methodName == owner.Name && returnType.Length == 0;
-      if (methodName.IndexOf('.') > -1)
-      {
-        methodName = Identifiers.LastSegment(methodName, -1);
-      }
+      methodName = methodName.IndexOf('.') > -1 ? Identifiers.LastSegment(methodName, -1) : methodName;
       var method = new VariableRecord(methodName, returnType.Length == 0 ? null : MakeType(returnType), 0, new MemberFlags { IsMethod = !isConstructor, IsConstructor = isConstructor, IsStatic = isStaticMethod });
       method.Parameters.AddRange(ParseParameters(parameterText));
       method.Flags.ParameterCount = method.Parameters.Count;
@@ -2396,33 +1480,21 @@ internal sealed class SymbolTable
     if (terminator == '{' || terminator == '>')
     {
       SplitDeclaration(header, out string propertyType, out string propertyName, out bool isStaticProperty, out _, out _);
-      if (propertyName.IndexOf('.') > -1)
-      {
-        propertyName = Identifiers.LastSegment(propertyName, -1);
-      }
+      propertyName = propertyName.IndexOf('.') > -1 ? Identifiers.LastSegment(propertyName, -1) : propertyName;
       string body = terminator == '{' ? code.Substring(stop + 1, Math.Max(0, bodyEnd - stop - 1)) : "";
       bool hasGetter = terminator == '>' || StringUtil.IndexOfWord(body, "get", 0, true) > -1;
       bool hasSetter = StringUtil.IndexOfWord(body, "set", 0, true) > -1 || StringUtil.IndexOfWord(body, "init", 0, true) > -1;
       string compact = body.Replace(" ", "").Replace("\n", "");
-      bool isAuto = terminator == '{' && !body.Contains("{") && !body.Contains("=>") && hasGetter && owner.Kind != TypeKind.InterfaceType && StringUtil.IndexOfWord(header, "abstract", 0, true) == -1;
-      // Auto properties without private accessors become plain fields when the option is on.
-      // As PropertyConverter.ConvertToField decides: virtual, override and explicit interface
-      // properties stay properties.
-      bool asField = isAuto && Options.General.ConvertAutoProperties && !compact.Contains("privateset") && !compact.Contains("privateget") && StringUtil.IndexOfWord(header, "virtual", 0, true) == -1 && StringUtil.IndexOfWord(header, "override", 0, true) == -1 && Identifiers.LastIdentifier(header, -1).IndexOf('.') == -1;
+      bool isAuto = terminator == '{' && !body.Contains("{") && !body.Contains("=>") && hasGetter && owner.Kind != TypeKind.InterfaceType && !has("abstract");
+      bool asField = isAuto && Options.General.ConvertAutoProperties && !compact.Contains("privateset") && !compact.Contains("privateget") && !has("virtual") && !has("override") && Identifiers.LastIdentifier(header, -1).IndexOf('.') == -1;
       var flags = new MemberFlags { IsProperty = !isEvent && !asField, IsField = asField, IsEvent = isEvent, IsStatic = isStaticProperty, HasGetter = hasGetter, HasSetter = hasSetter, IsAutoProperty = isAuto && !asField };
       if (propertyName.Length > 0)
       {
         AddMember(owner, new VariableRecord(propertyName, MakeType(propertyType), 0, flags), header);
       }
-      // MainPass's ExpandAutoProperty reads and writes the backing field; inside a type the field
-      // comes through PendingMembers, declared from the original text (with any initializer).
       if (flags.IsAutoProperty)
       {
-        int next = bodyEnd + 1;
-        while (next < code.Length && char.IsWhiteSpace(code[next]))
-        {
-          next++;
-        }
+        int next = SkipWhiteSpace(code, bodyEnd + 1, code.Length);
         int statementEnd = next < code.Length && code[next] == '=' ? HeaderEnd(code, next + 1, code.Length, out _) : bodyEnd;
         int lineStart = sourceText.LastIndexOf('\n', stop) + 1;
         string indent = StringUtil.GetIndent(sourceText.Substring(lineStart, stop - lineStart));
@@ -2435,16 +1507,12 @@ internal sealed class SymbolTable
     SplitDeclaration(firstEquals > -1 ? declarators[0].Substring(0, firstEquals) : declarators[0], out string fieldType, out string firstName, out bool isStaticField, out bool isConstField, out bool isReadOnlyField);
     for (int i = 0; i < declarators.Length; i++)
     {
-      string declarator = declarators[i];
-      int equals = TopLevelAssignment(declarator, out _);
-      string nameText = (equals > -1 ? declarator.Substring(0, equals) : declarator).Trim();
-      string fieldName = i == 0 ? firstName : Identifiers.LastIdentifier(nameText, -1);
-      if (fieldName.Length == 0 || fieldType.Length == 0)
+      int equals = TopLevelAssignment(declarators[i], out _);
+      string fieldName = i == 0 ? firstName : Identifiers.LastIdentifier((equals > -1 ? declarators[i].Substring(0, equals) : declarators[i]).Trim(), -1);
+      if (fieldName.Length > 0 && fieldType.Length > 0)
       {
-        continue;
+        AddMember(owner, new VariableRecord(fieldName, MakeType(fieldType), 0, new MemberFlags { IsField = !isEvent, IsEvent = isEvent, IsStatic = isStaticField, IsConst = isConstField, IsReadOnly = isReadOnlyField }), header);
       }
-      var flags = new MemberFlags { IsField = !isEvent, IsEvent = isEvent, IsStatic = isStaticField, IsConst = isConstField, IsReadOnly = isReadOnlyField };
-      AddMember(owner, new VariableRecord(fieldName, MakeType(fieldType), 0, flags), header);
     }
   }
 }

@@ -4,11 +4,10 @@ using System.Text;
 
 internal static class SyntaxFixer
 {
-  private static readonly string[] droppedModifiers = { "readonly", "unsafe", "new", "sealed", "partial", "async", "scoped", "required" };
-  private static readonly HashSet<string> modifierWords = new HashSet<string> { "public", "private", "protected", "internal", "static", "readonly", "const", "volatile", "unsafe", "new", "sealed", "partial", "async", "virtual", "override", "abstract", "extern", "scoped", "required", "fixed" };
+  private static readonly string[] droppedModifiers = "readonly|unsafe|new|sealed|partial|async|scoped|required".Split('|');
+  private static readonly HashSet<string> modifierWords = new HashSet<string>("public|private|protected|internal|static|readonly|const|volatile|unsafe|new|sealed|partial|async|virtual|override|abstract|extern|scoped|required|fixed".Split('|'));
 
-  // Words reserved in both languages: a C# "@word" identifier needs another name in C++.
-  private static readonly HashSet<string> sharedKeywords = new HashSet<string> { "bool", "break", "case", "catch", "char", "class", "const", "continue", "default", "delete", "do", "double", "else", "enum", "explicit", "extern", "false", "float", "for", "goto", "if", "int", "long", "namespace", "new", "operator", "private", "protected", "public", "return", "short", "sizeof", "static", "struct", "switch", "this", "throw", "true", "try", "using", "virtual", "void", "volatile", "while" };
+  private static readonly HashSet<string> sharedKeywords = new HashSet<string>("bool|break|case|catch|char|class|const|continue|default|delete|do|double|else|enum|explicit|extern|false|float|for|goto|if|int|long|namespace|new|operator|private|protected|public|return|short|sizeof|static|struct|switch|this|throw|true|try|using|virtual|void|volatile|while".Split('|'));
 
   private static bool IsIdentifierChar(char c)
   {
@@ -20,67 +19,38 @@ internal static class SyntaxFixer
     return index >= 0 && index < text.Length ? text[index] : '\0';
   }
 
-  /// <summary>
-  /// Expands each alias to what it stands for (key: alias, value: full name) wherever it is used
-  /// as a name of its own, not as a member after '.' or '::'.
-  /// </summary>
   public static void ApplyAliases(ref string line, Dictionary<string, string> aliases)
   {
-    if (aliases == null || aliases.Count == 0 || line.TrimStart().StartsWith("using "))
+    if (aliases == null || line.TrimStart().StartsWith("using "))
     {
       return;
     }
     foreach (var alias in aliases)
     {
-      if (alias.Key.Length == 0 || alias.Key == alias.Value)
-      {
-        continue;
-      }
       int index = -1;
-      while ((index = StringUtil.IndexOfWord(line, alias.Key, index + 1, true)) > -1)
+      while (alias.Key.Length > 0 && alias.Key != alias.Value && (index = StringUtil.IndexOfWord(line, alias.Key, index + 1, true)) > -1)
       {
-        char before = At(line, index - 1);
-        if (before == '.' || (before == ':' && At(line, index - 2) == ':'))
+        if (At(line, index - 1) != '.' && !(At(line, index - 1) == ':' && At(line, index - 2) == ':'))
         {
-          continue;
+          line = line.Substring(0, index) + alias.Value + line.Substring(index + alias.Key.Length);
+          index += alias.Value.Length - 1;
         }
-        line = line.Substring(0, index) + alias.Value + line.Substring(index + alias.Key.Length);
-        index += alias.Value.Length - 1;
       }
     }
   }
 
-  /// <summary>
-  /// Puts the alias back where its expansion survived conversion, in C# ('.') or C++ ('::')
-  /// spelling.
-  /// </summary>
   public static void RestoreAliases(ref string line, Dictionary<string, string> aliases)
   {
-    if (aliases == null || aliases.Count == 0)
+    foreach (var alias in aliases ?? new Dictionary<string, string>())
     {
-      return;
-    }
-    foreach (var alias in aliases)
-    {
-      if (alias.Key.Length == 0 || alias.Value.Length == 0 || alias.Key == alias.Value)
+      if (alias.Key.Length > 0 && alias.Value.Length > 0 && alias.Key != alias.Value)
       {
-        continue;
-      }
-      foreach (string expansion in new[] { alias.Value.Replace(".", "::"), alias.Value })
-      {
-        if (line.IndexOf(expansion, StringComparison.Ordinal) > -1)
-        {
-          line = StringUtil.ReplaceWord(line, expansion, alias.Key, true, true);
-        }
+        line = StringUtil.ReplaceWord(line, alias.Value.Replace(".", "::"), alias.Key, true, true);
+        line = StringUtil.ReplaceWord(line, alias.Value, alias.Key, true, true);
       }
     }
   }
 
-  /// <summary>
-  /// Source-line fixes that need the following lines: a verbatim literal left open is joined with
-  /// its continuation lines, and braces sharing a line with a block header are moved to lines of
-  /// their own ("if (x) {" gives "if (x)" and "{"; "} else" gives "}" and "else").
-  /// </summary>
   public static void ProcessLine(ref string line, List<string> lines, int index, ref string trailingComment)
   {
     JoinVerbatimLines(ref line, lines, index, ref trailingComment);
@@ -90,53 +60,41 @@ internal static class SyntaxFixer
       return;
     }
     string indent = StringUtil.GetIndent(line);
-    // Inserted lines are converted in turn, reindented like the source line they come from, so
-    // they take its indent; line itself may be reindented already.
     string sourceIndent = index >= 0 && index < lines.Count ? StringUtil.GetIndent(lines[index]) : indent;
+    int open = StringUtil.IndexOfCode(trimmed, '{', 0);
+    string head = open > 0 ? trimmed.Substring(0, open).TrimEnd() : "";
     if (trimmed[0] == '}')
     {
       string rest = trimmed.Substring(1).TrimStart();
-      if (StartsWithWord(rest, "else") || StartsWithWord(rest, "catch") || StartsWithWord(rest, "finally"))
+      if (StartsWithAny(rest, "else", "catch", "finally"))
       {
         lines.Insert(index + 1, sourceIndent + rest);
         line = indent + "}";
       }
-      return;
     }
-    if (trimmed[trimmed.Length - 1] == '{' && StringUtil.IndexOfCode(trimmed, '{', 0) == trimmed.Length - 1)
+    else if (open == trimmed.Length - 1)
     {
-      string head = trimmed.Substring(0, trimmed.Length - 1).TrimEnd();
       if (head.Length > 0 && IsBlockHeader(head))
       {
         lines.Insert(index + 1, sourceIndent + "{");
         line = indent + head;
       }
-      return;
     }
-    // "if (x) { y; }" on one line: header, brace, body and closing brace get lines of their own.
-    int open = StringUtil.IndexOfCode(trimmed, '{', 0);
-    if (open > 0 && trimmed.EndsWith("}") && Brackets.FindClose(trimmed, open) == trimmed.Length - 1)
+    else if (open > 0 && trimmed.EndsWith("}") && Brackets.FindClose(trimmed, open) == trimmed.Length - 1)
     {
-      string head = trimmed.Substring(0, open).TrimEnd();
       string body = trimmed.Substring(open + 1, trimmed.Length - open - 2).Trim();
-      if (IsBlockHeader(head) && IsControlHeader(head) && body.Length > 0 && body.EndsWith(";"))
+      if (IsBlockHeader(head) && IsControlHeader(head) && body.EndsWith(";"))
       {
-        lines.Insert(index + 1, sourceIndent + "{");
-        lines.Insert(index + 2, sourceIndent + Preprocessor.IndentUnit + body);
-        lines.Insert(index + 3, sourceIndent + "}");
+        InsertBlock(lines, index, sourceIndent, body);
         line = indent + head;
       }
-      return;
     }
-    SplitEmbeddedStatement(ref line, lines, index, indent, sourceIndent, trimmed);
+    else
+    {
+      SplitEmbeddedStatement(ref line, lines, index, indent, sourceIndent, trimmed);
+    }
   }
 
-  /// <summary>
-  /// "if (x) y;", "else y;" and loops with their statement on the header line: the statement gets
-  /// a braced block on lines of its own, and what follows it ("else z;") the line after the block.
-  /// An embedded control statement ("if (a) if (b) x; else y;") goes whole into the block, so an
-  /// else stays with its own if; the inserted lines are converted in turn.
-  /// </summary>
   private static void SplitEmbeddedStatement(ref string line, List<string> lines, int index, string indent, string sourceIndent, string trimmed)
   {
     int headEnd = StartsWithWord(trimmed, "else") ? 4 : 0;
@@ -145,8 +103,7 @@ internal static class SyntaxFixer
     {
       if (StartsWithWord(rest, word) && rest.Substring(word.Length).TrimStart().StartsWith("("))
       {
-        int close = Brackets.FindClose(trimmed, trimmed.IndexOf('(', headEnd));
-        headEnd = close == -1 ? 0 : close + 1;
+        headEnd = Brackets.FindClose(trimmed, trimmed.IndexOf('(', headEnd)) + 1;
         break;
       }
     }
@@ -162,22 +119,20 @@ internal static class SyntaxFixer
       after = body.Substring(statement.Length + 1).Trim();
       body = statement.Trim() + ";";
     }
-    if (after.Length > 0)
-    {
-      lines.Insert(index + 1, sourceIndent + after);
-    }
-    lines.Insert(index + 1, sourceIndent + "}");
-    lines.Insert(index + 1, sourceIndent + Preprocessor.IndentUnit + body);
-    lines.Insert(index + 1, sourceIndent + "{");
-    // The source line becomes the header too: the brace normalisation reads it there.
+    InsertBlock(lines, index, sourceIndent, body);
     lines[index] = sourceIndent + trimmed.Substring(0, headEnd).TrimEnd();
     line = indent + trimmed.Substring(0, headEnd).TrimEnd();
     if (after.Length > 0)
     {
-      // Split now: an else is read with its if, before the main pass reaches the else line.
+      lines.Insert(index + 4, sourceIndent + after);
       string next = lines[index + 4];
       SplitEmbeddedStatement(ref next, lines, index + 4, sourceIndent, sourceIndent, after);
     }
+  }
+
+  private static void InsertBlock(List<string> lines, int index, string indent, string body)
+  {
+    lines.InsertRange(index + 1, new[] { indent + "{", indent + Preprocessor.IndentUnit + body, indent + "}" });
   }
 
   private static bool StartsWithWord(string text, string word)
@@ -185,42 +140,27 @@ internal static class SyntaxFixer
     return text.StartsWith(word) && !IsIdentifierChar(At(text, word.Length));
   }
 
-  private static bool IsControlHeader(string head)
+  private static bool StartsWithAny(string text, params string[] words)
   {
-    foreach (string word in new[] { "if", "else", "for", "foreach", "while", "do", "try", "catch", "finally", "lock", "using", "switch" })
-    {
-      if (StartsWithWord(head, word))
-      {
-        return true;
-      }
-    }
-    return false;
+    return Array.Exists(words, word => StartsWithWord(text, word));
   }
 
-  // A header that opens a block: a statement keyword, a type, namespace or member header.
-  // Initializers ("= new T {", "=> {", "new[] {") and switch expressions are not headers.
+  private static bool IsControlHeader(string head)
+  {
+    return StartsWithAny(head, "if", "else", "for", "foreach", "while", "do", "try", "catch", "finally", "lock", "using", "switch");
+  }
+
   private static bool IsBlockHeader(string head)
   {
     if (head.EndsWith("=") || head.EndsWith("=>") || head.EndsWith("(") || head.EndsWith(",") || head.EndsWith("["))
     {
       return false;
     }
-    if (StartsWithWord(head, "case") || StartsWithWord(head, "default"))
+    if (StartsWithAny(head, "case", "default"))
     {
       return head.EndsWith(":");
     }
-    foreach (string word in new[] { "return", "yield", "throw", "await" })
-    {
-      if (StartsWithWord(head, word))
-      {
-        return false;
-      }
-    }
-    if (StringUtil.IndexOfWord(head, "new", 0, true) > -1 && StringUtil.IndexOfWord(head, "where", 0, true) == -1)
-    {
-      return false;
-    }
-    if (StringUtil.IndexOfWord(head, "switch", 0, true) > 0)
+    if (StartsWithAny(head, "return", "yield", "throw", "await") || StringUtil.IndexOfWord(head, "new", 0, true) > -1 && StringUtil.IndexOfWord(head, "where", 0, true) == -1 || StringUtil.IndexOfWord(head, "switch", 0, true) > 0)
     {
       return false;
     }
@@ -235,7 +175,7 @@ internal static class SyntaxFixer
         continue;
       }
       depth += c == '(' || c == '[' ? 1 : c == ')' || c == ']' ? -1 : 0;
-      if (c == '=' && depth == 0 && At(head, i + 1) != '=' && At(head, i - 1) != '=' && At(head, i - 1) != '!' && At(head, i - 1) != '<' && At(head, i - 1) != '>')
+      if (c == '=' && depth == 0 && At(head, i + 1) != '=' && "=!<>".IndexOf(At(head, i - 1)) == -1)
       {
         return false;
       }
@@ -250,7 +190,6 @@ internal static class SyntaxFixer
     {
       return;
     }
-    // The comment was cut from the open literal's first line, so it belongs to the literal text.
     if (trailingComment.Length > 0)
     {
       line += Rewriter.EncodeVerbatim("//" + trailingComment);
@@ -260,82 +199,51 @@ internal static class SyntaxFixer
     {
       string text = lines[next].TrimEnd('\r');
       lines[next] = "ignore";
-      int close = -1;
-      for (int i = 0; i < text.Length; i++)
+      int close = 0;
+      while ((close = text.IndexOf('"', close)) > -1 && At(text, close + 1) == '"')
       {
-        if (text[i] == '"')
-        {
-          if (At(text, i + 1) == '"')
-          {
-            i++;
-            continue;
-          }
-          close = i;
-          break;
-        }
+        close += 2;
       }
-      if (close == -1)
+      line += "TangibleTempVerbatimStringLiteralLineJoin" + Rewriter.EncodeVerbatim(close == -1 ? text : text.Substring(0, close));
+      if (close > -1)
       {
-        line += "TangibleTempVerbatimStringLiteralLineJoin" + Rewriter.EncodeVerbatim(text);
-        continue;
+        string rest = text.Substring(close + 1);
+        Comments.ExtractTrailingComment(ref rest, out trailingComment);
+        Rewriter.RewriteVerbatimStrings(ref rest);
+        line += "TangibleTempVerbatimCloseTag\"" + rest;
+        return;
       }
-      string rest = text.Substring(close + 1);
-      Comments.ExtractTrailingComment(ref rest, out string restComment);
-      Rewriter.RewriteVerbatimStrings(ref rest);
-      line += "TangibleTempVerbatimStringLiteralLineJoin" + Rewriter.EncodeVerbatim(text.Substring(0, close)) + "TangibleTempVerbatimCloseTag\"" + rest;
-      trailingComment = restComment;
-      return;
     }
   }
 
-  /// <summary>
-  /// Brace spacing for one-line blocks, so that accessor lists read "{ get; set; }" however they
-  /// were spaced, and trailing blanks after braces are removed.
-  /// </summary>
   public static void NormalizeBraces(ref string line)
   {
     line = line.TrimEnd();
     int open = StringUtil.IndexOfCode(line, '{', 0);
-    if (open == -1)
-    {
-      return;
-    }
-    int close = Brackets.FindClose(line, open);
+    int close = open == -1 ? -1 : Brackets.FindClose(line, open);
     if (close == -1)
     {
       return;
     }
-    string inner = line.Substring(open + 1, close - open - 1).Trim();
-    string[] accessors = inner.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-    bool accessorList = accessors.Length > 0;
-    foreach (string accessor in accessors)
-    {
-      string word = accessor.Trim();
-      int space = word.LastIndexOf(' ');
-      word = space > -1 ? word.Substring(space + 1) : word;
-      if (word != "get" && word != "set" && word != "init")
-      {
-        accessorList = false;
-      }
-    }
-    if (!accessorList)
-    {
-      return;
-    }
+    string[] accessors = line.Substring(open + 1, close - open - 1).Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
     var parts = new List<string>();
     foreach (string accessor in accessors)
     {
+      string word = accessor.Trim();
+      word = word.Substring(word.LastIndexOf(' ') + 1);
+      if (word != "get" && word != "set" && word != "init")
+      {
+        return;
+      }
       parts.Add(string.Join(" ", accessor.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) + ";");
     }
-    string head = line.Substring(0, open).TrimEnd();
     string tail = line.Substring(close + 1).Trim();
-    line = head + " { " + string.Join(" ", parts) + " }" + (tail.Length > 0 ? " " + tail : "");
+    if (parts.Count > 0)
+    {
+      line = line.Substring(0, open).TrimEnd() + " { " + string.Join(" ", parts) + " }" + (tail.Length > 0 ? " " + tail : "");
+    }
   }
 
-  /// <summary>
-  /// Keyword fixes ahead of classification: '@' verbatim identifiers lose the '@', with a '_'
-  /// suffix when the name is a C++ keyword ("@class" gives "class_").
-  /// </summary>
   public static void FixKeywords(ref string line)
   {
     int at = -1;
@@ -346,110 +254,62 @@ internal static class SyntaxFixer
       {
         end++;
       }
-      if (end == at + 1)
-      {
-        continue;
-      }
       string name = line.Substring(at + 1, end - at - 1);
-      line = line.Substring(0, at) + name + (CppKeywords.IsReserved(name) || sharedKeywords.Contains(name) ? "_" : "") + line.Substring(end);
+      if (name.Length > 0)
+      {
+        line = line.Substring(0, at) + name + (CppKeywords.IsReserved(name) || sharedKeywords.Contains(name) ? "_" : "") + line.Substring(end);
+      }
     }
   }
 
-  /// <summary>
-  /// A C# interface can hold only static fields and constants. The field is made public and
-  /// static so the converted declaration is a class-level constant of the interface.
-  /// </summary>
   public static void FixInterfaceField(ref string line)
   {
-    string indent = StringUtil.GetIndent(line);
     string text = line.Trim();
-    bool isConstant = StringUtil.IndexOfWord(text, "const", 0, true) > -1;
-    if (!isConstant && StringUtil.IndexOfWord(text, "static", 0, true) == -1)
+    if (StringUtil.IndexOfWord(text, "const", 0, true) == -1 && StringUtil.IndexOfWord(text, "static", 0, true) == -1)
     {
       text = "static " + text;
     }
-    if (LineClassifier.GetAccessModifier(text).Length == 0)
-    {
-      text = "public " + text;
-    }
-    line = indent + text;
+    line = StringUtil.GetIndent(line) + (LineClassifier.GetAccessModifier(text).Length == 0 ? "public " : "") + text;
   }
 
-  /// <summary>
-  /// Interface members with no C++ counterpart in an abstract class: static abstract or static
-  /// virtual members, static members and events. The line is commented out with a note.
-  /// </summary>
   public static void CheckUnsupportedMember(ref string line, out bool unsupported)
   {
-    unsupported = false;
-    if (StringUtil.IndexOfWord(line, "event", 0, true) > -1)
-    {
-      Notes.Add(NoteKind.EventCannotBeConvertedToCPlus);
-      unsupported = true;
-    }
-    else if (StringUtil.IndexOfWord(line, "static", 0, true) > -1)
-    {
-      Notes.Add(NoteKind.UnsupportedSignature);
-      unsupported = true;
-    }
+    bool isEvent = StringUtil.IndexOfWord(line, "event", 0, true) > -1;
+    unsupported = isEvent || StringUtil.IndexOfWord(line, "static", 0, true) > -1;
     if (unsupported)
     {
+      Notes.Add(isEvent ? NoteKind.EventCannotBeConvertedToCPlus : NoteKind.UnsupportedSignature);
       line = Comments.CommentOut(line);
     }
   }
 
-  /// <summary>
-  /// Joins an event declaration spread over several lines, then splits "event T A, B;" into one
-  /// declaration per event (the others are inserted after this line).
-  /// </summary>
   public static void JoinEventDeclaration(ref string line, List<string> lines, int index)
   {
-    int next = index + 1;
-    while (StringUtil.IndexOfCode(line, ';', 0) == -1 && next < lines.Count && lines[next].Trim().Length > 0 && !lines[next].Trim().StartsWith("{"))
+    for (int next = index + 1; StringUtil.IndexOfCode(line, ';', 0) == -1 && next < lines.Count && lines[next].Trim().Length > 0 && !lines[next].Trim().StartsWith("{"); next++)
     {
       line = line.TrimEnd() + " " + lines[next].Trim();
       lines[next] = "ignore";
-      next++;
     }
-    int eventIndex = StringUtil.IndexOfWord(line, "event", 0, true);
-    if (eventIndex == -1)
+    // "event T A, B;" becomes one declaration a line.
+    string[] parts = StringUtil.SplitTopLevel(line.TrimEnd().TrimEnd(';'), ',', false);
+    if (parts.Length > 1 && StringUtil.IndexOfWord(line, "event", 0, true) > -1)
     {
-      return;
-    }
-    string statement = line.TrimEnd().TrimEnd(';');
-    string[] parts = StringUtil.SplitTopLevel(statement, ',', false);
-    if (parts.Length < 2)
-    {
-      return;
-    }
-    string first = parts[0].TrimEnd();
-    int nameStart = first.Length;
-    while (nameStart > 0 && IsIdentifierChar(first[nameStart - 1]))
-    {
-      nameStart--;
-    }
-    string prefix = first.Substring(0, nameStart);
-    line = first + ";";
-    for (int i = parts.Length - 1; i > 0; i--)
-    {
-      lines.Insert(index + 1, prefix + parts[i].Trim() + ";");
+      string first = parts[0].TrimEnd();
+      line = first + ";";
+      for (int i = parts.Length - 1; i > 0; i--)
+      {
+        lines.Insert(index + 1, first.Substring(0, first.LastIndexOf(' ') + 1) + parts[i].Trim() + ";");
+      }
     }
   }
 
-  /// <summary>
-  /// Removes the leading modifiers C++ has no use for (readonly, unsafe, new, sealed, partial,
-  /// async, scoped, required); removed gets them, space separated.
-  /// </summary>
   public static void StripModifiers(ref string line, out string removed)
   {
     removed = "";
-    string indent = StringUtil.GetIndent(line);
     string[] words = line.Trim().Split(' ');
-    var kept = new List<string>();
-    int i = 0;
-    for (; i < words.Length && modifierWords.Contains(words[i]); i++)
+    var kept = new List<string>(words);
+    for (int i = 0; i < words.Length && modifierWords.Contains(words[i]); i++)
     {
-      // "new" is a modifier only when more declaration text follows; "new T();" is an expression.
       if (words[i] == "new" && (i + 1 >= words.Length || !modifierWords.Contains(words[i + 1]) && words[i + 1].IndexOf('(') > -1))
       {
         break;
@@ -457,73 +317,31 @@ internal static class SyntaxFixer
       if (Array.IndexOf(droppedModifiers, words[i]) > -1)
       {
         removed += (removed.Length > 0 ? " " : "") + words[i];
-      }
-      else
-      {
-        kept.Add(words[i]);
+        kept.Remove(words[i]);
       }
     }
-    if (removed.Length == 0)
+    if (removed.Length > 0)
     {
-      return;
+      line = StringUtil.GetIndent(line) + string.Join(" ", kept);
     }
-    for (; i < words.Length; i++)
-    {
-      kept.Add(words[i]);
-    }
-    line = indent + string.Join(" ", kept);
   }
 
-  /// <summary>
-  /// Literal fixes: null becomes nullptr, digit separators are dropped, the decimal suffix m is
-  /// removed, and d or f suffixes on whole numbers get a fraction ("5f" gives "5.0f").
-  /// </summary>
   public static void FixLiterals(ref string line)
   {
-    int index = -1;
-    while ((index = StringUtil.IndexOfWord(line, "null", index + 1, true)) > -1)
-    {
-      line = line.Substring(0, index) + "nullptr" + line.Substring(index + 4);
-    }
+    line = StringUtil.ReplaceWord(line, "null", "nullptr", true, true);
     var result = new StringBuilder();
-    bool inString = false;
-    char quote = '\0';
+    bool[] code = StringUtil.CodeMask(line);
     for (int i = 0; i < line.Length; i++)
     {
       char c = line[i];
-      if (inString)
-      {
-        result.Append(c);
-        if (c == '\\')
-        {
-          result.Append(At(line, i + 1));
-          i++;
-        }
-        else if (c == quote)
-        {
-          inString = false;
-        }
-        continue;
-      }
-      if (c == '"' || c == '\'')
-      {
-        inString = true;
-        quote = c;
-        result.Append(c);
-        continue;
-      }
-      if (!char.IsDigit(c) || IsIdentifierChar(At(line, i - 1)) || At(line, i - 1) == '.' && !char.IsDigit(At(line, i - 2)) && IsIdentifierChar(At(line, i - 2)))
+      if (!code[i] || !char.IsDigit(c) || IsIdentifierChar(At(line, i - 1)) || At(line, i - 1) == '.' && !char.IsDigit(At(line, i - 2)) && IsIdentifierChar(At(line, i - 2)))
       {
         result.Append(c);
         continue;
       }
-      int end = i;
-      bool isHex = c == '0' && (At(line, i + 1) == 'x' || At(line, i + 1) == 'X' || At(line, i + 1) == 'b' || At(line, i + 1) == 'B');
-      if (isHex)
-      {
-        end = i + 2;
-      }
-      while (end < line.Length && (char.IsLetterOrDigit(line[end]) || line[end] == '_' || (line[end] == '.' && char.IsDigit(At(line, end + 1))) || ((line[end] == '-' || line[end] == '+') && (At(line, end - 1) == 'e' || At(line, end - 1) == 'E') && !isHex)))
+      bool isHex = c == '0' && "xXbB".IndexOf(At(line, i + 1)) > -1;
+      int end = isHex ? i + 2 : i;
+      while (end < line.Length && (IsIdentifierChar(line[end]) || (line[end] == '.' && char.IsDigit(At(line, end + 1))) || ((line[end] == '-' || line[end] == '+') && (At(line, end - 1) == 'e' || At(line, end - 1) == 'E') && !isHex)))
       {
         end++;
       }
@@ -532,22 +350,14 @@ internal static class SyntaxFixer
       {
         char suffix = char.ToLowerInvariant(number[number.Length - 1]);
         string digits = number.Substring(0, number.Length - 1);
-        bool whole = digits.Length > 0 && digits.IndexOf('.') == -1 && digits.IndexOf('e') == -1 && digits.IndexOf('E') == -1;
-        if (At(line, i - 1) == '.')
-        {
-          whole = false;
-        }
+        bool whole = digits.Length > 0 && digits.IndexOfAny(new[] { '.', 'e', 'E' }) == -1 && At(line, i - 1) != '.';
         if (suffix == 'm')
         {
           number = digits;
         }
-        else if (suffix == 'd' && digits.Length > 0)
+        else if (suffix == 'd' && digits.Length > 0 || suffix == 'f' && whole)
         {
-          number = digits + (whole ? ".0" : "");
-        }
-        else if (suffix == 'f' && whole)
-        {
-          number = digits + ".0f";
+          number = digits + (whole ? ".0" : "") + (suffix == 'f' ? "f" : "");
         }
       }
       result.Append(number);
@@ -556,10 +366,6 @@ internal static class SyntaxFixer
     line = result.ToString();
   }
 
-  /// <summary>
-  /// Expression fixes: nameof(x) becomes the literal "x", the null-forgiving '!' is removed, and
-  /// checked(...) / unchecked(...) expressions keep only their parenthesized operand.
-  /// </summary>
   public static void FixExpressions(ref string line)
   {
     int index = -1;
@@ -567,21 +373,18 @@ internal static class SyntaxFixer
     {
       int open = line.IndexOf('(', index);
       int close = open > -1 ? Brackets.FindClose(line, open) : -1;
-      if (close == -1 || line.Substring(index + 6, open - index - 6).Trim().Length > 0)
+      if (close > -1 && line.Substring(index + 6, open - index - 6).Trim().Length == 0)
       {
-        continue;
+        string name = Brackets.Inner(line, open, close).Trim();
+        line = line.Substring(0, index) + "\"" + name.Substring(name.LastIndexOf('.') + 1) + "\"" + line.Substring(close + 1);
       }
-      string name = Brackets.Inner(line, open, close).Trim();
-      int dot = name.LastIndexOf('.');
-      line = line.Substring(0, index) + "\"" + (dot > -1 ? name.Substring(dot + 1) : name) + "\"" + line.Substring(close + 1);
     }
     foreach (string keyword in new[] { "checked", "unchecked" })
     {
       index = -1;
       while ((index = StringUtil.IndexOfWord(line, keyword, index + 1, true)) > -1)
       {
-        int open = index + keyword.Length;
-        if (At(line, open) == '(')
+        if (At(line, index + keyword.Length) == '(')
         {
           line = line.Remove(index, keyword.Length);
         }
@@ -592,28 +395,18 @@ internal static class SyntaxFixer
     {
       char before = At(line, index - 1);
       char after = At(line, index + 1);
-      bool postfix = (IsIdentifierChar(before) || before == ')' || before == ']') && (after == '.' || after == ';' || after == ')' || after == ',' || after == '[' || after == '\0' || (after == ' ' && At(line, index + 2) != '='));
-      if (postfix && after != '=')
+      if ((IsIdentifierChar(before) || before == ')' || before == ']') && (".;),[\0".IndexOf(after) > -1 || (after == ' ' && At(line, index + 2) != '=')))
       {
-        line = line.Remove(index, 1);
-        index--;
+        line = line.Remove(index--, 1);
       }
     }
   }
 
-  /// <summary>
-  /// Case sections of the switch starting at index that declare locals get their own braces:
-  /// C++ cannot jump to a case label past an initialized declaration. switchInsertIndex is left at
-  /// the switch's closing brace line.
-  /// </summary>
+  // Case sections that declare locals get braces: C++ cannot jump past an initialization.
   public static void AdjustSwitch(List<string> lines, int index, ref int switchInsertIndex)
   {
     int openLine = ExprUtil.NextCodeLine(lines, index + 1);
-    if (openLine == -1 || lines[openLine].Trim() != "{")
-    {
-      return;
-    }
-    int endLine = BlockScanner.FindBlockEnd(lines, openLine);
+    int endLine = openLine == -1 || lines[openLine].Trim() != "{" ? -1 : BlockScanner.FindBlockEnd(lines, openLine);
     if (endLine == -1)
     {
       return;
@@ -627,13 +420,9 @@ internal static class SyntaxFixer
       {
         labels.Add(i);
       }
-      foreach (char c in trimmed)
-      {
-        depth += c == '{' ? 1 : c == '}' ? -1 : 0;
-      }
+      depth += BraceBalance(trimmed);
     }
     labels.Add(endLine);
-    // Sections are handled from the last so that inserted lines do not move earlier indexes.
     for (int s = labels.Count - 2; s >= 0; s--)
     {
       int first = labels[s] + 1;
@@ -642,79 +431,53 @@ internal static class SyntaxFixer
       {
         first++;
       }
-      if (first > last || lines[first].Trim() == "{")
+      if (first <= last && lines[first].Trim() != "{" && lines.GetRange(first, last - first + 1).Exists(text => ExprUtil.IsLocalDeclaration(text, out _)))
       {
-        continue;
+        string indent = StringUtil.GetIndent(lines[first]);
+        lines.Insert(last + 1, indent + "}");
+        lines.Insert(first, indent + "{");
       }
-      bool declares = false;
-      for (int i = first; i <= last; i++)
-      {
-        if (ExprUtil.IsLocalDeclaration(lines[i], out _))
-        {
-          declares = true;
-          break;
-        }
-      }
-      if (!declares)
-      {
-        continue;
-      }
-      string indent = StringUtil.GetIndent(lines[first]);
-      lines.Insert(last + 1, indent + "}");
-      lines.Insert(first, indent + "{");
     }
     switchInsertIndex = BlockScanner.FindBlockEnd(lines, openLine);
   }
 
-  /// <summary>
-  /// A C# 8 using declaration ("using var x = f();") becomes a using statement whose block runs
-  /// to the end of the enclosing scope; "using(" gets its space.
-  /// </summary>
+  private static int BraceBalance(string text)
+  {
+    int depth = 0;
+    foreach (char c in text)
+    {
+      depth += c == '{' ? 1 : c == '}' ? -1 : 0;
+    }
+    return depth;
+  }
+
   public static void NormalizeUsingStatement(ref string line, List<string> lines, int index)
   {
     string indent = StringUtil.GetIndent(line);
     string trimmed = line.Trim();
     if (trimmed.StartsWith("using("))
     {
-      line = indent + "using (" + trimmed.Substring("using(".Length);
+      line = indent + "using (" + trimmed.Substring(6);
       return;
     }
     if (trimmed.StartsWith("using (") || !trimmed.EndsWith(";"))
     {
       return;
     }
-    string declaration = trimmed.Substring("using".Length).Trim().TrimEnd(';');
-    line = indent + "using (" + declaration + ")";
+    line = indent + "using (" + trimmed.Substring(5).Trim().TrimEnd(';') + ")";
     int depth = 0;
     int end = index + 1;
-    for (; end < lines.Count; end++)
+    for (; end < lines.Count && (depth += lines[end].Trim() == "ignore" ? 0 : BraceBalance(lines[end])) >= 0; end++)
     {
-      string text = lines[end].Trim();
-      if (text == "ignore")
-      {
-        continue;
-      }
-      foreach (char c in text)
-      {
-        depth += c == '{' ? 1 : c == '}' ? -1 : 0;
-      }
-      if (depth < 0)
-      {
-        break;
-      }
     }
-    lines.Insert(Math.Min(end, lines.Count), indent + "}");
+    lines.Insert(end, indent + "}");
     lines.Insert(index + 1, indent + "{");
   }
 
-  /// <summary>
-  /// Tells whether the line still holds a lambda, in C# ("=&gt;") or C++ ("[&amp;](...)")
-  /// form, and joins a C++ capture list to its parameter list ("[&amp;] (" gives "[&amp;](").
-  /// </summary>
   public static void CheckLambda(ref string line, out bool hasLambda)
   {
     hasLambda = StringUtil.IndexOfCode(line, "=>", 0, true) > -1;
-    foreach (string capture in new[] { "[&]", "[=]", "[this]", "[]", "[&, this]", "[=, this]" })
+    foreach (string capture in new[] { "[&]", "[]" })
     {
       int index = StringUtil.IndexOfCode(line, capture, 0, true);
       if (index == -1 || (capture == "[]" && IsIdentifierChar(At(line, index - 1))))
@@ -726,111 +489,67 @@ internal static class SyntaxFixer
       {
         line = line.Remove(after, 1);
       }
-      if (At(line, after) == '(' || At(line, after) == '{' || At(line, after) == '-')
-      {
-        hasLambda = true;
-      }
+      hasLambda |= "({-".IndexOf(At(line, after)) > -1;
     }
   }
 
-  /// <summary>
-  /// Target-typed "new()" takes the type from the declaration on its left: "Foo *x = new();"
-  /// gives "new Foo()"; a smart pointer or vector declaration gives its element type.
-  /// </summary>
   public static void FixObjectCreation(ref string line)
   {
     int index = -1;
     while ((index = StringUtil.IndexOfWord(line, "new", index + 1, true)) > -1)
     {
-      int after = index + 3;
-      while (after < line.Length && line[after] == ' ')
-      {
-        after++;
-      }
-      if (At(line, after) != '(')
-      {
-        continue;
-      }
+      int after = ExprUtil.SkipSpaces(line, index + 3);
       string left = line.Substring(0, index).TrimEnd();
-      if (!left.EndsWith("="))
+      if (At(line, after) != '(' || !left.EndsWith("="))
       {
         continue;
       }
-      left = left.Substring(Math.Max(Math.Max(left.LastIndexOf(';'), left.LastIndexOf('{')), left.LastIndexOf('}')) + 1).Trim();
-      left = left.TrimEnd('=', ' ');
-      int nameStart = left.Length;
-      while (nameStart > 0 && IsIdentifierChar(left[nameStart - 1]))
-      {
-        nameStart--;
-      }
-      string type = left.Substring(0, nameStart).Trim();
-      string[] words = type.Split(' ');
-      type = words[words.Length - 1].Length > 0 ? type : "";
-      // Leading modifiers and access labels are not part of the type.
-      while (type.IndexOf(' ') > -1 && (modifierWords.Contains(type.Substring(0, type.IndexOf(' '))) || type.StartsWith("const ") || type.Substring(0, type.IndexOf(' ')).EndsWith(":")))
+      left = left.Substring(left.LastIndexOfAny(new[] { ';', '{', '}' }) + 1).Trim().TrimEnd('=', ' ');
+      string type = left.Substring(0, left.Length - Identifiers.LastIdentifier(left, -1).Length).Trim();
+      while (type.IndexOf(' ') > -1 && (modifierWords.Contains(type.Substring(0, type.IndexOf(' '))) || type.Substring(0, type.IndexOf(' ')).EndsWith(":")))
       {
         type = type.Substring(type.IndexOf(' ') + 1).Trim();
       }
       type = type.TrimEnd('*', '&', ' ');
       if (type.StartsWith("std::shared_ptr<") && type.EndsWith(">"))
       {
-        type = type.Substring("std::shared_ptr<".Length, type.Length - "std::shared_ptr<".Length - 1);
+        type = type.Substring(16, type.Length - 17);
       }
-      if (type.Length == 0 || type == "auto" || type == "var")
+      if (type.Length > 0 && type != "auto" && type != "var")
       {
-        continue;
+        line = line.Substring(0, index) + "new " + type + line.Substring(after);
       }
-      line = line.Substring(0, index) + "new " + type + line.Substring(after);
     }
   }
 
-  /// <summary>
-  /// The collection initializer between braceStart and braceEnd becomes a C++ initializer list:
-  /// an empty "()" before it is removed, index initializers "[k] = v" become "{k, v}", and a
-  /// "default" element becomes a value-initialized element type. braceEnd follows the edits.
-  /// </summary>
   public static void ConvertCollectionInitializer(ref string line, string elementType, CollectionKind kind, int braceStart, ref int braceEnd)
   {
     if (braceStart < 0 || braceEnd <= braceStart)
     {
       return;
     }
-    string inner = line.Substring(braceStart + 1, braceEnd - braceStart - 1);
-    string[] elements = StringUtil.SplitTopLevel(inner, ',', false);
     var converted = new List<string>();
-    foreach (string part in elements)
+    foreach (string part in StringUtil.SplitTopLevel(line.Substring(braceStart + 1, braceEnd - braceStart - 1), ',', false))
     {
       string element = part.Trim();
-      if (element.Length == 0)
+      int keyEnd = element.StartsWith("[") ? Brackets.FindClose(element, 0) : -1;
+      int equals = keyEnd > -1 ? element.IndexOf('=', keyEnd) : -1;
+      if (kind == CollectionKind.DictionaryType && equals > -1)
       {
-        continue;
-      }
-      if (kind == CollectionKind.DictionaryType && element.StartsWith("["))
-      {
-        int keyEnd = Brackets.FindClose(element, 0);
-        int equals = keyEnd > -1 ? element.IndexOf('=', keyEnd) : -1;
-        if (equals > -1)
-        {
-          element = "{" + element.Substring(1, keyEnd - 1).Trim() + ", " + element.Substring(equals + 1).Trim() + "}";
-        }
+        element = "{" + element.Substring(1, keyEnd - 1).Trim() + ", " + element.Substring(equals + 1).Trim() + "}";
       }
       else if (element == "default" || element == "{}")
       {
         element = elementType + "()";
       }
-      converted.Add(element);
+      if (element.Length > 0)
+      {
+        converted.Add(element);
+      }
     }
     string replacement = "{" + string.Join(", ", converted) + "}";
-    int start = braceStart;
-    int before = braceStart - 1;
-    while (before >= 0 && line[before] == ' ')
-    {
-      before--;
-    }
-    if (before > 0 && line[before] == ')' && line[before - 1] == '(')
-    {
-      start = before - 1;
-    }
+    string before = line.Substring(0, braceStart).TrimEnd();
+    int start = before.EndsWith("()") ? before.Length - 2 : braceStart;
     line = line.Substring(0, start) + replacement + line.Substring(braceEnd + 1);
     braceEnd = start + replacement.Length - 1;
   }

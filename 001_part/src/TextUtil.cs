@@ -2,9 +2,6 @@ using System;
 
 internal static class TextUtil
 {
-  /// <summary>
-  /// True when the text, after its leading whitespace, starts with the prefix.
-  /// </summary>
   public static bool StartsWithCode(string text, string prefix)
   {
     return text != null && text.TrimStart().StartsWith(prefix, StringComparison.Ordinal);
@@ -12,25 +9,12 @@ internal static class TextUtil
 
   public static bool StartsWithChar(string text, char c)
   {
-    if (text == null)
-    {
-      return false;
-    }
-    string trimmed = text.TrimStart();
-    return trimmed.Length > 0 && trimmed[0] == c;
+    return StartsWithCode(text, c.ToString());
   }
 
-  /// <summary>
-  /// True when the text, before its trailing whitespace, ends with the character.
-  /// </summary>
   public static bool EndsWithChar(string text, char c)
   {
-    if (text == null)
-    {
-      return false;
-    }
-    string trimmed = text.TrimEnd();
-    return trimmed.Length > 0 && trimmed[trimmed.Length - 1] == c;
+    return EndsWithText(text, c.ToString());
   }
 
   public static bool EndsWithText(string text, string suffix)
@@ -52,9 +36,6 @@ internal static class TextUtil
     return text.IndexOf(value, Math.Max(start, 0), StringComparison.Ordinal);
   }
 
-  /// <summary>
-  /// The index of the last occurrence of value that ends before index, or -1.
-  /// </summary>
   public static int LastIndexOfBefore(string text, string value, int index)
   {
     if (text == null || string.IsNullOrEmpty(value) || index <= 0)
@@ -81,9 +62,6 @@ internal static class TextUtil
     return result.ToString();
   }
 
-  /// <summary>
-  /// Replaces the length characters at index with the replacement.
-  /// </summary>
   public static string ReplaceAt(string text, int index, int length, string replacement)
   {
     if (index < 0 || index > text.Length)
@@ -99,9 +77,6 @@ internal static class TextUtil
     return ReplaceAt(text, index, length, replacement.ToString());
   }
 
-  /// <summary>
-  /// Counts the non-overlapping occurrences of value in text (0 for a null text).
-  /// </summary>
   public static int CountOf(string text, string value)
   {
     int count = 0;
@@ -112,10 +87,6 @@ internal static class TextUtil
     return count;
   }
 
-  /// <summary>
-  /// Whether suffix ends at endIndex of text; wholeWord also asks that no identifier character
-  /// stands just before it.
-  /// </summary>
   public static bool MatchesEndingAt(string text, int endIndex, string suffix, bool ignoreCase, bool wholeWord)
   {
     int start = endIndex - suffix.Length + 1;
@@ -126,9 +97,6 @@ internal static class TextUtil
     return !wholeWord || start == 0 || !(char.IsLetterOrDigit(text[start - 1]) || text[start - 1] == '_');
   }
 
-  /// <summary>
-  /// The indent of the given number of levels.
-  /// </summary>
   public static string Indentation(int levels)
   {
     return new System.Text.StringBuilder().Insert(0, Preprocessor.IndentUnit, levels).ToString();

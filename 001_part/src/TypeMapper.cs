@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 internal sealed class TypeMapper
 {
-  // Type-name sites (TypeReplacement.Apply) waiting to be written: position, length, name, type.
   private readonly List<Tuple<int, int, string, string>> replacements = new List<Tuple<int, int, string, string>>();
 
   public static TypeMapper Instance { get; } = new TypeMapper();
@@ -13,7 +12,6 @@ internal sealed class TypeMapper
     replacements.Add(Tuple.Create(position, length, name, isQualified ? typeName.Replace(".", "::") : typeName));
   }
 
-  // Writes the recorded types into their text, last position first, and forgets them.
   public void ApplyReplacements(ref string text)
   {
     replacements.Sort((a, b) => b.Item1.CompareTo(a.Item1));
@@ -29,21 +27,21 @@ internal sealed class TypeMapper
 
   private static readonly Dictionary<string, string> fixedTypes = new Dictionary<string, string>
   {
-    { "int", "int" }, { "Int32", "int" },
+    { "Int32", "int" },
     { "long", "long long" }, { "Int64", "long long" },
-    { "short", "short" }, { "Int16", "short" },
+    { "Int16", "short" },
     { "byte", "unsigned char" }, { "Byte", "unsigned char" },
     { "sbyte", "signed char" }, { "SByte", "signed char" },
     { "uint", "unsigned int" }, { "UInt32", "unsigned int" },
     { "ulong", "unsigned long long" }, { "UInt64", "unsigned long long" },
     { "ushort", "unsigned short" }, { "UInt16", "unsigned short" },
-    { "bool", "bool" }, { "Boolean", "bool" },
-    { "double", "double" }, { "Double", "double" },
-    { "float", "float" }, { "Single", "float" },
+    { "Boolean", "bool" },
+    { "Double", "double" },
+    { "Single", "float" },
     { "decimal", "long double" }, { "Decimal", "long double" },
     { "nint", "std::intptr_t" }, { "IntPtr", "std::intptr_t" },
     { "nuint", "std::uintptr_t" }, { "UIntPtr", "std::uintptr_t" },
-    { "void", "void" }, { "Void", "void" }
+    { "Void", "void" }
   };
 
   private static readonly Dictionary<string, string> collectionTypes = new Dictionary<string, string>
@@ -74,13 +72,6 @@ internal sealed class TypeMapper
     "std::wstring", "std::string", "std::u16string", "std::u32string"
   };
 
-  /// <summary>
-  /// Maps a bare C# type name (no type arguments, no array suffix) to its C++ name. Callers add the
-  /// type arguments and pointer marks themselves. Unknown names keep their spelling with "::" for
-  /// dots, since they name the project's own types. Delegate types (Func, Action, ...) keep their
-  /// name: their C++ form std::function&lt;R(A)&gt; needs the type arguments rearranged, which
-  /// TypeNameConverter.ConvertTypes does on the whole type.
-  /// </summary>
   public static string ToCpp(string typeName)
   {
     string name = StripSystem(typeName);
@@ -92,10 +83,10 @@ internal sealed class TypeMapper
     {
       case "string":
       case "String":
-        return StringTypeName;
+        return ByStringKind("std::u16string", "std::u32string", "std::wstring");
       case "char":
       case "Char":
-        return CharTypeName;
+        return ByStringKind("char16_t", "char32_t", "wchar_t");
       case "object":
       case "Object":
       case "dynamic":
@@ -112,10 +103,6 @@ internal sealed class TypeMapper
     return name.Replace(".", "::");
   }
 
-  /// <summary>
-  /// True for collection types, C# or C++ spelling, strings included (std::wstring is a container
-  /// in C++; callers that must tell strings apart test GetBuiltInKind as well).
-  /// </summary>
   public static bool IsCollection(string typeName)
   {
     string name = StripSystem(typeName);
@@ -131,10 +118,6 @@ internal sealed class TypeMapper
     return collectionTypes.ContainsKey(name) || cppCollections.Contains(name) || name == "string" || name == "String" || name == "Array";
   }
 
-  /// <summary>
-  /// True when the name with argumentCount type arguments is a delegate type: one of the framework
-  /// delegates or a delegate the project declares.
-  /// </summary>
   public static bool IsDelegateType(string typeName, int argumentCount)
   {
     string name = StripSystem(typeName);
@@ -142,17 +125,14 @@ internal sealed class TypeMapper
     {
       case "Action":
       case "std::function":
-        return true;
-      // A count of 0 for the generic delegates means the caller has the bare name only.
       case "Func":
         return true;
       case "Predicate":
       case "Comparison":
+      case "EventHandler":
         return argumentCount <= 1;
       case "Converter":
         return argumentCount == 0 || argumentCount == 2;
-      case "EventHandler":
-        return argumentCount <= 1;
       case "PropertyChangedEventHandler":
       case "ThreadStart":
       case "AsyncCallback":
@@ -162,35 +142,16 @@ internal sealed class TypeMapper
     return record != null && record.IsDelegate;
   }
 
-  private static string StringTypeName
+  private static string ByStringKind(string u16, string u32, string wide)
   {
-    get
+    switch (Options.Cpp.StringType)
     {
-      switch (Options.Cpp.StringType)
-      {
-        case StringKind.StdU16String:
-          return "std::u16string";
-        case StringKind.StdU32String:
-          return "std::u32string";
-        default:
-          return "std::wstring";
-      }
-    }
-  }
-
-  private static string CharTypeName
-  {
-    get
-    {
-      switch (Options.Cpp.StringType)
-      {
-        case StringKind.StdU16String:
-          return "char16_t";
-        case StringKind.StdU32String:
-          return "char32_t";
-        default:
-          return "wchar_t";
-      }
+      case StringKind.StdU16String:
+        return u16;
+      case StringKind.StdU32String:
+        return u32;
+      default:
+        return wide;
     }
   }
 

@@ -4,13 +4,11 @@ using System.Text;
 
 internal static class TypeNameConverter
 {
-  // C# keywords that always name a type.
   private static readonly HashSet<string> keywordTypes = new HashSet<string>
   {
     "int", "long", "short", "byte", "sbyte", "uint", "ulong", "ushort", "bool", "double", "float", "decimal", "char", "string", "object", "nint", "nuint"
   };
 
-  // Framework names converted only where they stand as a type.
   private static readonly HashSet<string> frameworkTypes = new HashSet<string>
   {
     "String", "Object", "Int32", "Int64", "Int16", "Byte", "SByte", "UInt32", "UInt64", "UInt16", "Boolean", "Double", "Single", "Decimal", "Char", "IntPtr", "UIntPtr", "Action"
@@ -134,7 +132,6 @@ internal static class TypeNameConverter
       bool qualified = before.EndsWith(".") || before.EndsWith("::") || before.EndsWith("->") || before.EndsWith("@");
       string name = StripSystem(chain);
       int next = ExprUtil.SkipSpaces(text, end);
-      // An array creation keeps its element type and rank for the creation converter.
       if (qualified || name.IndexOf('.') > -1 || name.IndexOf(':') > -1 || IsContinuation(before, name, text, end) || afterNew && next < text.Length && text[next] == '[')
       {
         result.Append(chain);
@@ -171,7 +168,6 @@ internal static class TypeNameConverter
       {
         converted = chain;
       }
-      // "T[]" and "T[,]" in type position become vectors; "new T[n]" was excluded above.
       int rankStart = ExprUtil.SkipSpaces(text, end);
       if (Options.Cpp.UseVectorsForArrays && rankStart < text.Length && text[rankStart] == '[' && !afterNew)
       {
@@ -208,7 +204,6 @@ internal static class TypeNameConverter
     {
       converted.Add(WrapReference(Convert(argument.Trim(), argument.Trim())));
     }
-    string mapped = TypeMapper.ToCpp(name);
     switch (name)
     {
       case "Func":
@@ -219,24 +214,10 @@ internal static class TypeNameConverter
         return "std::function<void(" + string.Join(", ", converted) + ")>";
       case "Predicate":
         return "std::function<bool(" + string.Join(", ", converted) + ")>";
-      case "Comparison":
-        return "std::function<int(" + converted[0] + ", " + converted[0] + ")>";
-      case "Converter":
-        return converted.Count == 2 ? "std::function<" + converted[1] + "(" + converted[0] + ")>" : mapped + "<" + string.Join(", ", converted) + ">";
       case "EventHandler":
         return "std::function<void(" + TypeMapper.ToCpp("object") + ", " + string.Join(", ", converted) + ")>";
-      case "IEnumerable":
-      case "IList":
-      case "ICollection":
-      case "IReadOnlyList":
-      case "IReadOnlyCollection":
-        return "std::vector<" + string.Join(", ", converted) + ">";
     }
-    if (name == "Nullable" && converted.Count == 1)
-    {
-      return "std::optional<" + converted[0] + ">";
-    }
-    return mapped + "<" + string.Join(", ", converted) + ">";
+    return TypeMapper.ToCpp(name) + "<" + string.Join(", ", converted) + ">";
   }
 
   private static string WrapReference(string type)
@@ -266,7 +247,6 @@ internal static class TypeNameConverter
   private static string ToVector(string elementType, string ranks)
   {
     string result = elementType;
-    // Read from the right: "int[][]" is a vector of int[] and "int[,]" a vector of vectors.
     for (int i = ranks.Length - 1; i >= 0; i--)
     {
       if (ranks[i] == ']' || ranks[i] == ',')

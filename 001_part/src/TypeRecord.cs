@@ -1,10 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// A type: either a type declared in the file, the project or the framework (with its kind, base
-/// types and members), or the type of a variable or member (its C# and C++ names, type arguments,
-/// array suffix and whether C++ holds it through a pointer).
-/// </summary>
 internal sealed class TypeRecord
 {
   private readonly Dictionary<string, VariableRecord> members = new Dictionary<string, VariableRecord>();
@@ -18,12 +13,9 @@ internal sealed class TypeRecord
     Name = OriginalTypeName;
   }
 
-  // C# simple name of a declared type ("Circle"), or the C# type name of a variable's type.
   public string Name { get; set; }
   public string Namespace { get; set; } = "";
-  // Dotted name inside its namespace, with enclosing types ("Outer.Inner").
   public string QualifiedName { get; set; } = "";
-  // C++ type name ("std::wstring", "Circle").
   public string TypeName { get; set; }
   public string OriginalTypeName { get; set; }
   public string TypeArguments { get; set; }
@@ -43,7 +35,6 @@ internal sealed class TypeRecord
   public List<string> EnumMembers { get; } = new List<string>();
   public List<string> TypeParameters { get; } = new List<string>();
 
-  // The C++ spelling of a declared type, qualified with its enclosing types ("Outer::Inner").
   public string CppName
   {
     get
@@ -52,7 +43,6 @@ internal sealed class TypeRecord
     }
   }
 
-  // Every member as declared, overloads and members of one name included.
   public List<VariableRecord> Declared { get; } = new List<VariableRecord>();
 
   public IEnumerable<VariableRecord> Members
@@ -63,10 +53,6 @@ internal sealed class TypeRecord
     }
   }
 
-  /// <summary>
-  /// Adds a member. Overloads keep the first entry; a later method does not hide a field or
-  /// property of the same name.
-  /// </summary>
   public void AddMember(VariableRecord member)
   {
     Declared.Add(member);

@@ -11,7 +11,6 @@ internal static class TypeResolver
     "long long", "unsigned int", "unsigned long long", "unsigned short", "unsigned char", "signed char", "size_t", "std::size_t"
   };
 
-  // Numeric types in widening order, for the result of arithmetic on mixed operands.
   private static readonly string[] numericOrder = { "sbyte", "byte", "short", "ushort", "int", "uint", "long", "ulong", "float", "double", "decimal" };
 
   private static readonly HashSet<string> stringMethods = new HashSet<string>
@@ -64,7 +63,6 @@ internal static class TypeResolver
     return BuiltInType.None;
   }
 
-  // Every caller asks for the C++ type without its arguments.
   public static string GetTypeName(string expression, bool withArguments)
   {
     return TryGetType(expression, out string typeName, out _, out _, false, true) ? TypeMapper.ToCpp(typeName) : "";
@@ -104,7 +102,6 @@ internal static class TypeResolver
     {
       return Set(literalType, out typeName);
     }
-    // Operators at the top level: the lowest-precedence one decides.
     string branches = ConditionalBranches(text);
     if (branches.IndexOf(':') > -1)
     {
@@ -180,11 +177,9 @@ internal static class TypeResolver
     return false;
   }
 
-  // The text after the top-level '?' of a conditional expression, or "".
   private static string ConditionalBranches(string text)
   {
     int index = StringUtil.IndexOfOperator(text, "?", 0, true);
-    // "?." and "??" are not the conditional operator; nullable types ("int?") have nothing after.
     while (index > -1 && (index + 1 < text.Length && (text[index + 1] == '.' || text[index + 1] == '?' || text[index + 1] == '[') || index > 0 && text[index - 1] == '?' || Brackets.IsInside(text, index, BracketKind.Round)))
     {
       index = StringUtil.IndexOfOperator(text, "?", index + 2, true);
@@ -192,7 +187,6 @@ internal static class TypeResolver
     return index <= 0 || index + 1 >= text.Length ? "" : text.Substring(index + 1).Trim();
   }
 
-  // Every caller passes exactOnly false, so mixed operands resolve to the widest type.
   private static bool TryGetArithmeticType(string text, bool searchMembers, out string typeName, out string typeArguments, out string arraySuffix)
   {
     Clear(out typeName, out typeArguments, out arraySuffix);
@@ -219,7 +213,6 @@ internal static class TypeResolver
       {
         char before = text[i - 1];
         char after = i + 1 < text.Length ? text[i + 1] : '\0';
-        // Unary signs, ++/--, "->", compound assignments and exponents (1e-5) are not binary operators.
         if (after == c || after == '=' || after == '>' || before == c || "+-*/%=<>!&|^(,?:".IndexOf(before) > -1 || (c == '-' || c == '+') && (before == 'e' || before == 'E') && i > 1 && char.IsDigit(text[i - 2]))
         {
           continue;
@@ -258,7 +251,6 @@ internal static class TypeResolver
       string numeric = NumericName(operandType);
       if (numeric.Length == 0)
       {
-        // An operand of a project type (an overloaded operator) gives its own type.
         if (widest.Length == 0)
         {
           typeName = operandType;
@@ -274,7 +266,6 @@ internal static class TypeResolver
     }
     if (widest.Length > 0)
     {
-      // C# arithmetic on types narrower than int gives int.
       typeName = Array.IndexOf(numericOrder, widest) < Array.IndexOf(numericOrder, "int") ? "int" : widest;
       typeArguments = "";
       arraySuffix = "";
@@ -361,7 +352,6 @@ internal static class TypeResolver
     }
     if (end < text.Length && text[end] == '[')
     {
-      // "new int[n][]" is an array of arrays: each rank group becomes "[]" ("[,]" for two dimensions).
       int position = end;
       while (position < text.Length && text[position] == '[')
       {
@@ -384,19 +374,6 @@ internal static class TypeResolver
   private static bool TryGetCastType(string text, out string typeName, out string typeArguments, out string arraySuffix)
   {
     Clear(out typeName, out typeArguments, out arraySuffix);
-    foreach (string cast in new[] { "static_cast<", "dynamic_cast<", "reinterpret_cast<", "const_cast<", "std::static_pointer_cast<", "std::dynamic_pointer_cast<" })
-    {
-      if (text.StartsWith(cast))
-      {
-        int angleEnd = Brackets.FindCloseAngle(text, cast.Length - 1);
-        if (angleEnd > -1 && angleEnd + 1 < text.Length && text[angleEnd + 1] == '(' && Brackets.FindClose(text, angleEnd + 1) == text.Length - 1)
-        {
-          ExprUtil.SplitType(text.Substring(cast.Length, angleEnd - cast.Length).TrimEnd('*', '&', ' '), out typeName, out typeArguments, out arraySuffix);
-          return typeName.Length > 0;
-        }
-        return false;
-      }
-    }
     if (text[0] == '(')
     {
       int close = Brackets.FindClose(text, 0);
@@ -539,7 +516,6 @@ internal static class TypeResolver
     VariableRecord variable = SymbolTable.Current.FindVariable(name);
     if (variable == null && name.IndexOf('.') > 0)
     {
-      // "a.b": the member b of the type of a.
       int dot = name.LastIndexOf('.');
       if (TryGetType(name.Substring(0, dot), out string ownerType, out string ownerArguments, out string ownerSuffix, false, true) && ownerSuffix.Length == 0)
       {
@@ -550,7 +526,6 @@ internal static class TypeResolver
     if (variable != null && variable.TypeInfo != null)
     {
       TypeRecord info = variable.TypeInfo;
-      // The C# spelling is preferred: callers map it themselves.
       string declared = !string.IsNullOrEmpty(info.OriginalTypeName) ? info.OriginalTypeName : info.TypeName ?? "";
       ExprUtil.SplitType(declared, out typeName, out string ownArguments, out string ownSuffix);
       typeArguments = !string.IsNullOrEmpty(info.TypeArguments) ? info.TypeArguments : ownArguments;

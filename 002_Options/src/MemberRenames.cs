@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 
-/// <summary>
-/// The members NameConflictChecker moved aside: a method takes its new name through the symbol
-/// table's method renames, a field through its NewName, which NameMangler writes at every use.
-/// </summary>
 internal static class MemberRenames
 {
     private static readonly List<MemberRename> renames = new List<MemberRename>();
@@ -27,7 +23,6 @@ internal static class MemberRenames
         }
     }
 
-    // The new name of a renamed field of the current type or its bases, unless a local hides it.
     public static bool TryGetRenamedField(string name, out string newName)
     {
         newName = "";

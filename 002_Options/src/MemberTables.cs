@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-/// <summary>
-/// The types, methods and fields the symbol table holds (the file's declarations, the project
-/// loader's types), seen from ClassContext's type. The member being checked never clashes itself.
-/// </summary>
 internal sealed class MemberTables
 {
     public static MemberTables Instance { get; } = new MemberTables();
@@ -13,8 +9,6 @@ internal sealed class MemberTables
     private readonly Dictionary<string, NoteKind> notes = new Dictionary<string, NoteKind>();
     private VariableRecord checking;
 
-    // Checks every type, method and field of the file before the pass writes any, so that a member
-    // moved aside is renamed at its declaration and all its uses. Conflicts wait for NoteConflict.
     public void CheckFile()
     {
         ClassContext saved = ClassContext.Current;
@@ -52,7 +46,6 @@ internal sealed class MemberTables
         ClassContext.Current = saved;
     }
 
-    // The pass renames a C++ keyword with the keyword renaming token; that is the new name checked.
     private static string KeywordName(string name) => CppKeywords.IsReserved(name) ? Options.Naming.Escape(name) : "";
 
     private void Record(string key, NameConflictKind conflict, bool blocked)
@@ -65,8 +58,6 @@ internal sealed class MemberTables
 
     private static string Key(string scope, string name) => scope.Length > 0 ? scope + "." + name : name;
 
-    // The note of a conflict of a member (by its C++ name) of the current type, or of a type
-    // declared next before its BeginType.
     public void NoteConflict(string name)
     {
         if (notes.TryGetValue(Key(ClassContext.Current.QualifiedName, name), out NoteKind kind))
@@ -104,7 +95,6 @@ internal sealed class MemberTables
         return type?.Declared.Where(m => m.Flags.IsMethod).ToList();
     }
 
-    // Parameters match when their C# types match in order.
     public bool ParametersMatch(IReadOnlyList<VariableRecord> parameters, IReadOnlyList<VariableRecord> others)
     {
         return parameters.Select(p => p.TypeInfo?.OriginalTypeName).SequenceEqual(others.Select(p => p.TypeInfo?.OriginalTypeName));
@@ -112,7 +102,6 @@ internal sealed class MemberTables
 
     public bool IsTypeName(string name) => SymbolTable.Current.FindType(name) != null;
 
-    // A type nested in the type named name (ClassContext's current type), or one enclosing it.
     public bool IsNestedTypeName(string name, string newName)
     {
         string qualified = ClassContext.Current.QualifiedName;
@@ -135,7 +124,6 @@ internal sealed class MemberTables
 
     public bool HasInheritedMethod(string name, out VariableRecord method) => (method = Find(name, true, true)) != null;
 
-    // The first method (or field) of that name in the current type, or in its base types.
     private VariableRecord Find(string name, bool inherited, bool isMethod)
     {
         var types = new HashSet<TypeRecord>();
