@@ -223,7 +223,7 @@ internal sealed class ExpressionConverter
     return string.Join(", ", converted);
   }
 
-  private static int FindExpressionEnd(string line, int start)
+  internal static int FindExpressionEnd(string line, int start)
   {
     bool[] mask = StringUtil.CodeMask(line);
     int depth = 0;

@@ -124,42 +124,11 @@ internal static class FinalPassFragments
 				search = paramStart + head.Length;
 				continue;
 			}
-			int bodyEnd = ExpressionEnd(line, bodyStart);
+			int bodyEnd = ExpressionConverter.FindExpressionEnd(line, bodyStart);
 			string body = line.Substring(bodyStart, bodyEnd - bodyStart).TrimEnd();
 			string lambda = head + " { return " + body + "; }";
 			line = line.Substring(0, paramStart) + lambda + line.Substring(bodyStart + body.Length);
 			search = paramStart + lambda.Length;
 		}
-	}
-
-	private static int ExpressionEnd(string line, int start)
-	{
-		bool[] mask = StringUtil.CodeMask(line);
-		int depth = 0;
-		for (int i = start; i < line.Length; i++)
-		{
-			if (!mask[i])
-			{
-				continue;
-			}
-			char c = line[i];
-			if (c == '(' || c == '[' || c == '{')
-			{
-				depth++;
-			}
-			else if (c == ')' || c == ']' || c == '}')
-			{
-				if (depth == 0)
-				{
-					return i;
-				}
-				depth--;
-			}
-			else if ((c == ',' || c == ';') && depth == 0)
-			{
-				return i;
-			}
-		}
-		return line.Length;
 	}
 }

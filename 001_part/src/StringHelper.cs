@@ -1,6 +1,3 @@
-using System;
-using System.Text;
-
 internal static class StringHelper
 {
 	/// <summary>
@@ -10,24 +7,7 @@ internal static class StringHelper
 	/// </summary>
 	public static string ReplaceCode(string text, string oldText, string newText, bool replaceAll, bool caseSensitive)
 	{
-		if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldText))
-		{
-			return text;
-		}
-		var result = new StringBuilder();
-		int position = 0;
-		int index;
-		while ((index = StringUtil.IndexOfCode(text, oldText, position, caseSensitive)) > -1)
-		{
-			result.Append(text, position, index - position).Append(newText);
-			position = index + oldText.Length;
-			if (!replaceAll)
-			{
-				break;
-			}
-		}
-		result.Append(text, position, text.Length - position);
-		return result.ToString();
+		return StringUtil.Replace(text, oldText, newText, replaceAll, position => StringUtil.IndexOfCode(text, oldText, position, caseSensitive));
 	}
 
 	/// <summary>

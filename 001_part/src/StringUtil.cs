@@ -369,7 +369,7 @@ internal static class StringUtil
     return Replace(text, oldWord, newWord, replaceAll, position => IndexOfWord(text, oldWord, position, caseSensitive));
   }
 
-  private static string Replace(string text, string oldText, string newText, bool replaceAll, Func<int, int> find)
+  internal static string Replace(string text, string oldText, string newText, bool replaceAll, Func<int, int> find)
   {
     if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(oldText))
     {
