@@ -97,9 +97,18 @@ internal static class HeaderWriter
     foreach (var type in types)
     {
       string simple = type.Substring(type.LastIndexOf('.') + 1);
-      if (!declaredTypes.Any(t => t == type || t == simple || t.EndsWith("." + simple)) && simple + ".h" != ownHeader)
+      if (!SymbolTables.Instance.TypeFiles.TryGetValue(simple, out string file))
       {
-        yield return "\"" + simple + ".h\"";
+        // A framework type has no header of the project's.
+        if (SymbolTables.Instance.GetTypeKind(simple).Length > 0)
+        {
+          continue;
+        }
+        file = simple;
+      }
+      if (!declaredTypes.Any(t => t == type || t == simple || t.EndsWith("." + simple)) && file + ".h" != ownHeader)
+      {
+        yield return "\"" + file + ".h\"";
       }
     }
   }

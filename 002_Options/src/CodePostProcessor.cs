@@ -6,5 +6,6 @@ internal static class CodePostProcessor
     public static void Reset()
     {
         SymbolTables.Instance.KnownTypes.Clear();
+        SymbolTables.Instance.TypeFiles.Clear();
     }
 }

@@ -30,15 +30,15 @@ internal sealed class SourceTypesLoader
             foreach (string file in files)
             {
                 if (File.Exists(file))
-                    LoadDeclarations(File.ReadAllLines(file));
+                    LoadDeclarations(file);
             }
         });
     }
 
-    public void LoadDeclarations(string[] lines)
+    private void LoadDeclarations(string file)
     {
         string ns = "";
-        foreach (string line in lines)
+        foreach (string line in File.ReadAllLines(file))
         {
             Match match = Declaration.Match(line);
             if (!match.Success)
@@ -49,6 +49,7 @@ internal sealed class SourceTypesLoader
                 ns = name.TrimEnd(';');
             else
             {
+                SymbolTables.Instance.TypeFiles.TryAdd(name, Path.GetFileNameWithoutExtension(file));
                 if (match.Groups[3].Success)
                     name += "`" + match.Groups[3].Value.Split(',').Length;
                 _tables.AddType(ns, name, kind == "record" ? "class" : kind);

@@ -12,6 +12,10 @@ internal sealed class SymbolTables
     public static SymbolTables Instance { get; } = new SymbolTables();
 
     public ConcurrentDictionary<string, string> KnownTypes { get; } = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
+    /// <summary>
+    /// The base name of the code file that declares each project type.
+    /// </summary>
+    public ConcurrentDictionary<string, string> TypeFiles { get; } = new ConcurrentDictionary<string, string>(StringComparer.Ordinal);
     public AssemblyTypesLoader FrameworkTypesLoader { get; }
     public SourceTypesLoader ProjectTypesLoader { get; }
 

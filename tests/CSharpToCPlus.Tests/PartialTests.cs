@@ -12,6 +12,8 @@ public class PartialTests
         TestData.Output(() => ConsoleStarter.ConsoleConvert(new[] { TestData.Path("People/Person.csproj"), target }, false));
         string header = File.ReadAllText(Path.Combine(target, "Person.h"));
         Assert.Contains("class Person : public Base, public IComparable", header);
+        Assert.Contains("#include \"PersonMethods.h\"", header);
+        Assert.DoesNotContain("IComparable.h", header);
         Assert.Contains("std::vector<std::wstring> tags", header);
         Assert.Contains("int CompareTo(", header);
         Assert.Contains("Person::Rank()", File.ReadAllText(Path.Combine(target, "Person.cpp")));
