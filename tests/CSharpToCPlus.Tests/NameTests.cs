@@ -91,4 +91,20 @@ public class Dog : Animal
         Assert.DoesNotContain("_Keyword", converted);
         Assert.Contains("int Feed(const std::wstring &a);", converted);
     }
+
+    [Fact]
+    public void EnumMembersFollowTheNamingSetting()
+    {
+        try
+        {
+            ApplicationRegistryKey.SetString("enum_naming_mode", "UpperSnakeCase");
+            string converted = TestData.ConvertFile("public enum Light\n{\n    DarkRed,\n    Green\n}\npublic class Lamp\n{\n    public Light Pick()\n    {\n        return Light.DarkRed;\n    }\n}\n");
+            Assert.Contains("DARK_RED,", converted);
+            Assert.Contains("return Light::DARK_RED;", converted);
+        }
+        finally
+        {
+            ApplicationRegistryKey.SetString("enum_naming_mode", "None");
+        }
+    }
 }
