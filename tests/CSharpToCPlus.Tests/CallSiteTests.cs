@@ -69,16 +69,11 @@ public class CallSiteTests
     [Fact]
     public void BypassedNamesComeThroughUnconverted()
     {
-        try
+        TestData.WithSetting("bypass_conversion", "Math", "", () =>
         {
-            ApplicationRegistryKey.SetString("bypass_conversion", "Math");
             string converted = TestData.ConvertFile("public class M\n{\n    public double Root(double x)\n    {\n        return Math.Sqrt(x);\n    }\n}\n");
             Assert.Contains("Math.Sqrt(x)", converted);
             Assert.DoesNotContain("bypass", converted);
-        }
-        finally
-        {
-            ApplicationRegistryKey.SetString("bypass_conversion", "");
-        }
+        });
     }
 }

@@ -44,19 +44,13 @@ public class FinalPassTests
     [Fact]
     public void HeaderTakesGuardOrModuleFromTheSettings()
     {
-        try
+        TestData.WithSetting("use_pragma_once", "False", "True", () =>
         {
-            ApplicationRegistryKey.SetBool("use_pragma_once", false);
             string guarded = FinalPass.Execute("class A\r\n{\r\n};\r\n", false, "/src/Shapes.cs");
             Assert.Contains("#ifndef", guarded);
             Assert.DoesNotContain("#pragma once", guarded);
-            ModuleOptions.ConvertToModule = true;
-            Assert.StartsWith("export module", FinalPass.Execute("class A\r\n{\r\n};\r\n", false, "/src/Shapes.cs"));
-        }
-        finally
-        {
-            ApplicationRegistryKey.SetBool("use_pragma_once", true);
-            ModuleOptions.ConvertToModule = false;
-        }
+            TestData.WithSetting("convert_to_module", "True", "False", () =>
+                Assert.StartsWith("export module", FinalPass.Execute("class A\r\n{\r\n};\r\n", false, "/src/Shapes.cs")));
+        });
     }
 }

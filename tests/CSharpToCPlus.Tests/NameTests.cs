@@ -34,18 +34,8 @@ public class NameTests
     [Fact]
     public void RenamingFollowsThePrefixSettings()
     {
-        try
-        {
-            ApplicationRegistryKey.SetString("keyword_renaming_token", "kw_");
-            ApplicationRegistryKey.SetBool("keyword_renaming_suffix", false);
-            string converted = TestData.ConvertFile(Words);
-            Assert.Contains("return kw_template(kw_delete);", converted);
-        }
-        finally
-        {
-            ApplicationRegistryKey.SetString("keyword_renaming_token", "_Keyword");
-            ApplicationRegistryKey.SetBool("keyword_renaming_suffix", true);
-        }
+        TestData.WithSetting("keyword_renaming_token", "kw_", "_Keyword", () => TestData.WithSetting("keyword_renaming_suffix", "False", "True", () =>
+            Assert.Contains("return kw_template(kw_delete);", TestData.ConvertFile(Words))));
     }
 
     [Fact]
@@ -95,16 +85,11 @@ public class Dog : Animal
     [Fact]
     public void EnumMembersFollowTheNamingSetting()
     {
-        try
+        TestData.WithSetting("enum_naming_mode", "UpperSnakeCase", "None", () =>
         {
-            ApplicationRegistryKey.SetString("enum_naming_mode", "UpperSnakeCase");
             string converted = TestData.ConvertFile("public enum Light\n{\n    DarkRed,\n    Green\n}\npublic class Lamp\n{\n    public Light Pick()\n    {\n        return Light.DarkRed;\n    }\n}\n");
             Assert.Contains("DARK_RED,", converted);
             Assert.Contains("return Light::DARK_RED;", converted);
-        }
-        finally
-        {
-            ApplicationRegistryKey.SetString("enum_naming_mode", "None");
-        }
+        });
     }
 }

@@ -50,4 +50,20 @@ internal static class TestData
         Output(() => ConsoleStarter.ConsoleConvert(new[] { System.IO.Path.Combine(folder, name + ".cs"), target, "-console" }, true));
         return File.ReadAllText(System.IO.Path.ChangeExtension(target, ".h")) + File.ReadAllText(target);
     }
+
+    /// <summary>
+    /// Runs the action with a setting changed, then sets it back.
+    /// </summary>
+    public static void WithSetting(string name, string value, string restored, Action action)
+    {
+        ApplicationRegistryKey.SetString(name, value);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            ApplicationRegistryKey.SetString(name, restored);
+        }
+    }
 }
