@@ -159,6 +159,26 @@ internal static class Notes
         return "this field hides an inherited virtual or interface method of the same name";
       case NoteKind.KeywordRenameBlocked:
         return "the C++ name given to this keyword is already taken";
+      case NoteKind.LambdaExpressionCouldNotBeConverted:
+        return "this lambda expression could not be converted";
+      case NoteKind.NoLinqEquivalent:
+        return "C++ has no direct equivalent to this LINQ query";
+      case NoteKind.YieldKeyword:
+        return "C++ has no equivalent to C# 'yield'";
+      case NoteKind.DynamicType:
+        return "C++ has no equivalent to C# 'dynamic'";
+      case NoteKind.GotoCaseStatement:
+        return "'goto case' became a jump to a label";
+      case NoteKind.CheckedExpression:
+        return "C++ has no equivalent to a C# 'checked' or 'unchecked' expression";
+      case NoteKind.NestedTypeDerivesFromEnclosingType:
+        return "C++ cannot derive a nested type from its still incomplete enclosing type";
+      case NoteKind.GarbageCollectorCall:
+        return "C++ has no garbage collector to call";
+      case NoteKind.SharedFromThisInConstructor:
+        return "'shared_from_this' cannot be used in a constructor";
+      case NoteKind.TemporaryObjectNotDeleted:
+        return "this temporary object is never deleted";
       default:
         return kind.ToString();
     }
