@@ -41,6 +41,36 @@ internal static class HelperClasses
           "    }\r\n" +
           "};\r\n" +
           "#endif";
+      case HelperKind.StringHelper:
+        // The C# string members that std::wstring has no member for.
+        return "#ifndef CSHARPTOCPLUS_STRING_HELPER\r\n" +
+          "#define CSHARPTOCPLUS_STRING_HELPER\r\n" +
+          "class StringHelper final\r\n" +
+          "{\r\n" +
+          "public:\r\n" +
+          "    static std::wstring toUpper(std::wstring s) { std::transform(s.begin(), s.end(), s.begin(), ::towupper); return s; }\r\n" +
+          "    static std::wstring toLower(std::wstring s) { std::transform(s.begin(), s.end(), s.begin(), ::towlower); return s; }\r\n" +
+          "    static std::wstring trimStart(const std::wstring &s, const std::wstring &chars = L\" \\t\\r\\n\") { size_t i = s.find_first_not_of(chars); return i == std::wstring::npos ? L\"\" : s.substr(i); }\r\n" +
+          "    static std::wstring trimEnd(const std::wstring &s, const std::wstring &chars = L\" \\t\\r\\n\") { return s.substr(0, s.find_last_not_of(chars) + 1); }\r\n" +
+          "    static std::wstring trim(const std::wstring &s, const std::wstring &chars = L\" \\t\\r\\n\") { return trimStart(trimEnd(s, chars), chars); }\r\n" +
+          "    static std::wstring replace(std::wstring s, const std::wstring &from, const std::wstring &to) { for (size_t i = 0; !from.empty() && (i = s.find(from, i)) != std::wstring::npos; i += to.length()) s.replace(i, from.length(), to); return s; }\r\n" +
+          "    static std::wstring replace(const std::wstring &s, wchar_t from, wchar_t to) { return replace(s, std::wstring(1, from), std::wstring(1, to)); }\r\n" +
+          "    static std::vector<std::wstring> split(const std::wstring &s, wchar_t separator) { std::vector<std::wstring> parts; size_t start = 0, i; while ((i = s.find(separator, start)) != std::wstring::npos) { parts.push_back(s.substr(start, i - start)); start = i + 1; } parts.push_back(s.substr(start)); return parts; }\r\n" +
+          "    static std::wstring padLeft(const std::wstring &s, size_t width, wchar_t c = L' ') { return s.length() < width ? std::wstring(width - s.length(), c) + s : s; }\r\n" +
+          "    static std::wstring padRight(const std::wstring &s, size_t width, wchar_t c = L' ') { return s.length() < width ? s + std::wstring(width - s.length(), c) : s; }\r\n" +
+          "    template<typename T> static std::wstring toString(const T &value) { std::wostringstream stream; stream << value; return stream.str(); }\r\n" +
+          "};\r\n" +
+          "#endif";
+      case HelperKind.Disposable:
+        // The interface FinalPass names for IDisposable; MainPass names its method dispose().
+        return "#ifndef CSHARPTOCPLUS_DISPOSABLE\r\n" +
+          "#define CSHARPTOCPLUS_DISPOSABLE\r\n" +
+          "class Disposable\r\n" +
+          "{\r\n" +
+          "public:\r\n" +
+          "    virtual void dispose() = 0;\r\n" +
+          "};\r\n" +
+          "#endif";
       default:
         return "";
     }
@@ -52,6 +82,8 @@ internal static class HelperClasses
     {
       case HelperKind.EventSimulation:
         return new[] { "<string>", "<vector>", "<unordered_map>", "<functional>" };
+      case HelperKind.StringHelper:
+        return new[] { "<string>", "<vector>", "<algorithm>", "<cwctype>", "<sstream>" };
       default:
         return new string[0];
     }

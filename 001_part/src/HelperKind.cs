@@ -1,5 +1,6 @@
 internal enum HelperKind
 {
   EventSimulation,
-  StringHelper
+  StringHelper,
+  Disposable
 }

@@ -14,6 +14,7 @@ internal static class TypeHeaderConverter
       baseTypeText = bases[0];
     }
     baseList = JoinBases(bases);
+    RequireDisposable(bases);
     line = StringUtil.GetIndent(line) + AccessPrefix(modifiers, isTopLevel) + "class " + className + (modifiers.Contains("sealed") ? " final" : "");
   }
 
@@ -21,6 +22,7 @@ internal static class TypeHeaderConverter
   {
     ParseHeader(line, "struct", out List<string> modifiers, out templateParameters, typeParameterNames, out List<string> bases);
     baseList = JoinBases(bases);
+    RequireDisposable(bases);
     // A C# struct cannot be derived from, so the C++ struct is final.
     line = StringUtil.GetIndent(line) + AccessPrefix(modifiers, isTopLevel) + "struct " + structName + " final";
   }
@@ -138,5 +140,14 @@ internal static class TypeHeaderConverter
       return declared == "interface";
     }
     return shortName.Length > 1 && shortName[0] == 'I' && char.IsUpper(shortName[1]);
+  }
+
+  // FinalPass turns IDisposable into the Disposable interface unless the setting keeps it.
+  private static void RequireDisposable(List<string> bases)
+  {
+    if (!Options.Output.IncludeDisposableInterface && bases.Exists(b => b.Trim() == "IDisposable" || b.Trim() == "System.IDisposable"))
+    {
+      HelperRegistry.Require(HelperKind.Disposable);
+    }
   }
 }

@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 public class FinalPassTests
@@ -19,13 +17,17 @@ public class FinalPassTests
         Assert.Contains("LR\"(C:\\dir\\\"x\")\"", code);
         Assert.DoesNotContain("Tangible", code);
         Assert.DoesNotContain(MainPass.TempPrivatePrefix, header + code);
-        string folder = TestData.NewFolder();
-        File.WriteAllText(Path.Combine(folder, "Shapes.h"), header);
-        File.WriteAllText(Path.Combine(folder, "Shapes.cpp"), code);
-        var gpp = Process.Start(new ProcessStartInfo("g++", "-std=c++20 -fsyntax-only Shapes.cpp") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true });
-        string errors = gpp.StandardError.ReadToEnd();
-        gpp.WaitForExit();
-        Assert.True(gpp.ExitCode == 0, errors);
+        TestData.AssertCompiles("Shapes", header, code);
+    }
+
+    [Fact]
+    public void StringMembersAndDisposableGetTheirHelperClasses()
+    {
+        MainPassTests.Convert("using System;\npublic class Words : IDisposable\n{\n    private string text = \" a,b \";\n\n    public string Shout()\n    {\n        string upper = text.ToUpper();\n        string trimmed = upper.Trim();\n        return trimmed.Replace(\"A\", \"C\") + text.Split(',')[0];\n    }\n\n    public void Dispose()\n    {\n    }\n}\n", out string header, out string code);
+        header = FinalPass.Execute(header, false, "Shapes.cs");
+        Assert.Contains("class Words : public Disposable", header);
+        Assert.Contains("StringHelper::toUpper(text)", code);
+        TestData.AssertCompiles("Shapes", header, FinalPass.Execute(code, true, "Shapes.cs"));
     }
 
     [Fact]

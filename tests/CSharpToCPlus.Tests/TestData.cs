@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -65,5 +66,19 @@ internal static class TestData
         {
             ApplicationRegistryKey.SetString(name, restored);
         }
+    }
+
+    /// <summary>
+    /// Writes NAME.h and NAME.cpp and asserts that g++ accepts them as C++20.
+    /// </summary>
+    public static void AssertCompiles(string name, string header, string code)
+    {
+        string folder = NewFolder();
+        File.WriteAllText(System.IO.Path.Combine(folder, name + ".h"), header);
+        File.WriteAllText(System.IO.Path.Combine(folder, name + ".cpp"), code);
+        var gpp = Process.Start(new ProcessStartInfo("g++", "-std=c++20 -fsyntax-only " + name + ".cpp") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardError = true });
+        string errors = gpp.StandardError.ReadToEnd();
+        gpp.WaitForExit();
+        Assert.True(gpp.ExitCode == 0, errors);
     }
 }
