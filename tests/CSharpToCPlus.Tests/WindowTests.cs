@@ -62,6 +62,16 @@ public class WindowTests : IDisposable
     }
 
     [Fact]
+    public void UnresolvedReferencesAskWhetherToContinue()
+    {
+        string target = TestData.NewFolder();
+        Answer(() => ProjectConversion.ConvertProject(TestData.Path("Zoo/Zoo.csproj"), target, false), DialogResult.Cancel);
+        Assert.False(File.Exists(Path.Combine(target, "Keeper.h")));
+        Answer(() => Assert.True(ProjectConversion.ConvertProject(TestData.Path("Zoo/Zoo.csproj"), target, false)));
+        Assert.True(File.Exists(Path.Combine(target, "Shared", "Counter.cpp")));
+    }
+
+    [Fact]
     public void EmptyProjectPathWarns()
     {
         Assert.Equal(1, Answer(() => Assert.False(ProjectConversion.ConvertProject("", TestData.NewFolder(), false))));
