@@ -3076,6 +3076,12 @@ internal sealed class MainPass
               changed = true;
               string typeName = words[1].Trim();
               string variableName = words[2].Trim();
+              string callee = Identifiers.LastIdentifier(line, openParen - 1).Replace("::", ".");
+              // The framework TryParse methods give the owner type.
+              if (typeName == "auto" && callee.EndsWith(".TryParse"))
+              {
+                typeName = Identifiers.LastSegment(callee.Substring(0, callee.Length - 9), -1);
+              }
               newArguments += variableName;
               int depth;
               // In a declaration line the variable is registered one level up, because the stack

@@ -39,7 +39,7 @@ internal sealed class MemberChain
       return;
     }
     bool isSized = chain.ArraySuffix.Length > 0 || TypeMapper.IsCollection(chain.CppType);
-    bool byPointer = !isSized && TypeResolver.GetBuiltInKind(chain.CppType) == BuiltInType.None && !chain.CppType.StartsWith("std::") && !ClassContext.Current.IsTypeParameter(chain.TypeName) && CppHelper.GetPointerSuffix(chain.CppType, false).Length > 0;
+    bool byPointer = !isSized && (chain.CppType == "std::shared_ptr" || chain.CppType == "std::unique_ptr" || TypeResolver.GetBuiltInKind(chain.CppType) == BuiltInType.None && !chain.CppType.StartsWith("std::") && !ClassContext.Current.IsTypeParameter(chain.TypeName) && CppHelper.GetPointerSuffix(chain.CppType, false).Length > 0);
     string accessOperator = byPointer ? "->" : ".";
     string member = Identifiers.FirstIdentifier(line, position + operatorLength);
     int memberEnd = line.IndexOf(member, position + operatorLength, StringComparison.Ordinal) + member.Length;

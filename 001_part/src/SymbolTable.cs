@@ -29,6 +29,7 @@ internal sealed class SymbolTable
     public int NameEnd;
     public int End;
     public string Name = "";
+    public string Generic = "";
     public string Separator = "";
     public int SeparatorStart = -1;
     public int ArgsOpen = -1;
@@ -909,7 +910,7 @@ internal sealed class SymbolTable
   private TypeRecord BuiltInMemberType(TypeRecord owner, string member, bool isCall)
   {
     Shape shape = ShapeOf(owner);
-    string known = Array.IndexOf(new[] { "Length", "Count", "IndexOf", "LastIndexOf", "CompareTo" }, member) > -1 ? "int" : Array.IndexOf(new[] { "Contains", "ContainsKey", "StartsWith", "EndsWith", "Equals", "Any" }, member) > -1 ? "bool" : member == "ToString" ? "string" : "";
+    string known = Array.IndexOf(new[] { "Length", "Count", "IndexOf", "LastIndexOf", "CompareTo", "length", "size" }, member) > -1 ? "int" : Array.IndexOf(new[] { "Contains", "ContainsKey", "StartsWith", "EndsWith", "Equals", "Any", "starts_with", "ends_with" }, member) > -1 ? "bool" : member == "ToString" ? "string" : "";
     if (known.Length > 0)
     {
       return (member == "ToString" ? isCall : shape != Shape.Unknown) ? MakeType(known) : null;
@@ -984,6 +985,7 @@ internal sealed class SymbolTable
         int close = Brackets.FindCloseAngle(line, i);
         if (close > -1 && (close + 1 == line.Length || "(.:".IndexOf(line[close + 1]) > -1 || (close + 2 < line.Length && line[close + 1] == '-' && line[close + 2] == '>')))
         {
+          link.Generic = line.Substring(i + 1, close - i - 1);
           i = close + 1;
         }
       }
@@ -1042,6 +1044,10 @@ internal sealed class SymbolTable
         {
           link.IsBase = true;
         }
+        else if (link.Name == "static_cast" && isCall)
+        {
+          link.Type = MakeType(link.Generic);
+        }
         else
         {
           link.Symbol = FindVariable(link.Name);
@@ -1082,6 +1088,10 @@ internal sealed class SymbolTable
           {
             link.Type = BuiltInMemberType(owner, link.Name, isCall);
           }
+        }
+        else if (k == 1 && previous.Name == "StringHelper" && isCall)
+        {
+          link.Type = MakeType(link.Name == "split" ? "List<string>" : "string");
         }
       }
       if (link.Symbol != null)
