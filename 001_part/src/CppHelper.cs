@@ -894,29 +894,11 @@ internal static class CppHelper
     }
   }
 
+  // The first top-level plain "=" (not part of a comparison or a compound assignment).
   private static int TopLevelAssignment(string text)
   {
-    bool[] mask = StringUtil.CodeMask(text);
-    int depth = 0;
-    for (int i = 0; i < text.Length; i++)
-    {
-      if (!mask[i])
-      {
-        continue;
-      }
-      char c = text[i];
-      depth += "([{".IndexOf(c) > -1 ? 1 : ")]}".IndexOf(c) > -1 ? -1 : 0;
-      if (c == '=' && depth == 0)
-      {
-        char before = i > 0 ? text[i - 1] : ' ';
-        char after = i + 1 < text.Length ? text[i + 1] : ' ';
-        if (after != '=' && after != '>' && "=!<>+-*/%&|^?".IndexOf(before) == -1)
-        {
-          return i;
-        }
-      }
-    }
-    return -1;
+    int start = SymbolTable.TopLevelAssignment(text, out string op);
+    return op == "=" ? start : -1;
   }
 
   private static int FieldInitializerIndex(string declaration)

@@ -1135,7 +1135,7 @@ internal sealed class SymbolTable
     return i < text.Length && text[i] == ' ' ? i : -1;
   }
 
-  private static int TopLevelAssignment(string text, out string op)
+  internal static int TopLevelAssignment(string text, out string op)
   {
     op = "";
     bool[] mask = StringUtil.CodeMask(text);
