@@ -16,7 +16,7 @@ internal sealed class ConversionsTasker
     private readonly List<string> _targetRelativePaths;
     private readonly bool _format;
     private Task _task;
-    private Dictionary<string, SourceFile> _mergedFiles;
+    private Dictionary<string, SourceFile> _codeFiles;
 
     public ConversionsTasker(List<string> files, string sourceFolder, string targetFolder, List<string> targetRelativePaths, bool format, bool isFolder)
     {
@@ -38,7 +38,7 @@ internal sealed class ConversionsTasker
         TargetFilesSavedCount = 0;
         _task = Task.Run(() =>
         {
-            _mergedFiles = PartialTypes.Merge(_files.ConvertAll(f => Path.Combine(_sourceFolder, f)));
+            _codeFiles = PartialTypes.Merge(_files.ConvertAll(f => Path.Combine(_sourceFolder, f)));
             for (int i = 0; i < _files.Count && !App.Canceled; i++)
             {
                 ConvertFile(i, progress, encoding);
@@ -65,13 +65,15 @@ internal sealed class ConversionsTasker
         try
         {
             string sourceCode;
-            Encoding fileEncoding = FileSystem.ReadFileText(sourcePath, out sourceCode);
-            SourceFile merged;
-            if (_mergedFiles.TryGetValue(sourcePath, out merged))
+            Encoding fileEncoding;
+            SourceFile file;
+            if (_codeFiles.TryGetValue(sourcePath, out file))
             {
-                sourceCode = merged.Text;
-                fileEncoding = merged.Encoding;
+                sourceCode = file.Text;
+                fileEncoding = file.Encoding;
             }
+            else
+                fileEncoding = FileSystem.ReadFileText(sourcePath, out sourceCode);
             var task = new FileConversionTask(sourceCode, true, baseName + ".cpp", baseName + ".h", _format);
             task.FinishConversionSynchronously();
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(targetBase)));

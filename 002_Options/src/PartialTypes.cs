@@ -5,7 +5,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 
 /// <summary>
-/// Merges each partial type into its first part's file: the code to convert for each file with a part.
+/// Reads the code files and merges each partial type into its first part's file: the code to
+/// convert for each file.
 /// </summary>
 internal static class PartialTypes
 {
@@ -73,7 +74,7 @@ internal static class PartialTypes
         Encoding encoding;
         foreach (string key in mergers.Keys.Where(k => parts[k].Count > 1))
             merged[parts[key][0].File] += mergers[key].Build(key, out path, out encoding);
-        var result = new Dictionary<string, SourceFile>();
+        var result = files.ToDictionary(f => f.Path);
         foreach (var spans in parts.Values.Where(p => p.Count > 1).SelectMany(p => p).ToLookup(p => p.File))
         {
             SourceFile file = files[spans.Key];
