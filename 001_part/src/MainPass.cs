@@ -2199,6 +2199,7 @@ internal sealed class MainPass
     bool isStatic = StringUtil.StartsWithToken(line, 0, "static ", true, true);
     CppHelper.StripAccessModifier(ref line);
     string scope = ClassContext.Current.ScopePrefix;
+    NameMapper.Apply(ref scope);
     // For a destructor the scope is put before the '~'. For example, "~Foo()" becomes
     // "Foo::~Foo()".
     if (TextUtil.StartsWithChar(line, '~'))

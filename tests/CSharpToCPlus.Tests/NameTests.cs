@@ -92,4 +92,15 @@ public class Dog : Animal
             Assert.Contains("return Light::DARK_RED;", converted);
         });
     }
+
+    [Fact]
+    public void DefinitionsAreQualifiedWithTheMappedTypeName()
+    {
+        TestData.WithSetting("naming_mode", "SnakeCase", "None", () =>
+        {
+            string converted = TestData.ConvertFile("public class BookShelf\n{\n    public BookShelf(int width)\n    {\n    }\n    public int Get()\n    {\n        return 1;\n    }\n}\n");
+            Assert.Contains("book_shelf::book_shelf(int width)", converted);
+            Assert.Contains("int book_shelf::Get()", converted);
+        });
+    }
 }
