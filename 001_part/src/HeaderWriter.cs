@@ -183,7 +183,7 @@ internal static class HeaderWriter
     {
       text.Append("#include \"" + ownHeader + "\"\r\n");
     }
-    foreach (var header in ProjectIncludes(bodyTypes, ownHeader))
+    foreach (var header in ProjectIncludes(bodyTypes, ownHeader).Distinct())
     {
       text.Append("#include " + header + "\r\n");
     }

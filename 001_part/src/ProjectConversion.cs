@@ -285,6 +285,8 @@ internal static class ProjectConversion
 			if (prepareError.Length > 0)
 				ShowWarning(prepareError);
 			ExtractProjectTypeInfo();
+			SymbolTables.Instance.ProjectTypesLoader.StartLoading(codeFiles);
+			ExtractFrameworkTypeInfo();
 
 			var folders = new List<string>();
 

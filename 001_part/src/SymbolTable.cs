@@ -108,6 +108,11 @@ internal sealed class SymbolTable
     }
   }
 
+  public void ClearAddedTypes()
+  {
+    addedTypes.Clear();
+  }
+
   public void AddMethodRename(string typeName, string methodName, string newName, RenameKind kind)
   {
     methodRenames[typeName + "." + methodName] = newName;

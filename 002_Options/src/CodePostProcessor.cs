@@ -7,5 +7,6 @@ internal static class CodePostProcessor
     {
         SymbolTables.Instance.KnownTypes.Clear();
         SymbolTables.Instance.TypeFiles.Clear();
+        SymbolTable.Current.ClearAddedTypes();
     }
 }

@@ -277,9 +277,11 @@ internal static class ConsoleStarter
         SymbolTables.Instance.FrameworkTypesLoader.LoadFrameworkAssemblies(out progressMsg);
         if (progressMsg.Length > 0)
             Console.WriteLine(progressMsg);
-        // Folder mode has no project references, so only framework assemblies are loaded before
-        // conversion.
+        // Folder mode has no project references, so framework assemblies and then the folder's own
+        // types are loaded before conversion.
         WaitForFrameworkTypesLoading();
+        SymbolTables.Instance.ProjectTypesLoader.StartLoading(files);
+        WaitForProjectTypesLoading();
 
         var includedFilesRelativePaths = new List<string>();
         FileSystem.GetIncludedFilesRelativePaths(sourceFolder, targetFolder, sourceFolder, targetFolder, includedFilesRelativePaths);

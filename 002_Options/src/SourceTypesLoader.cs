@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
@@ -22,23 +24,32 @@ internal sealed class SourceTypesLoader
         return _task.IsCompleted;
     }
 
-    public void StartLoading()
+    /// <summary>
+    /// Loads the given code files, or the project's compile items.
+    /// </summary>
+    public void StartLoading(List<string> paths = null)
     {
-        var files = ProjectFile.Instance.CompileItemPaths.ToArray();
+        var files = (paths ?? ProjectFile.Instance.CompileItemPaths).ToArray();
         _task = Task.Run(() =>
         {
-            foreach (string file in files)
+            var texts = files.Where(File.Exists).ToDictionary(file => file, File.ReadAllLines);
+            foreach (var text in texts)
+                LoadDeclarations(text.Key, text.Value);
+            // The members come from the symbol table's own declaration scan, once every name is known.
+            foreach (string[] lines in texts.Values)
             {
-                if (File.Exists(file))
-                    LoadDeclarations(file);
+                var scan = new SymbolTable();
+                scan.BeginFile(lines);
+                foreach (TypeRecord type in scan.FileTypes)
+                    SymbolTable.Current.AddType(type);
             }
         });
     }
 
-    private void LoadDeclarations(string file)
+    private void LoadDeclarations(string file, string[] lines)
     {
         string ns = "";
-        foreach (string line in File.ReadAllLines(file))
+        foreach (string line in lines)
         {
             Match match = Declaration.Match(line);
             if (!match.Success)

@@ -21,6 +21,14 @@ public class ConsoleTests
     }
 
     [Fact]
+    public void MembersOfTypesFromOtherFilesAreKnown()
+    {
+        string target = TestData.NewFolder();
+        TestData.Output(() => ConsoleStarter.ConsoleConvert(new[] { TestData.Path("Shop/Shop.csproj"), target, "-console" }, true));
+        Assert.Contains("item->setPrice(item->getPrice() / 2);", File.ReadAllText(Path.Combine(target, "Cart.cpp")));
+    }
+
+    [Fact]
     public void FolderConvertsEveryCodeFile()
     {
         string target = TestData.NewFolder();

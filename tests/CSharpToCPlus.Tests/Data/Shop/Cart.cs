@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Shop.Model;
 
 namespace Shop
 {
@@ -14,6 +15,12 @@ namespace Shop
                 total += quantity;
             }
             return total;
+        }
+
+        public double Halve(Item item)
+        {
+            item.Price = item.Price / 2;
+            return item.Price;
         }
 
         public void Add(int quantity)

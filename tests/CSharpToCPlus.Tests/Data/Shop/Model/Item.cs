@@ -11,7 +11,7 @@ namespace Shop.Model
             this.price = price;
         }
 
-        public double Price { get; set; }
+        public double Price { get { return price; } set { price = value; } }
 
         public string Describe()
         {
