@@ -28,6 +28,7 @@ internal static class ConversionRunner {
 				Application.DoEvents();
 				System.Threading.Thread.Sleep(10);
 			}
+			task.GetAwaiter().GetResult();
 		}
 		finally {
 			AppShell.IsBusy = false;

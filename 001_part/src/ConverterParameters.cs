@@ -558,7 +558,7 @@ internal sealed class ConverterParameters {
 			}
 		}
 
-		if (!Member._g454 && ReplacementName.Length > 0) {
+		if (!Member._g454) {
 			if (!Member._g455 && namePos < code.Length) {
 				if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
 					string callerPrefix = "";

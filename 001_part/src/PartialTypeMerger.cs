@@ -58,15 +58,14 @@ public sealed class PartialTypeMerger
 
 		foreach (var usingLine in usings)
 		{
-			// Blank lines and using directives are always appended, even repeats; other lines are
-			// appended only if new.
-			if (usingLine.Length == 0 || StringUtil.StartsWithToken(usingLine, 0, Keywords.Using, true, true) || !_usings.Contains(usingLine))
+			// Blank lines are always appended; other lines, using directives too, only if new.
+			if (usingLine.Length == 0 || !_usings.Contains(usingLine))
 				_usings.Add(usingLine);
 		}
 
 		foreach (var line in leadingLines)
 		{
-			if (line.Length == 0 || StringUtil.StartsWithToken(line, 0, Keywords.Using, true, true) || !_leadingLines.Contains(line))
+			if (line.Length == 0 || !_leadingLines.Contains(line))
 				_leadingLines.Add(line);
 		}
 
@@ -94,7 +93,9 @@ public sealed class PartialTypeMerger
 						else
 							arity = 0;
 
-						if (TypeLookup.IsInterface(_baseTypes[0], arity) && !TypeLookup.IsInterface(baseType, arity))
+						int firstOpen = _baseTypes[0].IndexOf('<');
+						int firstArity = firstOpen > 0 ? GenericArgs.Count(_baseTypes[0].Substring(firstOpen)) : 0;
+						if (TypeLookup.IsInterface(_baseTypes[0], firstArity) && !TypeLookup.IsInterface(baseType, arity))
 						{
 							_baseTypes.Insert(0, baseType.Trim());
 							_classBaseFirst = true;

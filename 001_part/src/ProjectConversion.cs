@@ -112,6 +112,9 @@ internal static class ProjectConversion
 				return false;
 			}
 
+			if (ConversionResult < 0)
+				return false;
+
 			if (App.Canceled)
 			{
 				ShowInfo("The project conversion was cancelled.");
@@ -145,13 +148,13 @@ internal static class ProjectConversion
 
 	/// <summary>
 	/// Runs one project conversion and reports counts through out parameters. It returns early with
-	/// convertedCount left at 0 when the project is legacy, reference resolution is cancelled or
-	/// the linked-file depth check fails, so the caller must check isLegacyProject and
+	/// convertedCount left at -1 when the project is legacy, reference resolution is cancelled or
+	/// the linked-file depth check fails, so the caller must check isLegacyProject, the count and
 	/// App.Canceled itself.
 	/// </summary>
 	private static void RunProjectConversion(string projectFolder, string projectPath, string targetPath, out int convertedCount, bool isBatch, out bool isLegacyProject)
 	{
-		convertedCount = 0;
+		convertedCount = -1;
 
 		RecentPaths.TargetPath = targetPath;
 		RecentPaths.ProjectFolder = projectFolder;
@@ -186,6 +189,7 @@ internal static class ProjectConversion
 
 		if (!CheckLinkedFileDepth(targetPath, codeFiles, projectFolder, relativePaths))
 			return;
+		convertedCount = 0;
 
 		try
 		{

@@ -56,14 +56,21 @@ public class CallSiteTests
         return x + 1;
     }
 
+    public int delete_Keyword(params int[] values)
+    {
+        return values.Length;
+    }
+
     public int Run(int a)
     {
         int union_Keyword = 2;
-        return union(a) + union_Keyword;
+        int delete = 3;
+        return union(a) + union_Keyword + delete_Keyword(delete);
     }
 }
 ");
         Assert.Contains("Kw::union_Keyword(a) + union_Keyword", converted);
+        Assert.Contains("this->delete_Keyword(std::vector<int> { delete_Keyword })", converted);
     }
 
     [Fact]

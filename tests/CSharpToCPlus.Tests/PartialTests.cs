@@ -11,7 +11,7 @@ public class PartialTests
         string target = TestData.NewFolder();
         TestData.Output(() => ConsoleStarter.ConsoleConvert(new[] { TestData.Path("People/Person.csproj"), target }, false));
         string header = File.ReadAllText(Path.Combine(target, "Person.h"));
-        Assert.Contains("class Person : public Base, public IComparable", header);
+        Assert.Contains("class Person : public Base, public Ranked<std::shared_ptr<Person>>, public IComparable", header);
         Assert.Contains("#include \"PersonMethods.h\"", header);
         Assert.DoesNotContain("IComparable.h", header);
         Assert.Contains("std::vector<std::wstring> tags", header);
@@ -34,7 +34,7 @@ public class PartialTests
         merger.Merge("public sealed partial class P", "", "", new List<string> { "using System;", "// b" }, new List<string> { "// a" }, "", new List<string> { "int b;" });
         string merged = merger.Build("", out string path, out _);
         Assert.Contains("public sealed partial class P", merged);
-        Assert.Equal(2, merged.Split(new[] { "using System;" }, System.StringSplitOptions.None).Length - 1);
+        Assert.Equal(1, merged.Split(new[] { "using System;" }, System.StringSplitOptions.None).Length - 1);
         Assert.Equal(1, merged.Split(new[] { "// a" }, System.StringSplitOptions.None).Length - 1);
         Assert.Contains("int a;", merged);
         Assert.Contains("int b;", merged);

@@ -96,6 +96,7 @@ public class WindowTests : IDisposable
         Answer(() => ConversionRunner.ConvertCode(window.SourceCode, "", "", true));
         Assert.Contains("int A::Get()", window.ConvertedCode);
         Assert.Equal(1, Answer(() => ConversionRunner.ConvertCode("  ", "", "", true)));
+        Assert.ThrowsAny<Exception>(() => ConversionRunner.RunConversion(new FileConversionTask("class A { }", true, null, "", false)));
     }
 
     [Fact]

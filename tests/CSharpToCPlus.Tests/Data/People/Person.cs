@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace People
 {
     /// <summary>A person.</summary>
-    public partial class Person : IComparable
+    public partial class Person : Ranked<Person>, IComparable
     {
         private string name;
         private int age;

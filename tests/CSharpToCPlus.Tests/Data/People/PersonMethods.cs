@@ -7,6 +7,11 @@ namespace People
         public virtual int Rank() { return 0; }
     }
 
+    public interface Ranked<T>
+    {
+        int Rank();
+    }
+
     partial class Person : Base
     {
         public int CompareTo(object other)
