@@ -93,9 +93,8 @@ public sealed class PartialTypeMerger
 						else
 							arity = 0;
 
-						int firstOpen = _baseTypes[0].IndexOf('<');
-						int firstArity = firstOpen > 0 ? GenericArgs.Count(_baseTypes[0].Substring(firstOpen)) : 0;
-						if (TypeLookup.IsInterface(_baseTypes[0], firstArity) && !TypeLookup.IsInterface(baseType, arity))
+						ExprUtil.SplitBaseType(_baseTypes[0], out _, out string firstArguments);
+						if (TypeLookup.IsInterface(_baseTypes[0], GenericArgs.Count(firstArguments)) && !TypeLookup.IsInterface(baseType, arity))
 						{
 							_baseTypes.Insert(0, baseType.Trim());
 							_classBaseFirst = true;
