@@ -95,15 +95,15 @@ internal sealed class ClassContext
     }
   }
 
-  public int Copyright_Dorbevo_Software_Solutions_g3336
+  public int NamespaceId
   {
     get
     {
-      return _g2950._g2959(NamespaceName);
+      return CallTypes.NamespaceNumber(NamespaceName);
     }
   }
 
-  public string _g993(int index)
+  public string TypeParameterAt(int index)
   {
     return Top != null && index < Top.TypeParameters.Count ? Top.TypeParameters[index] : "";
   }

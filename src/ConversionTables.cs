@@ -11,16 +11,16 @@ internal static partial class ConversionTables
  /// Readonly fixes only the reference, not the contents. Dictionary, List and HashSet still allow
  /// adds and removes, and they are only safe for concurrent reads while nothing writes to them.
  /// </summary>
- private static readonly Dictionary<string, _g433> _lookup1;
- private static readonly Dictionary<string, _g433> _lookup2;
- private static readonly Dictionary<string, _g433> _lookup3;
- private static readonly Dictionary<string, _g433> _lookup4;
- private static readonly Dictionary<string, _g433> _lookup5;
- private static readonly Dictionary<string, _g433> _lookup6;
- private static readonly Dictionary<string, _g433> _lookup7;
- private static readonly Dictionary<string, _g433> _lookup8;
+ private static readonly Dictionary<string, LookupEntry> _lookup1;
+ private static readonly Dictionary<string, LookupEntry> _lookup2;
+ private static readonly Dictionary<string, LookupEntry> _lookup3;
+ private static readonly Dictionary<string, LookupEntry> _lookup4;
+ private static readonly Dictionary<string, LookupEntry> _lookup5;
+ private static readonly Dictionary<string, LookupEntry> _lookup6;
+ private static readonly Dictionary<string, LookupEntry> _lookup7;
+ private static readonly Dictionary<string, LookupEntry> _lookup8;
  private static readonly List<string> _stringList1;
- private static readonly List<ConversionTables.Copyright_LorriVik_g3871> _entries;
+ private static readonly List<ConversionTables.Entry> _entries;
  private static readonly List<string> _stringList2;
  private static readonly List<string> _stringList3;
  private static readonly List<string> _stringList4;
@@ -37,12 +37,12 @@ internal static partial class ConversionTables
  private static readonly HashSet<string> _set4;
  private static readonly HashSet<string> _set5;
  private static readonly HashSet<string> _set6;
- private static readonly Dictionary<string, _g433> _lookup9;
- private static readonly Dictionary<string, _g465> _entryMap1;
- private static readonly Dictionary<string, _g465> _entryMap2;
- private static readonly Dictionary<string, _g465> _entryMap3;
- private static readonly Dictionary<string, _g465> _entryMap4;
- private static readonly Dictionary<string, _g433> _lookup10;
+ private static readonly Dictionary<string, LookupEntry> _lookup9;
+ private static readonly Dictionary<string, MapEntry> _entryMap1;
+ private static readonly Dictionary<string, MapEntry> _entryMap2;
+ private static readonly Dictionary<string, MapEntry> _entryMap3;
+ private static readonly Dictionary<string, MapEntry> _entryMap4;
+ private static readonly Dictionary<string, LookupEntry> _lookup10;
  /// <summary>
  /// IReadOnlyList blocks changes through this reference only. Any code holding the underlying list
  /// can still change it.

@@ -16,26 +16,26 @@ internal sealed class ConverterParameters {
 	/// affects the source.
 	/// </summary>
 	public List<string> EnclosingTypes { get; private set; } = new List<string>();
-	public Copyright_Dorbevo_Software_Solutions_g451 Member { get; }
-	public IReadOnlyList<Copyright_Dorbevo_Software_Solutions_g4341> MethodParameters { get; private set; }
+	public RewrittenMember Member { get; }
+	public IReadOnlyList<MethodParameter> MethodParameters { get; private set; }
 	public bool ChangesApplied { get; private set; }
 	public bool ChangesPending { get; private set; }
-	public _g4493 GenericParameter { get; private set; }
+	public GenericParameterType GenericParameter { get; private set; }
 	public string PreviousNamespaceName { get; private set; } = "";
 	public string ClassName { get; private set; }
 	public string NamespaceName { get; private set; }
 	public int NamespaceId { get; private set; }
-	public _g4558 Library { get; private set; }
+	public ReplacementReason Library { get; private set; }
 	public string ReplacementName { get; private set; }
 
-	public ConverterParameters(string memberName, string className, string namespaceName, bool atGlobalScope, bool allowGlobalScope, string genericTypeKey, string genericNamespace, string genericObjectName, bool hasParameters, bool isType, bool qualifyWithNamespace, bool qualifyWithType, bool memberFlag, bool isSpecialMember, bool memberOption, int parameterCount, int variadicIndex, IReadOnlyList<Copyright_Dorbevo_Software_Solutions_g4341> methodParameters, bool parameterOption, bool genericFlag, string genericTypeName, _g4558 library, string replacementName, bool isDefaultScope, bool isNested, bool isExternal, bool noNamespacePrefix, bool memberSetting) {
+	public ConverterParameters(string memberName, string className, string namespaceName, bool atGlobalScope, bool allowGlobalScope, string genericTypeKey, string genericNamespace, string genericObjectName, bool hasParameters, bool isType, bool qualifyWithNamespace, bool qualifyWithType, bool memberFlag, bool isSpecialMember, bool memberOption, int parameterCount, int variadicIndex, IReadOnlyList<MethodParameter> methodParameters, bool parameterOption, bool genericFlag, string genericTypeName, ReplacementReason library, string replacementName, bool isDefaultScope, bool isNested, bool isExternal, bool noNamespacePrefix, bool memberSetting) {
 		MethodParameters = methodParameters;
-		Member = new Copyright_Dorbevo_Software_Solutions_g451(memberName, hasParameters, memberOption, isType, parameterCount, variadicIndex, parameterOption, memberFlag, memberSetting);
+		Member = new RewrittenMember(memberName, hasParameters, memberOption, isType, parameterCount, variadicIndex, parameterOption, memberFlag, memberSetting);
 		// Trimmed once here. When noNamespacePrefix is set the prefix is always empty.
-		NamespacePrefix = noNamespacePrefix ? "" : _g83._g85.Trim();
+		NamespacePrefix = noNamespacePrefix ? "" : TargetNamespace.Name.Trim();
 		AtGlobalScope = atGlobalScope;
 		AllowGlobalScope = allowGlobalScope;
-		NamespaceId = ClassContext.Current.Copyright_Dorbevo_Software_Solutions_g3336;
+		NamespaceId = ClassContext.Current.NamespaceId;
 		ClassName = className;
 		NamespaceName = namespaceName;
 
@@ -57,7 +57,7 @@ internal sealed class ConverterParameters {
 		// A generic parameter is built only when the key is non-empty. Otherwise GenericParameter
 		// stays null and HasGenericParameter is false.
 		if (genericTypeKey.Length > 0) {
-			GenericParameter = new _g4493(genericTypeName, genericTypeKey, genericNamespace, genericObjectName, false, false, false, false, new _g935(genericTypeKey, genericNamespace), genericFlag, false);
+			GenericParameter = new GenericParameterType(genericTypeName, genericTypeKey, genericNamespace, genericObjectName, false, false, false, false, new TypeParameterIndex(genericTypeKey, genericNamespace), genericFlag, false);
 		}
 	}
 
@@ -69,7 +69,7 @@ internal sealed class ConverterParameters {
 			ConverterParameters newParams = (ConverterParameters) MemberwiseClone();
 			// Each method parameter is copied element by element because the parameters are reset
 			// and changed per occurrence.
-			newParams.MethodParameters = CloneHelper.Clone<Copyright_Dorbevo_Software_Solutions_g4341>(MethodParameters, c => c._g939);
+			newParams.MethodParameters = CloneHelper.Clone<MethodParameter>(MethodParameters, c => c.Copy);
 			newParams.EnclosingTypes = CloneHelper.Clone<string>(EnclosingTypes, null);
 			return newParams;
 		}
@@ -107,29 +107,29 @@ internal sealed class ConverterParameters {
 		return newParams;
 	}
 
-	public static ConverterParameters FromType(Copyright_Dorbevo_Software_Solutions_g4331 source, string className, bool genericFlag) {
-		source._g165(out string whereClause, out string namespaceToAdd, out string objectName, out bool ignoredTypeName1);
+	public static ConverterParameters FromType(KnownMethod source, string className, bool genericFlag) {
+		source.GetGenericType(out string whereClause, out string namespaceToAdd, out string objectName, out bool ignoredTypeName1);
 		// When the type reports this condition, the caller's generic flag is overridden to false.
 		if (ignoredTypeName1) {
 			genericFlag = false;
 		}
 
-		string genericTypeKey = _g4610.Copyright_Dorbevo_Software_Solutions_g4616(whereClause);
+		string genericTypeKey = TypeNames.ShortName(whereClause);
 
 		// The enclosing type is added through a collection initializer on the new instance, so the
 		// list starts with exactly this one entry.
-		return new ConverterParameters(source._g149, className, ClassContext.Current.NamespaceName, false, source._g154, genericTypeKey, namespaceToAdd, objectName, false, true, source._g159, source._g160, source._g150, false, false, 0, 0, null, false, genericFlag, whereClause, _g4558.None, "", true, false, false, true, false) { EnclosingTypes = { source._g152 } };
+		return new ConverterParameters(source.Name, className, ClassContext.Current.NamespaceName, false, source.AllowGlobalScope, genericTypeKey, namespaceToAdd, objectName, false, true, source.QualifyWithNamespace, source.QualifyWithType, source.IsStatic, false, false, 0, 0, null, false, genericFlag, whereClause, ReplacementReason.None, "", true, false, false, true, false) { EnclosingTypes = { source.OwnerName } };
 	}
 
-	public static ConverterParameters FromMethod(Copyright_Dorbevo_Software_Solutions_g4331 source, string className, bool genericFlag) {
+	public static ConverterParameters FromMethod(KnownMethod source, string className, bool genericFlag) {
 		string whereClause;
 		string namespaceToAdd;
 		string objectName;
 
 		// Generic details are read only when the member has parameters. Otherwise all three
 		// strings are empty, so the generic key is empty and no GenericParameter is created.
-		if (source._g157._g453) {
-			source._g165(out whereClause, out namespaceToAdd, out objectName, out bool ignoredTypeName1);
+		if (source.Member.IsMethod) {
+			source.GetGenericType(out whereClause, out namespaceToAdd, out objectName, out bool ignoredTypeName1);
 			if (ignoredTypeName1) {
 				genericFlag = false;
 			}
@@ -140,29 +140,29 @@ internal sealed class ConverterParameters {
 			objectName = "";
 		}
 
-		string genericTypeKey = _g4610.Copyright_Dorbevo_Software_Solutions_g4616(whereClause);
+		string genericTypeKey = TypeNames.ShortName(whereClause);
 
-		List<Copyright_Dorbevo_Software_Solutions_g4341> newChangedMethodArgs;
+		List<MethodParameter> newChangedMethodArgs;
 		// A null argument list stays null, which later skips the argument rewriting in
 		// ProcessOccurrence. Each copied argument is reset so that no state from the source
 		// carries over.
-		if (source._g158 == null) {
+		if (source.Parameters == null) {
 			newChangedMethodArgs = null;
 		}
 		else {
-			newChangedMethodArgs = new List<Copyright_Dorbevo_Software_Solutions_g4341>();
-			foreach (var arg in source._g158) {
-				Copyright_Dorbevo_Software_Solutions_g4341 newArg = arg._g939;
+			newChangedMethodArgs = new List<MethodParameter>();
+			foreach (var arg in source.Parameters) {
+				MethodParameter newArg = arg.Copy;
 				newChangedMethodArgs.Add(newArg);
-				newArg._g4348();
+				newArg.Reset();
 			}
 		}
 
-		return new ConverterParameters(source._g149, className, ClassContext.Current.NamespaceName, false, source._g154, genericTypeKey, namespaceToAdd, objectName, source._g157._g453, false, false, false, source._g150, false, false, source._g157._g458, source._g157._g459, newChangedMethodArgs, false, genericFlag, whereClause, _g4558.None, "", true, false, false, true, source._g157.Copyright_Dorbevo_Software_Solutions_g461) { EnclosingTypes = { source._g152 } };
+		return new ConverterParameters(source.Name, className, ClassContext.Current.NamespaceName, false, source.AllowGlobalScope, genericTypeKey, namespaceToAdd, objectName, source.Member.IsMethod, false, false, false, source.IsStatic, false, false, source.Member.ParameterCount, source.Member.VariadicIndex, newChangedMethodArgs, false, genericFlag, whereClause, ReplacementReason.None, "", true, false, false, true, source.Member.IsVariadic) { EnclosingTypes = { source.OwnerName } };
 	}
 
 	public void ClearLibrary() {
-		Library = _g4558.None;
+		Library = ReplacementReason.None;
 		ReplacementName = "";
 	}
 
@@ -170,9 +170,9 @@ internal sealed class ConverterParameters {
 	/// The replacement name is derived from the member name. ClearLibrary undoes both values
 	/// together.
 	/// </summary>
-	public void SetLibrary(_g4558 library, bool option) {
+	public void SetLibrary(ReplacementReason library, bool option) {
 		Library = library;
-		ReplacementName = Options._g1117.Copyright_Dorbevo_Software_Solutions_g1146(Member._g452, option, RenameKind.None);
+		ReplacementName = Options.MemberNames.CppName(Member.Name, option, RenameKind.None);
 	}
 
 	public void SetNamespace(string namespaceName, string qualifiedName, string namespaceKey) {
@@ -180,25 +180,25 @@ internal sealed class ConverterParameters {
 		// available.
 		PreviousNamespaceName = NamespaceName;
 		NamespaceName = namespaceName;
-		NamespaceId = _g2950._g2959(namespaceKey);
-		Member._g464(namespaceName, qualifiedName);
+		NamespaceId = CallTypes.NamespaceNumber(namespaceKey);
+		Member.SetQualifiedName(namespaceName, qualifiedName);
 	}
 
 	public bool ProcessGlobalCall(ref string code, ref int namePos, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
-		// Applies only to members without the _g454 flag and only inside a named class. The
+		// Applies only to members without the ClassOnly flag and only inside a named class. The
 		// "System." prefix decides whether the member is treated as system assembly code or user
 		// code.
-		if (!Member._g454 && ClassName.Length > 0) { // do global scope
-			Copyright_Dorbevo_Software_Solutions_g431 assemblyCode;
+		if (!Member.ClassOnly && ClassName.Length > 0) { // do global scope
+			CodeOrigin assemblyCode;
 			if (TextUtil.StartsWithCode(NamespaceName, "System.")) {
-				assemblyCode = Copyright_Dorbevo_Software_Solutions_g431.SystemAssemblyCode;
+				assemblyCode = CodeOrigin.SystemAssemblyCode;
 			}
 			else {
-				assemblyCode = Copyright_Dorbevo_Software_Solutions_g431.UserCode;
+				assemblyCode = CodeOrigin.UserCode;
 			}
-			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, Member._g452, namePos, Member, out string leftOperand, out int leftParenPos, out int rightParenPos, out string objectText)) {
-				if (_g3083._g3095(code, Member._g452, namePos, Scope.Global, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, assemblyCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
-					if (ProcessOccurrence(ref code, Member._g452, leftOperand, objectText, commands, lines, lineIndex, ref position, ref leftParenPos, ref namePos, ref rightParenPos)) {
+			if (MemberUses.FindUse(code, Member.Name, namePos, Member, out string leftOperand, out int leftParenPos, out int rightParenPos, out string objectText)) {
+				if (MemberUses.NamesMember(code, Member.Name, namePos, Scope.Global, Member.IsStatic, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, assemblyCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+					if (ProcessOccurrence(ref code, Member.Name, leftOperand, objectText, commands, lines, lineIndex, ref position, ref leftParenPos, ref namePos, ref rightParenPos)) {
 						return true;
 					}
 				}
@@ -209,28 +209,28 @@ internal sealed class ConverterParameters {
 	}
 
 	public void ProcessGlobalScope(ref string code, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
-		if (!Member._g454 && StringUtil.IndexOfWord(code, Member._g452, 0, true) > -1) {
-			ProcessOccurrences(ref code, Member._g452, Scope.ClassLevel, context, option, lines, lineIndex, ref position, commands);
+		if (!Member.ClassOnly && StringUtil.IndexOfWord(code, Member.Name, 0, true) > -1) {
+			ProcessOccurrences(ref code, Member.Name, Scope.ClassLevel, context, option, lines, lineIndex, ref position, commands);
 		}
 	}
 
 	/// <summary>
-	/// Static-like members, meaning those with the _g456 flag, are processed at class level. The
+	/// Static-like members, meaning those with the IsStatic flag, are processed at class level. The
 	/// others are processed at global scope only when global scope is current or allowed.
 	/// </summary>
 	public void ProcessScope(ref string code, string classContext, string globalContext, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
-		if (Member._g454) {
+		if (Member.ClassOnly) {
 			return;
 		}
 
-		if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
-			if (StringUtil.IndexOfWord(code, Member._g452, 0, true) > -1) { // do class level
-				ProcessOccurrences(ref code, Member._g452, Scope.ClassLevel, classContext, option, lines, lineIndex, ref position, commands);
+		if (Member.IsStatic) {
+			if (StringUtil.IndexOfWord(code, Member.Name, 0, true) > -1) { // do class level
+				ProcessOccurrences(ref code, Member.Name, Scope.ClassLevel, classContext, option, lines, lineIndex, ref position, commands);
 			}
 		}
 		else if (AtGlobalScope || AllowGlobalScope) {
-			if (StringUtil.IndexOfWord(code, Member._g452, 0, true) > -1) { // do global scope
-				ProcessOccurrences(ref code, Member._g452, Scope.Global, globalContext, option, lines, lineIndex, ref position, commands);
+			if (StringUtil.IndexOfWord(code, Member.Name, 0, true) > -1) { // do global scope
+				ProcessOccurrences(ref code, Member.Name, Scope.Global, globalContext, option, lines, lineIndex, ref position, commands);
 			}
 		}
 	}
@@ -239,8 +239,8 @@ internal sealed class ConverterParameters {
 	/// Handles a call on "this". The lookup always uses user code and class-level scope.
 	/// </summary>
 	public bool ProcessThisCall(ref string code, int namePos, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
-		if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, Keywords.This /*this*/, namePos, Member, out string leftOperand, out int leftParenPos, out int rightParenPos, out string objectText)) {
-			if (_g3083._g3095(code, Keywords.This /*this*/, namePos, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+		if (MemberUses.FindUse(code, Keywords.This /*this*/, namePos, Member, out string leftOperand, out int leftParenPos, out int rightParenPos, out string objectText)) {
+			if (MemberUses.NamesMember(code, Keywords.This /*this*/, namePos, Scope.ClassLevel, Member.IsStatic, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, CodeOrigin.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
 				if (ProcessOccurrence(ref code, Keywords.This /*this*/, leftOperand, objectText, commands, lines, lineIndex, ref position, ref leftParenPos, ref namePos, ref rightParenPos)) {
 					return true;
 				}
@@ -253,8 +253,8 @@ internal sealed class ConverterParameters {
 	public bool ProcessBaseCall(ref string code, int namePos, string ownerNamespace, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
 		// A base call is rewritten only when the owner is in the same namespace as this member.
 		if (NamespaceName == ownerNamespace) {
-			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, Keywords.Base /*base*/, namePos, Member, out string leftOperand1, out int leftParenPos1, out int rightParenPos1, out string objectText1)) {
-				if (_g3083._g3095(code, Keywords.Base /*base*/, namePos, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand1, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+			if (MemberUses.FindUse(code, Keywords.Base /*base*/, namePos, Member, out string leftOperand1, out int leftParenPos1, out int rightParenPos1, out string objectText1)) {
+				if (MemberUses.NamesMember(code, Keywords.Base /*base*/, namePos, Scope.ClassLevel, Member.IsStatic, NamespaceName, NamespaceId, EnclosingTypes, leftOperand1, context, Member, option, CodeOrigin.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
 					if (ProcessOccurrence(ref code, Keywords.Base /*base*/, leftOperand1, objectText1, commands, lines, lineIndex, ref position, ref leftParenPos1, ref namePos, ref rightParenPos1)) {
 						return true;
 					}
@@ -266,10 +266,10 @@ internal sealed class ConverterParameters {
 	}
 
 	public bool ProcessClassCall(ref string code, string name, int startPos, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
-		if (Member._g454 && ClassName.Length > 0) { // do class level
+		if (Member.ClassOnly && ClassName.Length > 0) { // do class level
 			int leftParenPos2 = StringUtil.IndexOfWord(code, name, startPos, true);
-			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, name, leftParenPos2, Member, out string leftOperand2, out int leftParenPos3, out int rightParenPos2, out string objectText2)) {
-				if (_g3083._g3095(code, name, leftParenPos2, Scope.ClassLevel, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand2, context, Member, option, Copyright_Dorbevo_Software_Solutions_g431.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+			if (MemberUses.FindUse(code, name, leftParenPos2, Member, out string leftOperand2, out int leftParenPos3, out int rightParenPos2, out string objectText2)) {
+				if (MemberUses.NamesMember(code, name, leftParenPos2, Scope.ClassLevel, Member.IsStatic, NamespaceName, NamespaceId, EnclosingTypes, leftOperand2, context, Member, option, CodeOrigin.UserCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
 					if (ProcessOccurrence(ref code, name, leftOperand2, objectText2, commands, lines, lineIndex, ref position, ref leftParenPos3, ref leftParenPos2, ref rightParenPos2)) {
 						return true;
 					}
@@ -281,12 +281,12 @@ internal sealed class ConverterParameters {
 	}
 
 	public void ProcessOccurrences(ref string code, string name, Scope scope, string context, bool option, List<string> lines, int lineIndex, ref int position, MainPass commands) {
-		Copyright_Dorbevo_Software_Solutions_g431 assemblyCode;
+		CodeOrigin assemblyCode;
 		if (TextUtil.StartsWithCode(NamespaceName, "System.")) {
-			assemblyCode = Copyright_Dorbevo_Software_Solutions_g431.SystemAssemblyCode;
+			assemblyCode = CodeOrigin.SystemAssemblyCode;
 		}
 		else {
-			assemblyCode = Copyright_Dorbevo_Software_Solutions_g431.UserCode;
+			assemblyCode = CodeOrigin.UserCode;
 		}
 		int leftOperandPos, leftParenPos;
 		// Each search resumes one character after the last match. The loop stops early when the
@@ -296,14 +296,14 @@ internal sealed class ConverterParameters {
 			if (App.Canceled) {
 				return;
 			}
-			if (_g3083.Copyright_Dorbevo_Software_Solutions_g3091(code, name, leftOperandPos, Member, out string leftOperand, out leftParenPos, out int rightParenPos, out string objectText)) {
-				if (_g3083._g3095(code, name, leftOperandPos, scope, Member.Copyright_Dorbevo_Software_Solutions_g456, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, assemblyCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
+			if (MemberUses.FindUse(code, name, leftOperandPos, Member, out string leftOperand, out leftParenPos, out int rightParenPos, out string objectText)) {
+				if (MemberUses.NamesMember(code, name, leftOperandPos, scope, Member.IsStatic, NamespaceName, NamespaceId, EnclosingTypes, leftOperand, context, Member, option, assemblyCode, MethodParameters, ChangesApplied, ChangesPending, false, false)) {
 					ProcessOccurrence(ref code, name, leftOperand, objectText, commands, lines, lineIndex, ref position, ref leftParenPos, ref leftOperandPos, ref rightParenPos);
 					// An unqualified class-level match that still names the member after rewriting
 					// gets an extra pass. The length check keeps the position inside the string
 					// after the code has been edited.
 					if (leftOperand.Length == 0 && scope == Scope.ClassLevel && leftOperandPos < code.Length && StringUtil.StartsWithToken(code, leftOperandPos, name, false, true)) {
-						SymbolTable.Current._g4588(ref code, leftOperandPos, context, lines, lineIndex, ref position, option, commands);
+						SymbolTable.Current.QualifyVariable(ref code, leftOperandPos, context, lines, lineIndex, ref position, option, commands);
 					}
 				}
 			}
@@ -317,18 +317,18 @@ internal sealed class ConverterParameters {
 	/// </summary>
 	public bool ProcessOccurrence(ref string code, string name, string leftOperand, string objectText, MainPass commands, List<string> lines, int lineIndex, ref int position, ref int leftParenPos, ref int namePos, ref int rightParenPos) {
 		if (GenericParameter != null) {
-			if (!Member._g455 || QualifyWithNamespace) {
-				if (Member._g453 && objectText.Length == 0 && Member._g458 > 0) {
-					objectText = _g2950._g2953(code, namePos, rightParenPos, MethodParameters);
+			if (!Member.IsType || QualifyWithNamespace) {
+				if (Member.IsMethod && objectText.Length == 0 && Member.ParameterCount > 0) {
+					objectText = CallTypes.ExplicitTypeArguments(code, namePos, rightParenPos, MethodParameters);
 				}
 
-				string typeName = GenericParameter._g4528;
-				string namespaceName = GenericParameter._g4529;
-				string objectName = GenericParameter._g468;
-				_g4493 gtextype;
-				if (_g2950._g2954(objectText, GenericParameter._g4345, leftOperand, ref typeName, ref namespaceName, ref objectName, true)) {
-					string newTypeNameKey = _g4610.Copyright_Dorbevo_Software_Solutions_g4616(typeName);
-					gtextype = new _g4493(typeName, newTypeNameKey, namespaceName, objectName, false, false, false, false, new _g935(), false, false);
+				string typeName = GenericParameter.TypeName;
+				string namespaceName = GenericParameter.TypeArguments;
+				string objectName = GenericParameter.ArraySuffix;
+				GenericParameterType gtextype;
+				if (CallTypes.ArgumentForTypeParameter(objectText, GenericParameter.TypeParameter, leftOperand, ref typeName, ref namespaceName, ref objectName, true)) {
+					string newTypeNameKey = TypeNames.ShortName(typeName);
+					gtextype = new GenericParameterType(typeName, newTypeNameKey, namespaceName, objectName, false, false, false, false, new TypeParameterIndex(), false, false);
 				}
 				else {
 					gtextype = GenericParameter;
@@ -338,7 +338,7 @@ internal sealed class ConverterParameters {
 				// shift is applied to namePos as well; for example, if leftParenPos moves from 10
 				// to 16, namePos also moves by 6.
 				int oldLeftParenPos = leftParenPos;
-				_g4493._g4543(gtextype, ref code, ref leftParenPos, ref rightParenPos, lines, lineIndex, ref position, commands.Output, commands);
+				GenericParameterType.WriteTypeArguments(gtextype, ref code, ref leftParenPos, ref rightParenPos, lines, lineIndex, ref position, commands.Output, commands);
 				namePos += leftParenPos - oldLeftParenPos;
 			}
 		}
@@ -347,7 +347,7 @@ internal sealed class ConverterParameters {
 		// earlier stages may have edited the code.
 		if (MethodParameters != null && namePos < code.Length) {
 			if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
-				int openParenPos = _g3560._g3595(code, namePos, name, out objectText);
+				int openParenPos = CallSyntax.OpenParen(code, namePos, name, out objectText);
 				if (openParenPos == -1) {
 					return false;
 				}
@@ -361,7 +361,7 @@ internal sealed class ConverterParameters {
 					List<int> argLocations;
 					// The argument list is rewritten when it fits the parameter count. When the
 					// text looks like a declaration and not a call, the occurrence is abandoned.
-					if (Copyright_Dorbevo_Software_Solutions_g1471._g1488(ref argList, Member._g458, MethodParameters, out argLocations, out bool methodCallAndNotDeclaration)) {
+					if (NamedArguments.RemoveNames(ref argList, Member.ParameterCount, MethodParameters, out argLocations, out bool methodCallAndNotDeclaration)) {
 						doReplace = true;
 					}
 					else if (methodCallAndNotDeclaration) {
@@ -392,10 +392,10 @@ internal sealed class ConverterParameters {
 								// type, namespace and object parts at the same index. This assumes
 								// there are at least i + 1 parameters.
 								if (type == "var") {
-									type = MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466 + MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g846 + MethodParameters[i]._g468;
-									tempTypeName = MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466;
-									tempNamespace = MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g846;
-									tempObjectName = MethodParameters[i]._g468;
+									type = MethodParameters[i].TypeName + MethodParameters[i].TypeArguments + MethodParameters[i].ArraySuffix;
+									tempTypeName = MethodParameters[i].TypeName;
+									tempNamespace = MethodParameters[i].TypeArguments;
+									tempObjectName = MethodParameters[i].ArraySuffix;
 								}
 								else {
 									ExprUtil.SplitType(type, out tempTypeName, out tempNamespace, out tempObjectName);
@@ -419,7 +419,7 @@ internal sealed class ConverterParameters {
 								string fixedUp = type + " " + newName + ";";
 								fixedUp = MainPass.ConvertSnippet(fixedUp, true, null, false);
 								bool reparsed;
-								_g3560._g3638(ref code, origObjects, commands.Output, fixedUp, lines, lineIndex, out reparsed, commands, "", "");
+								CallSyntax.InsertBeforeStatement(ref code, origObjects, commands.Output, fixedUp, lines, lineIndex, out reparsed, commands, "", "");
 								// After a re-parse, positions are looked up again past the old
 								// name. Losing the name abandons this occurrence.
 								if (reparsed) { // a change was made that invalidated the original parse, so we need to find the new locations
@@ -427,7 +427,7 @@ internal sealed class ConverterParameters {
 									if (namePos == -1) {
 										return false;
 									}
-									openParenPos = _g3560._g3595(code, namePos, name);
+									openParenPos = CallSyntax.OpenParen(code, namePos, name);
 									rightParenPos = Brackets.FindClose(code, openParenPos) + 1;
 								}
 							}
@@ -437,13 +437,13 @@ internal sealed class ConverterParameters {
 						// arguments, or a single argument that is not already an array or vector,
 						// are wrapped in a temporary array literal. A single array argument is
 						// passed through unchanged.
-						if (Member._g460 && i == Member._g458 - 1) {
+						if (Member.VariadicIsLast && i == Member.ParameterCount - 1) {
 							bool goToTemporaryArray = false;
-							if (args.Length > Member._g458) {
+							if (args.Length > Member.ParameterCount) {
 								goToTemporaryArray = true;
 							}
-							else if (args.Length == Member._g458) {
-								if (Copyright_Dorbevo_Software_Solutions_g3841._g143(newArg, out string typeNameQualifier, out string unusedName, out string suffix, false, false)) {
+							else if (args.Length == Member.ParameterCount) {
+								if (ArgumentTypes.TryGetType(newArg, out string typeNameQualifier, out string unusedName, out string suffix, false, false)) {
 									if (suffix.Length == 0 && typeNameQualifier != "array" && typeNameQualifier != "std::vector") {
 										goToTemporaryArray = true;
 									}
@@ -455,10 +455,10 @@ internal sealed class ConverterParameters {
 
 							if (goToTemporaryArray) {
 								if (Options.Cpp.UseVectorsForArrays) {
-									newArgs += "std::vector<" + MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466 + "> { ";
+									newArgs += "std::vector<" + MethodParameters[i].TypeName + "> { ";
 								}
 								else {
-									newArgs += Keywords.New + " " + MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466 + "[] {";
+									newArgs += Keywords.New + " " + MethodParameters[i].TypeName + "[] {";
 								}
 								doReplace = true;
 							}
@@ -466,13 +466,13 @@ internal sealed class ConverterParameters {
 							// Every remaining argument is converted to the element type of the
 							// variadic parameter, and the loop ends here, so later indexes are
 							// never read against MethodParameters.
-							var newArgsAsArrayElements = new Copyright_Dorbevo_Software_Solutions_g4546(MethodParameters[Member._g459].Copyright_Dorbevo_Software_Solutions_g466, MethodParameters[Member._g459].Copyright_Dorbevo_Software_Solutions_g846, "");
+							var newArgsAsArrayElements = new ParameterType(MethodParameters[Member.VariadicIndex].TypeName, MethodParameters[Member.VariadicIndex].TypeArguments, "");
 							for (int j = i; j < args.Length; j++) {
 								if (j > i) {
 									newArgs += ", ";
 								}
 								string argNoSpaces = args[j].Trim();
-								newArgsAsArrayElements._g4554(ref argNoSpaces, false);
+								newArgsAsArrayElements.Fit(ref argNoSpaces, false);
 								newArgs += argNoSpaces;
 							}
 							if (!goToTemporaryArray) {
@@ -489,22 +489,22 @@ internal sealed class ConverterParameters {
 							doReplace = true;
 						}
 
-						string typeName = MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g466;
-						string namespaceName = MethodParameters[i].Copyright_Dorbevo_Software_Solutions_g846;
-						string objectName = MethodParameters[i]._g468;
-						Copyright_Dorbevo_Software_Solutions_g4546 argtype;
-						if (_g2950._g2954(objectText, MethodParameters[i]._g4345, leftOperand, ref typeName, ref namespaceName, ref objectName, false)) {
+						string typeName = MethodParameters[i].TypeName;
+						string namespaceName = MethodParameters[i].TypeArguments;
+						string objectName = MethodParameters[i].ArraySuffix;
+						ParameterType argtype;
+						if (CallTypes.ArgumentForTypeParameter(objectText, MethodParameters[i].TypeParameter, leftOperand, ref typeName, ref namespaceName, ref objectName, false)) {
 							if (Options.Cpp.UseVectorsForArrays && objectName.Length > 0) {
 								CppHelper.AdjustArrayType(ref objectName, ref typeName, ref namespaceName);
 							}
 
-							argtype = new Copyright_Dorbevo_Software_Solutions_g4546(typeName, namespaceName, objectName);
+							argtype = new ParameterType(typeName, namespaceName, objectName);
 						}
 						else {
-							argtype = MethodParameters[i]._g4347;
+							argtype = MethodParameters[i].ParameterType;
 						}
 
-						if (argtype != null && argtype._g4554(ref newArg, false)) {
+						if (argtype != null && argtype.Fit(ref newArg, false)) {
 							doReplace = true;
 						}
 
@@ -523,7 +523,7 @@ internal sealed class ConverterParameters {
 			}
 		}
 
-		if (Member._g455 && !Options._g867._g884 && namePos < code.Length) {
+		if (Member.IsType && !Options.Qualification.NoTypeQualification && namePos < code.Length) {
 			if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
 				// A match that is the current command's own unqualified name is left unchanged.
 				if (commands.InMethodBody && leftOperand.Length == 0 && name == commands.CurrentMethodName) {
@@ -531,35 +531,35 @@ internal sealed class ConverterParameters {
 				}
 
 				if (QualifyWithType) {
-					_g4265._g4274(ref code, name, ref leftParenPos, ref namePos, ref rightParenPos, leftOperand, lines, ref position, commands.Output, Member.Copyright_Dorbevo_Software_Solutions_g456, commands);
+					NestedTypeAccess.UseScopeOperator(ref code, name, ref leftParenPos, ref namePos, ref rightParenPos, leftOperand, lines, ref position, commands.Output, Member.IsStatic, commands);
 				}
 
 				// GenericParameter is dereferenced here without a null check, so this branch
-				// depends on members with the _g455 flag having one.
-				if (!GenericParameter._g4523 || Options._g867._g877) {
-					if (GenericParameter._g4527 == false || Copyright_Dorbevo_Software_Solutions_g1671._g1674(code, name, namePos)) {
+				// depends on members with the IsType flag having one.
+				if (!GenericParameter.IsGeneric || Options.Qualification.QualifyGenericTypes) {
+					if (GenericParameter.NeedsTypeArguments == false || TypeArgumentUse.HasTypeArguments(code, name, namePos)) {
 						string namespaceName;
 						if (QualifyWithNamespace) {
-							namespaceName = Copyright_Dorbevo_Software_Solutions_g2981._g3000(name);
+							namespaceName = TypeLocations.NamespaceOf(name);
 						}
 						else {
 							namespaceName = "";
 						}
 						string typeName;
 						if (QualifyWithType) {
-							typeName = Copyright_Dorbevo_Software_Solutions_g2981._g3003(name);
+							typeName = TypeLocations.EnclosingTypesOf(name);
 						}
 						else {
 							typeName = "";
 						}
-						_g3214.Copyright_Dorbevo_Software_Solutions_g3221(ref code, name, typeName, namespaceName, namePos);
+						TypeQualifier.Qualify(ref code, name, typeName, namespaceName, namePos);
 					}
 				}
 			}
 		}
 
-		if (!Member._g454) {
-			if (!Member._g455 && namePos < code.Length) {
+		if (!Member.ClassOnly) {
+			if (!Member.IsType && namePos < code.Length) {
 				if (StringUtil.StartsWithToken(code, namePos, name, false, true)) {
 					string callerPrefix = "";
 					// The caller prefix is added only for unqualified calls. Static members get
@@ -567,8 +567,8 @@ internal sealed class ConverterParameters {
 					// prefix so that later edits still point at the name.
 					if (ReplacementName.Length > 0) {
 						if (leftOperand.Length == 0) {
-							if (SymbolTable.Current.IsKnownVariable(ReplacementName) || SymbolTable.Current._g3515(Member._g452, ReplacementName)) {
-								if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
+							if (SymbolTable.Current.IsKnownVariable(ReplacementName) || SymbolTable.Current.ClashesInFile(Member.Name, ReplacementName)) {
+								if (Member.IsStatic) {
 									callerPrefix = ClassName;
 								}
 								else {
@@ -579,8 +579,8 @@ internal sealed class ConverterParameters {
 
 						code = TextUtil.ReplaceAt(code, namePos, name.Length, ReplacementName);
 					}
-					else if (leftOperand.Length == 0 && SymbolTable.Current.IsKnownVariable(Member._g452)) {
-						if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
+					else if (leftOperand.Length == 0 && SymbolTable.Current.IsKnownVariable(Member.Name)) {
+						if (Member.IsStatic) {
 							callerPrefix = ClassName;
 						}
 						else {
@@ -588,7 +588,7 @@ internal sealed class ConverterParameters {
 						}
 					}
 					if (callerPrefix.Length > 0) {
-						if (Member.Copyright_Dorbevo_Software_Solutions_g456) {
+						if (Member.IsStatic) {
 							code = code.Insert(namePos, callerPrefix + "::");
 							namePos += callerPrefix.Length + "::".Length;
 						}
@@ -614,19 +614,19 @@ internal sealed class ConverterParameters {
 		}
 
 		for (int i = 0; i < MethodParameters.Count; i++) {
-			MethodParameters[i]._g4348();
+			MethodParameters[i].Reset();
 		}
 	}
 
 	public void ResolveGenericParameter() {
 		// A negative index means no resolved information is available, and the generic parameter
 		// is kept as it is. This method assumes GenericParameter is not null.
-		if (GenericParameter._g4345._g828 > -1) {
-			string info = ClassContext.Current._g993(GenericParameter._g4345._g828);
+		if (GenericParameter.TypeParameter.Index > -1) {
+			string info = ClassContext.Current.TypeParameterAt(GenericParameter.TypeParameter.Index);
 			if (info.Length > 0) {
 				ExprUtil.SplitType(info, out string typeName, out string namespaceName, out string objectName);
-				string typeNameKey = _g4610.Copyright_Dorbevo_Software_Solutions_g4616(typeName);
-				GenericParameter = new _g4493(typeName, typeNameKey, namespaceName, objectName, false, false, false, false, new _g935(), false, false);
+				string typeNameKey = TypeNames.ShortName(typeName);
+				GenericParameter = new GenericParameterType(typeName, typeNameKey, namespaceName, objectName, false, false, false, false, new TypeParameterIndex(), false, false);
 			}
 		}
 	}

@@ -40,15 +40,15 @@ internal sealed class FileConversionTask
         Notes.Recorded.Clear();
         // The names of the bypass list are tagged so that the passes leave them alone.
         string code = _sourceCode;
-        _g3828._g3830(ref code);
+        BypassMarkers.MarkBypassed(ref code);
         MainPass.Execute(code, false, _trackLines, false, true, out header, out source, _fileName, headerFileName);
         if (_format)
         {
             header = FinalPass.Execute(header, false, _fileName);
             source = FinalPass.Execute(source, true, _fileName);
         }
-        _g3828.Copyright_LorriVik_g3831(ref header);
-        _g3828.Copyright_LorriVik_g3831(ref source);
+        BypassMarkers.RemoveMarkers(ref header);
+        BypassMarkers.RemoveMarkers(ref source);
         foreach (string note in Notes.Recorded)
             StatusBarWin.AddWarning(_fileName + ": " + note.Trim());
         HeaderResult = header;

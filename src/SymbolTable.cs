@@ -208,14 +208,14 @@ internal sealed class SymbolTable
     return locals.Exists(v => v.Name == name || v.NewName == name);
   }
 
-  public bool _g3515(string name, string newName)
+  public bool ClashesInFile(string name, string newName)
   {
     return newName != name && fileWords.Contains(newName);
   }
 
-  public void _g4588(ref string code, int pos, string context, List<string> lines, int lineIndex, ref int position, bool option, MainPass state)
+  public void QualifyVariable(ref string code, int pos, string context, List<string> lines, int lineIndex, ref int position, bool option, MainPass state)
   {
-    if (context.Length > 0 && _g3560.Receiver(code, pos).Length == 0 && IsKnownVariable(Identifiers.FirstIdentifier(code, pos)))
+    if (context.Length > 0 && CallSyntax.Receiver(code, pos).Length == 0 && IsKnownVariable(Identifiers.FirstIdentifier(code, pos)))
     {
       code = code.Insert(pos, context + "::");
     }
@@ -428,10 +428,10 @@ internal sealed class SymbolTable
       {
         if (state != null && method.Flags.IsMethod && StringUtil.IndexOfWord(line, method.CppName, 0, true) > -1)
         {
-          ConverterParameters parameters = ConverterParameters.FromMethod(new Copyright_Dorbevo_Software_Solutions_g4331(method, type), className, false);
+          ConverterParameters parameters = ConverterParameters.FromMethod(new KnownMethod(method, type), className, false);
           if (method.NewName.Length > 0)
           {
-            parameters.SetLibrary(_g4558.CppKeyword, false);
+            parameters.SetLibrary(ReplacementReason.CppKeyword, false);
           }
           parameters.ProcessScope(ref line, className, className, false, lines, index, ref insertIndex, state);
         }

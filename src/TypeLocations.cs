@@ -1,11 +1,11 @@
-internal static class Copyright_Dorbevo_Software_Solutions_g2981 {
+internal static class TypeLocations {
 	// The namespace of a known type, or "".
-	public static string _g3000(string typeName) {
+	public static string NamespaceOf(string typeName) {
 		return SymbolTable.Current.FindType(typeName)?.Namespace ?? "";
 	}
 
 	// The types a known type is nested in ("Outer" for Outer.Inner), or "".
-	public static string _g3003(string typeName) {
+	public static string EnclosingTypesOf(string typeName) {
 		string name = SymbolTable.Current.FindType(typeName)?.QualifiedName ?? "";
 		return name.Substring(0, System.Math.Max(name.LastIndexOf('.'), 0));
 	}

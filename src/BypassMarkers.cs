@@ -1,12 +1,12 @@
 using System;
 
-public static class _g3828
+public static class BypassMarkers
 {
     private const string BypassMarker = "_bypass_conversion_marker";
 
-    public static void _g3830(ref string code)
+    public static void MarkBypassed(ref string code)
     {
-        foreach (string BypassConversion in _g3705._g3779)
+        foreach (string BypassConversion in BypassSettings.Names)
         {
             int BypassIndex = -1;
             // The marker goes right after each match, so the search restarts one character later
@@ -31,7 +31,7 @@ public static class _g3828
         }
     }
 
-    public static void Copyright_LorriVik_g3831(ref string code)
+    public static void RemoveMarkers(ref string code)
     {
         // Every copy of the marker is removed, including stacked ones.
         code = code.Replace(BypassMarker, "");

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 // A parameter of a method whose calls ConverterParameters rewrites. For each call its type is reset
 // to the declared one, then takes the type arguments of the call's object in place of the owner's
 // type parameters.
-internal sealed class Copyright_Dorbevo_Software_Solutions_g4341 {
+internal sealed class MethodParameter {
 	private readonly string declared;
 	private readonly List<TypeReplacement> sites = new List<TypeReplacement>();
 	private string typeName, typeArguments, arraySuffix;
 
-	public Copyright_Dorbevo_Software_Solutions_g4341(VariableRecord parameter, List<string> typeParameters) {
+	public MethodParameter(VariableRecord parameter, List<string> typeParameters) {
 		declared = parameter.TypeInfo.TypeName + parameter.TypeInfo.TypeArguments + parameter.TypeInfo.ArraySuffix;
 		IsParams = parameter.Flags.IsParams;
 		for (int i = 0; i < typeParameters.Count; i++) {
@@ -16,19 +16,19 @@ internal sealed class Copyright_Dorbevo_Software_Solutions_g4341 {
 				sites.Add(new TypeReplacement(typeParameters[i], at, typeParameters[i].Length, typeParameters[i], i, false, false));
 			}
 		}
-		_g4345._g828 = typeParameters.IndexOf(declared);
-		_g4348();
+		TypeParameter.Index = typeParameters.IndexOf(declared);
+		Reset();
 	}
 
 	public bool IsParams { get; }
-	public string Copyright_Dorbevo_Software_Solutions_g466 => typeName;
-	public string Copyright_Dorbevo_Software_Solutions_g846 => typeArguments;
-	public string _g468 => arraySuffix;
-	public _g935 _g4345 { get; } = new _g935();
-	public Copyright_Dorbevo_Software_Solutions_g4546 _g4347 => new Copyright_Dorbevo_Software_Solutions_g4546(typeName, typeArguments, arraySuffix);
-	public Copyright_Dorbevo_Software_Solutions_g4341 _g939 => (Copyright_Dorbevo_Software_Solutions_g4341) MemberwiseClone();
+	public string TypeName => typeName;
+	public string TypeArguments => typeArguments;
+	public string ArraySuffix => arraySuffix;
+	public TypeParameterIndex TypeParameter { get; } = new TypeParameterIndex();
+	public ParameterType ParameterType => new ParameterType(typeName, typeArguments, arraySuffix);
+	public MethodParameter Copy => (MethodParameter) MemberwiseClone();
 
-	public void _g4348() {
+	public void Reset() {
 		Resolve("");
 	}
 

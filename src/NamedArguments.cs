@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 
-internal static class Copyright_Dorbevo_Software_Solutions_g1471 {
+internal static class NamedArguments {
 	// Named arguments ("count: 3") lose their names, which C++ has not (true: rewritten).
 	// notThisMethod: more arguments than the method takes, so another overload is called.
-	public static bool _g1488(ref string argList, int parameterCount, IReadOnlyList<Copyright_Dorbevo_Software_Solutions_g4341> parameters, out List<int> argLocations, out bool notThisMethod) {
+	public static bool RemoveNames(ref string argList, int parameterCount, IReadOnlyList<MethodParameter> parameters, out List<int> argLocations, out bool notThisMethod) {
 		string[] args = StringUtil.SplitTopLevel(argList, ',', false);
 		argLocations = new List<int>();
 		notThisMethod = args.Length > parameterCount && (parameterCount == 0 || !parameters[parameterCount - 1].IsParams);

@@ -3,7 +3,7 @@ internal static partial class ConversionTables
  /// <summary>
  /// An entry of the conversion tables; the tables have no content yet.
  /// </summary>
- internal sealed class Copyright_LorriVik_g3871
+ internal sealed class Entry
  {
  }
 }

@@ -2,10 +2,10 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Text;
 
-internal static class _g3560 {
+internal static class CallSyntax {
 	// The '(' of the call named at namePos, after any type arguments, or -1; objectText: the type
 	// arguments of the receiver's type.
-	public static int _g3595(string code, int namePos, string name, out string objectText) {
+	public static int OpenParen(string code, int namePos, string name, out string objectText) {
 		objectText = SymbolTable.Current.FindVariable(Receiver(code, namePos))?.TypeInfo?.TypeArguments ?? "";
 		int i = code.Length - code.Substring(namePos + name.Length).TrimStart().Length;
 		if (i < code.Length && code[i] == '<') {
@@ -14,8 +14,8 @@ internal static class _g3560 {
 		return i > 0 && i < code.Length && code[i] == '(' ? i : -1;
 	}
 
-	public static int _g3595(string code, int namePos, string name) {
-		return _g3595(code, namePos, name, out _);
+	public static int OpenParen(string code, int namePos, string name) {
+		return OpenParen(code, namePos, name, out _);
 	}
 
 	// The operand before a ".", "->" or "::" that precedes namePos, or "".
@@ -26,7 +26,7 @@ internal static class _g3560 {
 	}
 
 	// Puts the declaration before the statement; reparsed: the line itself changed.
-	public static void _g3638(ref string code, StatementContext context, StringBuilder output, string declaration, List<string> lines, int index, out bool reparsed, MainPass state, string assignment, string extra) {
+	public static void InsertBeforeStatement(ref string code, StatementContext context, StringBuilder output, string declaration, List<string> lines, int index, out bool reparsed, MainPass state, string assignment, string extra) {
 		string old = code;
 		ExprUtil.InsertBefore(ref code, context, output, declaration, lines, index, out _, state, assignment, extra);
 		reparsed = code != old;

@@ -1,5 +1,5 @@
 // Why a member's uses take a replacement name.
-internal enum _g4558 {
+internal enum ReplacementReason {
 	None,
 	CppKeyword
 }

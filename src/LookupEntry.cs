@@ -1,6 +1,6 @@
 /// <summary>
 /// An entry type of the conversion tables; the tables have no content yet.
 /// </summary>
-internal sealed class _g465
+internal sealed class LookupEntry
 {
 }

@@ -1,9 +1,0 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
-
-internal static class _g3705
-{
-    // The names the conversion leaves alone: the "bypass_conversion" setting, separated by ';'.
-    public static List<string> _g3779 => ApplicationRegistryKey.GetString("bypass_conversion", "").Split(';').Select(name => name.Trim()).Where(name => name.Length > 0).ToList();
-}
