@@ -28,7 +28,7 @@ internal sealed class ConverterParameters {
 	public ReplacementReason Library { get; private set; }
 	public string ReplacementName { get; private set; }
 
-	public ConverterParameters(string memberName, string className, string namespaceName, bool atGlobalScope, bool allowGlobalScope, string genericTypeKey, string genericNamespace, string genericObjectName, bool hasParameters, bool isType, bool qualifyWithNamespace, bool qualifyWithType, bool memberFlag, bool isSpecialMember, bool memberOption, int parameterCount, int variadicIndex, IReadOnlyList<MethodParameter> methodParameters, bool parameterOption, bool genericFlag, string genericTypeName, ReplacementReason library, string replacementName, bool isDefaultScope, bool isNested, bool isExternal, bool noNamespacePrefix, bool memberSetting) {
+	public ConverterParameters(string memberName, string className, string namespaceName, bool atGlobalScope, bool allowGlobalScope, string genericTypeKey, string genericTypeArguments, string genericArraySuffix, bool hasParameters, bool isType, bool qualifyWithNamespace, bool qualifyWithType, bool memberFlag, bool isSpecialMember, bool memberOption, int parameterCount, int variadicIndex, IReadOnlyList<MethodParameter> methodParameters, bool parameterOption, bool genericFlag, string genericTypeName, ReplacementReason library, string replacementName, bool isDefaultScope, bool isNested, bool isExternal, bool noNamespacePrefix, bool memberSetting) {
 		MethodParameters = methodParameters;
 		Member = new RewrittenMember(memberName, hasParameters, memberOption, isType, parameterCount, variadicIndex, parameterOption, memberFlag, memberSetting);
 		// Trimmed once here. When noNamespacePrefix is set the prefix is always empty.
@@ -57,7 +57,7 @@ internal sealed class ConverterParameters {
 		// A generic parameter is built only when the key is non-empty. Otherwise GenericParameter
 		// stays null and HasGenericParameter is false.
 		if (genericTypeKey.Length > 0) {
-			GenericParameter = new GenericParameterType(genericTypeName, genericTypeKey, genericNamespace, genericObjectName, false, false, false, false, new TypeParameterIndex(genericTypeKey, genericNamespace), genericFlag, false);
+			GenericParameter = new GenericParameterType(genericTypeName, genericTypeKey, genericTypeArguments, genericArraySuffix, false, false, false, false, new TypeParameterIndex(genericTypeKey, genericTypeArguments), genericFlag, false);
 		}
 	}
 
@@ -108,39 +108,39 @@ internal sealed class ConverterParameters {
 	}
 
 	public static ConverterParameters FromType(KnownMethod source, string className, bool genericFlag) {
-		source.GetGenericType(out string whereClause, out string namespaceToAdd, out string objectName, out bool ignoredTypeName1);
+		source.GetGenericType(out string typeName, out string typeArguments, out string arraySuffix, out bool isStatic);
 		// When the type reports this condition, the caller's generic flag is overridden to false.
-		if (ignoredTypeName1) {
+		if (isStatic) {
 			genericFlag = false;
 		}
 
-		string genericTypeKey = TypeNames.ShortName(whereClause);
+		string genericTypeKey = TypeNames.ShortName(typeName);
 
 		// The enclosing type is added through a collection initializer on the new instance, so the
 		// list starts with exactly this one entry.
-		return new ConverterParameters(source.Name, className, ClassContext.Current.NamespaceName, false, source.AllowGlobalScope, genericTypeKey, namespaceToAdd, objectName, false, true, source.QualifyWithNamespace, source.QualifyWithType, source.IsStatic, false, false, 0, 0, null, false, genericFlag, whereClause, ReplacementReason.None, "", true, false, false, true, false) { EnclosingTypes = { source.OwnerName } };
+		return new ConverterParameters(source.Name, className, ClassContext.Current.NamespaceName, false, source.AllowGlobalScope, genericTypeKey, typeArguments, arraySuffix, false, true, source.QualifyWithNamespace, source.QualifyWithType, source.IsStatic, false, false, 0, 0, null, false, genericFlag, typeName, ReplacementReason.None, "", true, false, false, true, false) { EnclosingTypes = { source.OwnerName } };
 	}
 
 	public static ConverterParameters FromMethod(KnownMethod source, string className, bool genericFlag) {
-		string whereClause;
-		string namespaceToAdd;
-		string objectName;
+		string typeName;
+		string typeArguments;
+		string arraySuffix;
 
 		// Generic details are read only when the member has parameters. Otherwise all three
 		// strings are empty, so the generic key is empty and no GenericParameter is created.
 		if (source.Member.IsMethod) {
-			source.GetGenericType(out whereClause, out namespaceToAdd, out objectName, out bool ignoredTypeName1);
-			if (ignoredTypeName1) {
+			source.GetGenericType(out typeName, out typeArguments, out arraySuffix, out bool isStatic);
+			if (isStatic) {
 				genericFlag = false;
 			}
 		}
 		else {
-			whereClause = "";
-			namespaceToAdd = "";
-			objectName = "";
+			typeName = "";
+			typeArguments = "";
+			arraySuffix = "";
 		}
 
-		string genericTypeKey = TypeNames.ShortName(whereClause);
+		string genericTypeKey = TypeNames.ShortName(typeName);
 
 		List<MethodParameter> newChangedMethodArgs;
 		// A null argument list stays null, which later skips the argument rewriting in
@@ -158,7 +158,7 @@ internal sealed class ConverterParameters {
 			}
 		}
 
-		return new ConverterParameters(source.Name, className, ClassContext.Current.NamespaceName, false, source.AllowGlobalScope, genericTypeKey, namespaceToAdd, objectName, source.Member.IsMethod, false, false, false, source.IsStatic, false, false, source.Member.ParameterCount, source.Member.VariadicIndex, newChangedMethodArgs, false, genericFlag, whereClause, ReplacementReason.None, "", true, false, false, true, source.Member.IsVariadic) { EnclosingTypes = { source.OwnerName } };
+		return new ConverterParameters(source.Name, className, ClassContext.Current.NamespaceName, false, source.AllowGlobalScope, genericTypeKey, typeArguments, arraySuffix, source.Member.IsMethod, false, false, false, source.IsStatic, false, false, source.Member.ParameterCount, source.Member.VariadicIndex, newChangedMethodArgs, false, genericFlag, typeName, ReplacementReason.None, "", true, false, false, true, source.Member.IsVariadic) { EnclosingTypes = { source.OwnerName } };
 	}
 
 	public void ClearLibrary() {
@@ -323,12 +323,12 @@ internal sealed class ConverterParameters {
 				}
 
 				string typeName = GenericParameter.TypeName;
-				string namespaceName = GenericParameter.TypeArguments;
-				string objectName = GenericParameter.ArraySuffix;
+				string typeArguments = GenericParameter.TypeArguments;
+				string arraySuffix = GenericParameter.ArraySuffix;
 				GenericParameterType gtextype;
-				if (CallTypes.ArgumentForTypeParameter(objectText, GenericParameter.TypeParameter, leftOperand, ref typeName, ref namespaceName, ref objectName, true)) {
+				if (CallTypes.ArgumentForTypeParameter(objectText, GenericParameter.TypeParameter, leftOperand, ref typeName, ref typeArguments, ref arraySuffix, true)) {
 					string newTypeNameKey = TypeNames.ShortName(typeName);
-					gtextype = new GenericParameterType(typeName, newTypeNameKey, namespaceName, objectName, false, false, false, false, new TypeParameterIndex(), false, false);
+					gtextype = new GenericParameterType(typeName, newTypeNameKey, typeArguments, arraySuffix, false, false, false, false, new TypeParameterIndex(), false, false);
 				}
 				else {
 					gtextype = GenericParameter;
@@ -387,18 +387,18 @@ internal sealed class ConverterParameters {
 								doReplace = true;
 
 								string type = tokens[1].Trim();
-								string tempTypeName, tempNamespace, tempObjectName;
+								string tempTypeName, tempTypeArguments, tempArraySuffix;
 								// For "var", the declared type is rebuilt from the parameter's
-								// type, namespace and object parts at the same index. This assumes
+								// type name, type arguments and array suffix at the same index. This assumes
 								// there are at least i + 1 parameters.
 								if (type == "var") {
 									type = MethodParameters[i].TypeName + MethodParameters[i].TypeArguments + MethodParameters[i].ArraySuffix;
 									tempTypeName = MethodParameters[i].TypeName;
-									tempNamespace = MethodParameters[i].TypeArguments;
-									tempObjectName = MethodParameters[i].ArraySuffix;
+									tempTypeArguments = MethodParameters[i].TypeArguments;
+									tempArraySuffix = MethodParameters[i].ArraySuffix;
 								}
 								else {
-									ExprUtil.SplitType(type, out tempTypeName, out tempNamespace, out tempObjectName);
+									ExprUtil.SplitType(type, out tempTypeName, out tempTypeArguments, out tempArraySuffix);
 								}
 
 								string oldName = tokens[2].Trim();
@@ -411,7 +411,7 @@ internal sealed class ConverterParameters {
 								else {
 									commandIndex = commands.BlockStack.Count;
 								}
-								VariableRecord renamed = SymbolTable.Current.Register(oldName, tempTypeName, false, commandIndex, false, tempNamespace, tempObjectName, false, false, false, false, false, tempTypeName, false, false);
+								VariableRecord renamed = SymbolTable.Current.Register(oldName, tempTypeName, false, commandIndex, false, tempTypeArguments, tempArraySuffix, false, false, false, false, false, tempTypeName, false, false);
 								string newName = renamed.NewName.Length > 0 ? renamed.NewName : oldName;
 								newArg = Keywords.Out + " " + newName;
 								args[i] = newArg;
@@ -490,15 +490,15 @@ internal sealed class ConverterParameters {
 						}
 
 						string typeName = MethodParameters[i].TypeName;
-						string namespaceName = MethodParameters[i].TypeArguments;
-						string objectName = MethodParameters[i].ArraySuffix;
+						string typeArguments = MethodParameters[i].TypeArguments;
+						string arraySuffix = MethodParameters[i].ArraySuffix;
 						ParameterType argtype;
-						if (CallTypes.ArgumentForTypeParameter(objectText, MethodParameters[i].TypeParameter, leftOperand, ref typeName, ref namespaceName, ref objectName, false)) {
-							if (Options.Cpp.UseVectorsForArrays && objectName.Length > 0) {
-								CppHelper.AdjustArrayType(ref objectName, ref typeName, ref namespaceName);
+						if (CallTypes.ArgumentForTypeParameter(objectText, MethodParameters[i].TypeParameter, leftOperand, ref typeName, ref typeArguments, ref arraySuffix, false)) {
+							if (Options.Cpp.UseVectorsForArrays && arraySuffix.Length > 0) {
+								CppHelper.AdjustArrayType(ref arraySuffix, ref typeName, ref typeArguments);
 							}
 
-							argtype = new ParameterType(typeName, namespaceName, objectName);
+							argtype = new ParameterType(typeName, typeArguments, arraySuffix);
 						}
 						else {
 							argtype = MethodParameters[i].ParameterType;
@@ -624,9 +624,9 @@ internal sealed class ConverterParameters {
 		if (GenericParameter.TypeParameter.Index > -1) {
 			string info = ClassContext.Current.TypeParameterAt(GenericParameter.TypeParameter.Index);
 			if (info.Length > 0) {
-				ExprUtil.SplitType(info, out string typeName, out string namespaceName, out string objectName);
+				ExprUtil.SplitType(info, out string typeName, out string typeArguments, out string arraySuffix);
 				string typeNameKey = TypeNames.ShortName(typeName);
-				GenericParameter = new GenericParameterType(typeName, typeNameKey, namespaceName, objectName, false, false, false, false, new TypeParameterIndex(), false, false);
+				GenericParameter = new GenericParameterType(typeName, typeNameKey, typeArguments, arraySuffix, false, false, false, false, new TypeParameterIndex(), false, false);
 			}
 		}
 	}

@@ -6,7 +6,7 @@ internal sealed class TypeParameterIndex {
 	}
 
 	// key names a type parameter of the type being converted.
-	public TypeParameterIndex(string key, string namespaceName) {
+	public TypeParameterIndex(string key, string typeArguments) {
 		Index = SymbolTable.Current.CurrentType?.TypeParameters.IndexOf(key) ?? -1;
 	}
 }
